@@ -1,0 +1,44 @@
+using System.Collections.Generic;
+using System.Linq;
+using static BelraVex.ObmeRix.Analyzer.Core.PVSRulesConfig;
+
+namespace BelraVex.ObmeRix.Analyzer.Core
+{
+    /// <summary>
+    /// Immutable builder: each Add call returns a new aggregator holding the earlier sources plus
+    /// one more, leaving this instance unchanged.
+    /// </summary>
+    public class PVSRulesConfigAggregator
+    {
+        private IEnumerable<PVSRulesConfig> _pvsRulesConfigs = new List<PVSRulesConfig>();
+
+        /// <summary>
+        /// Folds sources in the order added, starting from Empty; with no sources the result is
+        /// Empty.
+        /// </summary>
+        internal PVSRulesConfig GetAllRulesConfigs()
+        {
+            var config = PVSRulesConfig.Empty;
+            foreach (var pvsRulesConfig in _pvsRulesConfigs)
+                config = PVSRulesConfig.MergeConfig(config, pvsRulesConfig);
+            return config;
+        }
+
+        internal PVSRulesConfigAggregator AddNewRulesConfig(PVSRulesConfig rulesConfig)
+        {
+            var aggregator = new PVSRulesConfigAggregator();
+            // Concat is lazy, so the chain is walked again on every GetAllRulesConfigs call.
+            aggregator._pvsRulesConfigs =
+                this._pvsRulesConfigs.Concat(new PVSRulesConfig[] { rulesConfig });
+            return aggregator;
+        }
+
+        internal PVSRulesConfigAggregator AddSolutionPVSRulesConfigs(string pathSolutionFile)
+        {
+            var solutionDirectories = BelraVex.ObmeRix.Utils.GetSolutionDirectories(pathSolutionFile);
+            return AddNewRulesConfig(
+                        GetRulesConfig(GetPvsConfigsFromSolutionItems(solutionDirectories),
+                        PVSConfigType.SolutionLevel));
+        }
+    }
+}

@@ -1,0 +1,12 @@
+namespace BelraVex.ObmeRix.Analyzer.Rules
+{
+    /// <summary>
+    /// The kind of change made to a map.
+    /// </summary>
+    public enum MapModificationBehavior
+    {
+        Add,
+        Remove,
+        Clear
+    }
+}

@@ -1,0 +1,9 @@
+namespace BelraVex.ObmeRix.Core.VirtualValues;
+
+/// <summary>
+/// A tracked value that holds a concrete boolean.
+/// </summary>
+public interface IBooleanVirtualValue : IVirtualValue {
+    bool Value { get; }
+    BooleanVirtualValue CopyAsDefault();
+}

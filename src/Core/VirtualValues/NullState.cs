@@ -1,0 +1,6 @@
+namespace BelraVex.ObmeRix.Core.VirtualValues;
+
+/// <summary>
+/// PotentialNull means null on some paths; Unknown means no information.
+/// </summary>
+public enum NullState { Unknown, NotNull, Null, PotentialNull }

@@ -1,0 +1,10 @@
+namespace BelraVex.ObmeRix.Core.VirtualValues;
+
+/// <summary>
+/// How far an annotation travels to values derived from the one carrying it.
+/// </summary>
+public enum TransmissionMode {
+    RegularTransmission,
+    ExtendedTransmission,
+    WithoutTransmission
+}

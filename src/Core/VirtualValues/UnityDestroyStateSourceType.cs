@@ -1,0 +1,10 @@
+namespace BelraVex.ObmeRix.Core.VirtualValues;
+
+/// <summary>
+/// What marked a Unity object as destroyed.
+/// </summary>
+public enum UnityDestroyStateSourceType {
+    Unknown,
+    Expression,
+    DestroyInvocation
+}

@@ -1,0 +1,5 @@
+namespace BelraVex.ObmeRix.Core.VirtualValues;
+
+public partial class VirtualValuesProcessor
+{
+}

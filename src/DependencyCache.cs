@@ -442,7 +442,7 @@ namespace BelraVex.ObmeRix
                         && !SourceFiles.Contains(newTranslationUnitPath)
                         && !notUpdateTargets)
                     {
-                        PVSLogger.LogInfo($"File {newTranslationUnitPath} is not found in the project, but is found in the dependency cache. It will be removed from the dependency cache.");
+                        EVBENORLogger.LogInfo($"File {newTranslationUnitPath} is not found in the project, but is found in the dependency cache. It will be removed from the dependency cache.");
                         continue;
                     }
 

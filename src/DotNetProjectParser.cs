@@ -15,11 +15,8 @@ using BelraVex.ObmeRix.Analyzer;
 using BelraVex.ObmeRix.Analyzer.Core;
 using BelraVex.ObmeRix.Analyzer.Core.Annotations;
 using BelraVex.ObmeRix.Analyzer.Rules.Base;
-using BelraVex.ObmeRix.Analyzer.Suppression.Common;
 using BelraVex.ObmeRix.CommonTypes;
 using BelraVex.ObmeRix.Core.Utils;
-using BelraVex.ObmeRix.Globalization;
-using BelraVex.ObmeRix.Logger;
 using Microsoft.Build.Construction;
 using Microsoft.Build.Evaluation;
 using Microsoft.Build.Exceptions;
@@ -30,16 +27,9 @@ using Microsoft.CodeAnalysis.CSharp.Syntax;
 using Microsoft.CodeAnalysis.Diagnostics;
 using Microsoft.CodeAnalysis.MSBuild;
 using Microsoft.CodeAnalysis.Text;
-using PvsReportsLibrary.AnalyzerReport.Enums;
+using EvbenorReportsLibrary.AnalyzerReport.Enums;
 using LoggingSystem;
-using BelraVex.ObmeRix.Analyzer.CommonClasses.AnalysisChecker.TypeInfo;
-using BelraVex.ObmeRix.Analyzer.TypeExtensions;
 using BelraVex.ObmeRix.CommonTypes.SpecificCompilation;
-using BelraVex.ObmeRix.Logger.LogEvents;
-using SqlDbParsing.Extantions;
-using BelraVex.ObmeRix.Analyzer.CommonClasses.CsRoslyn;
-using BelraVex.ObmeRix.Analyzer.TypeExtensions.Diagnostics;
-using BelraVex.ObmeRix.Analyzer.DevOps;
 using BinaryLogger = Microsoft.Build.Logging.BinaryLogger;
 using Task = System.Threading.Tasks.Task;
 using Project = Microsoft.CodeAnalysis.Project;
@@ -78,7 +68,7 @@ namespace BelraVex.ObmeRix
             new(new DictionaryContentComparer());
 
         private HashSet<string> _processedUserConfigurationAnnotationFiles = new();
-        private readonly ErrorLogger _errorLoggerToTempDirectory = new("SchemaValidationErrors", "");
+        private readonly ErrorLoggerToTempDirectory _errorLoggerToTempDirectory = new("SchemaValidationErrors", "");
 
         private static Dictionary<SpecialType, string> _basicTypes = new()
         {
@@ -91,7 +81,7 @@ namespace BelraVex.ObmeRix
         };
 
         public static LoggerToFile _loggerToFile =
-            new(() => PVSLogger.TempDirForBinaryLogs, "Roslyn");
+            new(() => EVBENORLogger.TempDirForBinaryLogs, "Roslyn");
 
         private static LoggerToFile _compilationErrorsLogger =
             new(Path.GetTempPath, "PVS_ProjectCompilationErrors");
@@ -183,7 +173,7 @@ namespace BelraVex.ObmeRix
                     Project projectForAnalysis = null;
                     if (CannotOpenProject(project.Key, properties, out var projectMSBuild))
                     {
-                        PVSLogger.LogUniqueError(
+                        EVBENORLogger.LogUniqueError(
                             $"To analyze the '{project.Key}' project, the .NET 10 SDK must be installed." );
                         return AnalysisRunState.GeneralException;
                     }
@@ -251,7 +241,7 @@ namespace BelraVex.ObmeRix
 
                 if (CannotOpenProject(projectFilePath, properties, out var projectMSBuild))
                 {
-                    PVSLogger.LogUniqueError(
+                    EVBENORLogger.LogUniqueError(
                         $"To analyze the '{projectFilePath}' project, the .NET 10 SDK must be installed.");
                     return AnalysisRunState.GeneralException;
                 }
@@ -705,7 +695,7 @@ namespace BelraVex.ObmeRix
             return ContainsExpectedCompilationError(diagnostics, invalidTypes);
         }
 
-        private void ProcessUserAnnotations(PVSRulesConfig config, Project project)
+        private void ProcessUserAnnotations(EVBENORRulesConfig config, Project project)
         {
             var annotationsAndConfigs = config.GetUserAnnotationsPathsWithConfigType();
             foreach (var annotationAndConfig in annotationsAndConfigs)
@@ -717,7 +707,7 @@ namespace BelraVex.ObmeRix
                     // project. The lock is needed because projects are prepared in parallel and
                     // the annotation lists are shared statics.
                     if (_processedUserConfigurationAnnotationFiles.Contains(annotationAndConfig.PathToUserAnnotations) && annotationAndConfig.TypeConfig !=
-                        UserAnnotationConfigurationType.Global) continue;
+                        EVBENORRulesConfig.EVBENORConfigType.Global) continue;
 
                     // A file whose config carries an error is reported as V019 and is not marked
                     // processed, so the error is reported again for each project.
@@ -736,7 +726,7 @@ namespace BelraVex.ObmeRix
                     if (userParser.TryGetAllUserAnnotations(out var userMethodAnnotationList,
                             out var userObjectCreationAnnotationList, out var userPropertyAnnotationList,
                             annotationAndConfig.TypeConfig ==
-                            UserAnnotationConfigurationType.Global
+                            EVBENORRulesConfig.EVBENORConfigType.Global
                                 ? project
                                 : null))
                     {
@@ -1256,7 +1246,7 @@ namespace BelraVex.ObmeRix
 
                     if (CannotOpenProject(absoluteProjectPath, properties, out var projectMSBuild))
                     {
-                        PVSLogger.LogUniqueError(
+                        EVBENORLogger.LogUniqueError(
                             $"To analyze the '{absoluteProjectPath}' project, the .NET 10 SDK must be installed.");
 
                         runState = AnalysisRunState.GeneralException;
@@ -1484,7 +1474,7 @@ namespace BelraVex.ObmeRix
                     var binLogger = new BinaryLogger()
                     {
                         CollectProjectImports = BinaryLogger.ProjectImportsCollectionMode.Embed,
-                        Parameters = PVSLogger.GetBinaryLogPathForProject(projectPath, true)
+                        Parameters = EVBENORLogger.GetBinaryLogPathForProject(projectPath, true)
                     };
 
                     workspace.OpenProjectAsync(projectPath, binLogger).Wait();
@@ -1905,9 +1895,9 @@ namespace BelraVex.ObmeRix
                     lock (_compilationErrorsLogger)
                     {
                         if (_compilationErrorsLogger.TryLogMessageToFile(String.Join(Environment.NewLine, callingExceptionsList), out _))
-                            PVSLogger.LogUniqueError("Projects compilation errors is saved to file: '" + _compilationErrorsLogger.GetLogFilePath() + "'");
+                            EVBENORLogger.LogUniqueError("Projects compilation errors is saved to file: '" + _compilationErrorsLogger.GetLogFilePath() + "'");
                         else
-                            PVSLogger.LogErrors(callingExceptionsList);
+                            EVBENORLogger.LogErrors(callingExceptionsList);
                     }
                 }
             }
@@ -1922,7 +1912,7 @@ namespace BelraVex.ObmeRix
             return typeNames.Any(message.Contains);
         }
 
-        private bool AreAllCompilationErrorsSuppressed(IEnumerable<Diagnostic> compilationDiagnostics, PVSRulesConfig config, string projectName)
+        private bool AreAllCompilationErrorsSuppressed(IEnumerable<Diagnostic> compilationDiagnostics, EVBENORRulesConfig config, string projectName)
         {
             var suppressedCompilationErrorsItems = config.GetSuppressedCompilationErrorsItems().Where(item => 
                 item.RuleCode == "V051");

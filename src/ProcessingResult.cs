@@ -1,5 +1,5 @@
 using BelraVex.ObmeRix.Analyzer.Core;
-using static BelraVex.ObmeRix.Analyzer.Core.PVSRulesConfig;
+using static BelraVex.ObmeRix.Analyzer.Core.EVBENORRulesConfig;
 
 /// <summary>
 /// One settings item with its priority and source level.
@@ -8,5 +8,5 @@ public class ProcessingResult
 {
     public ConfigItemBase? Item { get; set; }
     public uint Priority { get; set; }
-    public PVSConfigType ConfigType { get; set; }
+    public EVBENORConfigType ConfigType { get; set; }
 }

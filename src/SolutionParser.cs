@@ -40,7 +40,7 @@ class SolutionParser: IDisposable
         this.ProjectCollection = projectCollection;
         this._needLaunchObmeRixCmdExeSubprocessFromPVS_VERSION = needLaunchObmeRixCmdExeSubprocessFromPVS_VERSION;
 
-        this._evaluationLogger = evaluationLogger ?? new ErrorLogger(
+        this._evaluationLogger = evaluationLogger ?? new ErrorLoggerToTempDirectory(
             "PVS_EvaluationError",
             Resources.EvaluationErrorMessageWithoutAdditionalInfo);
     }
@@ -90,7 +90,7 @@ class SolutionParser: IDisposable
             var missedPropertiesAsString = string.Join(", ", missedProperties);
             if (!string.IsNullOrWhiteSpace(missedPropertiesAsString))
             {
-                PVSLogger.LogInfo(AnalyzerResources.WellKnownMSBuildPropertiesMissed,
+                EVBENORLogger.LogInfo(AnalyzerResources.WellKnownMSBuildPropertiesMissed,
                     MSBuildUtils.GetProjectName(projectBox.EvalProject), missedPropertiesAsString, "--msBuildProperties");
             }
 
@@ -158,7 +158,7 @@ class SolutionParser: IDisposable
             }
         }
 
-        PVSLogger.LogError(Resources.ErrorMessageUnsupportedFileExtension, ext);
+        EVBENORLogger.LogError(Resources.ErrorMessageUnsupportedFileExtension, ext);
         return AnalysisRunState.GeneralException;
 
     }
@@ -177,21 +177,21 @@ class SolutionParser: IDisposable
         }
         catch (InvalidProjectFileException e)
         {
-            PVSLogger.LogError(AnalyzerResources.ErrorMessageErrorOpeningSolution, targetPath, e.Message);
+            EVBENORLogger.LogError(AnalyzerResources.ErrorMessageErrorOpeningSolution, targetPath, e.Message);
             return AnalysisRunState.GeneralException;
         }
         // A null configuration means the requested configuration and platform pair was not found
         // in the solution.
         if (solutionConfigurationInSolution == null)
         {
-            PVSLogger.LogError(Resources.ErrorMessageIncorrectConfiguration, AnalyzerOptions.TargetConfiguration, AnalyzerOptions.TargetPlatform);
+            EVBENORLogger.LogError(Resources.ErrorMessageIncorrectConfiguration, AnalyzerOptions.TargetConfiguration, AnalyzerOptions.TargetPlatform);
             return AnalysisRunState.GeneralException;
         }
 
         // When either the configuration or the platform was left blank, log which pair the
         // solution chose, so the effective configuration is visible.
         if (string.IsNullOrWhiteSpace(AnalyzerOptions.TargetConfiguration) || string.IsNullOrWhiteSpace(AnalyzerOptions.TargetPlatform))
-            PVSLogger.LogInfo(AnalyzerResources.InfoUsingConfiguration, solutionConfigurationInSolution.ConfigurationName, solutionConfigurationInSolution.PlatformName);
+            EVBENORLogger.LogInfo(AnalyzerResources.InfoUsingConfiguration, solutionConfigurationInSolution.ConfigurationName, solutionConfigurationInSolution.PlatformName);
 
         var projectsAndFilesToAnalyze = new Dictionary<string, Tuple<ProjectInSolution, IEnumerable<string>>>(EnvironmentUtils.OSDependentPathComparer);
 
@@ -215,7 +215,7 @@ class SolutionParser: IDisposable
             }
         }
 
-        var pvsConfig = PVSRulesConfigUtils.GetPvsConfig(targetPath);
+        var pvsConfig = EVBENORRulesConfigUtils.GetPvsConfig(targetPath);
 
         // Apply filters
         AnalyzerOptions.ExcludedProjects = AnalyzerOptions.ExcludedProjects.Concat(pvsConfig.GetExcludeProjects().Select(x => x.ExcludeProject));

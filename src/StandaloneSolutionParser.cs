@@ -55,7 +55,7 @@ namespace BelraVex.ObmeRix
 			}
 			catch (InvalidProjectFileException e)
 			{
-				PVSLogger.LogError(AnalyzerResources.ErrorMessageErrorOpeningSolution, solutionPath, e.Message);
+				EVBENORLogger.LogError(AnalyzerResources.ErrorMessageErrorOpeningSolution, solutionPath, e.Message);
 
 				return AnalysisRunState.GeneralException;
 			}
@@ -134,7 +134,7 @@ namespace BelraVex.ObmeRix
 				}
 				catch (InvalidProjectFileException e)
 				{
-					PVSLogger.LogError(AnalyzerResources.ErrorMessageErrorOpeningSolution, solutionPath, e.Message);
+					EVBENORLogger.LogError(AnalyzerResources.ErrorMessageErrorOpeningSolution, solutionPath, e.Message);
 
 					return AnalysisRunState.GeneralException;
 				}

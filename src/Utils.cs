@@ -9,7 +9,6 @@ using System.Xml.XPath;
 using BelraVex.ObmeRix.Analyzer;
 using BelraVex.ObmeRix.CommonTypes;
 using BelraVex.ObmeRix.CommonTypes.SpecificCompilation;
-using BelraVex.ObmeRix.CommonTypes.Suppress;
 
 namespace BelraVex.ObmeRix
 {

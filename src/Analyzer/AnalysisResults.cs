@@ -13,7 +13,7 @@ using BelraVex.ObmeRix.Analyzer.Core.Utils;
 using BelraVex.ObmeRix.Analyzer.Rules.Base;
 using BelraVex.ObmeRix.CommonTypes;
 using BelraVex.ObmeRix.CommonTypes.SpecificCompilation;
-using PvsReportsLibrary.AnalyzerReport.Enums;
+using EvbenorReportsLibrary.AnalyzerReport.Enums;
 using BelraVex.ObmeRix.Analyzer.Core;
 using BelraVex.ObmeRix.Core.VirtualValues;
 using BelraVex.ObmeRix.Analyzer;
@@ -71,8 +71,8 @@ namespace BelraVex.ObmeRix.Analyzer
             }
         }
         private RulesTweaker _rulesTweaker;
-        private PVSRulesConfig? _pvsRulesConfig;
-        private PVSRulesConfig PvsRulesConfig => _pvsRulesConfig ??= Options.GetAllMergedRulesConfigs();
+        private EVBENORRulesConfig? _pvsRulesConfig;
+        private EVBENORRulesConfig PvsRulesConfig => _pvsRulesConfig ??= Options.GetAllMergedRulesConfigs();
         internal void AddOrUpdateUniqueProjectLevelError(
             string key, string errorCode, AnalyzerType analyzerType, uint level,
             string message, DotNetProjectBox.UpdateProjectLevelErrorAction updateAction, int priority = 0)
@@ -696,34 +696,34 @@ namespace BelraVex.ObmeRix.Analyzer
             // After, we check project level and after that, we check solution level, then global
             if (GetValue(
                 allSecFlags,
-                PVSRulesConfig.PVSConfigType.PassedViaCommandLine,
+                EVBENORRulesConfig.EVBENORConfigType.PassedViaCommandLine,
                 out secEnabledByPvsConfig))
             {
                 return true;
             }
             if (GetValue(
                 allSecFlags,
-                PVSRulesConfig.PVSConfigType.ProjectLevel,
+                EVBENORRulesConfig.EVBENORConfigType.ProjectLevel,
                 out secEnabledByPvsConfig))
             {
                 return true;
             }
             if (GetValue(
                 allSecFlags,
-                PVSRulesConfig.PVSConfigType.SolutionLevel,
+                EVBENORRulesConfig.EVBENORConfigType.SolutionLevel,
                 out secEnabledByPvsConfig))
             {
                 return true;
             }
             if (GetValue(
                 allSecFlags,
-                PVSRulesConfig.PVSConfigType.Global,
+                EVBENORRulesConfig.EVBENORConfigType.Global,
                 out secEnabledByPvsConfig))
             {
                 return true;
             }
 
-            // If we haven't found any SecurityRelatedIssues with flags from PVSRulesConfig, there are none in configs
+            // If we haven't found any SecurityRelatedIssues with flags from EVBENORRulesConfig, there are none in configs
             // we remember this, so next analyzes with this fle doesn't run the same logic
             _pvsconfigWithSecFlagIsMissing = true;
             return false;
@@ -733,10 +733,10 @@ namespace BelraVex.ObmeRix.Analyzer
         /// When several entries share the same config type, the last one wins. A found value is
         /// also cached for later calls.
         /// </summary>
-        private bool GetValue(IEnumerable<SecurityRelatedIssues> allSecFlags, PVSRulesConfig.PVSConfigType configType, out bool secEnabledByPvsConfig)
+        private bool GetValue(IEnumerable<SecurityRelatedIssues> allSecFlags, EVBENORRulesConfig.EVBENORConfigType configType, out bool secEnabledByPvsConfig)
         {
             var secFunctionsForAnalysisResults = allSecFlags
-                .Where(cfg => cfg.TypePVSConfig == configType);
+                .Where(cfg => cfg.TypeEVBENORConfig == configType);
 
             if (!secFunctionsForAnalysisResults.Any())
             {

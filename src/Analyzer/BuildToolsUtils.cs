@@ -13,7 +13,6 @@ using Microsoft.CodeAnalysis.MSBuild;
 using Microsoft.VisualBasic;
 
 using BelraVex.ObmeRix.CommonTypes.SpecificCompilation;
-using BelraVex.ObmeRix.Extensions;
 using ShellProcess = System.Diagnostics.Process;
 using LoggingSystem;
 

@@ -1,6 +1,5 @@
 using System.Security;
 
-using BelraVex.ObmeRix.Analyzer.UI;
 
 namespace BelraVex.ObmeRix.Analyzer
 {

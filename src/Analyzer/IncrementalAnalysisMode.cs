@@ -1,4 +1,4 @@
-using PvsReportsLibrary.AnalyzerReport;
+using EvbenorReportsLibrary.AnalyzerReport;
 
 namespace BelraVex.ObmeRix.Analyzer;
 

@@ -13,7 +13,7 @@ using System.Collections;
 /// </summary>
 public class JsonPlog : Plog
 {
-	private readonly JsonPvsReport _JsonPvsReport = new();
+	private readonly JsonEvbenorReport _JsonPvsReport = new();
 	/// <summary>
 	/// The comparer decides which findings count as duplicates; a finding that matches one already
 	/// stored is merged into it.
@@ -112,19 +112,19 @@ public class JsonPlog : Plog
 		if (notSuppressedErrorInfos.Count > 0)
 		{
 			_JsonPvsReport.AddRange(suppressedErrorInfos);
-			JsonPvsReport.AnalysisConfigurationsGlobal?.AddRange(suppressedErrorInfos.Select(e => e.AnalysisConfiguration));
+			JsonEvbenorReport.AnalysisConfigurationsGlobal?.AddRange(suppressedErrorInfos.Select(e => e.AnalysisConfiguration));
 		}
 		else
 		{
 			_JsonPvsReport.AddRange(_ErrorInfosSet);
-			JsonPvsReport.AnalysisConfigurationsGlobal?.AddRange(_ErrorInfosSet.Select(e => e.AnalysisConfiguration));
+			JsonEvbenorReport.AnalysisConfigurationsGlobal?.AddRange(_ErrorInfosSet.Select(e => e.AnalysisConfiguration));
 		}
 		// Global configurations are attached and their indexes updated only after the warnings are
 		// added, so the indexes refer to the final warning list.
-		if(JsonPvsReport.AnalysisConfigurationsGlobal?.Count > 0)
+		if(JsonEvbenorReport.AnalysisConfigurationsGlobal?.Count > 0)
 		{
 			_JsonPvsReport.AddGlobalConfigurations();
-			JsonPvsReport.UpdateConfigIdx(_JsonPvsReport);
+			JsonEvbenorReport.UpdateConfigIdx(_JsonPvsReport);
 		}
 
 		var state = AnalysisRunState.Success;

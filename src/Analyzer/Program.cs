@@ -9,7 +9,6 @@ using BelraVex.ObmeRix.CommonTypes;
 using BelraVex.ObmeRix.CommonTypes.SpecificCompilation;
 using BelraVex.ObmeRix.Analyzer.Core;
 using BelraVex.ObmeRix.Cpp;
-using BelraVex.ObmeRix.Cpp.Helpers;
 using BelraVex.ObmeRix.Suppression;
 using EvbenorReportsLibrary.AnalyzerReport;
 using EvbenorReportsLibrary.AnalyzerReport.Enums;
@@ -33,7 +32,7 @@ internal class AnalyzerRunner
     internal static LicenseInfo LicenseStatus { get; set; }
     public static CancellationTokenSource CancellationTokenSource { get; set; }
     public static AnalyzerArguments analyzerArguments { get; set; }
-    private static readonly ErrorLogger _evaluationErrorLogger =
+    private static readonly ErrorLoggerToTempDirectory _evaluationErrorLogger =
         new("EVBENOR_EvaluationError",
             Resources.EvaluationErrorMessageWithoutAdditionalInfo);
 
@@ -1011,7 +1010,7 @@ internal class AnalyzerRunner
 
         bool needToResetTemporaryFiles = false;
 
-        options.GetEVBENORInstallPath(out Version shortEVBENOR_VERSIONFromEvbenorRulesConfig, out string _);
+        options.GetPVSInstallPath(out Version shortEVBENOR_VERSIONFromEvbenorRulesConfig, out string _);
 
         if (shortEVBENOR_VERSIONFromEvbenorRulesConfig != null)
         {
@@ -1156,7 +1155,7 @@ internal class AnalyzerRunner
 
                         if (projectBox is IProjectBoxWithTasks projectBoxWithTasks)
                         {
-                            var projectOptions = options.WithProjectEVBENORRulesConfigs(projectBoxWithTasks);
+                            var projectOptions = options.WithProjectPVSRulesConfigs(projectBoxWithTasks);
 
                             var projectId = LoggingSystemUuidManager.GetUuidFor(projectBox.EvalProject);
                             var projectRulesConfig = projectOptions.GetAllMergedRulesConfigs();
@@ -1912,7 +1911,7 @@ internal class AnalyzerRunner
         sourceFilesFilters.Filter(projects);
     }
 
-    static void UnhandledExceptionHandler(object sender, UnhandledExceptionEventArgs e)
+    internal static void UnhandledExceptionHandler(object sender, UnhandledExceptionEventArgs e)
     {
         AppDomain? senderDomain = sender as AppDomain;
         string message = string.Empty;

@@ -137,7 +137,7 @@ namespace BelraVex.ObmeRix.Analyzer
             }
             catch (JsonException ex)
             {
-                PVSLogger.LogError(ex.Message);
+                EVBENORLogger.LogError(ex.Message);
             }
 
             return false;

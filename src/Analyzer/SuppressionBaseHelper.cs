@@ -11,8 +11,8 @@ using System.Xml;
 using Microsoft.Build.Construction;
 using Microsoft.Build.Evaluation;
 using Microsoft.Build.Exceptions;
-using PvsReportsLibrary.AnalyzerReport;
-using PvsReportsLibrary.AnalyzerReport.Enums;
+using EvbenorReportsLibrary.AnalyzerReport;
+using EvbenorReportsLibrary.AnalyzerReport.Enums;
 using BelraVex.ObmeRix.CommonTypes;
 using BelraVex.ObmeRix.Suppression;
 
@@ -30,7 +30,7 @@ namespace BelraVex.ObmeRix.Analyzer
 
 		public static bool ErrorWasEncountered { get; private set; }
 
-		private static readonly Action<Exception> _analyzerLogLoadingExceptionLogger = ex => PVSLogger.LogError(Resources.OutputLogIsInIncorrectFormat, ex.Message);
+		private static readonly Action<Exception> _analyzerLogLoadingExceptionLogger = ex => EVBENORLogger.LogError(Resources.OutputLogIsInIncorrectFormat, ex.Message);
 
 		/// <summary>
 		/// Cache of suppress files per project name, filled once per name by MarkSuppressedMessages
@@ -42,7 +42,7 @@ namespace BelraVex.ObmeRix.Analyzer
 		static SuppressionBaseHelper()
 		{
 			EventHandler<SuppressMessageErrorEventArgs> suppressMessageErrorHandler
-				= new SuppressMessageErrorHandlerProvider(PVSLogger.LogError, PVSLogger.LogUniqueError).GetEventHandler();
+				= new SuppressMessageErrorHandlerProvider(EVBENORLogger.LogError, EVBENORLogger.LogUniqueError).GetEventHandler();
 
 			// Every suppress-file error raised by the message base sets ErrorWasEncountered before
 			// it is logged, so the public operations below return GeneralException once any such
@@ -123,7 +123,7 @@ namespace BelraVex.ObmeRix.Analyzer
 							// A version mismatch ends processing for the whole project, including
 							// the suppress files not yet visited, and leaves warnings marked so
 							// far as they are.
-							PVSLogger.LogError(mve.Message);
+							EVBENORLogger.LogError(mve.Message);
 
 							// stop for the project because its messages cannot be suppressed by this version of the analyzer
 							return;
@@ -141,7 +141,7 @@ namespace BelraVex.ObmeRix.Analyzer
 			}
 			catch (InvalidProjectFileException e)
 			{
-				PVSLogger.LogError(string.Format(Resources.GettingSuppressionFilesForProjectErrorMessage, Path.GetFileName(projectPath), e.Message));
+				EVBENORLogger.LogError(string.Format(Resources.GettingSuppressionFilesForProjectErrorMessage, Path.GetFileName(projectPath), e.Message));
 				// An unreadable project file yields no suppress files rather than failing the run,
 				// so that project's warnings are simply treated as unsuppressed.
 				suppressPaths = Array.Empty<string>();
@@ -248,7 +248,7 @@ namespace BelraVex.ObmeRix.Analyzer
 					{
 						// A warning that cannot be turned into a row is logged and skipped; it
 						// then counts as absent, so a matching suppressed message may be removed.
-						PVSLogger.LogError($"Error: {ex.Message}");
+						EVBENORLogger.LogError($"Error: {ex.Message}");
 					}
 				}
 
@@ -271,7 +271,7 @@ namespace BelraVex.ObmeRix.Analyzer
 					int countRemovedMessages = _suppressionBase.RemoveNotExistsMessages(suppressPath, logDataTable);
 					if (logProgress)
 					{
-						PVSLogger.LogInfo(Resources.NumberRemovedMessagesFromSuppressFile, suppressPath, countRemovedMessages);
+						EVBENORLogger.LogInfo(Resources.NumberRemovedMessagesFromSuppressFile, suppressPath, countRemovedMessages);
 					}
 				}
 
@@ -284,7 +284,7 @@ namespace BelraVex.ObmeRix.Analyzer
 			}
 			else
 			{
-				PVSLogger.LogInfo(AnalyzerResources.SuppressFilesNotExsists);
+				EVBENORLogger.LogInfo(AnalyzerResources.SuppressFilesNotExsists);
 			}
 
 			return ErrorWasEncountered
@@ -335,14 +335,14 @@ namespace BelraVex.ObmeRix.Analyzer
 
 				if (logProgress)
 				{
-					PVSLogger.LogInfo(Resources.SuppressionSortingLog, "\n" + suppressesPathsStr);
+					EVBENORLogger.LogInfo(Resources.SuppressionSortingLog, "\n" + suppressesPathsStr);
 				}
 
 				_suppressionBase.SaveAllProjects();
 			}
 			else
 			{
-				PVSLogger.LogInfo(AnalyzerResources.SuppressFilesNotExsists);
+				EVBENORLogger.LogInfo(AnalyzerResources.SuppressFilesNotExsists);
 			}
 
 			return ErrorWasEncountered
@@ -367,7 +367,7 @@ namespace BelraVex.ObmeRix.Analyzer
 			{
 				if (!File.Exists(inputLogPath))
 				{
-					PVSLogger.LogInfo(Resources.PVSLogFromUENotFound, inputLogPath);
+					EVBENORLogger.LogInfo(Resources.PVSLogFromUENotFound, inputLogPath);
 				}
 				else
 				{
@@ -418,11 +418,11 @@ namespace BelraVex.ObmeRix.Analyzer
 					if (logProgress)
 					{
 						string suppressFileName = Path.GetFileName(suppressFile);
-						PVSLogger.LogInfo(Resources.SuppressFileNumberMessages, suppressFileName, uniqueMessagesList.Count);
+						EVBENORLogger.LogInfo(Resources.SuppressFileNumberMessages, suppressFileName, uniqueMessagesList.Count);
 
 						if (errors.Any())
 						{
-							PVSLogger.LogInfo(Resources.NumberSuppressedMessagesInLogFile, suppressFileName, logMessagesList.Count());
+							EVBENORLogger.LogInfo(Resources.NumberSuppressedMessagesInLogFile, suppressFileName, logMessagesList.Count());
 						}
 					}
 
@@ -437,7 +437,7 @@ namespace BelraVex.ObmeRix.Analyzer
 			}
 			else
 			{
-				PVSLogger.LogInfo(AnalyzerResources.SuppressFilesNotExsists);
+				EVBENORLogger.LogInfo(AnalyzerResources.SuppressFilesNotExsists);
 			}
 
 			return ErrorWasEncountered
@@ -458,7 +458,7 @@ namespace BelraVex.ObmeRix.Analyzer
 
 			if (!errors.Any())
 			{
-				PVSLogger.LogInfo(Resources.MessagesNotFoundInLog, inputLogPath);
+				EVBENORLogger.LogInfo(Resources.MessagesNotFoundInLog, inputLogPath);
 				return AnalysisRunState.Success;
 			}
 
@@ -475,7 +475,7 @@ namespace BelraVex.ObmeRix.Analyzer
 			// path set.
 			if (suppressesPaths.All(path => !File.Exists(path)))
 			{
-				PVSLogger.LogInfo(AnalyzerResources.SuppressFilesNotExsists);
+				EVBENORLogger.LogInfo(AnalyzerResources.SuppressFilesNotExsists);
 				return analysisRunState;
 			}
 			else return ErrorWasEncountered
@@ -506,7 +506,7 @@ namespace BelraVex.ObmeRix.Analyzer
 		{
 			if (errors.Any(e => e.FalseAlarmMark))
 			{
-				PVSLogger.LogInfo(Resources.SuppressFalseAlarmedCmd);
+				EVBENORLogger.LogInfo(Resources.SuppressFalseAlarmedCmd);
 				errors = errors.Where(e => !e.FalseAlarmMark).ToList();
 			}
 		}
@@ -546,7 +546,7 @@ namespace BelraVex.ObmeRix.Analyzer
 					}
 					catch (MissingPrimaryKeyException missingPrimaryKeyException)
 					{
-						PVSLogger.LogUniqueError(string.Format(Resources.SuppressFileError, suppressPath) + missingPrimaryKeyException.Message);
+						EVBENORLogger.LogUniqueError(string.Format(Resources.SuppressFileError, suppressPath) + missingPrimaryKeyException.Message);
 
 						ErrorWasEncountered = true;
 					}
@@ -554,7 +554,7 @@ namespace BelraVex.ObmeRix.Analyzer
 
 				if (logProgress)
 				{
-					PVSLogger.LogInfo($"{suppressPath}");
+					EVBENORLogger.LogInfo($"{suppressPath}");
 				}
 			}
 
@@ -594,7 +594,7 @@ namespace BelraVex.ObmeRix.Analyzer
 					counter++;
 					if (logProgress)
 					{
-						PVSLogger.LogInfo("{0}/{1} {2}", counter, projectPathsToErrors.Count, projectPathToErrors.Key);
+						EVBENORLogger.LogInfo("{0}/{1} {2}", counter, projectPathsToErrors.Count, projectPathToErrors.Key);
 					}
 
 					foreach (string projectSuppressPath in projectSuppressPaths)
@@ -657,7 +657,7 @@ namespace BelraVex.ObmeRix.Analyzer
 
 			if (!analyzerLogErrors.Any())
 			{
-				PVSLogger.LogInfo(Resources.MessagesNotFoundInLog, inputLogPath);
+				EVBENORLogger.LogInfo(Resources.MessagesNotFoundInLog, inputLogPath);
 				return AnalysisRunState.Success;
 			}
 
@@ -671,7 +671,7 @@ namespace BelraVex.ObmeRix.Analyzer
 
 			if (foundSuppressPaths.All(path => !File.Exists(path)))
 			{
-				PVSLogger.LogInfo(AnalyzerResources.SuppressFilesNotExsists);
+				EVBENORLogger.LogInfo(AnalyzerResources.SuppressFilesNotExsists);
 				return analysisRunState;
 			}
 
@@ -700,7 +700,7 @@ namespace BelraVex.ObmeRix.Analyzer
 
 				if (logProgress)
 				{
-					PVSLogger.LogInfo($"{suppressPath}");
+					EVBENORLogger.LogInfo($"{suppressPath}");
 				}
 
 				// The result is lazy: the suppress file is queried when the caller enumerates it,
@@ -736,7 +736,7 @@ namespace BelraVex.ObmeRix.Analyzer
 					counter++;
 					if (logProgress)
 					{
-						PVSLogger.LogInfo("{0}/{1} {2}", counter, projectSuppressPathsToErrors.Count, projectPathToErrors.Key);
+						EVBENORLogger.LogInfo("{0}/{1} {2}", counter, projectSuppressPathsToErrors.Count, projectPathToErrors.Key);
 					}
 
 					foreach (string suppressPath in projectSuppressPaths)
@@ -824,7 +824,7 @@ namespace BelraVex.ObmeRix.Analyzer
 					// Everything already exists
 					if (logProgress)
 					{
-						PVSLogger.LogInfo(Resources.SuppressFilesNotAddedToProjectFile, projectFullPath);
+						EVBENORLogger.LogInfo(Resources.SuppressFilesNotAddedToProjectFile, projectFullPath);
 					}
 				}
 				else // Save changed project
@@ -923,7 +923,7 @@ namespace BelraVex.ObmeRix.Analyzer
 
 			if (!errors.Any())
 			{
-				PVSLogger.LogInfo(Resources.MessagesNotFoundInLog, inputLogPath);
+				EVBENORLogger.LogInfo(Resources.MessagesNotFoundInLog, inputLogPath);
 				return AnalysisRunState.Success;
 			}
 
@@ -983,7 +983,7 @@ namespace BelraVex.ObmeRix.Analyzer
 						// Everything already exists
 						if (logProgress)
 						{
-							PVSLogger.LogInfo(Resources.SuppressFilesNotAddedToProjectFile, projFullPath);
+							EVBENORLogger.LogInfo(Resources.SuppressFilesNotAddedToProjectFile, projFullPath);
 						}
 
 						// Unchanged projects are skipped so that only edited project files are
@@ -1042,14 +1042,14 @@ namespace BelraVex.ObmeRix.Analyzer
 		{
 			if (separateLoggedInfoWithNewLine)
 			{
-				PVSLogger.LogInfoNewLine();
+				EVBENORLogger.LogInfoNewLine();
 			}
 
-			PVSLogger.LogInfo(message, args);
+			EVBENORLogger.LogInfo(message, args);
 
 			if (separateLoggedInfoWithNewLine)
 			{
-				PVSLogger.LogInfoNewLine();
+				EVBENORLogger.LogInfoNewLine();
 			}
 
 			return runState;
@@ -1079,18 +1079,18 @@ namespace BelraVex.ObmeRix.Analyzer
 
 			if (separateLoggedInfoWithNewLine)
 			{
-				PVSLogger.LogInfoNewLine();
+				EVBENORLogger.LogInfoNewLine();
 			}
 
-			PVSLogger.LogInfo(beforeLogFilesPathsMessage);
+			EVBENORLogger.LogInfo(beforeLogFilesPathsMessage);
 			foreach (var filePath in filesPathsForLog)
 			{
-				PVSLogger.LogInfo(filePath);
+				EVBENORLogger.LogInfo(filePath);
 			}
 
 			if (separateLoggedInfoWithNewLine)
 			{
-				PVSLogger.LogInfoNewLine();
+				EVBENORLogger.LogInfoNewLine();
 			}
 		}
 
@@ -1144,7 +1144,7 @@ namespace BelraVex.ObmeRix.Analyzer
 				{
 					if (logProgress)
 					{
-						PVSLogger.LogInfo($"The suppression file {suppressFilesFullPath} is already in the project file {projectBox.Path}");
+						EVBENORLogger.LogInfo($"The suppression file {suppressFilesFullPath} is already in the project file {projectBox.Path}");
 					}
 
 					return true;
@@ -1162,7 +1162,7 @@ namespace BelraVex.ObmeRix.Analyzer
 			}
 			catch (Exception e)
 			{
-				PVSLogger.LogError(e);
+				EVBENORLogger.LogError(e);
 				return false;
 			}
 		}

@@ -28,8 +28,8 @@ public class XmlPlog : Plog, IDisposable
 
 		// Both message tables share one column layout; the second one gets its own metadata table,
 		// which is never written.
-		DataTableUtils.CreatePVSDataTable(_allMessages, _solutionPathTable, _allMessages.DefaultView);
-		DataTableUtils.CreatePVSDataTable(_supressOnly, falseAlarmTable, _supressOnly.DefaultView);
+		DataTableUtils.CreateEVBENORDataTable(_allMessages, _solutionPathTable, _allMessages.DefaultView);
+		DataTableUtils.CreateEVBENORDataTable(_supressOnly, falseAlarmTable, _supressOnly.DefaultView);
 		StartWatcher();
 	}
 
@@ -43,7 +43,7 @@ public class XmlPlog : Plog, IDisposable
 	private void SavePlog(string path, List<DataRow> collection)
 	{
 		var table = new DataTable();
-		DataTableUtils.CreatePVSDataTable(table, null, table.DefaultView);
+		DataTableUtils.CreateEVBENORDataTable(table, null, table.DefaultView);
 		foreach (var row in collection)
 		{
 			row["Retired"] = false;
@@ -158,7 +158,7 @@ public class XmlPlog : Plog, IDisposable
 		if (notCompletelySuppressedRows.Count > 0)
 		{
 			table = new DataTable();
-			DataTableUtils.CreatePVSDataTable(table, null, table.DefaultView);
+			DataTableUtils.CreateEVBENORDataTable(table, null, table.DefaultView);
 			// The filter keeps rows whose Retired flag is not true; when no row has the flag, the
 			// whole table is written unchanged.
 			_allMessages.Select("(Retired) <> true").CopyToDataTable(table, LoadOption.OverwriteChanges);
@@ -176,7 +176,7 @@ public class XmlPlog : Plog, IDisposable
 			{
 				// Columns are read by position: 8 is taken as the false-alarm flag, 1 as the level
 				// and 3 as the error code, so this depends on the column order set in
-				// CreatePVSDataTable.
+				// CreateEVBENORDataTable.
 				if ((bool)row.ItemArray[8] || Convert.ToInt32(row.ItemArray[1]) == 0)
 				{
 					continue;
@@ -211,7 +211,7 @@ public class XmlPlog : Plog, IDisposable
 			dataSet = new DataSet();
 			dataSet.Tables.Add(_solutionPathTable);
 			var shortTable = new DataTable();
-			DataTableUtils.CreatePVSDataTable(shortTable, null, shortTable.DefaultView);
+			DataTableUtils.CreateEVBENORDataTable(shortTable, null, shortTable.DefaultView);
 			_allMessages.Select("(Retired) = true").CopyToDataTable(shortTable, LoadOption.OverwriteChanges);
 			dataSet.Tables.Add(shortTable);
 			var pathSupress = Path.Combine(Path.GetDirectoryName(plogPath),

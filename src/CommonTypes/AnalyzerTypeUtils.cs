@@ -54,7 +54,7 @@ namespace BelraVex.ObmeRix.CommonTypes
         // A non-numeric code other than "External" gives Unknown with language Unknown.
         if (codeString == "External")
         {
-          language = AnalyzerLanguage.AnyPVSLanguage;
+          language = AnalyzerLanguage.AnyEVBENORLanguage;
           return AnalyzerType.General;
         }
       }
@@ -129,7 +129,7 @@ namespace BelraVex.ObmeRix.CommonTypes
         // one; code 9 is tested before the 1 to 50 block that would otherwise contain it.
         if (code == 9)
         {
-          language = AnalyzerLanguage.AnyPVSLanguage;
+          language = AnalyzerLanguage.AnyEVBENORLanguage;
           return AnalyzerType.Unknown;
         }
         if (code >= 1 && code <= 50)
@@ -152,7 +152,7 @@ namespace BelraVex.ObmeRix.CommonTypes
         // codes keep language Unknown.
         if (code >= 0 && code < Viva64_CCpp_ErrorCode_Begin)
         {
-          language = AnalyzerLanguage.AnyPVSLanguage;
+          language = AnalyzerLanguage.AnyEVBENORLanguage;
           return AnalyzerType.Unknown;
         }
       }

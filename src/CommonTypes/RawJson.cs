@@ -23,7 +23,7 @@ namespace BelraVex.ObmeRix.CommonTypes
     public static readonly System.Threading.ThreadLocal<Newtonsoft.Json.JsonSerializer> _jsonSerializer =
   new System.Threading.ThreadLocal<Newtonsoft.Json.JsonSerializer>(() => new Newtonsoft.Json.JsonSerializer());
     static readonly char[] _invalidPathChars = System.IO.Path.GetInvalidPathChars();
-    static readonly Analyzer.IErrorLogger _parsingLogger = new Analyzer.ErrorLogger("PVS_ParsingError", "");
+    static readonly Analyzer.IErrorLogger _parsingLogger = new Analyzer.ErrorLoggerToTempDirectory("PVS_ParsingError", "");
 
     #region properties
     [Newtonsoft.Json.JsonProperty("falseAlarm")]

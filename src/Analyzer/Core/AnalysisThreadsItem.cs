@@ -1,6 +1,5 @@
 using System;
 using System.Text.RegularExpressions;
-using BelraVex.ObmeRix.Analyzer.Core.Logger;
 
 namespace BelraVex.ObmeRix.Analyzer.Core
 {

@@ -1,9 +1,8 @@
 using Microsoft.Build.Evaluation;
-using BelraVex.ObmeRix.Analyzer.Core.PVSRulesConfig;
+using static BelraVex.ObmeRix.Analyzer.Core.EVBENORRulesConfig;
 using BelraVex.ObmeRix.CommonTypes;
 using BelraVex.ObmeRix.CommonTypes.SpecificCompilation;
-using PVSReports.Common.AnalyzerRelatedParameters;
-using PvsReportsLibrary.AnalyzerReport.Enums;
+using EvbenorReportsLibrary.AnalyzerReport.Enums;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -87,12 +86,12 @@ namespace BelraVex.ObmeRix.Analyzer.Core
         private readonly AnalysisTimeout _fileAnalysisTimeoutFromSettingsXml;
         private readonly IncrementalAnalysisTimeout _incrementalAnalysisTimeoutFromSettingsXml;
 
-        private PVSRulesConfig.PVSRulesConfigAggregator _pvsRulesConfigAggregator;
+        private EVBENORRulesConfig.PVSRulesConfigAggregator _pvsRulesConfigAggregator;
         private AnalyzerArguments _analyzerArguments;
         private ApplicationSettings _settings;
 
-        private static PVSRulesConfig GetEmptyRulesConfigWithProjectProperties(ProjectPropertiesInfo projectPropertiesInfo) {
-            return PVSRulesConfig.GetEmptyRulesConfigWithProjectProperties(projectPropertiesInfo?.PlacheholdersToValues);
+        private static EVBENORRulesConfig GetEmptyRulesConfigWithProjectProperties(ProjectPropertiesInfo projectPropertiesInfo) {
+            return EVBENORRulesConfig.GetEmptyRulesConfigWithProjectProperties(projectPropertiesInfo?.PlacheholdersToValues);
         }
 
         private sealed class CsProjectPvsConfigsInfo: ProjectPropertiesInfo
@@ -145,7 +144,7 @@ namespace BelraVex.ObmeRix.Analyzer.Core
 
         private string GetDependencyCacheSetting(IProjectBoxWithTasks projectBoxWithTasks,
                                                  string cliArgument,
-                                                 Func<PVSRulesConfig, string> pvsConfigDelegate)
+                                                 Func<EVBENORRulesConfig, string> pvsConfigDelegate)
         {
             //If set via cli argument, then there is no difference with
             //what pvsconfig is used - use cli argument
@@ -157,7 +156,7 @@ namespace BelraVex.ObmeRix.Analyzer.Core
             // With no solution config, the result is the normalization of an empty string. The
             // project placeholders, Configuration and Platform, are filled in before the
             // command-line config is merged on top.
-            if(PVSRulesConfig.PVSRulesConfigAggregator.TryCreateNewWithSolutionConfig(TargetPath, out var aggregatorWithPvsConfigFile)) {
+            if(EVBENORRulesConfig.PVSRulesConfigAggregator.TryCreateNewWithSolutionConfig(TargetPath, out var aggregatorWithPvsConfigFile)) {
                 var projectRulesConfig = GetEmptyRulesConfigWithProjectProperties(projectBoxWithTasks == null ? null : new ProjectPropertiesInfo(projectBoxWithTasks));
                 resultPath = pvsConfigDelegate(aggregatorWithPvsConfigFile.AddNewRulesConfig(projectRulesConfig).GetAllMergedRulesConfigs(ConfigFromCliArgs));
             }
@@ -266,29 +265,29 @@ namespace BelraVex.ObmeRix.Analyzer.Core
         /// The current object is copied and never changed; each call returns a new options object
         /// with one more config layer.
         /// </summary>
-        public AnalyzerOptions AddNewRulesConfig(PVSRulesConfig rulesConfig) {
+        public AnalyzerOptions AddNewRulesConfig(EVBENORRulesConfig rulesConfig) {
             return new AnalyzerOptions(this) {
                 _pvsRulesConfigAggregator = _pvsRulesConfigAggregator.AddNewRulesConfig(rulesConfig)
             };
         }
 
-        private PVSRulesConfig _configFromCliArgs;
+        private EVBENORRulesConfig _configFromCliArgs;
         /// <summary>
         /// The config is built once, on first use, and reused. File or directory errors from the
         /// command-line path first appear at that point.
         /// </summary>
-        private PVSRulesConfig ConfigFromCliArgs
+        private EVBENORRulesConfig ConfigFromCliArgs
         {
             get {
                 return _configFromCliArgs ?? (_configFromCliArgs = GetPVSRulesConfigFromCmdArguments());
             }
         }
-        private PVSRulesConfig GetPVSRulesConfigFromCmdArguments()
+        private EVBENORRulesConfig GetPVSRulesConfigFromCmdArguments()
         {
-            var result = PVSRulesConfig.PVSRulesConfigAggregator.CreateNew();
-            if (!String.IsNullOrWhiteSpace(_analyzerArguments?.PVSRulesConfigPath))
+            var result = EVBENORRulesConfig.PVSRulesConfigAggregator.CreateNew();
+            if (!String.IsNullOrWhiteSpace(_analyzerArguments?.EVBENORRulesConfigPath))
             {
-                var path = PathUtils.NormalizePath(_analyzerArguments.PVSRulesConfigPath);
+                var path = PathUtils.NormalizePath(_analyzerArguments.EVBENORRulesConfigPath);
                 if (path != null) {
                     // A directory path loads every .pvsconfig in it, sorted by name so the merge
                     // order is stable. The directory path itself is then also passed to
@@ -297,27 +296,27 @@ namespace BelraVex.ObmeRix.Analyzer.Core
                     {
                         var files = Directory.GetFiles(path, "*.pvsconfig").ToArray();
                         Array.Sort(files);
-                        result = result.AddNewRulesConfig(PVSRulesConfig.GetRulesConfig(files, PVSRulesConfig.PVSConfigType.PassedViaCommandLine));
+                        result = result.AddNewRulesConfig(EVBENORRulesConfig.GetRulesConfig(files, EVBENORRulesConfig.EVBENORConfigType.PassedViaCommandLine));
                     }
-                    result = result.AddNewRulesConfig(PVSRulesConfig.GetRulesConfig(path, PVSRulesConfig.PVSConfigType.PassedViaCommandLine));
+                    result = result.AddNewRulesConfig(EVBENORRulesConfig.GetRulesConfig(path, EVBENORRulesConfig.EVBENORConfigType.PassedViaCommandLine));
                 }
             }
 
             if(_analyzerArguments?.ResolveRelativePathsToCfgFile ?? false) {
-                result = result.AddNewRulesConfig(PVSRulesConfig.CreateResolveRelativePathsToCfgFileForCliArgument());
+                result = result.AddNewRulesConfig(EVBENORRulesConfig.CreateResolveRelativePathsToCfgFileForCliArgument());
             }
 
             return result.GetAllMergedRulesConfigs();
         }
 
-        public PVSRulesConfig GetAllMergedRulesConfigs()
+        public EVBENORRulesConfig GetAllMergedRulesConfigs()
         {
             var configFromCliArgs = ConfigFromCliArgs;
             return _pvsRulesConfigAggregator.GetAllMergedRulesConfigs(configFromCliArgs);
         }
 
         public void Verify(Action<string> callback) {
-            var pvsConfig = PVSRulesConfigUtils.GetPvsConfig(TargetPath, ConfigFromCliArgs);
+            var pvsConfig = EVBENORRulesConfigUtils.GetPvsConfig(TargetPath, ConfigFromCliArgs);
             // With no config for the target, there is nothing to check.
             if (pvsConfig == null) {
                 return;
@@ -335,7 +334,7 @@ namespace BelraVex.ObmeRix.Analyzer.Core
         }
 
         public void Verify() {
-            Verify(PVSLogger.LogUniqueError);
+            Verify(EVBENORLogger.LogUniqueError);
         }
 
         /// <summary>
@@ -364,7 +363,7 @@ namespace BelraVex.ObmeRix.Analyzer.Core
             AnalyzerArguments analyzerArguments = null,
             List<string> msBuildProperties = null)
         {
-            _pvsRulesConfigAggregator = PVSRulesConfig.PVSRulesConfigAggregator.CreateNew();
+            _pvsRulesConfigAggregator = EVBENORRulesConfig.PVSRulesConfigAggregator.CreateNew();
             _analyzerArguments = analyzerArguments;
             _settings = settings;
 
@@ -409,13 +408,13 @@ namespace BelraVex.ObmeRix.Analyzer.Core
             // These calls go through ConfigFromCliArgs, which reads and caches the command-line
             // config while the object is still being built. _analyzerArguments must be set before
             // this point.
-            UseSolutionDirAsSourceTreeRoot = PVSRulesConfigUtils.GetUseSolutionDirAsSourceTreeRoot(TargetPath, ConfigFromCliArgs);
-            UseSolutionDirAsDepCacheSourceTreeRoot = PVSRulesConfigUtils.GetUseSolutionDirAsDepCacheSourceTreeRoot(TargetPath, ConfigFromCliArgs);
+            UseSolutionDirAsSourceTreeRoot = EVBENORRulesConfigUtils.GetUseSolutionDirAsSourceTreeRoot(TargetPath, ConfigFromCliArgs);
+            UseSolutionDirAsDepCacheSourceTreeRoot = EVBENORRulesConfigUtils.GetUseSolutionDirAsDepCacheSourceTreeRoot(TargetPath, ConfigFromCliArgs);
             IgnoreSolutionDirectoryAsSourceTreeRoot = !string.IsNullOrEmpty(analyzerArguments?.SourceTreeRoot);
 
             // A value on the command line overrides the parameter, even when it is false.
             AnalyzeModifiedFiles = analyzerArguments?.AnalyzeModifiedFiles ?? analyzeModifiedFiles;
-            AnalyzeModifiedFilesMode = PVSRulesConfigUtils.GetModifiedFilesAnalysisMode(TargetPath, ConfigFromCliArgs);
+            AnalyzeModifiedFilesMode = EVBENORRulesConfigUtils.GetModifiedFilesAnalysisMode(TargetPath, ConfigFromCliArgs);
 
             // A MISRA C++ version of null or 0 on the command line counts as unset. The version
             // then comes from settings, and Version2008 is used when settings are null too.
@@ -452,7 +451,7 @@ namespace BelraVex.ObmeRix.Analyzer.Core
 
             DisableLicenseExpirationCheck = analyzerArguments?.DisableLicenseExpirationCheck ?? false;
             // Here the targetPath parameter is passed, which is the same value as TargetPath.
-            DisableSynchronizeSuppressFiles = PVSRulesConfigUtils.GetDisableSynchronizeSuppressFiles(targetPath, settings, ConfigFromCliArgs);
+            DisableSynchronizeSuppressFiles = EVBENORRulesConfigUtils.GetDisableSynchronizeSuppressFiles(targetPath, settings, ConfigFromCliArgs);
             // This must run last among the members it uses. It reads ConfigFromCliArgs,
             // IgnoreGlobalSettings and TargetPath, and it can throw for a bad thread count.
             AnalyzerThreadsCount = GetAnalyzerThreadsCount(settings, analyzerArguments);
@@ -525,21 +524,21 @@ namespace BelraVex.ObmeRix.Analyzer.Core
             return settings.ThreadCount;
         }
 
-        private PVSRulesConfig GetGlobalAndSolutionMergedRulesConfig()
+        private EVBENORRulesConfig GetGlobalAndSolutionMergedRulesConfig()
         {
             // Global configs are skipped when IgnoreGlobalSettings is set. Solution configs are
             // merged after global ones, so they take precedence.
             var pvsRulesConfigAggregator = IgnoreGlobalSettings
-                ? PVSRulesConfig.PVSRulesConfigAggregator.CreateNew()
-                : PVSRulesConfig.PVSRulesConfigAggregator.CreateNewWithGlobalConfig();
-            if (PVSRulesConfig.PVSRulesConfigAggregator.TryCreateNewWithSolutionConfig(TargetPath, out var aggregatorWithSolution)) {
+                ? EVBENORRulesConfig.PVSRulesConfigAggregator.CreateNew()
+                : EVBENORRulesConfig.PVSRulesConfigAggregator.CreateNewWithGlobalConfig();
+            if (EVBENORRulesConfig.PVSRulesConfigAggregator.TryCreateNewWithSolutionConfig(TargetPath, out var aggregatorWithSolution)) {
                 pvsRulesConfigAggregator = pvsRulesConfigAggregator.AddNewRulesConfig(aggregatorWithSolution.GetAllMergedRulesConfigs());
             }
 
             return pvsRulesConfigAggregator.GetAllMergedRulesConfigs();
         }
 
-        private static AnalysisThreadsItem GetLastAnalysisThreadsConfigItem(PVSRulesConfig rulesConfig)
+        private static AnalysisThreadsItem GetLastAnalysisThreadsConfigItem(EVBENORRulesConfig rulesConfig)
         {
             var item = rulesConfig.GetAnalysisThreads().LastOrDefault();
 
@@ -555,12 +554,12 @@ namespace BelraVex.ObmeRix.Analyzer.Core
 
         internal AnalyzerOptions WithGlobalPVSRulesConfigs()
         {
-            return AddNewRulesConfig(IgnoreGlobalSettings ? PVSRulesConfig.Empty : PVSRulesConfig.GetGlobalRulesConfig());
+            return AddNewRulesConfig(IgnoreGlobalSettings ? EVBENORRulesConfig.Empty : EVBENORRulesConfig.GetGlobalRulesConfig());
         }
 
         internal AnalyzerOptions WithSolutionPVSRulesConfigs(SolutionFile solutionFile)
         {
-            return AddNewRulesConfig(PVSRulesConfig.GetRulesConfig(solutionFile, PVSRulesConfig.PVSConfigType.SolutionLevel));
+            return AddNewRulesConfig(EVBENORRulesConfig.GetRulesConfig(solutionFile, EVBENORRulesConfig.EVBENORConfigType.SolutionLevel));
         }
 
         private static TimeSpan GetFileAnalysisTimeout(AnalysisTimeout timeout)
@@ -597,9 +596,9 @@ namespace BelraVex.ObmeRix.Analyzer.Core
                 _ => throw new NotImplementedException(),
 
             };
-            return AddNewRulesConfig(PVSRulesConfig.GetRulesConfig(
+            return AddNewRulesConfig(EVBENORRulesConfig.GetRulesConfig(
                 projectPropertiesInfo.PvsConfigPaths,
-                projectPropertiesInfo.PVSConfigType,
+                projectPropertiesInfo.EVBENORConfigType,
                 projectPropertiesInfo.PlacheholdersToValues));
         }
 
@@ -612,7 +611,7 @@ namespace BelraVex.ObmeRix.Analyzer.Core
                 PlatformPropertyName
             };
 
-            internal PVSRulesConfig.PVSConfigType PVSConfigType => PVSRulesConfig.PVSConfigType.ProjectLevel;
+            internal EVBENORRulesConfig.EVBENORConfigType EVBENORConfigType => EVBENORRulesConfig.EVBENORConfigType.ProjectLevel;
 
             internal virtual IEnumerable<string> PvsConfigPaths { get; } = Enumerable.Empty<string>();
             internal IEnumerable<KeyValuePair<string, string>> PlacheholdersToValues => _placheholdersToValues;

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Threading;
 using Microsoft.CodeAnalysis;
-using BelraVex.ObmeRix.Analyzer.Core.Logger;
 using BelraVex.ObmeRix.Analyzer.Core.Walkers;
 using BelraVex.ObmeRix.CommonTypes;
 

@@ -1,5 +1,5 @@
 using System.Collections.Immutable;
-using PvsReportsLibrary.AnalyzerReport.Enums;
+using EvbenorReportsLibrary.AnalyzerReport.Enums;
 using BelraVex.ObmeRix.Analyzer;
 using BelraVex.ObmeRix.Analyzer.Core.Annotations;
 

@@ -1,4 +1,3 @@
-using BelraVex.ObmeRix.Analyzer.Core.Logger;
 
 namespace BelraVex.ObmeRix.Analyzer.Core
 {

@@ -1,9 +1,7 @@
 using System.Collections.Concurrent;
 using BelraVex.ObmeRix.CommonTypes;
 using BelraVex.ObmeRix.CommonTypes.SpecificCompilation;
-using Core.AnalysisTasks;
 using LoggingSystem;
-using Utils;
 
 namespace BelraVex.ObmeRix.Analyzer.Core
 {
@@ -90,7 +88,7 @@ namespace BelraVex.ObmeRix.Analyzer.Core
                     else
                     {
                         List<string> tasksGuidToAnalysis = new ();
-                        var excludedPathMasks = Settings.PathMasks.Concat(AnalyzerOptions.WithProjectEVBENORRulesConfigs(projectBox)
+                        var excludedPathMasks = Settings.PathMasks.Concat(AnalyzerOptions.WithProjectPVSRulesConfigs(projectBox)
                             .GetAllMergedRulesConfigs().GetExcludePaths().Select(ep => ep.ExcludePath)).ToArray();
                         var filteredModifiedFiles = modifiedFiles.Where(file => !PathUtilsSpecific.ExcludeFileFromAnalysis(PathUtils.NormalizePath(file), Settings.FileMasks, excludedPathMasks)).ToList();
                         projectWarningFiles = projectFilesWarnings.Where(file => !PathUtilsSpecific.ExcludeFileFromAnalysis(PathUtils.NormalizePath(file), Settings.FileMasks, excludedPathMasks)).ToList();

@@ -9,6 +9,6 @@ namespace BelraVex.ObmeRix.Analyzer.Core
         /// <summary>
         /// Builds the rules configuration after the placeholders have been substituted.
         /// </summary>
-        PVSRulesConfig TryResolvePlaceholders();
+        EVBENORRulesConfig TryResolvePlaceholders();
     }
 }

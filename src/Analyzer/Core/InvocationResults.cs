@@ -1,5 +1,4 @@
 using BelraVex.ObmeRix.Core.VirtualValues;
-using BelraVex.ObmeRix.CSharpParser;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using System;

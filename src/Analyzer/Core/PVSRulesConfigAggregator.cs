@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using static BelraVex.ObmeRix.Analyzer.Core.PVSRulesConfig;
+using static BelraVex.ObmeRix.Analyzer.Core.EVBENORRulesConfig;
 
 namespace BelraVex.ObmeRix.Analyzer.Core
 {
@@ -10,26 +10,26 @@ namespace BelraVex.ObmeRix.Analyzer.Core
     /// </summary>
     public class PVSRulesConfigAggregator
     {
-        private IEnumerable<PVSRulesConfig> _pvsRulesConfigs = new List<PVSRulesConfig>();
+        private IEnumerable<EVBENORRulesConfig> _pvsRulesConfigs = new List<EVBENORRulesConfig>();
 
         /// <summary>
         /// Folds sources in the order added, starting from Empty; with no sources the result is
         /// Empty.
         /// </summary>
-        internal PVSRulesConfig GetAllRulesConfigs()
+        internal EVBENORRulesConfig GetAllRulesConfigs()
         {
-            var config = PVSRulesConfig.Empty;
+            var config = EVBENORRulesConfig.Empty;
             foreach (var pvsRulesConfig in _pvsRulesConfigs)
-                config = PVSRulesConfig.MergeConfig(config, pvsRulesConfig);
+                config = EVBENORRulesConfig.MergeConfig(config, pvsRulesConfig);
             return config;
         }
 
-        internal PVSRulesConfigAggregator AddNewRulesConfig(PVSRulesConfig rulesConfig)
+        internal PVSRulesConfigAggregator AddNewRulesConfig(EVBENORRulesConfig rulesConfig)
         {
             var aggregator = new PVSRulesConfigAggregator();
             // Concat is lazy, so the chain is walked again on every GetAllRulesConfigs call.
             aggregator._pvsRulesConfigs =
-                this._pvsRulesConfigs.Concat(new PVSRulesConfig[] { rulesConfig });
+                this._pvsRulesConfigs.Concat(new EVBENORRulesConfig[] { rulesConfig });
             return aggregator;
         }
 
@@ -38,7 +38,7 @@ namespace BelraVex.ObmeRix.Analyzer.Core
             var solutionDirectories = BelraVex.ObmeRix.Utils.GetSolutionDirectories(pathSolutionFile);
             return AddNewRulesConfig(
                         GetRulesConfig(GetPvsConfigsFromSolutionItems(solutionDirectories),
-                        PVSConfigType.SolutionLevel));
+                        EVBENORConfigType.SolutionLevel));
         }
     }
 }

@@ -12,7 +12,7 @@ using BelraVex.ObmeRix.Analyzer.Core.Walkers;
 using BelraVex.ObmeRix.Analyzer.Core.Utils;
 using BelraVex.ObmeRix.Analyzer.Rules.Base;
 
-using AnalyzerType = PvsReportsLibrary.AnalyzerReport.Enums.AnalyzerType;
+using AnalyzerType = EvbenorReportsLibrary.AnalyzerReport.Enums.AnalyzerType;
 
 namespace BelraVex.ObmeRix.Analyzer.Rules;
 

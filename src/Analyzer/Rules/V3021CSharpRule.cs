@@ -8,10 +8,9 @@ using BelraVex.ObmeRix.Analyzer.Core;
 using BelraVex.ObmeRix.Analyzer.Core.Walkers;
 using BelraVex.ObmeRix.Analyzer.Core.Utils;
 using BelraVex.ObmeRix.Analyzer.Core.Annotations;
-using BelraVex.ObmeRix.Analyzer.Logger;
 using BelraVex.ObmeRix.Analyzer.Rules.Base;
 using BelraVex.ObmeRix.Core.Utils;
-using PvsReportsLibrary.AnalyzerReport.Enums;
+using EvbenorReportsLibrary.AnalyzerReport.Enums;
 
 namespace BelraVex.ObmeRix.Analyzer.Rules
 {

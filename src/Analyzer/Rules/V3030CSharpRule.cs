@@ -4,17 +4,12 @@ using System.Linq;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
-using BelraVex.ObmeRix.Analyzer.Classes;
-using BelraVex.ObmeRix.Analyzer.Classes.Utils;
 using BelraVex.ObmeRix.Analyzer.Core;
 using BelraVex.ObmeRix.Analyzer.Core.Annotations;
-using BelraVex.ObmeRix.Analyzer.Extensions;
 using BelraVex.ObmeRix.Analyzer.Rules.Base;
-using BelraVex.ObmeRix.Analyzer.Rules.Utils;
 using BelraVex.ObmeRix.Analyzer.Core.Utils;
 using BelraVex.ObmeRix.Core.VirtualValues;
 using BelraVex.ObmeRix.Analyzer.Core.Walkers;
-using BelraVex.ObmeRix.Analyzer.Resources;
 using EvbenorReportsLibrary.AnalyzerReport.Enums;
 
 namespace BelraVex.ObmeRix.Analyzer.Rules

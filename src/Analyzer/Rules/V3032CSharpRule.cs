@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using PvsReportsLibrary.AnalyzerReport;
+using EvbenorReportsLibrary.AnalyzerReport;
 using BelraVex.ObmeRix.Analyzer.Rules.Base;
 using BelraVex.ObmeRix.Analyzer.Core;
 using Microsoft.CodeAnalysis;

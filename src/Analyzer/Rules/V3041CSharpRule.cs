@@ -5,7 +5,7 @@ using Microsoft.CodeAnalysis;
 using BelraVex.ObmeRix.Analyzer.Core.Walkers;
 using Microsoft.CodeAnalysis.CSharp;
 using System.Linq;
-using PvsReportsLibrary.AnalyzerReport.Enums;
+using EvbenorReportsLibrary.AnalyzerReport.Enums;
 using BelraVex.ObmeRix.Analyzer.Rules.Base;
 using BelraVex.ObmeRix.Analyzer.Core.Utils;
 using BelraVex.ObmeRix.Core.VirtualValues;

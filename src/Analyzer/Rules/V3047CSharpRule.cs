@@ -5,7 +5,7 @@ using BelraVex.ObmeRix.Analyzer.Rules.Base;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
-using PvsReportsLibrary.AnalyzerReport.Enums;
+using EvbenorReportsLibrary.AnalyzerReport.Enums;
 using System.Collections.Generic;
 using System.Linq;
 

@@ -11,8 +11,7 @@ using BelraVex.ObmeRix.Analyzer.Rules.Base;
 using BelraVex.ObmeRix.CommonTypes;
 using BelraVex.ObmeRix.Core;
 using BelraVex.ObmeRix.Core.VirtualValues;
-using BelraVex.ObmeRix.Core.VirtualValues.Conditions;
-using PvsReportsLibrary.AnalyzerReport.Enums;
+using EvbenorReportsLibrary.AnalyzerReport.Enums;
 
 
 namespace BelraVex.ObmeRix.Analyzer.Rules;

@@ -8,9 +8,8 @@ using BelraVex.ObmeRix.Analyzer.Core.Utils;
 using BelraVex.ObmeRix.Analyzer.Core.Walkers;
 using BelraVex.ObmeRix.Analyzer.Rules.Base;
 
-using PvsReportsLibrary.AnalyzerReport.Enums;
+using EvbenorReportsLibrary.AnalyzerReport.Enums;
 using System;
-using BelraVex.ObmeRix.Analyzer.Core.ModelTypes;
 using System.Collections.Generic;
 
 namespace BelraVex.ObmeRix.Analyzer.Rules

@@ -9,10 +9,9 @@ using Microsoft.CodeAnalysis;
 using BelraVex.ObmeRix.Analyzer.Core;
 using BelraVex.ObmeRix.Analyzer.Core.Utils;
 using BelraVex.ObmeRix.Analyzer.Core.Walkers;
-using BelraVex.ObmeRix.Analyzer.Configuration.Providers;
 using BelraVex.ObmeRix.Analyzer.Rules.Base;
 using BelraVex.ObmeRix.Core.VirtualValues;
-using PvsReportsLibrary.AnalyzerReport.Enums;
+using EvbenorReportsLibrary.AnalyzerReport.Enums;
 
 namespace BelraVex.ObmeRix.Analyzer.Rules;
 

@@ -8,9 +8,8 @@ using BelraVex.ObmeRix.Analyzer.Core;
 using BelraVex.ObmeRix.Analyzer.Core.Utils;
 using BelraVex.ObmeRix.Analyzer.Core.Walkers;
 using BelraVex.ObmeRix.Core.VirtualValues;
-using PvsReportsLibrary.AnalyzerReport.Enums;
+using EvbenorReportsLibrary.AnalyzerReport.Enums;
 using BelraVex.ObmeRix.Analyzer.Rules.Base;
-using BelraVex.ObmeRix.Analyzer.Rules.Base.Interfaces;
 using SyntaxNodeUtils = BelraVex.ObmeRix.Analyzer.Core.Utils.SyntaxNodeUtils;
 using TypeUtils = BelraVex.ObmeRix.Analyzer.Core.Utils.TypeUtils;
 

@@ -1,16 +1,12 @@
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 using Microsoft.CodeAnalysis;
-using BelraVex.ObmeRix.Analyzer.Attributes;
 using BelraVex.ObmeRix.Analyzer.Core;
 using BelraVex.ObmeRix.Analyzer.Core.Utils;
 using BelraVex.ObmeRix.Analyzer.Rules.Base;
-using BelraVex.ObmeRix.Analyzer.Rules.DataFlowAnalysis.Domains.MethodReturnsRange;
 using BelraVex.ObmeRix.Analyzer.Core.Walkers;
 using EvbenorReportsLibrary.AnalyzerReport.Enums;
 using Microsoft.CodeAnalysis.Text;
-using BelraVex.ObmeRix.Analyzer.Rules.DataFlowAnalysis.Domains;
-using BelraVex.ObmeRix.Analyzer.Rules.DataFlowAnalysis.Domains.MethodReturnsRange.Cache;
 
 namespace BelraVex.ObmeRix.Analyzer.Rules
 {

@@ -27,7 +27,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 
         public uint CWEId => 476;
 
-        public PvsReportsLibrary.AnalyzerReport.Enums.AnalyzerType AnalyzerType => PvsReportsLibrary.AnalyzerReport.Enums.AnalyzerType.CSharp;
+        public EvbenorReportsLibrary.AnalyzerReport.Enums.AnalyzerType AnalyzerType => EvbenorReportsLibrary.AnalyzerReport.Enums.AnalyzerType.CSharp;
 
         private List<SyntaxNode> TargetNodes { get; } = new List<SyntaxNode>();
 

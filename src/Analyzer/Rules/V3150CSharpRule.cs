@@ -1,5 +1,5 @@
 using BelraVex.ObmeRix.Analyzer.Rules.Base;
-using PvsReportsLibrary.AnalyzerReport.Enums;
+using EvbenorReportsLibrary.AnalyzerReport.Enums;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.CodeAnalysis;

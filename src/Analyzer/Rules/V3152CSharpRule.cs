@@ -16,7 +16,7 @@ using BelraVex.ObmeRix.CommonTypes;
 using BelraVex.ObmeRix.Core.VirtualValues;
 using BelraVex.ObmeRix.Rules.Base;
 using static EvbenorReportsLibrary.AnalyzerReport.Enums.AnalyzerType;
-using static AnalyzerResources;
+using static BelraVex.ObmeRix.AnalyzerResources;
 
 namespace BelraVex.ObmeRix.Analyzer.Rules
 {

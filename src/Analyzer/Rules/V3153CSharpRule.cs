@@ -9,10 +9,9 @@ using BelraVex.ObmeRix.Analyzer.Core.Walkers;
 using BelraVex.ObmeRix.Analyzer.Rules.Base;
 using BelraVex.ObmeRix.CommonTypes;
 using BelraVex.ObmeRix.Core.VirtualValues;
-using BelraVex.ObmeRix.Extensions;
 using static
 EvbenorReportsLibrary.AnalyzerReport.Enums.AnalyzerType;
-using static AnalyzerResources;
+using static BelraVex.ObmeRix.AnalyzerResources;
 
 namespace BelraVex.ObmeRix.Analyzer.Rules
 {

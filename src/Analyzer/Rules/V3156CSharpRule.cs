@@ -1,20 +1,16 @@
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
-using ObmeRix.CSharpWarningsGenerator;
 using BelraVex.ObmeRix.Analyzer.Core;
 using BelraVex.ObmeRix.Analyzer.Core.Annotations;
-using BelraVex.ObmeRix.Analyzer.Core.DataStorageClasses.Analysis.SubAnalysis;
 using BelraVex.ObmeRix.Analyzer.Core.Utils;
 using BelraVex.ObmeRix.Analyzer.Core.Walkers;
 using BelraVex.ObmeRix.Analyzer.Rules.Base;
 using BelraVex.ObmeRix.CommonTypes;
 using BelraVex.ObmeRix.Core.VirtualValues;
-using BelraVex.ObmeRix.Core.VirtualValues.Conversions;
 using BelraVex.ObmeRix.Rules.Base;
-using PvsReportsLibrary.AnalyzerReport.Enums;
+using EvbenorReportsLibrary.AnalyzerReport.Enums;
 using System.IO;
-using Analyzer = BelraVex.ObmeRix.Analyzer.Core.Analyzer;
 
 namespace BelraVex.ObmeRix.Analyzer.Rules
 {

@@ -7,8 +7,7 @@ using BelraVex.ObmeRix.Analyzer.Core.Utils;
 using Microsoft.CodeAnalysis;
 using System.Diagnostics.CodeAnalysis;
 using BelraVex.ObmeRix.Analyzer.Rules.Base;
-using BelraVex.ObmeRix.Analyzer.Core.Analysis.RuleConfigurations;
-using PvsReportsLibrary.AnalyzerReport.Enums;
+using EvbenorReportsLibrary.AnalyzerReport.Enums;
 
 namespace BelraVex.ObmeRix.Analyzer.Rules;
 

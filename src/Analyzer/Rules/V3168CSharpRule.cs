@@ -10,7 +10,7 @@ using BelraVex.ObmeRix.CommonTypes;
 using BelraVex.ObmeRix.Rules.Base;
 using System.Security.Cryptography;
 using BelraVex.ObmeRix.Analyzer.Core.Walkers;
-using PvsReportsLibrary.AnalyzerReport.Enums;
+using EvbenorReportsLibrary.AnalyzerReport.Enums;
 
 namespace BelraVex.ObmeRix.Analyzer.Rules;
 

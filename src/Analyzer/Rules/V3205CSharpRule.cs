@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 using EvbenorReportsLibrary.AnalyzerReport.Enums;
-using ObmeRix.Logging;
-using BelraVex.ObmeRix.Analyzer.Configuration;
 using BelraVex.ObmeRix.Analyzer.Core;
 using BelraVex.ObmeRix.Analyzer.Core.Utils;
 using BelraVex.ObmeRix.Analyzer.Core.Walkers;

@@ -12,7 +12,7 @@ using BelraVex.ObmeRix.Core.Utils;
 using BelraVex.ObmeRix.Core.VirtualValues;
 using BelraVex.ObmeRix.Analyzer.Core.Walkers;
 
-using PvsReportsLibrary.AnalyzerReport.Enums;
+using EvbenorReportsLibrary.AnalyzerReport.Enums;
 using BelraVex.ObmeRix.Analyzer.Core;
 using BelraVex.ObmeRix.Analyzer.Rules.Base;
 

@@ -1,16 +1,14 @@
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
-using BelraVex.ObmeRix.Analyzer.Constants;
 using BelraVex.ObmeRix.Analyzer.Core;
 using BelraVex.ObmeRix.Analyzer.Core.Utils;
 using BelraVex.ObmeRix.Analyzer.Core.Walkers;
 using BelraVex.ObmeRix.Analyzer.Rules.Base;
-using BelraVex.ObmeRix.Analyzer.Rules.Implementations.Base.CS.UnityAssociatedRules;
 using BelraVex.ObmeRix.Core.Utils;
 using BelraVex.ObmeRix.Core.VirtualValues;
 using BelraVex.ObmeRix.Rules;
-using PvsReportsLibrary.AnalyzerReport.Enums;
+using EvbenorReportsLibrary.AnalyzerReport.Enums;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -20,8 +20,8 @@ public class V3221CSharpRule : ISingleErrorCodeRule, IVisitInvocationExpressionR
 
     public uint CWEId => 0;
 
-    public PvsReportsLibrary.AnalyzerReport.Enums.AnalyzerType AnalyzerType =>
-        PvsReportsLibrary.AnalyzerReport.Enums.AnalyzerType.CSharp;
+    public EvbenorReportsLibrary.AnalyzerReport.Enums.AnalyzerType AnalyzerType =>
+        EvbenorReportsLibrary.AnalyzerReport.Enums.AnalyzerType.CSharp;
 
     public void VisitForEachStatement(SemanticModelAdapter model, VisitInfo visitInfo,
         ForEachStatementSyntax node, AnalysisResults results)

@@ -7,7 +7,6 @@ using BelraVex.ObmeRix.Analyzer.Rules.Base;
 using BelraVex.ObmeRix.Analyzer.Core.Walkers;
 using Microsoft.CodeAnalysis.CSharp;
 using BelraVex.ObmeRix.Analyzer.Core.Utils;
-using BelraVex.ObmeRix.Analyzer.Core.VirtualValues;
 using BelraVex.ObmeRix.Core.VirtualValues;
 using Microsoft.CodeAnalysis;
 

@@ -22,8 +22,8 @@ public sealed class V5609CSharpRule : TaintRuleBase, ISASTRuleInfo
     public uint CWEId => 22;
     public IEnumerable<string> SASTIds => [AnalysisResults.GetOWASPId(12, 3, 1)];
 
-    public PvsReportsLibrary.AnalyzerReport.Enums.AnalyzerType AnalyzerType =>
-        PvsReportsLibrary.AnalyzerReport.Enums.AnalyzerType.OWASP;
+    public EvbenorReportsLibrary.AnalyzerReport.Enums.AnalyzerType AnalyzerType =>
+        EvbenorReportsLibrary.AnalyzerReport.Enums.AnalyzerType.OWASP;
 
     /// <summary>
     /// The CWE is fixed, so every parameter is ignored.

@@ -27,8 +27,8 @@ public sealed class V5610CSharpRule : TaintRuleBase, ISASTRuleInfo
 
     public uint CWEId => _cweID;
 
-    public PvsReportsLibrary.AnalyzerReport.Enums.AnalyzerType AnalyzerType =>
-        PvsReportsLibrary.AnalyzerReport.Enums.AnalyzerType.OWASP;
+    public EvbenorReportsLibrary.AnalyzerReport.Enums.AnalyzerType AnalyzerType =>
+        EvbenorReportsLibrary.AnalyzerReport.Enums.AnalyzerType.OWASP;
 
     public IEnumerable<string> SASTIds { get; } = new[] { AnalysisResults.GetOWASPId(5, 3, 3) };
 

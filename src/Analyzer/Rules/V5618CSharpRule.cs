@@ -8,7 +8,6 @@ using BelraVex.ObmeRix.Rules.Base;
 using BelraVex.ObmeRix.Core.VirtualValues;
 using BelraVex.ObmeRix.Analyzer.Rules.Base;
 using BelraVex.ObmeRix.Analyzer.Core.Utils;
-using BelraVex.ObmeRix.Analyzer.Core.Symbols;
 using BelraVex.ObmeRix.Analyzer.Core.Walkers;
 
 namespace BelraVex.ObmeRix.Analyzer.Rules

@@ -7,9 +7,7 @@ using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 
 using BelraVex.ObmeRix.Analyzer.Core;
-using BelraVex.ObmeRix.Analyzer.Core.Firewalls;
 using BelraVex.ObmeRix.Analyzer.Core.Utils;
-using BelraVex.ObmeRix.Analyzer.Core.Utils.FiltrationUtils;
 
 using AccessChain = BelraVex.ObmeRix.Analyzer.Core.Utils.SyntaxNodeUtils.AccessChain;
 

@@ -1,10 +1,8 @@
-using BelraVex.ObmeRix.Core.VirtualValues.Defaults;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Collections.Concurrent;
 using System.Collections.Frozen;
 using Microsoft.CodeAnalysis;
-using EntTaintInfo = BelraVex.ObmeRix.Core.VirtualValues.EnrichedTaintAnnotationInfo;
 
 namespace BelraVex.ObmeRix.Core.VirtualValues;
 

@@ -1,5 +1,4 @@
 using Microsoft.CodeAnalysis;
-using ObmeRix_Cmd;
 using BelraVex.ObmeRix.Analyzer.Core;
 using BelraVex.ObmeRix.Analyzer.Core.Utils;
 using System;

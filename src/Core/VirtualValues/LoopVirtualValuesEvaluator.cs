@@ -4,8 +4,6 @@ using Microsoft.CodeAnalysis.CSharp.Syntax;
 using Microsoft.CodeAnalysis;
 using System.Threading;
 using BelraVex.ObmeRix.Analyzer.Core;
-using BelraVex.ObmeRix.PlatformInfoHolder;
-using BelraVex.ObmeRix.V02xxStrategy;
 using Microsoft.CodeAnalysis.CSharp;
 using BelraVex.ObmeRix.Analyzer.Core.Utils;
 

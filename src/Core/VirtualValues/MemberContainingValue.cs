@@ -6,7 +6,6 @@ using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 using BelraVex.ObmeRix.Analyzer.Core;
 using BelraVex.ObmeRix.Analyzer.Core.Utils;
-using BelraVex.ObmeRix.ExtensionMethods;
 
 namespace BelraVex.ObmeRix.Core.VirtualValues
 {

@@ -6,9 +6,7 @@ using System.Numerics;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 using BelraVex.ObmeRix.Analyzer.Core;
-using BelraVex.ObmeRix.Analyzer.Core.SemanticModels;
 using BelraVex.ObmeRix.Analyzer.Core.Utils;
-using BelraVex.ObmeRix.Core.VirtualValues.Extensions;
 
 namespace BelraVex.ObmeRix.Core.VirtualValues;
 

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using BelraVex.ObmeRix.Core.LanguageUtils;
-using BelraVex.ObmeRix.Core.Extensions;
 using Microsoft.CodeAnalysis;
 
 namespace BelraVex.ObmeRix.Core.VirtualValues;

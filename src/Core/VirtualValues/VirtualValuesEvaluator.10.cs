@@ -6,12 +6,8 @@ using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 using BelraVex.ObmeRix.Analyzer.Core;
 using BelraVex.ObmeRix.Analyzer.Core.Annotations;
-using BelraVex.ObmeRix.Analyzer.Core.Clones;
 using BelraVex.ObmeRix.Analyzer.Core.Utils;
 using BelraVex.ObmeRix.Core.VirtualValues;
-using BelraVex.ObmeRix.Extension.Utils;
-using BelraVex.ObmeRix.ValueflowAnalyzer;
-using ObmeRix.CSharpExtension.Utils;
 
 namespace BelraVex.ObmeRix.Core.VirtualValues;
 

@@ -13,11 +13,8 @@ using Microsoft.CodeAnalysis.Operations;
 using BelraVex.ObmeRix.Analyzer.Core;
 using BelraVex.ObmeRix.Analyzer.Core.Utils;
 using static System.Numerics.BigInteger;
-using static BelraVex.ObmeRix.Analyzer.Core.Utils.NodeUtils;
 using static BelraVex.ObmeRix.Analyzer.Core.Utils.TypeUtils;
 using static BelraVex.ObmeRix.Core.VirtualValues.IVirtualValue;
-using static BelraVex.ObmeRix.Core.VirtualValues.VirtualValuesConstants;
-using static BelraVex.ObmeRix.Core.VirtualValues.VirtualValuesProvider;
 using static BelraVex.ObmeRix.Core.VirtualValues.VirtualValuesUtils;
 using EvaluateTypesPair = BelraVex.ObmeRix.Core.VirtualValues.Tuple
     <Microsoft.CodeAnalysis.ITypeSymbol, Microsoft.CodeAnalysis.CSharp.Syntax.ExpressionSyntax>;

@@ -7,14 +7,9 @@ using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 using BelraVex.ObmeRix.Analyzer.Core;
 using BelraVex.ObmeRix.Analyzer.Core.Annotations;
-using BelraVex.ObmeRix.Analyzer.Core.Enums;
-using BelraVex.ObmeRix.Analyzer.Core.Extensions;
 using BelraVex.ObmeRix.Analyzer.Core.Utils;
 using BelraVex.ObmeRix.Core.Utils;
-using BelraVex.ObmeRix.Core.Utils.AssertHelper;
-using BelraVex.ObmeRix.Core.VirtualValues.ExceptionVariable;
 using Newtonsoft.Json;
-using BelraVex.ObmeRix.Core.VirtualValues.ExceptionVariable.Base;
 
 namespace BelraVex.ObmeRix.Core.VirtualValues
 {

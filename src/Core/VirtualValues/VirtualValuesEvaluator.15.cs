@@ -3,16 +3,12 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using ValueAnnotationsStorage = System.Collections.Generic.Dictionary<BelraVex.ObmeRix.Analyzer.Core.OriginType, object>;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 using BelraVex.ObmeRix.Core.Utils;
-using BelraVex.ObmeRix.Core.VirtualValues.Utils;
 using BelraVex.ObmeRix.Analyzer.Core;
 using BelraVex.ObmeRix.Analyzer.Core.Utils;
-using BelraVex.ObmeRix.Utilities;
-using VariableAnnotationsStorage = System.Collections.Generic.Dictionary<BelraVex.ObmeRix.Analyzer.Core.VariableKey, System.Collections.Generic.Dictionary<BelraVex.ObmeRix.Analyzer.Core.OriginType, object>>;
 
 namespace BelraVex.ObmeRix.Core.VirtualValues;
 using static VirtualValuesUtils;

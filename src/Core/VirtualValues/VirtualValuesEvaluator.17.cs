@@ -6,13 +6,8 @@ using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 using BelraVex.ObmeRix.Analyzer.Core;
 using BelraVex.ObmeRix.Analyzer.Core.Annotations;
-using BelraVex.ObmeRix.DiagnosticsInterprocedural.Core;
-using BelraVex.ObmeRix.DiagnosticsInterprocedural.Core.Extensions.String;
-using BelraVex.ObmeRix.Core.StringAnalysis;
 using BelraVex.ObmeRix.Core.Utils;
-using BelraVex.ObmeRix.Core.VirtualValues.Utils;
 using BelraVex.ObmeRix.Analyzer.Core.Utils;
-using BelraVex.ObmeRix.DiagnosticsInterprocedural.Core.Extensions.Models.Structural_models.Content;
 
 namespace BelraVex.ObmeRix.Core.VirtualValues;
 

@@ -9,8 +9,6 @@ using Microsoft.CodeAnalysis.CSharp.Syntax;
 using BelraVex.ObmeRix.Analyzer.Core;
 using BelraVex.ObmeRix.Analyzer.Core.Annotations;
 using BelraVex.ObmeRix.Analyzer.Core.Utils;
-using BelraVex.ObmeRix.Analyzer.Core.VirtualValues;
-using BelraVex.ObmeRix.Core.BugReport;
 using BelraVex.ObmeRix.Core.Utils;
 
 namespace BelraVex.ObmeRix.Core.VirtualValues;

@@ -3,18 +3,14 @@
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 using System.Collections.Generic;
-using BelraVex.ObmeRix.Analyzer.Utils;
 using IEnumerable = System.Collections.IEnumerable;
 using Microsoft.CodeAnalysis;
-using BelraVex.ObmeRix.Core.CodeModel;
 using BelraVex.ObmeRix.Core.Utils;
 using System.Linq;
 using System.Diagnostics;
 using System;
 using System.Diagnostics.CodeAnalysis;
 using BelraVex.ObmeRix.Analyzer;
-using BelraVex.ObmeRix.Extension;
-using LoggingSystem.Log;
 using BelraVex.ObmeRix.Analyzer.Core.Utils;
 using BelraVex.ObmeRix.Analyzer.Core;
 

@@ -6,11 +6,7 @@ using Microsoft.CodeAnalysis.CSharp.Syntax;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis;
 using BelraVex.ObmeRix.Analyzer.Core;
-using BelraVex.ObmeRix.Analyzer.Core.Metadata;
-using BelraVex.ObmeRix.Analyzer.Core.UnityHelpers;
 using BelraVex.ObmeRix.Analyzer.Core.Utils;
-using BelraVex.ObmeRix.PlatformInfoHolder;
-using BelraVex.ObmeRix.V02xxStrategy;
 
 namespace BelraVex.ObmeRix.Core.VirtualValues
 {

@@ -8,9 +8,7 @@ using Microsoft.CodeAnalysis.CSharp.Syntax;
 using BelraVex.ObmeRix.Analyzer.Core;
 using BelraVex.ObmeRix.Analyzer.Core.Annotations;
 using BelraVex.ObmeRix.Analyzer.Core.Utils;
-using BelraVex.ObmeRix.Core.Annotations;
 using BelraVex.ObmeRix.Core.Utils;
-using StucturedFunctionContractCreator = BelraVex.ObmeRix.Analyzer.Core.ContractsExtraction.StucturedFunctionContractCreator;
 
 namespace BelraVex.ObmeRix.Core.VirtualValues
 {

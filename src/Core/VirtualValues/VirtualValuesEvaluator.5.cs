@@ -6,13 +6,6 @@ using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 
 using BelraVex.ObmeRix.Analyzer.Core.Utils;
-using BelraVex.ObmeRix.Analyzer.Core.VirtualValues;
-using BelraVex.ObmeRix.Analyzer.Core.VirtualValues.Variables.Values.Interfaces;
-using BelraVex.ObmeRix.Core.Extensions;
-using BelraVex.ObmeRix.Core.Methods;
-using BelraVex.ObmeRix.Core.VirtualValues.Variables;
-using BelraVex.ObmeRix.Core.VirtualValues.Variables.Values;
-using BelraVex.ObmeRix.Core.VirtualValues.Variables.Values.Interfaces;
 
 namespace BelraVex.ObmeRix.Core.VirtualValues;
 

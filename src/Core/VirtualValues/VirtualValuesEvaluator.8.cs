@@ -7,9 +7,7 @@ using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 using BelraVex.ObmeRix.Analyzer.Core;
 using BelraVex.ObmeRix.Analyzer.Core.Utils;
-using BelraVex.ObmeRix.Analyzer.Diagnostics.V3120;
 using BelraVex.ObmeRix.Core.Utils;
-using BelraVex.ObmeRix.Core.VirtualValues.Annotations;
 
 namespace BelraVex.ObmeRix.Core.VirtualValues {
   public partial class VirtualValuesEvaluator: CSharpSyntaxWalker {

@@ -6,8 +6,6 @@ using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 using BelraVex.ObmeRix.Analyzer.Core;
-using BelraVex.ObmeRix.Analyzer.Core.Syntax;
-using BelraVex.ObmeRix.Analyzer.Core.Symbols;
 using BelraVex.ObmeRix.Analyzer.Core.Utils;
 using Microsoft.CodeAnalysis.FlowAnalysis;
 

@@ -4,9 +4,6 @@ using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 using BelraVex.ObmeRix.Analyzer.Core;
 using BelraVex.ObmeRix.Analyzer.Core.Utils;
-using BelraVex.ObmeRix.DataFlow.VirtualMachine;
-using BelraVex.ObmeRix.DataFlow.VirtualMachine.MemoryModel;
-using BelraVex.ObmeRix.DataFlow.VirtualMachine.VmOperations;
 
 namespace BelraVex.ObmeRix.Core.VirtualValues;
 

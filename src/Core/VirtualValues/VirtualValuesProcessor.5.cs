@@ -17,11 +17,6 @@ namespace BelraVex.ObmeRix.Core.VirtualValues;
 
 public partial class VirtualValuesProcessor
 {
-    private SemanticModelAdapter Model { get; }
-    public VirtualValuesFinder VirtualValuesFinder { get; }
-    private CSharpRulesWalker Walker { get; }
-    private Stack<InterproceduralEventFrequencyCalculator> EventFrequencyCalculators { get; }
-
     public void AfterProcessTryStatement(
         TryStatementSyntax tryStatement,
         VisitInfo visitInfo,

@@ -3,7 +3,6 @@ using Microsoft.CodeAnalysis.CSharp.Syntax;
 using BelraVex.ObmeRix.Analyzer.Core.Annotations;
 using BelraVex.ObmeRix.Analyzer.Core.Utils;
 using BelraVex.ObmeRix.Analyzer.Core.Walkers;
-using BelraVex.ObmeRix.Core.Events;
 using BelraVex.ObmeRix.Core.Utils;
 using System;
 using System.Collections.Generic;

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
-using BelraVex.ObmeRix.Analyzer.Annotations;
 
 namespace BelraVex.ObmeRix.Core.VirtualValues
 {

@@ -9,8 +9,6 @@ using SpecialType = Microsoft.CodeAnalysis.SpecialType;
 
 using BelraVex.ObmeRix.Analyzer.Core;
 using BelraVex.ObmeRix.Analyzer.Core.Utils;
-using BelraVex.ObmeRix.Analyzer.Core.CallGraph;
-using BelraVex.ObmeRix.Analyzer.Core.VirtualMachine;
 
 using global::System.Threading;
 

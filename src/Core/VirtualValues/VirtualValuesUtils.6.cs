@@ -4,15 +4,11 @@ using System.Linq;
 using System.Threading;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
-using Microsoft.CodeAnalysis.CSharp.Operations;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 using Microsoft.CodeAnalysis.Operations;
 using BelraVex.ObmeRix.Analyzer.Core;
 using BelraVex.ObmeRix.Analyzer.Core.Utils;
 using BelraVex.ObmeRix.Analyzer.Core.Walkers;
-using BelraVex.ObmeRix.Analyzer.VirtualValues;
-using BelraVex.ObmeRix.Analyzer.Core.Utils.Symbols.Extensions;
-using BelraVex.ObmeRix.Analyzer.Core.Utils.Symbols;
 using BelraVex.ObmeRix.Core.Utils;
 
 namespace BelraVex.ObmeRix.Core.VirtualValues

@@ -7,8 +7,6 @@ using Microsoft.CodeAnalysis.CSharp.Syntax;
 using BelraVex.ObmeRix.Analyzer.Core;
 using BelraVex.ObmeRix.Analyzer.Core.Utils;
 using BelraVex.ObmeRix.Analyzer.Core.Walkers;
-using BelraVex.ObmeRix.Core.ValueFlowAnalysis;
-using BelraVex.ObmeRix.Core.ValueFlowAnalysis.Models;
 using BelraVex.ObmeRix.Core.Utils;
 
 namespace BelraVex.ObmeRix.Core.VirtualValues;

@@ -2,15 +2,11 @@ using System.Collections.Generic;
 using System.Linq;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
-using ObmeRix.TaskSystem;
 using BelraVex.ObmeRix.Analyzer;
 using BelraVex.ObmeRix.Analyzer.Core;
 using BelraVex.ObmeRix.Analyzer.Core.Utils;
 using BelraVex.ObmeRix.Analyzer.Core.Walkers;
 using BelraVex.ObmeRix.Analyzer.Rules.Base;
-using BelraVex.ObmeRix.Extensions;
-using BelraVex.ObmeRix.CFG.Core;
-using BelraVex.ObmeRix.CFG.Core.ValueExtensions;
 using BelraVex.ObmeRix.Core.VirtualValues;
 
 namespace BelraVex.ObmeRix.Rules.Base;

@@ -2,7 +2,6 @@ using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 using BelraVex.ObmeRix.Analyzer.Core.Annotations;
-using BelraVex.ObmeRix.Analyzer.Core.Utils.DataFlow;
 using BelraVex.ObmeRix.Core.Utils;
 using System;
 using System.Collections.Concurrent;

@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using BelraVex.ObmeRix.Analyzer.Core.Utils.MathCore;
 
 namespace BelraVex.ObmeRix.Analyzer.Core.Utils
 {

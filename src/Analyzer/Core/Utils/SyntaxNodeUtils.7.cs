@@ -7,7 +7,6 @@ using Microsoft.CodeAnalysis.CSharp.Syntax;
 
 using BelraVex.ObmeRix.Analyzer.Core.Annotations;
 using BelraVex.ObmeRix.Core.Utils;
-using BelraVex.ObmeRix.Extension;
 
 namespace BelraVex.ObmeRix.Analyzer.Core.Utils;
 

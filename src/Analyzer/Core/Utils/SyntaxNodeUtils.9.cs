@@ -6,8 +6,6 @@ using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 using Microsoft.CodeAnalysis.FindSymbols;
 using BelraVex.ObmeRix.Analyzer.Core.Annotations;
-using BelraVex.ObmeRix.Analyzer.Core.Annotations.XmlAnnotations;
-using BelraVex.ObmeRix.Analyzer.Core.Annotations.XmlAnnotations.NugetAnnotations;
 
 namespace BelraVex.ObmeRix.Analyzer.Core.Utils
 {

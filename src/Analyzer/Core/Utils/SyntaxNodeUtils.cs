@@ -8,9 +8,6 @@ using System.Runtime.CompilerServices;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
-using BelraVex.ObmeRix.Analyzer.Core.Utils.DataFlowsEngine.Common;
-using BelraVex.ObmeRix.Analyzer.Core.Utils.DataFlowsEngine.Common.ConstantsCalculationEngine;
-using BelraVex.ObmeRix.Analyzer.Core.Utils.DataFlowsEngine.Common.ControlFlowGraph;
 
 namespace BelraVex.ObmeRix.Analyzer.Core.Utils;
 

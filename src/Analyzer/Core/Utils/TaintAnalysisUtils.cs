@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using BelraVex.ObmeRix.Analyzer.Core.Annotations;
-using BelraVex.ObmeRix.Analyzer.Core.Interprocedural;
 using BelraVex.ObmeRix.Core.VirtualValues;
 using BelraVex.ObmeRix.Rules.Base;
 

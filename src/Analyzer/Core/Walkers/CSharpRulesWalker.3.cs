@@ -4,19 +4,8 @@ using System.Linq;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
-using BelraVex.ObmeRix.Analyzer.Analysis.EventsArgs;
-using BelraVex.ObmeRix.Analyzer.Analysis.Models;
-using BelraVex.ObmeRix.Analyzer.Analysis.Syntax.Expressions;
-using BelraVex.ObmeRix.Analyzer.Analysis.Syntax.Expressions.Invocation;
-using BelraVex.ObmeRix.Analyzer.Analysis.Syntax.Statements;
-using BelraVex.ObmeRix.Analyzer.Analysis.Syntax.Statements.Case;
-using BelraVex.ObmeRix.Analyzer.Resources;
 using BelraVex.ObmeRix.Analyzer.Rules.Base;
-using BelraVex.ObmeRix.Analyzer.Utils;
 using BelraVex.ObmeRix.Core.VirtualValues;
-using BelraVex.ObmeRix.Extension;
-using BelraVex.ObmeRix.Extension.CSharpExtensions;
-using BelraVex.ObmeRix.HelpClasses;
 
 namespace BelraVex.ObmeRix.Analyzer.Core.Walkers;
 

@@ -3,13 +3,8 @@ using System.Collections.Generic;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
-using ObmeRix.Infrastructure.Configuration;
-using ObmeRix.Infrastructure.Loaders;
 using BelraVex.ObmeRix.Analyzer.Rules.Base;
 using BelraVex.ObmeRix.Core;
-using BelraVex.ObmeRix.Core.Analyses;
-using BelraVex.ObmeRix.Core.Analyzing;
-using BelraVex.ObmeRix.Core.CSharp.Syntax;
 using BelraVex.ObmeRix.Core.VirtualValues;
 
 namespace BelraVex.ObmeRix.Analyzer.Core.Walkers

@@ -5,10 +5,8 @@ using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 using Microsoft.CodeAnalysis.Text;
-using ObmeRix.CSharp;
 using BelraVex.ObmeRix.Analyzer.Rules.Base;
 using BelraVex.ObmeRix.Core.VirtualValues;
-using SyntaxNodeHelper;
 
 namespace BelraVex.ObmeRix.Analyzer.Core.Walkers
 {

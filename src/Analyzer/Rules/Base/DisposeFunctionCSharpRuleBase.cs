@@ -5,7 +5,7 @@ using BelraVex.ObmeRix.Analyzer.Core;
 using BelraVex.ObmeRix.Analyzer.Core.Annotations;
 using BelraVex.ObmeRix.Analyzer.Core.Utils;
 using BelraVex.ObmeRix.Rules.RulesUtils;
-using PvsReportsLibrary.AnalyzerReport.Enums;
+using EvbenorReportsLibrary.AnalyzerReport.Enums;
 using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;

@@ -1,4 +1,4 @@
-using PvsReportsLibrary.AnalyzerReport.Enums;
+using EvbenorReportsLibrary.AnalyzerReport.Enums;
 
 namespace BelraVex.ObmeRix.Analyzer.Rules.Base;
 

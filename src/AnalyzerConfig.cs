@@ -1,10 +1,17 @@
 namespace BelraVex.ObmeRix
 {
+    /// <summary>
+    /// How the files changed since the last run are found. NotDefined leaves the choice to the
+    /// settings (and then to the full preprocessed-includes tracking when changed files are asked
+    /// for).
+    /// </summary>
     public enum DependencyCacheTrackingMode
     {
-        Disabled,
-        ModifiedFilesOnly,
-        ModifiedAndWarningsContainingFiles
+        NotDefined,
+        Off,
+        Strict,
+        TrackIncludesFullPreprocessedMode,
+        FileModificationTime
     }
 
     public enum MisraCppVersion
@@ -12,24 +19,26 @@ namespace BelraVex.ObmeRix
         /// <summary>
         /// Each edition value equals its publication year, so casting to int gives 2008.
         /// </summary>
-        MISRA_Cpp_2008 = 2008
+        Version2008 = 2008,
+        Version2023 = 2023
     }
 
     public enum MisraCVersion
     {
-        MISRA_C_2012 = 2012,
-        MISRA_C_2023 = 2023
+        Version2012 = 2012,
+        Version2023 = 2023
     }
 
     /// <summary>
-    /// SuppressedAndFalseAlarms is a separate member, not a flags combination of the two before it.
+    /// SuppressedMessagesAndFalseAlarms is a separate member, not a flags combination of the two
+    /// before it.
     /// </summary>
     public enum FilteredOutMessagesSavingMode
     {
         None,
-        OnlySuppressed,
+        OnlySuppressedMessages,
         OnlyFalseAlarms,
-        SuppressedAndFalseAlarms,
-        All
+        SuppressedMessagesAndFalseAlarms,
+        AllFilteredOutMessages
     }
 }

@@ -11,7 +11,7 @@ namespace BelraVex.ObmeRix
 		public static bool EqualsByContent<TKey, TValue>(
 			this IDictionary<TKey, TValue> first,
 			IDictionary<TKey, TValue> second,
-			IEqualityComparer<TValue> valueComparer)
+			IEqualityComparer<TValue> valueComparer = null)
 		{
 			if (first == second)
 				return true;

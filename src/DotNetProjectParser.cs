@@ -34,6 +34,7 @@ using BinaryLogger = Microsoft.Build.Logging.BinaryLogger;
 using Task = System.Threading.Tasks.Task;
 using Project = Microsoft.CodeAnalysis.Project;
 using SolutionFile = BelraVex.ObmeRix.Analyzer.SolutionFile;
+using AnalyzerOptions = BelraVex.ObmeRix.Analyzer.Core.AnalyzerOptions;
 
 namespace BelraVex.ObmeRix
 {
@@ -301,7 +302,7 @@ namespace BelraVex.ObmeRix
                 // such as those from a trailing ';', are ignored. With no TargetFrameworks set,
                 // the single-framework properties are used instead.
                 if (tfsList.Any(tf =>
-                    (tf.Type is TargetFrameworkType.NetCore or TargetFrameworkType.NetStandard or TargetFrameworkType.NET) &&
+                    (tf.Type is TargetFrameworkType.NETCore or TargetFrameworkType.NETStandard or TargetFrameworkType.NET) &&
                     NETCoreEvaluationEnvironment.LatestInstalledSdkVersion < new Version(9, 0)))
                     return true;
 
@@ -542,7 +543,7 @@ namespace BelraVex.ObmeRix
                 // Annotations are processed before this check, so global user annotations are
                 // registered even when C# rules are all disabled for this project. The box is
                 // returned with no units.
-                if (mergedConfig.IsAllRulesOfLanguageDisabledInConfig(AnalyzerLanguage.CSharp))
+                if (mergedConfig.IsAllRulesOfLanguageDisabledInConfig(AnalyzerLanguage.Cs))
                     return projectBox;
 
                 var compilationDiagnostics = projectCompilation.GetDiagnostics();

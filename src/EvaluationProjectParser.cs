@@ -126,8 +126,8 @@ namespace BelraVex.ObmeRix
         }
 
         /// <summary>
-        /// Without a solution, the configuration defaults to Debug and the platform to Win32;
-        /// spaces are removed from the platform name.
+        /// Without a solution, the configuration defaults to Debug and the platform to Win32 (AnyCPU
+        /// for a .csproj); spaces are removed from the platform name.
         /// </summary>
         public AnalysisRunState OpenProject(string filePath, IDictionary<string, IEnumerable<string>> projectsToFilesMap = null) {
             AnalysisRunState analysisRunState = AnalysisRunState.Success;
@@ -136,7 +136,7 @@ namespace BelraVex.ObmeRix
             }
             var globalProperties = Utils.GetGlobalProperties(
                 AnalyzerOptions.TargetConfiguration ?? "Debug",
-                AnalyzerOptions.TargetPlatform?.Replace(" ", "") ?? "Win32",
+                AnalyzerOptions.TargetPlatform?.Replace(" ", "") ?? (IsCSharpProject(filePath) ? "AnyCPU" : "Win32"),
                 "",
                 "",
                 "",
@@ -155,7 +155,7 @@ namespace BelraVex.ObmeRix
                 if (!NETCoreEvaluationEnvironment.IsUnsupportedSDKEvaluationException(ex, out string msg)) {
                     _evaluationErrorLogger.LogErrorToTempDirectory(ex, hasCommonSDKString, string.Format(CppAnalyzerResources.ErrorMessageOpeningProject, filePath));
                 }
-                analysisRunState = AnalysisRunState.CriticalErrors;
+                analysisRunState = AnalysisRunState.GeneralException;
             }
 
             return analysisRunState;
@@ -183,7 +183,7 @@ namespace BelraVex.ObmeRix
                 return null;
             }
             string projectPath = PathUtils.NormalizePath(projectInSolution.AbsolutePath);
-            // A missing file is logged but returns Success, not CriticalErrors.
+            // A missing file is logged but returns Success, not GeneralException.
             if (String.IsNullOrWhiteSpace(projectPath) || !File.Exists(projectPath)) {
                 _evaluationErrorLogger.LogError(CppAnalyzerResources.CannotOpenProject, [projectPath]);
                 return null;
@@ -210,7 +210,7 @@ namespace BelraVex.ObmeRix
                 bool hasCommonSDKString = ex is not (IOException or InvalidProjectFileException or InvalidVCTargetsPathException or UnauthorizedAccessException or ObmeRixException);
                 _evaluationErrorLogger.LogErrorToTempDirectory(ex, hasCommonSDKString, string.Format(CppAnalyzerResources.ErrorMessageOpeningProject,
                     string.IsNullOrWhiteSpace(projectInSolution.RelativePath) ? projectInSolution.ProjectName : projectInSolution.RelativePath));
-                runState = AnalysisRunState.CriticalErrors;
+                runState = AnalysisRunState.GeneralException;
                 
                 return null;
             }
@@ -220,6 +220,9 @@ namespace BelraVex.ObmeRix
                 ProgressReporter.OnProjectOpened();
             }
         }
+
+        private static bool IsCSharpProject(string filePath) =>
+            string.Equals(Path.GetExtension(filePath), ".csproj", StringComparison.OrdinalIgnoreCase);
 
         private EvaluationProjectBox CreateEvaluationProjectBox(string projectPath,
             Dictionary<string, string> globalProperties) {

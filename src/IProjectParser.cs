@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using Microsoft.Build.Construction;
 using BelraVex.ObmeRix.Analyzer;
 

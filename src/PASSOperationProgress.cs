@@ -1,4 +1,11 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
 using BelraVex.ObmeRix.CommonTypes;
+
+using AnalysisStage =
+    BelraVex.ObmeRix.Cpp.PerProjectsProgressReporter.AnalysisStage;
 
 namespace BelraVex.ObmeRix
 {
@@ -97,7 +104,7 @@ namespace BelraVex.ObmeRix
 		}
 
 		public void OnUnitExecuted(string sourceFilePath, string projectPath, string projectName, List<ErrorInfo> errors,
-			IDictionary<string, string> globalMSBuildProjectProperties, bool isParsedOnly = false,
+			IDictionary<string, string> globalMSBuildProjectProperties, bool exportOnly = false,
 			CppAnalysisRunMode cppAnalyzeRunMode = CppAnalysisRunMode.Analysis, IEnumerable<string>? modifiedFiles = null, bool containsWarnings = false, AnalysisConfiguration? projectConfig = null)
 		{
 			if (!_totalTasksSet)
@@ -153,7 +160,7 @@ namespace BelraVex.ObmeRix
 
 			if (VerboseMode)
 			{
-				var stageMsg = StdoutCommunication.GetStageMsg(cppAnalyzeRunMode, isParsedOnly);
+				var stageMsg = StdoutCommunication.GetStageMsg(cppAnalyzeRunMode, exportOnly);
 				// When totals are hidden the format omits {1}, so TotalTasks is passed but not
 				// shown. Merging lines print no file path.
 				Analyzer.EVBENORLogger.LogInfo(_displayTotalTasks ? "{0}/{1} [{2}] {3}{4}" : "{0} [{2}]: {3}{4}", i, TotalTasks, stageMsg,

@@ -3,6 +3,7 @@ using Microsoft.Build.Evaluation;
 using BelraVex.ObmeRix.CommonTypes;
 using BelraVex.ObmeRix.CommonTypes.SpecificCompilation;
 using System.Collections.Immutable;
+using System.Linq;
 using System.Runtime.InteropServices;
 using static BelraVex.ObmeRix.CommonTypes.EnvironmentUtils;
 

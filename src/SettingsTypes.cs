@@ -1,28 +1,23 @@
 namespace BelraVex.ObmeRix
 {
-	public delegate void Action();
-
-	public enum AnalysisStage
-	{
-		Intermodular,
-		Analysis,
-	}
-
 	/// <summary>
-	/// Values are seconds, e.g. 1800 is 30 minutes; No_timeout is 999999 seconds, about 11.5 days.
+	/// Values are seconds, e.g. 1800 is 30 minutes; AnalysisTimeoutUndefined (999999 seconds, about
+	/// 11.5 days) leaves the timeout unlimited.
 	/// </summary>
 	public enum AnalysisTimeout
 	{
-		After_10_minutes = 600,
-		After_30_minutes = 1800,
-		After_60_minutes = 3600,
-		No_timeout = 999999,
+		Minutes10 = 600,
+		Minutes30 = 1800,
+		Hour1 = 3600,
+		AnalysisTimeoutUndefined = 999999,
 	}
 
 	public enum CppAnalysisRunMode
 	{
 		AnalysisCanceled,
 		Default,
+		Analysis,
+		CppAnalysis,
 		FirstRun,
 		MergeRun,
 		SecondRun,
@@ -30,11 +25,11 @@ namespace BelraVex.ObmeRix
 
 	public enum IncrementalAnalysisTimeout
 	{
-		After_1_minute = 60,
-		After_2_minutes = 120,
-		After_5_minutes = 300,
-		After_10_minutes = 600,
-		No_timeout = 999999,
+		Seconds60 = 60,
+		Seconds120 = 120,
+		Seconds300 = 300,
+		Seconds600 = 600,
+		IncrementalAnalysisTimeoutUndefined = 999999,
 	}
 
 	public enum IncrementalDepthLevels

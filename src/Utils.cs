@@ -86,7 +86,7 @@ namespace BelraVex.ObmeRix
 
 		internal static IDictionary<string, IEnumerable<string>>
 			FilterProjectsToFilesMap(
-				IDictionary<string, IEnumerable<string>> projectsToFilesMap,
+				this IDictionary<string, IEnumerable<string>> projectsToFilesMap,
 				string extension = ""
 			)
 		{

@@ -8,6 +8,7 @@ using System.Diagnostics.Contracts;
 using System.IO;
 using System.Threading;
 using Microsoft.CodeAnalysis;
+using LoggingSystem;
 using Microsoft.Build.Evaluation;
 using BelraVex.ObmeRix.Analyzer.Core.Utils;
 using BelraVex.ObmeRix.Analyzer.Rules.Base;
@@ -487,15 +488,15 @@ namespace BelraVex.ObmeRix.Analyzer
             if (hasDoubtPosition)
             {
                 errorInfo.CodePrev = errorInfo.CodeCurrent = errorInfo.CodeNext
-                    = ErrorInfo.GetHashCodePVS(string.Empty);
+                    = ErrorInfo.GetHashCodeEVBENOR(string.Empty);
             }
             else
             {
                 // The hashes of the previous and next lines fall back to the hash of an empty
                 // string at the first and last line of the file.
-                errorInfo.CodePrev = (inLineNumber > 0) ? ErrorInfo.GetHashCodePVS(positionFile[inLineNumber - 1]) : ErrorInfo.GetHashCodePVS("");
-                errorInfo.CodeCurrent = ErrorInfo.GetHashCodePVS(positionFile[inLineNumber]);
-                errorInfo.CodeNext = (inLineNumber < positionFile.LinesCount - 1) ? ErrorInfo.GetHashCodePVS(positionFile[inLineNumber + 1]) : ErrorInfo.GetHashCodePVS("");
+                errorInfo.CodePrev = (inLineNumber > 0) ? ErrorInfo.GetHashCodeEVBENOR(positionFile[inLineNumber - 1]) : ErrorInfo.GetHashCodeEVBENOR("");
+                errorInfo.CodeCurrent = ErrorInfo.GetHashCodeEVBENOR(positionFile[inLineNumber]);
+                errorInfo.CodeNext = (inLineNumber < positionFile.LinesCount - 1) ? ErrorInfo.GetHashCodeEVBENOR(positionFile[inLineNumber + 1]) : ErrorInfo.GetHashCodeEVBENOR("");
             }
             errorInfo.CweId = cweId;
             errorInfo.SastId = securityTags == null ? "" : String.Join(", ", securityTags);

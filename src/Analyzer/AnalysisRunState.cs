@@ -1,3 +1,4 @@
+using System;
 using System.ComponentModel;
 
 namespace BelraVex.ObmeRix.Analyzer;
@@ -28,6 +29,12 @@ public enum AnalysisRunState
 
     [Description("Some issues were found in the source code;")]
     AnalysisDiff = 8,
+
+    [Description("The analysis of some source files failed; the others were analyzed;")]
+    AnalysisFailures = 16,
+
+    [Description("Warnings were filtered out of the report;")]
+    FilteringSanitization = 32,
 
     /// <summary>
     /// The members from here on are all aliases of GeneralException, value 2. Once a value has been

@@ -1,3 +1,7 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Security;
 
 
@@ -87,9 +91,9 @@ namespace BelraVex.ObmeRix.Analyzer
 
 		public void LogError(string format, params object[] arg) => EVBENORLogger.LogError(format, arg);
 
-		public void LogError(Exception ex, string additionMessage = "") => LogError(ex, displayStack: true, additionMessage);
+		public void LogError(Exception ex, string additionMessage = "") => LogErrorToTempDirectory(ex, displayStack: true, additionMessage);
 
-		public void LogError(Exception ex, bool displayStack, string additionMessage = "")
+		public void LogErrorToTempDirectory(Exception ex, bool displayStack, string additionMessage = "")
 		{
 			if (displayStack)
 			{

@@ -12,9 +12,9 @@ namespace BelraVex.ObmeRix.Analyzer;
 /// <summary>
 /// Reads an earlier analysis report; the file extension picks the format.
 /// </summary>
-public abstract class PlogLoader
+public abstract class AnalyzerReportLoader
 {
-    protected PlogLoader(string inputLogPath)
+    protected AnalyzerReportLoader(string inputLogPath)
     {
         InputLogPath = inputLogPath;
     }
@@ -25,7 +25,7 @@ public abstract class PlogLoader
     /// The extension check follows the OS path comparison rules, so case sensitivity matches the
     /// file system. A null path or any other extension yields the raw loader.
     /// </summary>
-    public static PlogLoader Create(string inputLogPath)
+    public static AnalyzerReportLoader Create(string inputLogPath)
     {
         if (inputLogPath?.EndsWith(".json", EnvironmentUtils.OSDependentPathComparisonOption) == true)
         {
@@ -44,7 +44,13 @@ public abstract class PlogLoader
     /// Only a format error chosen by the loader is logged and turned into false with a null result;
     /// any other exception is rethrown to the caller.
     /// </summary>
-    public bool TryLoadPlog(out IEnumerable<ErrorInfo> logErrors, ApplicationSettings settings)
+    public bool TryLoadPlog(out IEnumerable<ErrorInfo> logErrors, ApplicationSettings settings) =>
+        TryLoadPlog(out logErrors, settings, e => EVBENORLogger.LogError(AnalyzerResources.OutputLogIsInIncorrectFormat, e.Message));
+
+    /// <summary>
+    /// As above, with the format error handed to onFormatError instead of the default log line.
+    /// </summary>
+    public bool TryLoadPlog(out IEnumerable<ErrorInfo> logErrors, ApplicationSettings settings, Action<Exception> onFormatError)
     {
         try
         {
@@ -55,7 +61,7 @@ public abstract class PlogLoader
         {
             if (NeedLogLoadingException(e))
             {
-                EVBENORLogger.LogError(AnalyzerResources.OutputLogIsInIncorrectFormat, e.Message);
+                onFormatError(e);
                 logErrors = null;
                 return false;
             }
@@ -68,7 +74,7 @@ public abstract class PlogLoader
 
     protected abstract bool NeedLogLoadingException(Exception e);
 
-    private class RawLogLoader : PlogLoader
+    private class RawLogLoader : AnalyzerReportLoader
     {
         internal RawLogLoader(string inputLogPath) : base(inputLogPath)
         {
@@ -91,7 +97,7 @@ public abstract class PlogLoader
         }
     }
 
-    private class JsonPlogLoader : PlogLoader
+    private class JsonPlogLoader : AnalyzerReportLoader
     {
         internal JsonPlogLoader(string inputLogPath) : base(inputLogPath)
         {
@@ -116,7 +122,7 @@ public abstract class PlogLoader
         }
     }
 
-    private class XmlPlogLoader : PlogLoader
+    private class XmlPlogLoader : AnalyzerReportLoader
     {
         internal XmlPlogLoader(string inputLogPath) : base(inputLogPath)
         {

@@ -878,7 +878,7 @@ internal class AnalyzerRunner
                     filePath = e,
                     priority = -1
                 }).ToList(),
-                securityRelatedIssues = options.SecurityRelatedIssues.enableCwe || options.SecurityRelatedIssues.enableOwasp,
+                securityRelatedIssues = options.SecurityRelatedIssues.securityRelatedIssuesCli || options.SecurityRelatedIssues.securityRelatedIssuesXml,
                 solutionDir = new ConfigurationEvent.SolutionDir()
                 {
                     useAsDepCacheSourceTreeRoot = options.UseSolutionDirAsDepCacheSourceTreeRoot,
@@ -1133,7 +1133,7 @@ internal class AnalyzerRunner
             {
                 // The inter-project suppression cache needs the parsed project set, so it is
                 // refreshed only when the parser produced a target.
-                SuppressionBaseHelper.RefreshInterProjectCache(parser.AllProjectsToNeedAnalyzeAndProperties.Select(dictEntry => (dictEntry.Key, dictEntry.Value.properties)), targetPath);
+                SuppressionBaseHelper.RefreshInterProjectCache(parser.AllProjectsToNeedAnalyzeAndProperties.Select(dictEntry => (dictEntry.Key, dictEntry.Value.Item2)), targetPath);
             }
             if (LoggingSystemManager.Inited())
             {
@@ -1208,7 +1208,7 @@ internal class AnalyzerRunner
                                     filePath = e,
                                     priority = -1
                                 }).ToList();
-                                projectConfigurationEvent.securityRelatedIssues = projectOptions.SecurityRelatedIssues.enableCwe || projectOptions.SecurityRelatedIssues.enableOwasp;
+                                projectConfigurationEvent.securityRelatedIssues = projectOptions.SecurityRelatedIssues.securityRelatedIssuesCli || projectOptions.SecurityRelatedIssues.securityRelatedIssuesXml;
                                 projectConfigurationEvent.suppressFiles =
                                     SuppressionUtils.GetSuppressPaths(projectBox.EvalProject.FullPath, projectBox.EvalProject.GlobalProperties.ToDictionary(entry => entry.Key, entry => entry.Value), null, out _, null, null);
                                 projectConfigurationEvent.suppressParsingError = projectRulesConfig.GetSuppressedCompilationErrorsItems().Any();

@@ -20,7 +20,7 @@ namespace BelraVex.ObmeRix.Analyzer
 {
 	internal static class SuppressionBaseHelper
 	{
-		private static readonly PVSMessageBase _suppressionBase = new SynchronousPVSMessageBase();
+		private static readonly EVBENORMessageBase _suppressionBase = new SynchronousEVBENORMessageBase();
 		private static IEnumerable<string> _slnSuppressFiles;
 		public static IList<string> SuppressFileFromFlagPath { get; set; }
 
@@ -1286,7 +1286,7 @@ namespace BelraVex.ObmeRix.Analyzer
 					return false;
 				}
 
-				string pathSourceTreeRoot = SpecificCompilation.PathUtilsSpecific.GetActiveSourceTreeRoot(_solutionFilePath, _settings, _useSolutionDirAsSourceTreeRoot);
+				string pathSourceTreeRoot = CommonTypes.SpecificCompilation.PathUtilsSpecific.GetActiveSourceTreeRoot(_solutionFilePath, _settings, _useSolutionDirAsSourceTreeRoot);
 
 				string errorFileFullPath = PathUtils.TransformPathToAbsolute(errorInfo.FileName, pathSourceTreeRoot);
 				if (errorFileFullPath == null)

@@ -264,7 +264,7 @@ public class XmlPlog : Plog, IDisposable
 		_solutionPathTable.Rows.Clear();
 
 		var solutionPathRow = _solutionPathTable.NewRow();
-		var sourceTreeRoot = SpecificCompilation.PathUtilsSpecific.GetActiveSourceTreeRoot(solutionPath, settings,
+		var sourceTreeRoot = CommonTypes.SpecificCompilation.PathUtilsSpecific.GetActiveSourceTreeRoot(solutionPath, settings,
 			useSolutionDirAsSourceTreeRoot , isExplicitlySetSourceTreeRoot);
 
 		solutionPathRow["SolutionPath"] = PathUtils.TransformPathToRelative(solutionPath, sourceTreeRoot, true);

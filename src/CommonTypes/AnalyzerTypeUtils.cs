@@ -1,4 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
+using EvbenorReportsLibrary.AnalyzerReport.Enums;
 
 
 namespace BelraVex.ObmeRix.CommonTypes

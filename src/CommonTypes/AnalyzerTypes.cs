@@ -69,6 +69,11 @@ namespace BelraVex.ObmeRix.CommonTypes
 		GitLab,
 		[Description(".defectdojo.json")]
 		DefectDojo,
+		/// <summary>
+		/// The default report when no path is given: the XML report, next to the target.
+		/// </summary>
+		[Description(".plog")]
+		SortedBySeverityLevelAndCode,
 	}
 
 	internal enum OSFamily

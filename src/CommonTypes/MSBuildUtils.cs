@@ -332,14 +332,14 @@ namespace BelraVex.ObmeRix.CommonTypes
                 : ExpandValue(projectItem.GetMetadataValue(valueName), parentProject);
         }
 
-        internal static string ExpandValue(ProjectMetadata projectMetadata, Project parentProject)
+        internal static string ExpandValue(this ProjectMetadata projectMetadata, Project parentProject)
         {
             return projectMetadata == null
                 ? String.Empty
                 : ExpandValue(projectMetadata.EvaluatedValue, parentProject);
         }
 
-        internal static string ExpandValue(ProjectProperty projectProp, Project parentProject)
+        internal static string ExpandValue(this ProjectProperty projectProp, Project parentProject)
         {
             return projectProp == null
                 ? String.Empty

@@ -117,8 +117,41 @@ public class JsonEvbenorReport
         }
     }
 
+    /// <summary>
+    /// The configuration of each warning added to the report being written, in the order of its
+    /// warnings; AddGlobalConfigurations lists each one once and UpdateConfigIdx points the
+    /// warnings at them.
+    /// </summary>
+    public static List<AnalysisConfiguration> AnalysisConfigurationsGlobal { get; } = [];
+
+    public void AddGlobalConfigurations()
+    {
+        var configurations = AnalysisConfigurationsGlobal.Where(c => c is not null).Distinct().ToList();
+        Configurations = configurations.Count > 0 ? configurations : null;
+    }
+
+    /// <summary>
+    /// Sets each warning's index into the report's configurations, then empties the global list
+    /// for the next report.
+    /// </summary>
+    public static void UpdateConfigIdx(JsonEvbenorReport report)
+    {
+        for (int i = 0; i < report.Warnings.Count && i < AnalysisConfigurationsGlobal.Count; i++)
+        {
+            var configuration = AnalysisConfigurationsGlobal[i];
+            report.Warnings[i].ConfigIdx = configuration is null || report.Configurations is null
+                ? null
+                : report.Configurations.IndexOf(configuration);
+        }
+
+        AnalysisConfigurationsGlobal.Clear();
+    }
+
     [JsonProperty("version")]
     public int Version { get; set; } = CurrentJsonReportVersion;
+
+    [JsonProperty("configurations", NullValueHandling = NullValueHandling.Ignore)]
+    public List<AnalysisConfiguration>? Configurations { get; set; }
 
     /// <summary>
     /// Required.Always makes reading fail when "warnings" is missing or null.
@@ -191,6 +224,9 @@ public class JsonEvbenorReport
         [JsonProperty("projects")]
         public List<string> ProjectNames { get; set; } = [];
 
+        [JsonProperty("configIdx", NullValueHandling = NullValueHandling.Ignore)]
+        public int? ConfigIdx { get; set; }
+
         /// <summary>
         /// Converts in the reverse direction; a missing sastId becomes an empty string rather than
         /// null.
@@ -244,7 +280,10 @@ public class JsonEvbenorReport
 
             // With no positions, LineNumber is 0.
             result.LineNumber = (result.Positions.Count > 0) ? result.Positions[0].LineNumber : 0;
-            result.ProjectNames.AddRange(warning.ProjectNames);
+            foreach (var name in warning.ProjectNames)
+            {
+                result.ProjectNames.Add(name);
+            }
 
             return result;
         }

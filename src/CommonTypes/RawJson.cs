@@ -148,10 +148,10 @@ namespace BelraVex.ObmeRix.CommonTypes
 
       // A hash sent in the JSON wins; only a zero hash with a non-empty line is recomputed from
       // the line with trailing whitespace trimmed.
-      Func<string, uint, uint> getLineHash = (string line, uint hash) => (hash == 0 && !string.IsNullOrEmpty(line)) ? ErrorInfo.GetHashCodePVS(line.TrimEnd()) : hash;
+      Func<string, uint, uint> getLineHash = (string line, uint hash) => (hash == 0 && !string.IsNullOrEmpty(line)) ? ErrorInfo.GetHashCodeEVBENOR(line.TrimEnd()) : hash;
       // Slashes become backslashes before the path is made relative; with no settings or a null
       // path, the path is returned unchanged.
-      Func<string, string> transformToAbsolutePath = (string path) => ((settings == null) || (path == null)) ? path : PathUtils.TransformPathToRelative(
+      Func<string, string> transformToAbsolutePath = (string path) => ((settings == null) || (path == null)) ? path : SpecificCompilation.PathUtilsSpecific.TransformPathToRelative(
         path.Replace("/", "\\"), solutionFilePath, settings, useSolutionDirAsSourceTreeRoot, isExplicitlySetSourceTreeRoot);
 
       RawJson rawJson = null;
@@ -220,7 +220,7 @@ namespace BelraVex.ObmeRix.CommonTypes
         if (!string.IsNullOrWhiteSpace(file) && !file.Equals("TRIAL RESTRICTION", EnvironmentUtils.OSDependentPathComparisonOption) && !string.IsNullOrWhiteSpace(analyzedSourceFilePath) && settings != null)
         {
           string analyzedFilePathAbsolute = System.IO.Path.GetFullPath(analyzedSourceFilePath);
-          string analyzerResultFilePathAbsolute = PathUtils.TransformPathToAbsolute(file, solutionFilePath, settings, useSolutionDirAsSourceTreeRoot, isExplicitlySetSourceTreeRoot);
+          string analyzerResultFilePathAbsolute = SpecificCompilation.PathUtilsSpecific.TransformPathToAbsolute(file, solutionFilePath, settings, useSolutionDirAsSourceTreeRoot, isExplicitlySetSourceTreeRoot);
           if (analyzerResultFilePathAbsolute != null)
           {
             // Both paths are made full before comparing, so "a\..\b.h" and "b.h" count as the same
@@ -228,7 +228,7 @@ namespace BelraVex.ObmeRix.CommonTypes
             analyzerResultFilePathAbsolute = System.IO.Path.GetFullPath(analyzerResultFilePathAbsolute);
             if (!analyzedFilePathAbsolute.Equals(analyzerResultFilePathAbsolute, EnvironmentUtils.OSDependentPathComparisonOption))
             {
-              analyzedSourceFiles.Add(PathUtils.TransformPathToRelative(analyzedSourceFilePath, solutionFilePath, settings, useSolutionDirAsSourceTreeRoot, isExplicitlySetSourceTreeRoot));
+              analyzedSourceFiles.Add(SpecificCompilation.PathUtilsSpecific.TransformPathToRelative(analyzedSourceFilePath, solutionFilePath, settings, useSolutionDirAsSourceTreeRoot, isExplicitlySetSourceTreeRoot));
             }
           }
         }

@@ -145,6 +145,12 @@ namespace BelraVex.ObmeRix.CommonTypes
 				lines = null;
 			}
 
+			// The reader starts on the wrapper element; its Position children follow.
+			if (reader.NodeType == XmlNodeType.Element && reader.Name.Equals(POSITIONS_NODE_NAME))
+			{
+				reader.Read();
+			}
+
 			do
 			{
 				if (reader.IsEmptyElement)

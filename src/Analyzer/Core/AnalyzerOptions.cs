@@ -8,7 +8,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using CommonIncrementalAnalysisMode = BelraVex.ObmeRix.Analyzer.Core.IncrementalAnalysisMode;
+using LoggingSystem;
+using CommonIncrementalAnalysisMode = BelraVex.ObmeRix.Analyzer.IncrementalAnalysisMode;
 
 namespace BelraVex.ObmeRix.Analyzer.Core
 {
@@ -118,7 +119,7 @@ namespace BelraVex.ObmeRix.Analyzer.Core
                                                                                 return false;
                                                                             }
                                                                         }
-                                                                        return Path.GetExtension(d.EvaluatedInclude) == Resources.ExtensionObmeRixСonfig;
+                                                                        return Path.GetExtension(d.EvaluatedInclude) == AnalyzerResources.ExtensionObmeRixСonfig;
                                                                     })
                                                                     .Select(d => Path.Combine(_project.DirectoryPath, d.EvaluatedInclude));
         }
@@ -344,6 +345,55 @@ namespace BelraVex.ObmeRix.Analyzer.Core
         public AnalyzerOptions() : this(null, null, null, false, false, null, null,
                                         false, false, false, false, false, false, false, false, null) {}
 
+        /// <summary>
+        /// A copy for AddNewRulesConfig: every value stays, and the caller sets the aggregator.
+        /// </summary>
+        private AnalyzerOptions(AnalyzerOptions other)
+        {
+            TargetConfiguration = other.TargetConfiguration;
+            TargetPlatform = other.TargetPlatform;
+            TargetPath = other.TargetPath;
+            DisplayBenchmarks = other.DisplayBenchmarks;
+            LogAnalyzerPerformance = other.LogAnalyzerPerformance;
+            LogCompilerErrors = other.LogCompilerErrors;
+            CreateBinaryLogs = other.CreateBinaryLogs;
+            AnalyzeProjectReferences = other.AnalyzeProjectReferences;
+            FileBenchmarking = other.FileBenchmarking;
+            DisplayProgress = other.DisplayProgress;
+            SonarQubeMode = other.SonarQubeMode;
+            IntermodularAnalysisCpp = other.IntermodularAnalysisCpp;
+            IncrementalAnalysis = other.IncrementalAnalysis;
+            MSBuildProperties = other.MSBuildProperties;
+            EvaluationOnly = other.EvaluationOnly;
+            LicFilePath = other.LicFilePath;
+            InitializedFromIPC = other.InitializedFromIPC;
+            DefinesToExclude = other.DefinesToExclude;
+            DefinesToAppend = other.DefinesToAppend;
+            SelectedProjects = other.SelectedProjects;
+            ExcludedProjects = other.ExcludedProjects;
+            IgnoreGlobalSettings = other.IgnoreGlobalSettings;
+            UseSolutionDirAsSourceTreeRoot = other.UseSolutionDirAsSourceTreeRoot;
+            UseSolutionDirAsDepCacheSourceTreeRoot = other.UseSolutionDirAsDepCacheSourceTreeRoot;
+            IgnoreSolutionDirectoryAsSourceTreeRoot = other.IgnoreSolutionDirectoryAsSourceTreeRoot;
+            AnalyzeModifiedFiles = other.AnalyzeModifiedFiles;
+            AnalyzeModifiedFilesMode = other.AnalyzeModifiedFilesMode;
+            AppendHashToCache = other.AppendHashToCache;
+            FilteredOutMessagesSavingMode = other.FilteredOutMessagesSavingMode;
+            MisraCppVersion = other.MisraCppVersion;
+            MisraCVersion = other.MisraCVersion;
+            DisableLicenseExpirationCheck = other.DisableLicenseExpirationCheck;
+            SecurityRelatedIssues = other.SecurityRelatedIssues;
+            DumpIntermediateFiles = other.DumpIntermediateFiles;
+            DisableSynchronizeSuppressFiles = other.DisableSynchronizeSuppressFiles;
+            AnalyzerThreadsCount = other.AnalyzerThreadsCount;
+            _fileAnalysisTimeoutFromSettingsXml = other._fileAnalysisTimeoutFromSettingsXml;
+            _incrementalAnalysisTimeoutFromSettingsXml = other._incrementalAnalysisTimeoutFromSettingsXml;
+            _pvsRulesConfigAggregator = other._pvsRulesConfigAggregator;
+            _analyzerArguments = other._analyzerArguments;
+            _settings = other._settings;
+            _configFromCliArgs = other._configFromCliArgs;
+        }
+
         internal AnalyzerOptions(
             string targetConfiguration,
             string targetPlatform,
@@ -397,7 +447,7 @@ namespace BelraVex.ObmeRix.Analyzer.Core
             InitializedFromIPC = initializedFromIPC;
             DisplayProgress = displayProgress;
             SonarQubeMode = analyzerArguments?.SonarQubeData ?? false;
-            IgnoreGlobalSettings = analyzerArguments?.IgnoreGlobalPvsConfig ?? false;
+            IgnoreGlobalSettings = analyzerArguments?.IgnoreGlobalEvbenorConfig ?? false;
             IncrementalAnalysis = analyzerArguments?.IncrementalAnalysisMode ?? CommonIncrementalAnalysisMode.NoIncrementalAnalysis;
             MSBuildProperties = msBuildProperties ?? analyzerArguments?.MSBuildProperties;
             DefinesToAppend = analyzerArguments?.AppendDefines ?? Enumerable.Empty<string>();

@@ -1,3 +1,6 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
 using BelraVex.ObmeRix.CommonTypes;
 using BelraVex.ObmeRix.Analyzer.Core.Utils;
 using Microsoft.CodeAnalysis;

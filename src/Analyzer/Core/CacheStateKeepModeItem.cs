@@ -3,14 +3,14 @@ using System;
 namespace BelraVex.ObmeRix.Analyzer.Core
 {
     /// <summary>
-    /// The three mode names in the pattern must match DependencyCacheTrackingMode member names
+    /// The mode names in the pattern must match DependencyCacheTrackingMode member names
     /// exactly, or Enum.Parse in the constructor throws.
     /// </summary>
     public class CacheStateKeepModeItem : ConfigItemBase
     {
         public static readonly string CacheStateKeepModePattern =
             @".*//V_DEPENDENCY_CACHE_TRACKING_MODE\s+\b(?<"
-            + CacheStateKeepModeItem.groupName + @">ModifiedFilesOnly|ModifiedAndWarningsContainingFiles|Disabled)\s*$";
+            + CacheStateKeepModeItem.groupName + @">Off|Strict|TrackIncludesFullPreprocessedMode|FileModificationTime)\s*$";
 
         public const string groupName = "CSKMgroup";
 

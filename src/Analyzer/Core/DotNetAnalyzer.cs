@@ -1,3 +1,9 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Collections.Concurrent;
 using BelraVex.ObmeRix.CommonTypes;
 using BelraVex.ObmeRix.CommonTypes.SpecificCompilation;
@@ -146,7 +152,7 @@ namespace BelraVex.ObmeRix.Analyzer.Core
                     // no errors is then reported for it.
                     if (regenarateDependencyCache)
                     {
-                        dependencyCache?.AddDependenciesForFile(document.SourceFilePath, new () { document.SourceFilePath }, true);
+                        dependencyCache?.AddDependenciesForFile(document.SourceFilePath, new List<string> { document.SourceFilePath }, true);
 
                         var configuration = projectBox.AnalysisConfiguration;
                         ProgressReporter.OnUnitExecuted(document.SourceFilePath, document.ProjectPath, document.ProjectName, new List<ErrorInfo>(), document.Properties, exportOnly: true, CppAnalysisRunMode.CppAnalysis, null, false, configuration);
@@ -275,7 +281,7 @@ namespace BelraVex.ObmeRix.Analyzer.Core
                 analysisRunState |= AnalysisRunState.GeneralException;
             }
 
-            if (ProgressReporter.HasV003orV006orV017 && Utils.TryGetMessageThreadCountMoreThanRecomended(maxCountOfThreads, out var messageThreadCountMoreThanRecomended))
+            if (ProgressReporter.HasV003orV006orV017 && BelraVex.ObmeRix.Utils.TryGetMessageThreadCountMoreThanRecomended(maxCountOfThreads, out var messageThreadCountMoreThanRecomended))
             {
                 EVBENORLogger.LogUniqueError(messageThreadCountMoreThanRecomended);
             }
@@ -411,7 +417,7 @@ namespace BelraVex.ObmeRix.Analyzer.Core
                     // The flag is true only if some finding remains after leaving out findings
                     // with no file name, false alarms, retired ones and codes disabled in the
                     // settings.
-                    dependencyCache.AddDependenciesForFile(analysisUnit.SourceFilePath, new () { analysisUnit.SourceFilePath }, analysisUnit.AnalysisResults.ListErrorInfo.Any(x => !string.IsNullOrWhiteSpace(x.FileName) && !x.FalseAlarmMark && !x.IsRetired && !Settings.DisableDetectableErrors.Contains(x.ErrorCode)));
+                    dependencyCache.AddDependenciesForFile(analysisUnit.SourceFilePath, new List<string> { analysisUnit.SourceFilePath }, analysisUnit.AnalysisResults.ListErrorInfo.Any(x => !string.IsNullOrWhiteSpace(x.FileName) && !x.FalseAlarmMark && !x.IsRetired && !Settings.DisableDetectableErrors.Contains(x.ErrorCode)));
                 }
 
                 // Frees the findings once they are reported and cached. They cannot be read after

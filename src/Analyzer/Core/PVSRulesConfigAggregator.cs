@@ -4,6 +4,8 @@ using static BelraVex.ObmeRix.Analyzer.Core.EVBENORRulesConfig;
 
 namespace BelraVex.ObmeRix.Analyzer.Core
 {
+    public partial class EVBENORRulesConfig
+    {
     /// <summary>
     /// Immutable builder: each Add call returns a new aggregator holding the earlier sources plus
     /// one more, leaving this instance unchanged.
@@ -11,6 +13,25 @@ namespace BelraVex.ObmeRix.Analyzer.Core
     public class PVSRulesConfigAggregator
     {
         private IEnumerable<EVBENORRulesConfig> _pvsRulesConfigs = new List<EVBENORRulesConfig>();
+
+        internal static PVSRulesConfigAggregator CreateNew() => new PVSRulesConfigAggregator();
+
+        internal static PVSRulesConfigAggregator CreateNewWithGlobalConfig() => CreateNew().AddNewRulesConfig(GetGlobalRulesConfig());
+
+        /// <summary>
+        /// False, with no aggregator, when the target is not a solution or its items hold no
+        /// config file.
+        /// </summary>
+        internal static bool TryCreateNewWithSolutionConfig(string targetPath, out PVSRulesConfigAggregator aggregator)
+        {
+            aggregator = null;
+            var solutionDirectories = BelraVex.ObmeRix.Utils.GetSolutionDirectories(targetPath);
+            if (!GetEvbenorConfigsFromSolutionItems(solutionDirectories).Any())
+                return false;
+
+            aggregator = CreateNew().AddSolutionPVSRulesConfigs(targetPath);
+            return true;
+        }
 
         /// <summary>
         /// Folds sources in the order added, starting from Empty; with no sources the result is
@@ -22,6 +43,16 @@ namespace BelraVex.ObmeRix.Analyzer.Core
             foreach (var pvsRulesConfig in _pvsRulesConfigs)
                 config = EVBENORRulesConfig.MergeConfig(config, pvsRulesConfig);
             return config;
+        }
+
+        /// <summary>
+        /// The command-line config goes last, so it wins over every other level; the placeholders
+        /// are filled in after the merge.
+        /// </summary>
+        internal EVBENORRulesConfig GetAllMergedRulesConfigs(EVBENORRulesConfig configFromCliArgs = null)
+        {
+            return EVBENORRulesConfig.MergeConfig(GetAllRulesConfigs(), configFromCliArgs ?? EVBENORRulesConfig.Empty)
+                                     .TryResolvePlaceholders();
         }
 
         internal PVSRulesConfigAggregator AddNewRulesConfig(EVBENORRulesConfig rulesConfig)
@@ -37,8 +68,9 @@ namespace BelraVex.ObmeRix.Analyzer.Core
         {
             var solutionDirectories = BelraVex.ObmeRix.Utils.GetSolutionDirectories(pathSolutionFile);
             return AddNewRulesConfig(
-                        GetRulesConfig(GetPvsConfigsFromSolutionItems(solutionDirectories),
+                        GetRulesConfig(GetEvbenorConfigsFromSolutionItems(solutionDirectories),
                         EVBENORConfigType.SolutionLevel));
         }
+    }
     }
 }

@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using BelraVex.ObmeRix.Analyzer.Rules;
 using BelraVex.ObmeRix.Analyzer.Rules.Base;
 using System.Collections.Immutable;

@@ -34,7 +34,7 @@ public class GeneralDeclarationSyntax
         Identifier = node.Identifier;
         // A block body takes priority over an arrow clause. Abstract, extern and partial
         // declarations have neither, so Body stays null.
-        _body = node.Body ?? node.ExpressionBody;
+        _body = (CSharp.CSharpSyntaxNode)node.Body ?? node.ExpressionBody;
         ReturnType = node.ReturnType;
         ParameterList = node.ParameterList;
         AllAttributes = node.GetAllAttributes();

@@ -28,9 +28,9 @@ public class V3006CSharpRule : IVisitObjectCreationExpressionRule, IAliasedRule
         if (ApplyRuleV3006(model, node, out var strForMsg))
         {
             results.AppendError(
-                aliases: RuleAliases,
-                pos: node.GetPosition(),
-                shortMessage: AnalyzerResources.V3006Message,
+                ruleAliasesInfo: RuleAliases,
+                position: node.GetPosition(),
+                message: AnalyzerResources.V3006Message,
                 verboseMessage: string.Format(AnalyzerResources.V3006VerboseMessage, strForMsg));
         }
     }

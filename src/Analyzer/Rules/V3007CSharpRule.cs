@@ -8,6 +8,7 @@ using BelraVex.ObmeRix.Analyzer.Core.Walkers;
 using BelraVex.ObmeRix.Analyzer.Rules.Base;
 
 using System.Linq;
+using SyntaxKindEx = Microsoft.CodeAnalysis.CSharp.SyntaxKind;
 
 
 namespace BelraVex.ObmeRix.Analyzer.Rules;
@@ -44,9 +45,9 @@ public class V3007CSharpRule : ISingleErrorCodeRule,
         if (ApplyRuleV3007(model, node))
         {
             results.AppendError(
-                ruleInfo: this,
+                currentRuleInfo: this,
                 node: errStatement,
-                shortMessage: string.Format(AnalyzerResources.V3007Message, operatorForMsg));
+                message: string.Format(AnalyzerResources.V3007Message, operatorForMsg));
         }
     }
     public void VisitForEachStatement(
@@ -58,9 +59,9 @@ public class V3007CSharpRule : ISingleErrorCodeRule,
         if (ApplyRuleV3007(model, node))
         {
             results.AppendError(
-                ruleInfo: this,
+                currentRuleInfo: this,
                 node: errStatement,
-                shortMessage: string.Format(AnalyzerResources.V3007Message, operatorForMsg));
+                message: string.Format(AnalyzerResources.V3007Message, operatorForMsg));
         }
     }
 
@@ -73,9 +74,9 @@ public class V3007CSharpRule : ISingleErrorCodeRule,
         if (ApplyRuleV3007(model, node))
         {
             results.AppendError(
-                ruleInfo: this,
+                currentRuleInfo: this,
                 node: errStatement,
-                shortMessage: string.Format(AnalyzerResources.V3007Message, operatorForMsg));
+                message: string.Format(AnalyzerResources.V3007Message, operatorForMsg));
         }
     }
 
@@ -89,9 +90,9 @@ public class V3007CSharpRule : ISingleErrorCodeRule,
         if (ApplyRuleV3007(model, node) || CheckEmptyWhileAfterBlock(node))
         {
             results.AppendError(
-                ruleInfo: this,
+                currentRuleInfo: this,
                 node: errStatement,
-                shortMessage: string.Format(AnalyzerResources.V3007Message, operatorForMsg));
+                message: string.Format(AnalyzerResources.V3007Message, operatorForMsg));
         }
     }
 
@@ -104,9 +105,9 @@ public class V3007CSharpRule : ISingleErrorCodeRule,
         if (ApplyRuleV3007(model, node))
         {
             results.AppendError(
-                ruleInfo: this,
+                currentRuleInfo: this,
                 node: errStatement,
-                shortMessage: string.Format(AnalyzerResources.V3007Message, operatorForMsg));
+                message: string.Format(AnalyzerResources.V3007Message, operatorForMsg));
         }
     }
 

@@ -44,9 +44,9 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                 foreach (var errNode in errNodes)
                 {
                     results.AppendError(
-                        rule: this,
+                        currentRuleInfo: this,
                         node: errNode,
-                        messageFormat: string.Format(
+                        message: string.Format(
                             AnalyzerResources.V3017Message, fOp, sOp
                         ),
                         verboseMessage: string.Format(

@@ -209,7 +209,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                     this,
                     node: node,
                     message: baseMessage + " " + additionalMessage,
-                    messageEn: "",
+                    verboseMessage: "",
                     level: level);
 
                 return;
@@ -221,7 +221,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                    this,
                    node: node,
                    message: GetV3025Message(baseMessage, formatArgumentsList, formatIndexes),
-                   messageEn: GetV3025VerboseMessage(baseMessage, formatArgumentsList, formatIndexes));
+                   verboseMessage: GetV3025VerboseMessage(baseMessage, formatArgumentsList, formatIndexes));
             }
         }
 

@@ -56,8 +56,8 @@ public class V3026CSharpRule : ISingleErrorCodeRule, IVisitLiteralExpressionRule
 		if (ApplyRuleV3026(model, node, out string mathOperationOrConstant))
 		{
 			results.AppendError(
-				rule: this,
-				errorMessage: string.Format(
+				currentRuleInfo: this,
+				message: string.Format(
 					AnalyzerResources.V3026Message,
 					node.GetNormalizedText(),
 					mathOperationOrConstant

@@ -32,9 +32,9 @@ public class V3027CSharpRule : ISingleErrorCodeRule, IVisitBinaryExpressionRule
         if (ApplyRuleV3027(model, visitInfo, node, out var errNodes))
         {
             results.AppendError(
-                rule: this,
+                currentRuleInfo: this,
                 nodes: new List<SyntaxNode>() {errNodes.Key, errNodes.Value},
-                errorMessage: AnalyzerResources.V3027Message,
+                message: AnalyzerResources.V3027Message,
                 verboseMessage: string.Format(AnalyzerResources.V3027VerboseMessage, errNodes.Key.GetNormalizedText())
             );
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using EvbenorReportsLibrary.AnalyzerReport;
+using Enums = EvbenorReportsLibrary.AnalyzerReport.Enums;
 using BelraVex.ObmeRix.Analyzer.Rules.Base;
 using BelraVex.ObmeRix.Analyzer.Core;
 using Microsoft.CodeAnalysis;

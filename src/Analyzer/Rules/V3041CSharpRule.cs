@@ -9,6 +9,7 @@ using EvbenorReportsLibrary.AnalyzerReport.Enums;
 using BelraVex.ObmeRix.Analyzer.Rules.Base;
 using BelraVex.ObmeRix.Analyzer.Core.Utils;
 using BelraVex.ObmeRix.Core.VirtualValues;
+using MySyntaxKind = Microsoft.CodeAnalysis.CSharp.SyntaxKind;
 
 namespace BelraVex.ObmeRix.Analyzer.Rules;
 

@@ -12,8 +12,8 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 {
 	public class V3054CSharpRule : IAliasedRule, IVisitIfStatementRule {
 		public RuleAliases RuleAliases { get; } = new RuleAliases(
-			(1, new RuleAlias("V5604", EvbenorReportsLibrary.AnalyzerReport.Enums.AnalyzerType.PVS_V9, 2, 609, AnalysisResults.GetOWASPId(11, 1, 6), AnalysisResults.GetOWASPId(1, 11, 3))),
-			(2, new RuleAlias("V3054", EvbenorReportsLibrary.AnalyzerReport.Enums.AnalyzerType.PVS_V4, 2, 609))
+			(1, new RuleAlias("V5604", EvbenorReportsLibrary.AnalyzerReport.Enums.AnalyzerType.OWASP, 2, 609, AnalysisResults.GetOWASPId(11, 1, 6), AnalysisResults.GetOWASPId(1, 11, 3))),
+			(2, new RuleAlias("V3054", EvbenorReportsLibrary.AnalyzerReport.Enums.AnalyzerType.CSharp, 2, 609))
 		);
 
 		public void VisitIfStatement(
@@ -24,7 +24,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 		) {
 			int ifLine = ifStatement.GetLineNumber();
 			if (ApplyRule(ifStatement, model, out var outerIfLine))
-				results.AppendError(RuleAliases, new List<int> { ifLine, outerIfLine }, AnalyzerResources.V3054Message, "", secondaryPosOwaspCategories: ["SEC-SYNCHRONIZATION"]);
+				results.AppendError(RuleAliases, new List<int> { ifLine, outerIfLine }, AnalyzerResources.V3054Message, "", securityTags: ["SEC-SYNCHRONIZATION"]);
 		}
 
 		private bool ApplyRule(

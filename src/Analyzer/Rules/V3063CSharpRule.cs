@@ -14,6 +14,7 @@ using BelraVex.ObmeRix.Core.VirtualValues;
 using BelraVex.ObmeRix.Rules.RulesUtils;
 
 using EvbenorReportsLibrary.AnalyzerReport;
+using Enums = EvbenorReportsLibrary.AnalyzerReport.Enums;
 
 namespace BelraVex.ObmeRix.Analyzer.Rules
 {

@@ -219,7 +219,7 @@ public class V3064CSharpRule : ISingleErrorCodeRule, IVisitBinaryExpressionRule,
                 _taintLevel,
                 default,
                 AnalyzerResources.V3064TaintVerboseMessage,
-                "SEC-DIV-0");
+                securityTags: new[] { "SEC-DIV-0" });
             return;
         }
 
@@ -261,7 +261,7 @@ public class V3064CSharpRule : ISingleErrorCodeRule, IVisitBinaryExpressionRule,
                 default(uint?),
                 default(uint?),
                 "",
-                "SEC-DIV-0");
+                securityTags: new[] { "SEC-DIV-0" });
 
             return;
         }
@@ -312,7 +312,7 @@ public class V3064CSharpRule : ISingleErrorCodeRule, IVisitBinaryExpressionRule,
                 level,
                 default(uint?),
                 "",
-                "SEC-DIV-0");
+                securityTags: new[] { "SEC-DIV-0" });
         }
     }
 

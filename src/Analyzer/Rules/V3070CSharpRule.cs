@@ -31,16 +31,16 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 
         public uint CWEId => 457;
 
-        public void VisitClassDeclaration(SemanticModelAdapter model, Walkers.VisitInfo visitInfo, ClassDeclarationSyntax node, AnalysisResults results)
+        public void VisitClassDeclaration(SemanticModelAdapter model, Core.Walkers.VisitInfo visitInfo, ClassDeclarationSyntax node, AnalysisResults results)
         {
             ApplyRuleV3070(model, node, results);
         }
-        public void VisitStructDeclaration(SemanticModelAdapter model, Walkers.VisitInfo visitInfo, StructDeclarationSyntax node, AnalysisResults results)
+        public void VisitStructDeclaration(SemanticModelAdapter model, Core.Walkers.VisitInfo visitInfo, StructDeclarationSyntax node, AnalysisResults results)
         {
             ApplyRuleV3070(model, node, results);
         }
 
-        public void VisitRecordDeclaration(SemanticModelAdapter model, Walkers.VisitInfo visitInfo, RecordDeclarationSyntax node, AnalysisResults results)
+        public void VisitRecordDeclaration(SemanticModelAdapter model, Core.Walkers.VisitInfo visitInfo, RecordDeclarationSyntax node, AnalysisResults results)
         {
             ApplyRuleV3070(model, node, results);
         }

@@ -16,7 +16,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
     {
         public uint CWEId => 0;
         public uint lowLevel = 3;
-        public void VisitPrefixUnaryExpression(SemanticModelAdapter model, Walkers.VisitInfo visitInfo, PrefixUnaryExpressionSyntax node, AnalysisResults results)
+        public void VisitPrefixUnaryExpression(SemanticModelAdapter model, Core.Walkers.VisitInfo visitInfo, PrefixUnaryExpressionSyntax node, AnalysisResults results)
         {
             if (ApplyRule(model, node))
             {

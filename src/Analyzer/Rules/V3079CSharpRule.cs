@@ -45,7 +45,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                     results.AppendError(this, n, 
                         AnalyzerResources.V3079Message, 
                         string.Format(AnalyzerResources.V3079VerboseMessage, n.Identifier.ValueText), 
-                        tags: new [] { "SEC-SYNCHRONIZATION" }
+                        securityTags: new [] { "SEC-SYNCHRONIZATION" }
                         );
             }
         }

@@ -1104,7 +1104,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                                         message,
                                         verboseMessage,
                                         level,
-                                        tags: new[] { "SEC-NULL" });
+                                        securityTags: new[] { "SEC-NULL" });
                             }
                         }
                     }

@@ -35,7 +35,7 @@ public class V3082CSharpRule : ISingleErrorCodeRule, IVisitObjectCreationExpress
                 node,
                 AnalyzerResources.V3082Message,
                 string.Format(AnalyzerResources.V3082VerboseMessage, objName),
-                categories: "SEC-SYNCHRONIZATION");
+                securityTags: new[] { "SEC-SYNCHRONIZATION" });
         }
 
     }

@@ -59,8 +59,8 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
             if (ApplyRule(model, node, out lastErrorLine, out lastElementName))
             {
                 results.AppendError(
-                    rule: this,
-                    lines: new[] { lastErrorLine },
+                    currentRuleInfo: this,
+                    lineNumbers: new[] { lastErrorLine },
                     message: AnalyzerResources.V3102Message,
                     verboseMessage: string.Format(AnalyzerResources.V3102VerboseMessage, lastElementName)
                 );

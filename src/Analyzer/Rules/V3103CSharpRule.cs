@@ -31,8 +31,8 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
             if (ApplyRuleV3103(model, node, out var errLineNumber, out string message, out string verboseMessage))
             {
                 results.AppendError(
-                    rule: this,
-                    lines: new[] { errLineNumber },
+                    currentRuleInfo: this,
+                    lineNumbers: new[] { errLineNumber },
                     message: message,
                     verboseMessage: verboseMessage
                 );

@@ -321,7 +321,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                 results.AppendError(this,
                                     lines,
                                     message,
-                                    Level: Level);
+                                    level: Level);
             }
         }
 

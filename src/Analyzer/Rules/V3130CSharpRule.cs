@@ -116,8 +116,8 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 							return;
 
 						results.AppendError(this, node,
-							Rules.AnalyzerResources.V3130Message,
-							Rules.AnalyzerResources.V3130Message,
+							AnalyzerResources.V3130Message,
+							AnalyzerResources.V3130Message,
 							level
 						);
 					}

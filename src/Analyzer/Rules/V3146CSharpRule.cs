@@ -110,14 +110,14 @@ public class V3146CSharpRule : ISingleErrorCodeRule,
         }
 
         // Positions list the dereferenced expression first, then the origin of the null.
-        results.AppendError(rule: this,
+        results.AppendError(currentRuleInfo: this,
             positions: AnalysisResults.GetPositionsOfNodes(expression, defaultNullAnnotation.Site),
             message,
             extendedMessage,
             level,
             default,
             "",
-            tags: new[] { "SEC-NULL" });
+            securityTags: new[] { "SEC-NULL" });
     }
 
     public void VisitAssignmentExpression(SemanticModelAdapter model, VisitInfo visitInfo, AssignmentExpressionSyntax node, AnalysisResults results)
@@ -241,14 +241,14 @@ public class V3146CSharpRule : ISingleErrorCodeRule,
 
             // Positions hold the argument, the dereference inside the callee and the origin of the
             // null, in that order.
-            visitInfo.Results.AppendError(rule: this,
+            visitInfo.Results.AppendError(currentRuleInfo: this,
                 positions: AnalysisResults.GetPositionsOfNodes(argument, dereferenceAnnotation.Site, defaultNullAnnotation.Site),
                 message,
                 extended,
                 default,
                 default,
                 "",
-                tags: new[] { "SEC-NULL" });
+                securityTags: new[] { "SEC-NULL" });
         }
     }
 

@@ -65,7 +65,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
         node,
         AnalyzerResources.V3147Message,
         string.Format(AnalyzerResources.V3147MessageVerbose, node),
-        tags: new[] { "SEC-SYNCHRONIZATION" });
+        securityTags: new[] { "SEC-SYNCHRONIZATION" });
     }
 
     private bool? CheckNodeBetweenMonitor(SemanticModelAdapter model, ExpressionSyntax node)

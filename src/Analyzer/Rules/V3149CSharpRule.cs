@@ -35,7 +35,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 
         public void VisitAssignmentExpression(
             SemanticModelAdapter model,
-            Walkers.VisitInfo visitInfo,
+            Core.Walkers.VisitInfo visitInfo,
             AssignmentExpressionSyntax node,
             AnalysisResults results)
         {
@@ -60,7 +60,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 
         public void VisitInvocationExpression(
             SemanticModelAdapter model,
-            Walkers.VisitInfo visitInfo,
+            Core.Walkers.VisitInfo visitInfo,
             InvocationExpressionSyntax node,
             AnalysisResults results)
         {
@@ -76,7 +76,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 
         public void VisitObjectCreationExpression(
             SemanticModelAdapter model,
-            Walkers.VisitInfo visitInfo,
+            Core.Walkers.VisitInfo visitInfo,
             ObjectCreationExpressionSyntax node,
             AnalysisResults results)
         {
@@ -90,7 +90,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 
         public void VisitElementAccessExpression(
             SemanticModelAdapter model,
-            Walkers.VisitInfo visitInfo,
+            Core.Walkers.VisitInfo visitInfo,
             ElementAccessExpressionSyntax node,
             AnalysisResults results)
         {
@@ -99,7 +99,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 
         public void VisitMemberAccessExpression(
             SemanticModelAdapter model,
-            Walkers.VisitInfo visitInfo,
+            Core.Walkers.VisitInfo visitInfo,
             MemberAccessExpressionSyntax node,
             AnalysisResults results)
         {
@@ -287,7 +287,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 
         private void ApplyRule3149(
             SemanticModelAdapter model,
-            Walkers.VisitInfo visitInfo,
+            Core.Walkers.VisitInfo visitInfo,
             ExpressionSyntax expression,
             AnalysisResults results)
         {
@@ -355,7 +355,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
         /// </summary>
         private void ApplyRuleInterprocedural(
             SemanticModelAdapter model,
-            Walkers.VisitInfo visitInfo,
+            Core.Walkers.VisitInfo visitInfo,
             ExpressionSyntax node,
             List<ExpressionSyntax> arguments,
             bool isProp = false)
@@ -384,7 +384,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 
         private void CheckArgument(
             SemanticModelAdapter model,
-            Walkers.VisitInfo visitInfo,
+            Core.Walkers.VisitInfo visitInfo,
             ExpressionSyntax argument,
             ExpressionSyntax invocation,
             VirtualValuesContainer container,

@@ -208,7 +208,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 		{
 			// Any null node stops the report, because the messages index nodes by position: [0]
 			// divisor, [1] comparison, [2] argument.
-			if (analyzeInfo == AnalyzeInfo.NotSuitable ||
+			if (analyzeInfo == AnalyzeInfo.NoError ||
 				nodes.Any(x => x == null))
 			{
 				return false;

@@ -60,7 +60,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 			results.AppendError(this, validSequence, V3153ForeachMessage,
 				string.Format(V3153ForeachMessageVerbose,
 					validSequence.GetNormalizedText()),
-				secondaryMessageArray: new[] { "SEC-NULL" });
+				securityTags: new[] { "SEC-NULL" });
 		}
 
 		public void VisitConditionalAccessExpression(SemanticModelAdapter model, VisitInfo visitInfo,
@@ -109,7 +109,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 				V3153MessageVerbose.Length);
 
 			results.AppendError(this, node, message, "",
-				secondaryMessageArray: new[] { "SEC-NULL" });
+				securityTags: new[] { "SEC-NULL" });
 		}
 
 		/// <summary>

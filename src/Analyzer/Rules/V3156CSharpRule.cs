@@ -1,3 +1,6 @@
+using System.Linq;
+using System;
+using System.Collections.Generic;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
@@ -48,7 +51,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 			_isExtensionMethod = false;
 
 			CSharpMethodAnnotation? methodAnnotation = null;
-			var methodBody = VirtualValuesUtils.GetBodyForExpression(model, node, out _, out _, out _);
+			var methodBody = VirtualValuesUtils.GetBodyForExpression(model, node, false, out _, out _, out _);
 
 			// Annotations are used only when no analyzable body exists; with a body, the
 			// interprocedural path decides instead.

@@ -84,7 +84,7 @@ public class V3160CSharpRule : ISingleErrorCodeRule, IVisitInvocationExpressionR
                 GetTypeNameWithContainingNamespace(parameterTypeSymbol),
                 GetTypeNameWithContainingNamespace(methodTypeSymbol));
 
-            results.AppendError(this, node, message, messageVerbose, messageVerboseTemplate: AnalyzerResources.V3160MessageVerbose);
+            results.AppendError(this, node, message, messageVerbose, verbMsgFormatString: AnalyzerResources.V3160MessageVerbose);
         }
     }
 

@@ -88,7 +88,7 @@ public class V3161CSharpRule : ISingleErrorCodeRule, IVisitInvocationExpressionR
 
             results.AppendError(this, node,
                 errorMessage.message, errorMessage.verboseMessage, level,
-                verboseMessageFormat: errorMessage.verboseMessageFormat);
+                verbMsgFormatString: errorMessage.verboseMessageFormat);
         }
     }
 

@@ -63,7 +63,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 
                 // A precise upper bound above one also reports; long.MaxValue is excluded because
                 // it stands for an unbounded range.
-                if (range is { High: > 1 and not long.MaxValue, IsHighPrecise: true })
+                if (range.High > 1 && range.High != long.MaxValue && range.IsHighPrecise)
                 {
                     AppendError(results, collection, invocation);
                     return;

@@ -47,7 +47,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
             ApplyRuleToFunction(
                 model,
                 localFunctionStatement.ParameterList.Parameters,
-                functionBody: localFunctionStatement.Body ?? localFunctionStatement.ExpressionBody,
+                functionBody: (CSharpSyntaxNode)localFunctionStatement.Body ?? localFunctionStatement.ExpressionBody,
                 results);
         }
 
@@ -62,7 +62,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
             ApplyRuleToFunction(
                 model,
                 methodDeclaration.ParameterList.Parameters,
-                functionBody: methodDeclaration.Body ?? methodDeclaration.ExpressionBody,
+                functionBody: (CSharpSyntaxNode)methodDeclaration.Body ?? methodDeclaration.ExpressionBody,
                 results);
         }
 
@@ -118,7 +118,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                         AnalyzerResources.V3167Message,
                         verboseMessage: "",
                         level,
-                        tags: ["SEC-SYNCHRONIZATION"]);
+                        securityTags: ["SEC-SYNCHRONIZATION"]);
                 }
             }
         }

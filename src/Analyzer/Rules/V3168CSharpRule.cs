@@ -1,3 +1,6 @@
+using System.Linq;
+using System;
+using System.Collections.Generic;
 using System.Collections.Immutable;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
@@ -53,8 +56,8 @@ public class V3168CSharpRule : ISingleErrorCodeRule,
                             messageInfo.message,
                             messageInfo.verboseMessage,
                             (uint?) (nullState == NullState.Null ? 1 : 2),
-                            securityCodes: new string[] { "SEC-NULL" },
-                            verboseMessageFormat: messageInfo.verboseMessageFormat);
+                            securityTags: new string[] { "SEC-NULL" },
+                            verbMsgFormatString: messageInfo.verboseMessageFormat);
     }
 
     public void VisitInvocationExpression(SemanticModelAdapter model,
@@ -225,8 +228,8 @@ public class V3168CSharpRule : ISingleErrorCodeRule,
                             messageInfo.message,
                             messageInfo.verboseMessage,
                             (uint?) (nullState == NullState.Null ? 1 : 2),
-                            securityCodes: ["SEC-NULL"],
-                            verboseMessageFormat: messageInfo.verboseMessageFormat);
+                            securityTags: ["SEC-NULL"],
+                            verbMsgFormatString: messageInfo.verboseMessageFormat);
     }
 
     private MessageInfo CreateMessageInfo(ExpressionSyntax awaitedExpression, ISymbol? awaitedExpressionSymbol)

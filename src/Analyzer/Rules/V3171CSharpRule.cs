@@ -237,8 +237,7 @@ public class V3171CSharpRule : ISingleErrorCodeRule,
             results.AppendError(this,
                 passedExpr,
                 string.Format(AnalyzerResources.V3171Message, badRange),
-                messageForCodeSnippet,
-                verboseMessage: ""
+                messageForCodeSnippet
             );
         }
     }

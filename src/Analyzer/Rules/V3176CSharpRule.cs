@@ -64,7 +64,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                 additionalMessage = string.Format(AnalyzerResources.V3176MessageVerbose, node.OperatorToken.Text, node.Right, possibleValueAsString);
             }
 
-            results.AppendError(this, node, message, additionalMessage, cwe: cwe);
+            results.AppendError(this, node, message, additionalMessage, cweId: cwe);
         }
     }
 }

@@ -74,7 +74,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                             // reused when there is none.
                             string messageVerbose = string.IsNullOrEmpty(methodCallerString) ? message : string.Format(AnalyzerResources.V3179MessageVerbose, node.GetMethodName(), methodCallerString);
 
-                            results.AppendError(this, node, message, messageVerbose, verboseMessageId: AnalyzerResources.V3179MessageVerbose, cwe: level);
+                            results.AppendError(this, node, message, messageVerbose, verbMsgFormatString: AnalyzerResources.V3179MessageVerbose, level: level);
                             // Recorded only after reporting, so later uses of this collection in
                             // the same method stay silent.
                             TargetNodes.Add(caller);
@@ -184,7 +184,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                         results.AppendError(this, siteStack, 
                                             message: string.Format(AnalyzerResources.V3179MessageInterproceduralProperty, invokingMethodName),
                                             verboseMessage: string.Format(AnalyzerResources.V3179MessageInterproceduralPropertyVerbose, invokingMethodName, argument.GetNormalizedText()), 
-                                            verboseMessageId: AnalyzerResources.V3179MessageInterproceduralPropertyVerbose, cwe: level);
+                                            verbMsgFormatString: AnalyzerResources.V3179MessageInterproceduralPropertyVerbose, level: level);
                     }
                     else
                     {
@@ -193,7 +193,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                         results.AppendError(this, siteStack, 
                                             message: string.Format(AnalyzerResources.V3179MessageInterprocedural, invokingMethodName, methodKindStr!, SyntaxNodeUtils.GetIndexNumberAsString(currentIndex)), 
                                             verboseMessage: string.Format(AnalyzerResources.V3179MessageInterproceduralVerbose, invokingMethodName, methodKindStr!, SyntaxNodeUtils.GetIndexNumberAsString(currentIndex), argument.GetNormalizedText()), 
-                                            verboseMessageId: AnalyzerResources.V3179MessageInterproceduralVerbose, cwe: level);
+                                            verbMsgFormatString: AnalyzerResources.V3179MessageInterproceduralVerbose, level: level);
                     }
                     TargetNodes.Add(argument);
                 }

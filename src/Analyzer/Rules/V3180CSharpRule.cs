@@ -55,7 +55,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 
             results.AppendError(this, node, 
                                 AnalyzerResources.V3180Message, 
-                                string.Format(AnalyzerResources.V3180MessageVerbose, argument.GetNormalizedText()), verboseMessageId: AnalyzerResources.V3180MessageVerbose);
+                                string.Format(AnalyzerResources.V3180MessageVerbose, argument.GetNormalizedText()), verbMsgFormatString: AnalyzerResources.V3180MessageVerbose);
         }
         /// <summary>
         /// Only a value in the Set state with a single range [0,0] counts; unknown or multi-valued
@@ -67,7 +67,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
             if (val!.State != VirtualState.Set)
                 return false;
             var ranges = val.GetRanges();
-            return ranges.Count == 1 && ranges[0].Low is 0 && ranges[0].High is 0;
+            return ranges.Count == 1 && ranges[0].Low == 0 && ranges[0].High == 0;
         }
     }
 }

@@ -120,7 +120,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
             {
                 visitInfo.Results.AppendError(this, node.Left, string.Format(AnalyzerResources.V3181Message, "left"),
                     string.Format(AnalyzerResources.V3181MessageVerbose, node.Left.GetNormalizedText()), 
-                    verboseError: AnalyzerResources.V3181MessageVerbose);
+                    verbMsgFormatString: AnalyzerResources.V3181MessageVerbose);
 
                 // The whole AND is marked, not just the operand, so an outer expression containing
                 // it will not report again.
@@ -136,7 +136,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                 visitInfo.Results.AppendError(this, node.Right, 
                     string.Format(AnalyzerResources.V3181Message, "right"),
                     string.Format(AnalyzerResources.V3181MessageVerbose, node.Right.GetNormalizedText()), 
-                    verboseError: AnalyzerResources.V3181MessageVerbose);
+                    verbMsgFormatString: AnalyzerResources.V3181MessageVerbose);
 
                 _alreadyProcessedNodes.Add(node);
                 return;
@@ -174,7 +174,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                 visitInfo.Results.AppendError(this, node.Left,
                     AnalyzerResources.V3181MessageAssertionLeft,
                     string.Format(AnalyzerResources.V3181MessageVerboseAssertionLeft, node.Left.GetNormalizedText()), 
-                    verboseError: AnalyzerResources.V3181MessageVerboseAssertionLeft);
+                    verbMsgFormatString: AnalyzerResources.V3181MessageVerboseAssertionLeft);
             }
 
             if (isRightVirtualValueEqualToZero && node.Right.SkipParenthesize() is not BinaryExpressionSyntax)
@@ -185,11 +185,11 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                     return;
 
                 visitInfo.Results.AppendError(
-                    analyzer: this,
+                    currentRuleInfo: this,
                     node: node.Right,
-                    shrotErrMessage: AnalyzerResources.V3181MessageAssertionRight,
-                    detailedErrMessage: string.Format(AnalyzerResources.V3181MessageVerboseAssertionRight, node.Left.GetNormalizedText(), node.Right.GetNormalizedText()),
-                    verboseError: AnalyzerResources.V3181MessageVerboseAssertionRight);
+                    message: AnalyzerResources.V3181MessageAssertionRight,
+                    verboseMessage: string.Format(AnalyzerResources.V3181MessageVerboseAssertionRight, node.Left.GetNormalizedText(), node.Right.GetNormalizedText()),
+                    verbMsgFormatString: AnalyzerResources.V3181MessageVerboseAssertionRight);
             }
         }
 

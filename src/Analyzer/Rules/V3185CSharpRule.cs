@@ -158,12 +158,12 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 
             var detailedErrorMessage = string.Format(AnalyzerResources.V3185MessageVerbose, normalizeText ?? "", methodName ?? "", p1);
             var shortErrorMessage = string.Format(AnalyzerResources.V3185Message, p2, p1);
-            results.AppendError(analyzer: this,
+            results.AppendError(currentRuleInfo: this,
                 node: node,
-                shrotErrMessage: shortErrorMessage,
-                detailedErrMessage: detailedErrorMessage,
-                error_level: _level,
-                verboseError: AnalyzerResources.V3185MessageVerbose
+                message: shortErrorMessage,
+                verboseMessage: detailedErrorMessage,
+                level: _level,
+                verbMsgFormatString: AnalyzerResources.V3185MessageVerbose
                 );
         }
 

@@ -284,13 +284,13 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                         SyntaxNodeUtils.GetIndexNumberAsString(countPosList[0] + 1),
                         node.GetMethodName()
                     ),
-                    diagnosticMessageTail: string.Format(AnalyzerResources.V3186MessageVerbose,
+                    verboseMessage: string.Format(AnalyzerResources.V3186MessageVerbose,
                         argumentsList[startIdxPosList[0]].GetNormalizedText(),
                         argumentsList[countPosList[0]].GetNormalizedText(),
                         collectionExprNode.GetNormalizedText(),
                         node.GetMethodName()
                     ),
-                    diagnosticMessageTailFormat: string.Format(AnalyzerResources.V3186MessageVerbose, null, null, null, node.GetMethodName())
+                    verbMsgFormatString: string.Format(AnalyzerResources.V3186MessageVerbose, null, null, null, node.GetMethodName())
                 );
             }
         }
@@ -445,14 +445,13 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                         string.Format(AnalyzerResources.V3186MessageInterprocProp,
                             argumentPackage.Site.GetMethodName()
                         ),
-                        diagnosticMessageTail: string.Format(AnalyzerResources.V3186MessageInterprocPropVerbose,
+                        verboseMessage: string.Format(AnalyzerResources.V3186MessageInterprocPropVerbose,
                             interMethodKindMsgTailFormat,
                             argumentPackage.GetTargetCollectionName(model),
                             argumentPackage.Site.GetMethodName(),
                             argumentPackage.GetPropertyMsgTail(node)
                         ),
-                        diagnosticLineType: 1,
-                        diagnosticMessageTailFormat: string.Format(AnalyzerResources.V3186MessageInterprocPropVerbose,
+                        verbMsgFormatString: string.Format(AnalyzerResources.V3186MessageInterprocPropVerbose,
                             null,
                             null,
                             argumentPackage.Site.GetMethodName(),
@@ -470,15 +469,14 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                         argumentPackage.Site.GetMethodName(),
                         argumentPackage.GetArgumentsForMsg(false, node)
                     ),
-                    diagnosticMessageTail: string.Format(AnalyzerResources.V3186MessageInterprocVerbose,
+                    verboseMessage: string.Format(AnalyzerResources.V3186MessageInterprocVerbose,
                         interMethodKindMsgTailFormat,
                         methodKindStr,
                         argumentPackage.GetTargetCollectionName(model),
                         argumentPackage.Site.GetMethodName(),
                         argumentPackage.GetArgumentsForMsg(true, node)
                     ),
-                    diagnosticLineType: 1,
-                    diagnosticMessageTailFormat: string.Format(AnalyzerResources.V3186MessageInterprocVerbose,
+                    verbMsgFormatString: string.Format(AnalyzerResources.V3186MessageInterprocVerbose,
                         null,
                         methodKindStr,
                         null,

@@ -110,7 +110,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                 string.Format(AnalyzerResources.V3194MessageVerbose,
                     expressionNodeForGetType.ToString().Trim('.'),
                     typeForOfType),
-                messageVerbose: AnalyzerResources.V3194MessageVerbose);
+                verbMsgFormatString: AnalyzerResources.V3194MessageVerbose);
         }
 
         private bool TryGetTypeForOfTypeFilter(IMethodSymbol methodSymbol, out ITypeSymbol typeForOfType)

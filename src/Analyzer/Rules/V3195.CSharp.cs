@@ -127,8 +127,8 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                     string.Format(AnalyzerResources.V3195Message, whereIsField),
                     string.Format(AnalyzerResources.V3195MessageVerbose, collectionDeclarationSymbol.Name,
                         whereIsField),
-                    messageVerbose: AnalyzerResources.V3195MessageVerbose,
-                    notes: notes);
+                    verbMsgFormatString: AnalyzerResources.V3195MessageVerbose,
+                    securityTags: notes);
             }
         }
         

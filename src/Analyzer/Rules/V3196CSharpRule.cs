@@ -101,7 +101,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                     results.AppendError(this, errorSens,
                         string.Format(AnalyzerResources.V3196Message),
                         string.Format(AnalyzerResources.V3196MessageVerbose, param.Identifier.Text),
-                        verboseMessage: AnalyzerResources.V3196MessageVerbose
+                        verbMsgFormatString: AnalyzerResources.V3196MessageVerbose
                         );
                 }
             }

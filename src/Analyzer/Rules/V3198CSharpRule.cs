@@ -115,9 +115,9 @@ public class V3198CSharpRule: ISingleErrorCodeRule, IVisitAssignmentExpressionRu
         // Both the redundant assignment and the expression that set the value are reported as
         // critical nodes.
         results.AppendError(
-            ruleInfo: this,
-            criticalNodes: [node, contractExpr],
-            shortMessage: AnalyzerResources.V3198Message,
+            currentRuleInfo: this,
+            nodes: [node, contractExpr],
+            message: AnalyzerResources.V3198Message,
             verboseMessage: string.Format(AnalyzerResources.V3198MessageVerbose,
                 leftNode.GetNormalizedText(), argument),
             null,

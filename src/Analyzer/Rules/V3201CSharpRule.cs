@@ -1,3 +1,7 @@
+using System.Threading.Tasks;
+using System;
+using System.Linq;
+using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Text.RegularExpressions;
 using Microsoft.CodeAnalysis;
@@ -304,7 +308,7 @@ public class V3201CSharpRule : ISingleErrorCodeRule, IVisitInvocationExpressionR
             results.AppendError(this,
                 node.Expression is MemberAccessExpressionSyntax expression ? expression.Name
                     : node.Expression is MemberBindingExpressionSyntax binding ? binding.Name : node.Expression,
-                longMessage, shortMessage, message: AnalyzerResources.V3201MessageVerbose);
+                longMessage, shortMessage, verbMsgFormatString: AnalyzerResources.V3201MessageVerbose);
         }
     }
 
@@ -449,11 +453,12 @@ public class V3201CSharpRule : ISingleErrorCodeRule, IVisitInvocationExpressionR
 
         // For a plain Task result, a method that takes a Task or Func<Task> is treated as
         // consuming tasks itself, and its result is left undecided.
+        // A ref or out parameter can't be assigned inside the lambda below, so it is set here.
+        if (invokedMethodSymbol.Parameters.Any(p => p.RefKind is RefKind.Out or RefKind.Ref))
+            hasRefOrOut = true;
+
         var shouldSkipMethodsToPass = invokedMethodSymbol.Parameters.Any(p =>
         {
-            if (p.RefKind is RefKind.Out or RefKind.Ref)
-                hasRefOrOut = true;
-
             if (returnValueIsSimpleTask)
             {
                 var pType = p.Type.FullName();

@@ -167,7 +167,7 @@ public class V3204CSharpRule :
             rootNode,
             shortMessage,
             verboseMsg,
-            resourceKeyForVerboseMessage: AnalyzerResources.V3204MessageVerbose,
-            tags: new[] { "SEC-OVERFLOW-OR-INT-UINT" });
+            verbMsgFormatString: AnalyzerResources.V3204MessageVerbose,
+            securityTags: new[] { "SEC-OVERFLOW-OR-INT-UINT" });
     }
 }

@@ -76,6 +76,6 @@ public class V3205CSharpRule : ISingleErrorCodeRule, IVisitObjectCreationExpress
         var verboseMessage = string.Format(AnalyzerResources.V3205Message, typeName, creationMethodName);
         var message = string.Format(AnalyzerResources.V3205Message, baseMethodName, creationMethodName);
 
-        results.AppendError(this, node, message, verboseMessage, nouns: AnalyzerResources.V3205Message);
+        results.AppendError(this, node, message, verboseMessage, verbMsgFormatString: AnalyzerResources.V3205Message);
     }
 }

@@ -140,7 +140,7 @@ public class V3206CSharpRule :
             // nothing is reported.
             verboseMessage = string.Format(verboseMessage, expression);
 
-            results.AppendError(this, node.Expression, shortMessage, verboseMessage, resourceKeyForVerboseMessage: AnalyzerResources.V3206MessageVerbose);
+            results.AppendError(this, node.Expression, shortMessage, verboseMessage, verbMsgFormatString: AnalyzerResources.V3206MessageVerbose);
         }
     }
 }

@@ -33,7 +33,7 @@ public class V3207CSharpRule : ISingleErrorCodeRule, IVisitIsPatternExpressionRu
             results.AppendError(this, node,
                 AnalyzerResources.V3207Message,
                 string.Format(AnalyzerResources.V3207MessageVerbose, left.GetNormalizedText(), right.GetNormalizedText()),
-                nestedMessage: AnalyzerResources.V3207MessageVerbose);
+                verbMsgFormatString: AnalyzerResources.V3207MessageVerbose);
         }
     }
     

@@ -17,6 +17,7 @@ using BelraVex.ObmeRix.Analyzer.Rules.Base;
 namespace BelraVex.ObmeRix.Analyzer.Rules
 {
     public class V3208CSharpRule :
+        ISingleErrorCodeRule,
         IVisitObjectCreationExpressionRule,
         IVisitInvocationExpressionRule,
         IVisitImplicitObjectCreationExpressionRule

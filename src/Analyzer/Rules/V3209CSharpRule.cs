@@ -18,7 +18,7 @@ using BelraVex.ObmeRix.Analyzer.Rules.Base;
 
 namespace BelraVex.ObmeRix.Analyzer.Rules
 {
-    public class V3209CSharpRule : IVisitInvocationExpressionRule, IVisitObjectCreationExpressionRule,
+    public class V3209CSharpRule : ISingleErrorCodeRule, IVisitInvocationExpressionRule, IVisitObjectCreationExpressionRule,
         IVisitImplicitObjectCreationExpressionRule, IVisitAwaitExpressionRule,
         IVisitAssignmentExpressionRule, IVisitBlockRule
     {

@@ -72,6 +72,6 @@ internal class V3215CSharpRule : ISingleErrorCodeRule, IVisitInvocationExpressio
         results.AppendError(this, literalExpr,
             string.Format(AnalyzerResources.V3215Message, method.Name),
             string.Format(AnalyzerResources.V3215MessageVerbose, literalExpr.Token.ValueText, method.Name), level,
-            nestedMessage: AnalyzerResources.V3215MessageVerbose);
+            verbMsgFormatString: AnalyzerResources.V3215MessageVerbose);
     }
 }

@@ -248,7 +248,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules {
 
             string message = string.Format(AnalyzerResources.V3216Message, operatorString);
             string messageEx = string.Format(AnalyzerResources.V3216MessageVerbose, variableName, operatorString);
-            results.AppendError(this, checkNode, message, messageEx, messageArg: AnalyzerResources.V3216MessageVerbose);
+            results.AppendError(this, checkNode, message, messageEx, verbMsgFormatString: AnalyzerResources.V3216MessageVerbose);
         }
     }
 }

@@ -229,7 +229,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 						_taintErrorLevel,
 						GetCWE(stringOverflowValue == _overflow),
 						AnalyzerResources.V3217MessageVerbose,
-						new string[] { "SEC-OVERFLOW-OR-INT-UINT" }
+						securityTags: new string[] { "SEC-OVERFLOW-OR-INT-UINT" }
 					);
 				}
 
@@ -258,7 +258,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 				null,
 				GetCWE((bool) binaryValue.OverflowForAllValues),
 				AnalyzerResources.V3217MessageVerbose,
-				new string[] { "SEC-OVERFLOW-OR-INT-UINT" }
+				securityTags: new string[] { "SEC-OVERFLOW-OR-INT-UINT" }
 			);
 
 		}
@@ -304,7 +304,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 					null,
 					GetCWE((bool) value.OverflowForAllValues),
 					AnalyzerResources.V3217MessageVerbose,
-					new string[] { "SEC-OVERFLOW-OR-INT-UINT" }
+					securityTags: new string[] { "SEC-OVERFLOW-OR-INT-UINT" }
 				);
 			}
 		}
@@ -427,7 +427,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 					null,
 					GetCWE((bool) value.OverflowForAllValues),
 					AnalyzerResources.V3217MessageVerbose,
-					new string[] { "SEC-OVERFLOW-OR-INT-UINT" }
+					securityTags: new string[] { "SEC-OVERFLOW-OR-INT-UINT" }
 				);
 			}
 		}
@@ -451,14 +451,14 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 				}
 
 				results.AppendError(
-					rule: this,
-					errorNode: node,
+					currentRuleInfo: this,
+					node: node,
 					message: string.Format(AnalyzerResources.V3217Message, overflowType),
-					extendedMessage: string.Format(AnalyzerResources.V3217MessageVerbose, overflowType, node.GetNormalizedText()),
+					verboseMessage: string.Format(AnalyzerResources.V3217MessageVerbose, overflowType, node.GetNormalizedText()),
 					level: _taintErrorLevel,
-					CWEId: cweid,
-					verboseMessage: AnalyzerResources.V3217MessageVerbose,
-					new string[] { "SEC-OVERFLOW-OR-INT-UINT" }
+					cweId: cweid,
+					verbMsgFormatString: AnalyzerResources.V3217MessageVerbose,
+					securityTags: new string[] { "SEC-OVERFLOW-OR-INT-UINT" }
 				);
 			}
 		}
@@ -492,7 +492,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 					null,
 					GetCWE((bool) value.OverflowForAllValues),
 					AnalyzerResources.V3217MessageVerbose,
-					new string[] { "SEC-OVERFLOW-OR-INT-UINT" }
+					securityTags: new string[] { "SEC-OVERFLOW-OR-INT-UINT" }
 				);
 			}
 		}
@@ -556,14 +556,14 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 					CreateMessageInterproc(model, node, annotation.Site, overflowActionType, position, argument, out message, out extendedMessage);
 
 					results.AppendError(
-						rule: this,
-						errorNodes: new List<SyntaxNode> { node, annotation.Site },
+						currentRuleInfo: this,
+						nodes: new List<SyntaxNode> { node, annotation.Site },
 						message: message,
-						extendedMessage: extendedMessage,
+						verboseMessage: extendedMessage,
 						level: Level,
-						CWEId: cweid,
-						verboseMessage: AnalyzerResources.V3217MessageInterproceduralVerbose,
-						new string[] { "SEC-OVERFLOW-OR-INT-UINT" }
+						cweId: cweid,
+						verbMsgFormatString: AnalyzerResources.V3217MessageInterproceduralVerbose,
+						securityTags: new string[] { "SEC-OVERFLOW-OR-INT-UINT" }
 					);
 				}
 			}
@@ -593,7 +593,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 					_taintErrorLevel,
 					CWE,
 					AnalyzerResources.V3217MessageTaintVerbose,
-					new string[] { "SEC-OVERFLOW-OR-INT-UINT" }
+					securityTags: new string[] { "SEC-OVERFLOW-OR-INT-UINT" }
 				);
 
 				// As with certain overflow, inner expressions are suppressed while this node is

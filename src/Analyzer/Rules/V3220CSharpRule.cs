@@ -264,7 +264,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                                 message: string.Format(AnalyzerResources.V3220MessageInterprocedural, method.Name, constructionType),
                                 verboseMessage: string.Format(AnalyzerResources.V3220MessageVerboseInterprocedural, method.Name, constructionType, constructionName),
                                 level: level,
-                                optionalMessage: AnalyzerResources.V3220MessageVerboseInterprocedural);
+                                verbMsgFormatString: AnalyzerResources.V3220MessageVerboseInterprocedural);
                         }
                         // Recording the local stops a second report for it when later members or
                         // repeated passes see the same symbol before the collections are cleared.

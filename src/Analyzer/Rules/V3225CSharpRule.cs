@@ -173,7 +173,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
             // so both locations appear in the report.
             var nodes = variableNode is not null ? new List<SyntaxNode> { variableNode, invocation } : new List<SyntaxNode> { invocation };
 
-            results.AppendError(this, nodes, AnalyzerResources.V3225Message, str, message: AnalyzerResources.V3225Message);
+            results.AppendError(this, nodes, AnalyzerResources.V3225Message, str);
         }
 
         private bool RelatedIntegerValueFromInvocation(SemanticModelAdapter model, IVariableAnnotation annotation, out InvocationExpressionSyntax? invocationExpression)

@@ -186,8 +186,7 @@ public class V3226CSharpRule : ISingleErrorCodeRule, IVisitInvocationExpressionR
                 {
                     results.AppendError(this, item.Value,
                         AnalyzerResources.V3226Message,
-                        string.Format(AnalyzerResources.V3226MessageVerbose, item.Value.GetMethodName()),
-                        message: AnalyzerResources.V3226Message, tags: new string[] { "SEC-LEAKS" });
+                        string.Format(AnalyzerResources.V3226MessageVerbose, item.Value.GetMethodName()), securityTags: new string[] { "SEC-LEAKS" });
                     dictionaryItemsToDelete.Add(item.Key, item.Value);
                 }
             }

@@ -149,7 +149,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                     calledName,
                     calledWord),
                 level,
-                source: AnalyzerResources.V4001MessageInterprocVerbose);
+                verbMsgFormatString: AnalyzerResources.V4001MessageInterprocVerbose);
         }
 
         protected override void VisitAssignmentExpressionIfFrequent(
@@ -411,7 +411,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                     AnalyzerResources.V4001MessageVerbose,
                     methodName),
                 level,
-                source: AnalyzerResources.V4001MessageVerbose);
+                verbMsgFormatString: AnalyzerResources.V4001MessageVerbose);
         }
 
         /// <summary>

@@ -121,6 +121,6 @@ public class V4006CSharpRule :
             shortMessage,
             verboseMessage,
             level: level,
-            resourceKeyForVerboseMessage: AnalyzerResources.V4006MessageVerbose);
+            verbMsgFormatString: AnalyzerResources.V4006MessageVerbose);
     }
 }

@@ -29,7 +29,7 @@ public sealed class V5609CSharpRule : TaintRuleBase, ISASTRuleInfo
     /// The CWE is fixed, so every parameter is ignored.
     /// </summary>
     protected override uint GetCWEId(ExpressionSyntax infector, SemanticModelAdapter model,
-        (SyntaxNode infectorNode, SyntaxNode infectionSource, int paramOrder) interprocInfo = default,
+        (SyntaxNode, SyntaxNode, int) interprocInfo = default,
         ExpressionSyntax? previousInfector = null) => CWEId;
 
     protected override MessageInfo CreateBasicMessageInfo(string infectorStr, uint cwe) =>

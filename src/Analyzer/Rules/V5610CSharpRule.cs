@@ -39,7 +39,7 @@ public sealed class V5610CSharpRule : TaintRuleBase, ISASTRuleInfo
     /// The CWE is fixed, so every parameter is ignored.
     /// </summary>
     protected override uint GetCWEId(ExpressionSyntax infector, SemanticModelAdapter model,
-        (SyntaxNode infectorNode, SyntaxNode infectionSource, int paramOrder) interprocInfo = default,
+        (SyntaxNode, SyntaxNode, int) interprocInfo = default,
         ExpressionSyntax? previousInfector = null) => CWEId;
 
     protected override string GetFormatMessageForVariable(uint cweId) =>
@@ -100,7 +100,7 @@ public sealed class V5610CSharpRule : TaintRuleBase, ISASTRuleInfo
     /// </summary>
     protected override bool CheckExceptionsBeforeAppendError(SyntaxNode node, ExpressionSyntax infector,
         SyntaxNode? infectionSource, SemanticModelAdapter model, VisitInfoContainer container,
-        AnalysisResults results, (SyntaxNode infectorNode, SyntaxNode infectionSource, int paramOrder) interprocInfo,
+        AnalysisResults results, (SyntaxNode, SyntaxNode, int) interprocInfo,
         uint level)
     {
         if (node is InvocationExpressionSyntax invocation)

@@ -128,11 +128,11 @@ public class V5612CSharpRule : ISingleErrorCodeRule, IVisitInvocationExpressionR
                     results.AppendError(this,
                         [(SyntaxNode)arg, annotation.Site],
                         string.Format(AnalyzerResources.V5612MessageInterproceduralProperty, protocolsString),
-                        verbose: string.Format(AnalyzerResources.V5612MessageInterproceduralPropertyVerbose,
+                        verboseMessage: string.Format(AnalyzerResources.V5612MessageInterproceduralPropertyVerbose,
                             ((SyntaxNode)arg).GetNormalizedText(),
                             protocolsString),
-                        extraMessage: AnalyzerResources.V5612MessageInterproceduralPropertyVerbose,
-                        sastIds: ["SEC-SECURITY"]);
+                        verbMsgFormatString: AnalyzerResources.V5612MessageInterproceduralPropertyVerbose,
+                        securityTags: ["SEC-SECURITY"]);
                 }
                 else
                 {
@@ -143,12 +143,12 @@ public class V5612CSharpRule : ISingleErrorCodeRule, IVisitInvocationExpressionR
                     results.AppendError(this,
                         [(SyntaxNode)arg, annotation.Site],
                         string.Format(AnalyzerResources.V5612MessageInterprocedural, index, protocolsString),
-                        verbose: string.Format(AnalyzerResources.V5612MessageInterproceduralVerbose,
+                        verboseMessage: string.Format(AnalyzerResources.V5612MessageInterproceduralVerbose,
                             index,
                             ((SyntaxNode)arg).GetNormalizedText(),
                             protocolsString),
-                        extraMessage: AnalyzerResources.V5612MessageInterproceduralVerbose,
-                        sastIds: ["SEC-SECURITY"]);
+                        verbMsgFormatString: AnalyzerResources.V5612MessageInterproceduralVerbose,
+                        securityTags: ["SEC-SECURITY"]);
                 }
             }
         }
@@ -238,7 +238,7 @@ public class V5612CSharpRule : ISingleErrorCodeRule, IVisitInvocationExpressionR
         {
             var protocolsString = string.Join(", ", protocols);
             results.AppendError(this, exprToCheck, string.Format(AnalyzerResources.V5612Message, protocolsString),
-                sastIds: ["SEC-SECURITY"]);
+                securityTags: ["SEC-SECURITY"]);
         }
     }
 

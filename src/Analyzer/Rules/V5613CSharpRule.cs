@@ -1,3 +1,4 @@
+using System;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 using System.Security.Cryptography;
 using System.Collections.Immutable;
@@ -41,7 +42,7 @@ public class V5613CSharpRule : ISingleErrorCodeRule,
             results.AppendError(this,
                                 node,
                                 badType.ErrorMessage,
-                                securityCodes: ["SEC-SECURITY"],
+                                securityTags: ["SEC-SECURITY"],
                                 cweId: badType.CWE);
     }
 
@@ -65,7 +66,7 @@ public class V5613CSharpRule : ISingleErrorCodeRule,
             results.AppendError(this,
                                 node,
                                 badType.ErrorMessage,
-                                securityCodes: ["SEC-SECURITY"],
+                                securityTags: ["SEC-SECURITY"],
                                 cweId: badType.CWE);
         }
     }

@@ -1,3 +1,4 @@
+using EvbenorReportsLibrary.AnalyzerReport.Enums;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -122,8 +123,8 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                                     AnalyzerResources.V5617MessageNegativeValue,
                                     verbose,
                                     level: 1,
-                                    additional: AnalyzerResources.V5617MessageNegativeValueVerbose,
-                                    identifiers: new[] { "SEC-SECURITY" });
+                                    verbMsgFormatString: AnalyzerResources.V5617MessageNegativeValueVerbose,
+                                    securityTags: new[] { "SEC-SECURITY" });
                                 // At most one report per assignment: the first bad bound wins and
                                 // the remaining ranges are skipped.
                                 return;
@@ -137,8 +138,8 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                                     AnalyzerResources.V5617MessageLargeValue,
                                     verbose,
                                     level: 2,
-                                    additional: AnalyzerResources.V5617MessageLargeValueVerbose,
-                                    identifiers: new[] { "SEC-SECURITY" });
+                                    verbMsgFormatString: AnalyzerResources.V5617MessageLargeValueVerbose,
+                                    securityTags: new[] { "SEC-SECURITY" });
                                 return;
                             }
                         }
@@ -286,8 +287,8 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                 message,
                 formattedVerboseMessage,
                 level,
-                additional: verboseMessage,
-                identifiers: new[] { "SEC-SECURITY" });
+                verbMsgFormatString: verboseMessage,
+                securityTags: new[] { "SEC-SECURITY" });
         }
     }
 }

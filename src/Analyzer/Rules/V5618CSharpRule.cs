@@ -1,3 +1,4 @@
+using EvbenorReportsLibrary.AnalyzerReport.Enums;
 using System.Collections.Generic;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
@@ -29,7 +30,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
         public AnalyzerType AnalyzerType => AnalyzerType.CSharp;
 
         protected override uint GetCWEId(ExpressionSyntax infector, SemanticModelAdapter model,
-            (SyntaxNode invoc, SyntaxNode arg, int argPos) interprocInfo = default,
+            (SyntaxNode, SyntaxNode, int) interprocInfo = default,
             ExpressionSyntax? previousInfector = null) =>
             CWEId;
 

@@ -53,7 +53,7 @@ public class V5621CSharpRule
                 var verboseMessage = string.Format(AnalyzerResources.V5621MessageInterproceduralPropertyVerbose,
                     sourceExpr.GetNormalizedText());
                 results.AppendError(this,
-                    node, origin.Site,
+                    new SyntaxNode[] { node, origin.Site },
                     AnalyzerResources.V5621MessageInterproceduralProperty,
                     verboseMessage,
                     GetLevel(model, origin.Site),
@@ -141,7 +141,7 @@ public class V5621CSharpRule
                 // If no origin site was recorded, the report falls back to the source expression
                 // extracted from the argument, which may itself be null.
                 results.AppendError(this,
-                    node, origin.Site ?? source,
+                    new SyntaxNode[] { node, origin.Site ?? source },
                     AnalyzerResources.V5621Message,
                     sourceInMessage,
                     GetLevel(model, origin.Site),
@@ -157,7 +157,7 @@ public class V5621CSharpRule
             {
                 var sourceInMessage = string.Format(AnalyzerResources.V5621MessageVerbose,
                     exposingArg.GetNormalizedText());
-                results.AppendError(this, node, exposingArg,
+                results.AppendError(this, new SyntaxNode[] { node, exposingArg },
                     AnalyzerResources.V5621Message,
                     sourceInMessage,
                     Level,
@@ -252,7 +252,7 @@ public class V5621CSharpRule
                 }
 
             }
-            results.AppendError(this, node, exposedAnnotation.Site, origin.Site,
+            results.AppendError(this, new SyntaxNode[] { node, exposedAnnotation.Site, origin.Site },
                                            message,
                                            verboseMessage,
                                            GetLevel(model, origin.Site),

@@ -40,9 +40,9 @@ public class V5622CSharpRule : TaintRuleBase, ISASTRuleInfo
         // The single format argument is the infector text, so the message resources must expect
         // exactly one placeholder.
         return new MessageInfo(
-            message: AnalyzerResources.V5622Message,
-            verboseMessage: AnalyzerResources.V5622MessageVerbose,
-            messageFormatArgs: infectorStr);
+            messageFormat: AnalyzerResources.V5622Message,
+            verboseMessageFormat: AnalyzerResources.V5622MessageVerbose,
+            messageFormatArguments: infectorStr);
     }
 
     protected override MessageInfo CreateInterproceduralMessageInfoWithInfector(string methodKindStr, string indexNumberAsString, string infectorStr, uint cweId)
@@ -50,9 +50,9 @@ public class V5622CSharpRule : TaintRuleBase, ISASTRuleInfo
         // The order of the format arguments (method kind, index, infector) must match the
         // placeholder order in the resource strings.
         return new MessageInfo(
-            message: AnalyzerResources.V5622MessageInterprocedural,
-            verboseMessage: AnalyzerResources.V5622MessageInterproceduralVerbose,
-            messageFormatArgs: new object[]
+            messageFormat: AnalyzerResources.V5622MessageInterprocedural,
+            verboseMessageFormat: AnalyzerResources.V5622MessageInterproceduralVerbose,
+            messageFormatArguments: new object[]
             {
                 methodKindStr,
                 indexNumberAsString,
@@ -65,9 +65,9 @@ public class V5622CSharpRule : TaintRuleBase, ISASTRuleInfo
         // With no infector, only two format arguments are passed, and the same short resource is
         // used as both message and verbose message.
         return new MessageInfo(
-            message: AnalyzerResources.V5622MessageInterprocedural,
-            verboseMessage: AnalyzerResources.V5622MessageInterprocedural,
-            messageFormatArgs: new object[]
+            messageFormat: AnalyzerResources.V5622MessageInterprocedural,
+            verboseMessageFormat: AnalyzerResources.V5622MessageInterprocedural,
+            messageFormatArguments: new object[]
             {
                 methodKindStr,
                 indexNumberAsString
@@ -77,15 +77,15 @@ public class V5622CSharpRule : TaintRuleBase, ISASTRuleInfo
     protected override MessageInfo CreateInterproceduralPropertyMessageInfoWithInfector(ExpressionSyntax property, string infectorStr)
     {
         return new MessageInfo(
-            message: AnalyzerResources.V5622MessageInterproceduralProperty,
-            verboseMessage: AnalyzerResources.V5622MessageInterproceduralPropertyVerbose,
-            messageFormatArgs: infectorStr);
+            messageFormat: AnalyzerResources.V5622MessageInterproceduralProperty,
+            verboseMessageFormat: AnalyzerResources.V5622MessageInterproceduralPropertyVerbose,
+            messageFormatArguments: infectorStr);
     }
 
     protected override MessageInfo CreateInterproceduralPropertyMessageInfoWithoutInfector(ExpressionSyntax property)
     {
         // No format arguments are passed here, so this resource is used as it stands.
-        return new MessageInfo(message: AnalyzerResources.V5622MessageInterproceduralProperty);
+        return new MessageInfo(messageFormat: AnalyzerResources.V5622MessageInterproceduralProperty);
     }
 
     protected override UtilizationEventType GetAttackTargetUtilizationEventType()

@@ -51,14 +51,14 @@ public sealed class V5623CSharpRule : TaintRuleBase, ISASTRuleInfo
     protected override void AppendError(MessageInfo messageInfo, uint level, uint cwe, IEnumerable<SourceFilePosition> positions, AnalysisResults results)
     {
         results.AppendError(
-            rule: this,
-            sfPositions: positions,
+            currentRuleInfo: this,
+            positions: positions,
             message: messageInfo.Message,
             verboseMessage: messageInfo.VerboseMessage,
             level: level,
-            cwe: cwe,
-            verboseMessageFormat: messageInfo.VerboseMessageFormat,
-            tags: new List<string>
+            cweId: cwe,
+            verbMsgFormatString: messageInfo.VerboseMessageFormat,
+            securityTags: new List<string>
             {
                 "SEC-TAINT",
             });
@@ -67,9 +67,9 @@ public sealed class V5623CSharpRule : TaintRuleBase, ISASTRuleInfo
     protected override MessageInfo CreateBasicMessageInfo(string infectorStr, uint cweId)
     {
         return new MessageInfo(
-            message: AnalyzerResources.V5623Message,
-            verboseMessage: AnalyzerResources.V5623MessageVerbose,
-            messageFormatArgs: infectorStr);
+            messageFormat: AnalyzerResources.V5623Message,
+            verboseMessageFormat: AnalyzerResources.V5623MessageVerbose,
+            messageFormatArguments: infectorStr);
     }
 
     protected override MessageInfo CreateInterproceduralMessageInfoWithInfector(string methodKindStr, string indexNumberAsString, string infectorStr, uint cweId)
@@ -77,9 +77,9 @@ public sealed class V5623CSharpRule : TaintRuleBase, ISASTRuleInfo
         // Argument order (method kind, index, infector) must line up with the placeholders in the
         // interprocedural resource.
         return new MessageInfo(
-            message: AnalyzerResources.V5623MessageInterprocedural,
-            verboseMessage: AnalyzerResources.V5623MessageInterproceduralVerbose,
-            messageFormatArgs: new object[]
+            messageFormat: AnalyzerResources.V5623MessageInterprocedural,
+            verboseMessageFormat: AnalyzerResources.V5623MessageInterproceduralVerbose,
+            messageFormatArguments: new object[]
             {
                 methodKindStr,
                 indexNumberAsString,
@@ -92,9 +92,9 @@ public sealed class V5623CSharpRule : TaintRuleBase, ISASTRuleInfo
         // With no infector, only the method kind and index are formatted, and the short resource
         // also serves as the verbose text.
         return new MessageInfo(
-            message: AnalyzerResources.V5623MessageInterprocedural,
-            verboseMessage: AnalyzerResources.V5623MessageInterprocedural,
-            messageFormatArgs: new object[]
+            messageFormat: AnalyzerResources.V5623MessageInterprocedural,
+            verboseMessageFormat: AnalyzerResources.V5623MessageInterprocedural,
+            messageFormatArguments: new object[]
             {
                 methodKindStr,
                 indexNumberAsString,
@@ -104,15 +104,15 @@ public sealed class V5623CSharpRule : TaintRuleBase, ISASTRuleInfo
     protected override MessageInfo CreateInterproceduralPropertyMessageInfoWithInfector(ExpressionSyntax property, string infectorStr)
     {
         return new MessageInfo(
-            message: AnalyzerResources.V5623MessageInterproceduralProperty,
-            verboseMessage: AnalyzerResources.V5623MessageInterproceduralPropertyVerbose,
-            messageFormatArgs: infectorStr);
+            messageFormat: AnalyzerResources.V5623MessageInterproceduralProperty,
+            verboseMessageFormat: AnalyzerResources.V5623MessageInterproceduralPropertyVerbose,
+            messageFormatArguments: infectorStr);
     }
 
     protected override MessageInfo CreateInterproceduralPropertyMessageInfoWithoutInfector(ExpressionSyntax property)
     {
         // This message is built without format arguments.
-        return new MessageInfo(message: AnalyzerResources.V5623MessageInterproceduralProperty);
+        return new MessageInfo(messageFormat: AnalyzerResources.V5623MessageInterproceduralProperty);
     }
 
     /// <summary>

@@ -50,14 +50,14 @@ public sealed class V5624CSharpRule : TaintRuleBase, ISASTRuleInfo
     protected override void AppendError(MessageInfo messageInfo, uint level, uint cwe, IEnumerable<SourceFilePosition> positions, AnalysisResults results)
     {
         results.AppendError(
-            rule: this,
-            sfPositions: positions,
+            currentRuleInfo: this,
+            positions: positions,
             message: messageInfo.Message,
             verboseMessage: messageInfo.VerboseMessage,
             level: level,
-            cwe: cwe,
-            verboseMessageFormat: messageInfo.VerboseMessageFormat,
-            tags: new List<string>
+            cweId: cwe,
+            verbMsgFormatString: messageInfo.VerboseMessageFormat,
+            securityTags: new List<string>
             {
                 "SEC-TAINT",
             });
@@ -66,9 +66,9 @@ public sealed class V5624CSharpRule : TaintRuleBase, ISASTRuleInfo
     protected override MessageInfo CreateBasicMessageInfo(string infectorStr, uint cweId)
     {
         return new MessageInfo(
-            message: AnalyzerResources.V5624Message,
-            verboseMessage: AnalyzerResources.V5624MessageVerbose,
-            messageFormatArgs: infectorStr);
+            messageFormat: AnalyzerResources.V5624Message,
+            verboseMessageFormat: AnalyzerResources.V5624MessageVerbose,
+            messageFormatArguments: infectorStr);
     }
 
     protected override MessageInfo CreateInterproceduralMessageInfoWithInfector(string methodKindStr, string indexNumberAsString, string infectorStr, uint cweId)
@@ -76,9 +76,9 @@ public sealed class V5624CSharpRule : TaintRuleBase, ISASTRuleInfo
         // Format argument order must match the placeholders: method kind, argument index, then
         // infector.
         return new MessageInfo(
-            message: AnalyzerResources.V5624MessageInterprocedural,
-            verboseMessage: AnalyzerResources.V5624MessageInterproceduralVerbose,
-            messageFormatArgs: new object[]
+            messageFormat: AnalyzerResources.V5624MessageInterprocedural,
+            verboseMessageFormat: AnalyzerResources.V5624MessageInterproceduralVerbose,
+            messageFormatArguments: new object[]
             {
                 methodKindStr,
                 indexNumberAsString,
@@ -91,9 +91,9 @@ public sealed class V5624CSharpRule : TaintRuleBase, ISASTRuleInfo
         // The two-argument form is used when the infector is not known, and the short text is used
         // for both messages.
         return new MessageInfo(
-            message: AnalyzerResources.V5624MessageInterprocedural,
-            verboseMessage: AnalyzerResources.V5624MessageInterprocedural,
-            messageFormatArgs: new object[]
+            messageFormat: AnalyzerResources.V5624MessageInterprocedural,
+            verboseMessageFormat: AnalyzerResources.V5624MessageInterprocedural,
+            messageFormatArguments: new object[]
             {
                 methodKindStr,
                 indexNumberAsString,
@@ -103,14 +103,14 @@ public sealed class V5624CSharpRule : TaintRuleBase, ISASTRuleInfo
     protected override MessageInfo CreateInterproceduralPropertyMessageInfoWithInfector(ExpressionSyntax property, string infectorStr)
     {
         return new MessageInfo(
-            message: AnalyzerResources.V5624MessageInterproceduralProperty,
-            verboseMessage: AnalyzerResources.V5624MessageInterproceduralPropertyVerbose,
-            messageFormatArgs: infectorStr);
+            messageFormat: AnalyzerResources.V5624MessageInterproceduralProperty,
+            verboseMessageFormat: AnalyzerResources.V5624MessageInterproceduralPropertyVerbose,
+            messageFormatArguments: infectorStr);
     }
 
     protected override MessageInfo CreateInterproceduralPropertyMessageInfoWithoutInfector(ExpressionSyntax property)
     {
-        return new MessageInfo(message: AnalyzerResources.V5624MessageInterproceduralProperty);
+        return new MessageInfo(messageFormat: AnalyzerResources.V5624MessageInterproceduralProperty);
     }
 
     protected override UtilizationEventType GetAttackTargetUtilizationEventType()

@@ -233,7 +233,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 
                 string referencedName, referencedVersion, referencedItemType;
                 // Take the card index value in the list of direct dependencies, since it will be the same for all transitive dependencies
-                if (assemblyReferences.Any(reference => reference.AssemblyName == directlyReferencedItem.Item1))
+                if (assemblyReferences.Any(reference => reference.asm_name == directlyReferencedItem.Item1))
                 {
                     referencedName = directlyReferencedItem.Item1;
                     referencedVersion = directlyReferencedItem.Item2;
@@ -276,13 +276,13 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                 //  Also note that in the case of a direct dependency, the assembly can bring in its own
                 //  additional nuget package dependencies, which complicates matching needed vulnerabilities.
                 //  So for a directly referenced assembly we just display all vulnerabilities
-                if (assemblyReferences.Any(assemblyReference => assemblyReference.AssemblyName == assemblyIdentity.Name))
+                if (assemblyReferences.Any(assemblyReference => assemblyReference.asm_name == assemblyIdentity.Name))
                 {
                     directlyReferencedName = assemblyIdentity.Name;
                     directlyReferencedVersion = assemblyIdentity.Version.ToString();
                     referencedItemType = ReferencedItemType_Assembly;
                 }
-                else if (packageReferences.FirstOrDefault(reference => reference.PackageName == packageName).PackageVersion is { } packageVersionInProject)
+                else if (packageReferences.FirstOrDefault(reference => reference.asm_name == packageName).asm_version is { } packageVersionInProject)
                 {
                     // For a package reference, only entries whose version equals the version
                     // written in the project are kept. If none match, the early return below

@@ -49,14 +49,14 @@ public class V5626CSharpRule : TaintRuleBase, IRuleInfo
     protected override void AppendError(MessageInfo messageInfo, uint level, uint cwe, IEnumerable<SourceFilePosition> positions, AnalysisResults results)
     {
         results.AppendError(
-            rule: this,
-            sfPositions: positions,
+            currentRuleInfo: this,
+            positions: positions,
             message: messageInfo.Message,
             verboseMessage: messageInfo.VerboseMessage,
             level: level,
-            cwe: cwe,
-            verboseMessageFormat: messageInfo.VerboseMessageFormat,
-            tags: new List<string> { "SEC-TAINT" });
+            cweId: cwe,
+            verbMsgFormatString: messageInfo.VerboseMessageFormat,
+            securityTags: new List<string> { "SEC-TAINT" });
     }
 
     /// <summary>
@@ -66,9 +66,9 @@ public class V5626CSharpRule : TaintRuleBase, IRuleInfo
     protected override MessageInfo CreateBasicMessageInfo(string infectorStr, uint cweId)
     {
         return new MessageInfo(
-            message: AnalyzerResources.V5626Message,
-            verboseMessage: FormatMessage(AnalyzerResources.V5626MessageVerbose),
-            messageFormatArgs: new object[]
+            messageFormat: AnalyzerResources.V5626Message,
+            verboseMessageFormat: FormatMessage(AnalyzerResources.V5626MessageVerbose),
+            messageFormatArguments: new object[]
             {
                 infectorStr,
                 _unsafeRegexesForMessage,
@@ -78,9 +78,9 @@ public class V5626CSharpRule : TaintRuleBase, IRuleInfo
     protected override MessageInfo CreateInterproceduralMessageInfoWithInfector(string methodKindStr, string indexNumberAsString, string infectorStr, uint cweId)
     {
         return new MessageInfo(
-            message: AnalyzerResources.V5626MessageInterprocedural,
-            verboseMessage: AnalyzerResources.V5626MessageInterproceduralVerbose,
-            messageFormatArgs: new object[]
+            messageFormat: AnalyzerResources.V5626MessageInterprocedural,
+            verboseMessageFormat: AnalyzerResources.V5626MessageInterproceduralVerbose,
+            messageFormatArguments: new object[]
             {
                 methodKindStr,
                 indexNumberAsString,
@@ -91,9 +91,9 @@ public class V5626CSharpRule : TaintRuleBase, IRuleInfo
     protected override MessageInfo CreateInterproceduralMessageInfoWithoutInfector(string methodKindStr, string indexNumberAsString, uint cweId)
     {
         return new MessageInfo(
-            message: AnalyzerResources.V5626MessageInterprocedural,
-            verboseMessage: AnalyzerResources.V5626MessageInterprocedural,
-            messageFormatArgs: new object[]
+            messageFormat: AnalyzerResources.V5626MessageInterprocedural,
+            verboseMessageFormat: AnalyzerResources.V5626MessageInterprocedural,
+            messageFormatArguments: new object[]
             {
                 methodKindStr,
                 indexNumberAsString,
@@ -103,15 +103,15 @@ public class V5626CSharpRule : TaintRuleBase, IRuleInfo
     protected override MessageInfo CreateInterproceduralPropertyMessageInfoWithInfector(ExpressionSyntax property, string infectorStr)
     {
         return new MessageInfo(
-            message: AnalyzerResources.V5626MessageInterproceduralProperty,
-            verboseMessage: AnalyzerResources.V5626MessageInterproceduralPropertyVerbose,
-            messageFormatArgs: new[] { infectorStr }
+            messageFormat: AnalyzerResources.V5626MessageInterproceduralProperty,
+            verboseMessageFormat: AnalyzerResources.V5626MessageInterproceduralPropertyVerbose,
+            messageFormatArguments: new[] { infectorStr }
         );
     }
 
     protected override MessageInfo CreateInterproceduralPropertyMessageInfoWithoutInfector(ExpressionSyntax property)
     {
-        return new MessageInfo(message: AnalyzerResources.V5626MessageInterproceduralProperty);
+        return new MessageInfo(messageFormat: AnalyzerResources.V5626MessageInterproceduralProperty);
     }
 
     protected override UtilizationEventType GetAttackTargetUtilizationEventType()

@@ -67,9 +67,9 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                 messageInfo.Message,
                 messageInfo.VerboseMessage,
                 level: level,
-                cwe: cwe,
-                messageFormat: messageInfo.VerboseMessageFormat,
-                markings: ["SEC-TAINT"]);
+                cweId: cwe,
+                verbMsgFormatString: messageInfo.VerboseMessageFormat,
+                securityTags: ["SEC-TAINT"]);
         }
 
         protected override MessageInfo CreateBasicMessageInfo(string infectorStr, uint cweId)

@@ -99,16 +99,16 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                                                 string.Format(AnalyzerResources.V5629Message), string.Format(
                                                     AnalyzerResources.V5629MessageVerbose, "",
                                                     string.Join(", ", exist.Select(x => _dangerousSymbols[x]))),
-                                                location: AnalyzerResources.V5629MessageVerbose,
-                                                cveOrCWEId: CWEId
+                                                verbMsgFormatString: AnalyzerResources.V5629MessageVerbose,
+                                                cweId: CWEId
                             );
                         else
                             results.AppendError(this, [lineNumber],
                                                 string.Format(AnalyzerResources.V5629Message), string.Format(
                                                     AnalyzerResources.V5629MessageVerbose, "s",
                                                     string.Join(", ", exist.Select(x => _dangerousSymbols[x]))),
-                                                location: AnalyzerResources.V5629MessageVerbose,
-                                                cveOrCWEId: CWEId
+                                                verbMsgFormatString: AnalyzerResources.V5629MessageVerbose,
+                                                cweId: CWEId
                             );
                     }
                 }
@@ -138,16 +138,16 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                                                 string.Format(AnalyzerResources.V5629Message), string.Format(
                                                     AnalyzerResources.V5629MessageVerbose, "",
                                                     string.Join(", ", exist.Select(x => _dangerousSymbols[x]))),
-                                                location: AnalyzerResources.V5629MessageVerbose,
-                                                cveOrCWEId: CWEId
+                                                verbMsgFormatString: AnalyzerResources.V5629MessageVerbose,
+                                                cweId: CWEId
                             );
                         else
                             results.AppendError(this, syntaxNode,
                                                 string.Format(AnalyzerResources.V5629Message), string.Format(
                                                     AnalyzerResources.V5629MessageVerbose, "s",
                                                     string.Join(", ", exist.Select(x => _dangerousSymbols[x]))),
-                                                location: AnalyzerResources.V5629MessageVerbose,
-                                                cveOrCWEId: CWEId
+                                                verbMsgFormatString: AnalyzerResources.V5629MessageVerbose,
+                                                cweId: CWEId
                             );
                     }
                 }
@@ -188,16 +188,16 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                                                 string.Format(AnalyzerResources.V5629Message), string.Format(
                                                     AnalyzerResources.V5629MessageVerbose, "",
                                                     string.Join(", ", exist.Select(x => _dangerousSymbols[x]))),
-                                                location: AnalyzerResources.V5629MessageVerbose,
-                                                cveOrCWEId: CWEId
+                                                verbMsgFormatString: AnalyzerResources.V5629MessageVerbose,
+                                                cweId: CWEId
                             );
                         else
                             results.AppendError(this, [syntaxTrivia.GetLineNumber()],
                                                 string.Format(AnalyzerResources.V5629Message), string.Format(
                                                     AnalyzerResources.V5629MessageVerbose, "s",
                                                     string.Join(", ", exist.Select(x => _dangerousSymbols[x]))),
-                                                location: AnalyzerResources.V5629MessageVerbose,
-                                                cveOrCWEId: CWEId
+                                                verbMsgFormatString: AnalyzerResources.V5629MessageVerbose,
+                                                cweId: CWEId
                             );
                     }
                 }

@@ -1,3 +1,4 @@
+using System.Threading;
 using Microsoft.CodeAnalysis;
 using System;
 using System.Collections.Generic;
@@ -23,7 +24,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
         public ContractType ContractType { get; private set; }
 
         private HashSet<IVariableAnnotation> _annotations = null;
-        public IReadOnlyCollection<IVariableAnnotation> Annotations => _annotations ?? Array.Empty<IVariableAnnotation>();
+        public IReadOnlyCollection<IVariableAnnotation> Annotations => (IReadOnlyCollection<IVariableAnnotation>)_annotations ?? Array.Empty<IVariableAnnotation>();
 
         /// <summary>
         /// A value made by the annotations-only constructor without annotations is the only

@@ -1,3 +1,7 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
 namespace BelraVex.ObmeRix.Core.VirtualValues;
 
 /// <summary>
@@ -9,5 +13,7 @@ public enum ContractType {
     OwnerNotNull,
     Invocation,
     Explicit,
-    Throw
+    Throw,
+    Unknown,
+    None = Undefined
 }

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using Microsoft.CodeAnalysis;
@@ -23,7 +25,7 @@ public class ForVirtualValuesEvaluator : BlockVirtualValuesEvaluator
     {
         Container = container;
         VisitInfoContainer.First().VirtualValues = Container;
-        VirtualValuesProcessor = new VirtualValuesProcessor(model, VisitInfoContainer, isFurtherNavigationNeeded: true, virtualValuesEvaluator: this);
+        VirtualValuesProcessor = new VirtualValuesProcessor(model, VisitInfoContainer, true, this);
     }
 
     private void ProcessIncrementAndDecrement(ExpressionSyntax operand, SyntaxKind kind)
@@ -32,7 +34,7 @@ public class ForVirtualValuesEvaluator : BlockVirtualValuesEvaluator
         if (TypeUtils.IsIntegerType(Model.GetTypeSymbol(operand).GetSpecialType()))
         {
             var value = VirtualValuesUtils.GetIntegerVirtualValue(
-                Model, Container, operand, timeoutToken: TimeoutAndGlobalCancellationToken);
+                Model, Container, operand, cancellationToken: TimeoutAndGlobalCancellationToken);
             if (kind is SyntaxKind.PreIncrementExpression or SyntaxKind.PostIncrementExpression)
             {
                 // If the range already reaches the type's maximum, that maximum is dropped first,

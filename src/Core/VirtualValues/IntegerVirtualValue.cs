@@ -1,3 +1,4 @@
+using System.Threading;
 using Microsoft.CodeAnalysis;
 using BelraVex.ObmeRix.Analyzer.Core;
 using BelraVex.ObmeRix.Analyzer.Core.Utils;
@@ -382,6 +383,21 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
         /// This only compares the outer bounds, so it can be true even when the ranges have gaps.
         /// With no ranges it compares the type bounds.
         /// </summary>
+        /// <summary>
+        /// True when every possible value is above zero.
+        /// </summary>
+        public bool IsPositive => GetMinBound() > 0;
+
+        /// <summary>
+        /// True when no possible value is below zero.
+        /// </summary>
+        public bool IsNonnegative => GetMinBound() >= 0;
+
+        /// <summary>
+        /// True when the value is not known: its state is not set.
+        /// </summary>
+        public bool IsAbstractValue => State != VirtualState.Set;
+
         public bool IsConstant =>
             GetMinBound() == GetMaxBound();
 

@@ -1,3 +1,7 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
@@ -80,8 +84,7 @@ public class InvocationVirtualValuesEvaluator : BlockVirtualValuesEvaluator
 
         // Return values from all kept exits are merged without negation or tags; with no kept
         // exits this merges an empty list.
-        return VirtualValuesUtils.MergeMultipleContainers(containers, Model,
-            isChecked: false, negate: false, mergeTags: false);
+        return VirtualValuesUtils.MergeMultipleContainers(containers, Model, true);
     }
 
     private void CreateVariablesForThisMembers(VirtualValuesContainer seedContainer, MemberContainingValue memberValues)
@@ -440,7 +443,7 @@ public class InvocationVirtualValuesEvaluator : BlockVirtualValuesEvaluator
             var virtualValue = res != null
                 ? new BooleanVirtualValue(res.Value, contractType: ContractType.Explicit, annotations: annotations)
                 : new BooleanVirtualValue(annotations: annotations);
-            var variable = new BooleanVariable(OriginalInvokingExpression, virtualValue: virtualValue);
+            var variable = new BooleanVariable(OriginalInvokingExpression, null, virtualValue);
             virtualValuesContainer.AddBooleanVariable(variable);
         }
 
@@ -449,7 +452,7 @@ public class InvocationVirtualValuesEvaluator : BlockVirtualValuesEvaluator
             var integerVirtualValue = VirtualValuesUtils.GetIntegerVirtualValue(Model, parentContainer, expression,
                 true, TimeoutAndGlobalCancellationToken, true, true, true)!;
             virtualValuesContainer.AddIntegerVariable(new IntegerVariable(OriginalInvokingExpression,
-                virtualValue: integerVirtualValue));
+                null, integerVirtualValue));
         }
 
         if (returnType == SpecialType.System_String)
@@ -457,7 +460,7 @@ public class InvocationVirtualValuesEvaluator : BlockVirtualValuesEvaluator
             var stringVirtualValue = VirtualValuesUtils.GetStringVirtualValue(Model, parentContainer, expression,
                 true, TimeoutAndGlobalCancellationToken, true, true);
             virtualValuesContainer.AddStringVariable(new StringVariable(OriginalInvokingExpression,
-                virtualValue: stringVirtualValue));
+                null, stringVirtualValue));
         }
 
         if (InvocationReturnType.IsReferenceTypeOrNullable())
@@ -469,7 +472,7 @@ public class InvocationVirtualValuesEvaluator : BlockVirtualValuesEvaluator
             referenceVirtualValue.LastAccessNode = null;
             referenceVirtualValue.LastNullCheck = null;
             virtualValuesContainer.AddReferenceVariable(new ReferenceVariable(OriginalInvokingExpression,
-                virtualValue: referenceVirtualValue));
+                null, referenceVirtualValue));
         }
 
         return virtualValuesContainer;
@@ -519,7 +522,7 @@ public class InvocationVirtualValuesEvaluator : BlockVirtualValuesEvaluator
     {
         // The processor is created before the members are set and shares the visit info container,
         // so the values it tracks match this walk.
-        VirtualValuesProcessor = new VirtualValuesProcessor(model, VisitInfoContainer, isChild: false, this);
+        VirtualValuesProcessor = new VirtualValuesProcessor(model, VisitInfoContainer, false, this);
         MethodBody = methodBody;
         OriginalInvokingExpression = originalInvokingExpression;
         InvocationReturnType = invocationReturnType;

@@ -1,3 +1,7 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
 namespace BelraVex.ObmeRix.Core.VirtualValues;
 
 /// <summary>
@@ -102,5 +106,7 @@ public enum OriginType {
     /// <summary>
     /// Entries without the attribute carry no advanced merge or transmission settings.
     /// </summary>
-    IntegersRelation
+    IntegersRelation,
+
+    SensitiveDataSource = SensitiveData
 }

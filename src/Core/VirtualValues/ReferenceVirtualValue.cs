@@ -1,3 +1,4 @@
+using System.Threading;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -35,6 +36,12 @@ public class ReferenceVirtualValue : MemberContainingValue, IVirtualValue
 		ValueNullState is NullState.PotentialNull or NullState.Null;
 
 	public bool IsPotentialNull => ValueNullState == NullState.PotentialNull;
+
+	/// <summary>
+	/// True when the value may be the constant: for null, when the reference may be null; for
+	/// any other constant, when it may be not null.
+	/// </summary>
+	public bool ContainsValue(object? constant) => constant is null ? IsNull != false : IsNull != true;
 
 	public bool? IsNull =>
 		ValueNullState switch
@@ -201,7 +208,7 @@ public class ReferenceVirtualValue : MemberContainingValue, IVirtualValue
 
 		if (memberValues is not null)
 		{
-			CopyMemberValues(memberValues);
+			CopyMemberValues(memberValues, false, false);
 		}
 
 		if (ValueNullState == NullState.NotNull)
@@ -532,7 +539,7 @@ public class ReferenceVirtualValue : MemberContainingValue, IVirtualValue
 	void IVirtualValue.AppendUtilizationEvent(SyntaxNode newOriginatingNode, VariableAnnotation<UtilizationEventType> oldAnnotation)
 	{
 		_annotations ??= new HashSet<IVariableAnnotation>();
-		_annotations.AppendUtilizationEvent(newOriginatingNode, oldAnnotation);
+		AnnotationUtils.AppendUtilizationEvent(_annotations, newOriginatingNode, oldAnnotation);
 	}
 
 	public void AppendUtilizationEvent(VariableAnnotation<UtilizationEventType> annotation)
@@ -1384,7 +1391,7 @@ public class ReferenceVirtualValue : MemberContainingValue, IVirtualValue
 
 		if (State == referenceVirtualValue.State
 				&& IsNull == referenceVirtualValue.IsNull
-				&& Count.Equals(referenceVirtualValue.Count, compareMembers: false)
+				&& Count.Equals(referenceVirtualValue.Count)
 				&& MembersEquals(referenceVirtualValue)
 				&& AnnotationUtils.AreAnnotationsEqual(_annotations, referenceVirtualValue._annotations, compareUtilization))
 		{

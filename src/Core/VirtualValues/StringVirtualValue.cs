@@ -1,3 +1,4 @@
+using System.Threading;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -34,11 +35,16 @@ public class StringVirtualValue : IVirtualValue
     public StringVirtualValueCase Case { get; private set; }
     private HashSet<IVariableAnnotation> _annotations;
     public IReadOnlyCollection<IVariableAnnotation> Annotations =>
-            _annotations ?? Array.Empty<IVariableAnnotation>();
+            (IReadOnlyCollection<IVariableAnnotation>)_annotations ?? Array.Empty<IVariableAnnotation>();
 
     /// <summary>
     /// NotAWhitespace, exclusions and the contract do not affect this check.
     /// </summary>
+    /// <summary>
+    /// True when the string is not known: its state is not set.
+    /// </summary>
+    public bool IsAbstractValue => State != VirtualState.Set;
+
     public bool IsDefault => State == VirtualState.Unknown
                                 && Case == StringVirtualValueCase.Unknown
                                 && !Assigned
@@ -292,7 +298,7 @@ public class StringVirtualValue : IVirtualValue
         {
             // An existing contract type is replaced only when ContainerUtils allows it; clearing
             // the expression always resets the type to Undefined.
-            if (Containers.ContainerUtils.CanOverrideContractType(this.ContractType, contractType))
+            if (ContainerUtils.CanOverrideContractType(this.ContractType, contractType))
                 this.ContractType = contractType;
         }
         else
@@ -526,7 +532,7 @@ public class StringVirtualValue : IVirtualValue
     private static StringVirtualValue CalculatePlus(StringVirtualValue left, StringVirtualValue right)
     {
         SyntaxNode contractExpression = left.ContractExpression ?? right.ContractExpression;
-        ContractType contractType = Containers.ContainerUtils.GetContractType(left, right);
+        ContractType contractType = ContainerUtils.GetContractType(left, right);
         bool notAWhitespace = left.NotAWhitespace || right.NotAWhitespace;
         if (left.State == VirtualState.Unknown || right.State == VirtualState.Unknown)
         {
@@ -699,7 +705,7 @@ public class StringVirtualValue : IVirtualValue
     private static StringVirtualValue CalculateAnd(StringVirtualValue left, StringVirtualValue right)
     {
         SyntaxNode contractExpression = left.ContractExpression ?? right.ContractExpression;
-        ContractType contractType = Containers.ContainerUtils.GetContractType(left, right);
+        ContractType contractType = ContainerUtils.GetContractType(left, right);
         // Intersecting with Empty always yields Empty, before any Unknown check, so Empty takes
         // priority over Unknown here.
         if (left.State == VirtualState.Empty || right.State == VirtualState.Empty)
@@ -852,7 +858,7 @@ public class StringVirtualValue : IVirtualValue
             if (result.Values.Count == 0 && result.ExcludedValues.Count == 0)
                 result.State = VirtualState.Unknown;
             result.ContractExpression = left.ContractExpression ?? right.ContractExpression;
-            result.ContractType = Containers.ContainerUtils.GetContractType(left, right);
+            result.ContractType = ContainerUtils.GetContractType(left, right);
             if (left.Annotations.Any() || right.Annotations.Any())
             {
                 result._annotations = [];

@@ -1,3 +1,7 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
 namespace BelraVex.ObmeRix.Core.VirtualValues;
 
 /// <summary>
@@ -6,5 +10,6 @@ namespace BelraVex.ObmeRix.Core.VirtualValues;
 public enum UnityObjectDestroyState {
     UnknownOrNotDestroyed,
     Destroyed,
-    PotentialDestroyed
+    PotentialDestroyed,
+    None = UnknownOrNotDestroyed
 }

@@ -1,3 +1,6 @@
+using System;
+using System.Linq;
+using System.Threading;
 using System.Collections.Generic;
 
 namespace BelraVex.ObmeRix.Core.VirtualValues

@@ -1,3 +1,7 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
 namespace BelraVex.ObmeRix.Core.VirtualValues
 {
     /// <summary>
@@ -10,6 +14,13 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
         Set,
         NullCondition,
         Empty,
+        Null,
+        True,
+        False,
+        NotSet,
+        NullUnknown,
+        ObjectInitializeWithNullValue,
+        Undefined = Unknown,
     }
 
     /// <summary>

@@ -1,3 +1,8 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.IO;
+using System.Threading;
 using System.Diagnostics.CodeAnalysis;
 using System.Numerics;
 using System.Runtime.CompilerServices;
@@ -266,7 +271,7 @@ public partial class VirtualValuesEvaluator : CSharpSyntaxWalker {
                     true, true);
             }
             
-            annotatedValues.Add(new IntegerVariable(node, maxValue: maxBoundInstance));
+            annotatedValues.Add(new IntegerVariable(node, null, maxBoundInstance));
             return true;
         }
 
@@ -310,7 +315,7 @@ public partial class VirtualValuesEvaluator : CSharpSyntaxWalker {
                         EvaluateIndexOfFromStartIndex(value, startIndex);
                     }
                 }
-                annotatedValues.Add(new IntegerVariable(node, maxValue: value));
+                annotatedValues.Add(new IntegerVariable(node, null, value));
             }
         }
         
@@ -410,7 +415,7 @@ public partial class VirtualValuesEvaluator : CSharpSyntaxWalker {
             } else {
                 var newVar = new IntegerVirtualValue(retTypeSmb!.SpecialType);
                 newVar.AppendOrigin(node, OriginType.TaintedObject);
-                annotatedValues.Add(new IntegerVariable(node, maxValue: newVar));
+                annotatedValues.Add(new IntegerVariable(node, null, newVar));
             }
         }
     }

@@ -1,3 +1,4 @@
+using System.Threading;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -16,10 +17,6 @@ using static System.Numerics.BigInteger;
 using static BelraVex.ObmeRix.Analyzer.Core.Utils.TypeUtils;
 using static BelraVex.ObmeRix.Core.VirtualValues.IVirtualValue;
 using static BelraVex.ObmeRix.Core.VirtualValues.VirtualValuesUtils;
-using EvaluateTypesPair = BelraVex.ObmeRix.Core.VirtualValues.Tuple
-    <Microsoft.CodeAnalysis.ITypeSymbol, Microsoft.CodeAnalysis.CSharp.Syntax.ExpressionSyntax>;
-using RealExprPair = BelraVex.ObmeRix.Core.VirtualValues.Tuple
-    <System.Numerics.BigInteger, Microsoft.CodeAnalysis.SyntaxNode>;
 
 namespace BelraVex.ObmeRix.Core.VirtualValues
 {

@@ -1,3 +1,7 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
@@ -306,7 +310,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
       var value = new ReferenceVirtualValue(
         VirtualState.Unknown,
         NullState.Unknown,
-        originatingNode: null,
+        null,
         ContractType.Explicit,
         annotations: [annotation]);
       return VirtualValuesUtils.GetVariableForValue(value, node);
@@ -337,7 +341,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
         var value = VirtualValuesUtils.GetVariableForValue(new ReferenceVirtualValue(
           VirtualState.Unknown,
           NullState.Unknown,
-          originatingNode: null,
+          null,
           ContractType.Explicit,
           annotations: [annotation]), node);
         variables.Add(value);

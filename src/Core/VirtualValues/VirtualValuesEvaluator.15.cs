@@ -1,3 +1,4 @@
+using System.Threading;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -353,7 +354,7 @@ public partial class VirtualValuesEvaluator : CSharpSyntaxWalker
                     
                     // A container that resolves as a bool virtual value is taken to hold a single
                     // bool value.
-                    var boolValue = returnBoolValueContainer.GetSingleValue().AsBoolValue().Value;
+                    var boolValue = returnBoolValueContainer.Value;
                     // A null means the container's outer chains conflict with the current outer
                     // chain, so that state is dropped.
                     if (outerChains != null)

@@ -1,3 +1,4 @@
+using System.Threading;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -271,9 +272,7 @@ public partial class VirtualValuesEvaluator : CSharpSyntaxWalker
                 {
                     // new string('x', 42)
                     var charValue = GetVirtualVariables(
-                            args[0].Expression,
-                            allowCreate: true
-                        )
+                            args[0].Expression)
                        .FirstOrDefault() as IntegerVariable;
                     var intValue = GetVirtualVariables(
                             args[1].Expression

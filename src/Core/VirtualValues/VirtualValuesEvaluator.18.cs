@@ -1,3 +1,4 @@
+using System.Threading;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -137,7 +138,7 @@ public partial class VirtualValuesEvaluator : CSharpSyntaxWalker
     {
         base.VisitAwaitExpression(node);
 
-        var var = GetVirtualVariables(node.Expression, isRightSide: true).FirstOrDefault();
+        var var = GetVirtualVariables(node.Expression).FirstOrDefault();
 
         if (var != null)
         {

@@ -1,3 +1,7 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
 using System.Data;
 using System.Linq.Expressions;
 using System.Numerics;
@@ -790,14 +794,14 @@ public partial class VirtualValuesEvaluator : CSharpSyntaxWalker
         // Member(Arguments)
         foreach (var node in Root.DescendantNodesAndSelf().OfType<InvocationExpressionSyntax>())
         {
-            VirtualValuesUtils.SetLastNullCheck(Model, node, whenTrueContainer, _cancellationToken, norify: false);
-            VirtualValuesUtils.SetLastNullCheck(Model, node, whenFalseContainer, _cancellationToken, norify: false);
+            VirtualValuesUtils.SetLastNullCheck(Model, node, whenTrueContainer, _cancellationToken);
+            VirtualValuesUtils.SetLastNullCheck(Model, node, whenFalseContainer, _cancellationToken);
         }
         // Member[.Member]
         foreach (var node in Root.DescendantNodesAndSelf().OfType<MemberAccessExpressionSyntax>())
         {
-            VirtualValuesUtils.SetLastNullCheck(Model, node, whenTrueContainer, _cancellationToken, norify: false);
-            VirtualValuesUtils.SetLastNullCheck(Model, node, whenFalseContainer, _cancellationToken, norify: false);
+            VirtualValuesUtils.SetLastNullCheck(Model, node, whenTrueContainer, _cancellationToken);
+            VirtualValuesUtils.SetLastNullCheck(Model, node, whenFalseContainer, _cancellationToken);
         }
 
     }

@@ -1,5 +1,6 @@
 #undef DEBUG_DETAILED
 #undef LEVEL_ANALYZE_VALUES
+using System.Threading;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 using System.Collections.Generic;

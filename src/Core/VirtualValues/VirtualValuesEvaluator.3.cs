@@ -1,3 +1,4 @@
+using System.Threading;
 using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
@@ -106,7 +107,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
             {
                 // Last-access and last-null-check nodes are set on both branch containers
                 // together, since the call takes both even when only one branch was calculated.
-                SetLastAccessNode(whenTrueContainer, whenFalseContainer, skipNotAssigned: true);
+                SetLastAccessNode(whenTrueContainer, whenFalseContainer, false);
                 SetLastNullCheck(whenTrueContainer, whenFalseContainer);
             }
             // This runs whether or not the flag is set, using both containers' reference

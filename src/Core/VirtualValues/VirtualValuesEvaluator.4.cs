@@ -1,3 +1,4 @@
+using System.Threading;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -198,14 +199,14 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
             // accessors between procedures.
             if (symbolInfo is { Kind: SymbolKind.Property } && symbolInfo.DeclaringSyntaxReferences.Any())
             {
-                ProcessInterproceduralNode(node, node);
+                ProcessInterproceduralNode(node, node, null);
             }
             
             CheckStopNode(node);
 
             if (!Results.ContainsKey(node))
             {
-                Results.Add(node, GetVirtualVariables(node, isMethodApplying: true));
+                Results.Add(node, GetVirtualVariables(node));
             }
         }
 
@@ -286,7 +287,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
             if (symbol != null && symbol.Kind == SymbolKind.Property &&
                 symbol.DeclaringSyntaxReferences.Any())
             {
-                ProcessInterproceduralNode(node, node);
+                ProcessInterproceduralNode(node, node, null);
             }
             
             var virtualVariables = GetVirtualVariables(node, out var isConstant, true, true);
@@ -712,7 +713,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
             // False is passed to the stop-node check, which differs from the identifier and member
             // access paths. Add throws if the node already has results.
             CheckStopNode(node, false);
-            Results.Add(node, GetVirtualVariables(node, isMethodApplying: true));
+            Results.Add(node, GetVirtualVariables(node));
         }
     }
 }

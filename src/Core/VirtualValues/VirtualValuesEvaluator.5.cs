@@ -1,3 +1,4 @@
+using System.Threading;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -39,11 +40,7 @@ public partial class VirtualValuesEvaluator : CSharpSyntaxWalker
         base.VisitElementAccessExpression(node);
 
         var elementAccessNodeVariables = GetVirtualVariables(
-            node,
-            addNull: true,
-            ignoreNullable: true,
-            ignoreInaccessible: false
-        );
+            node);
 
         AppendTaintAnnotation(node, this);
 
@@ -97,11 +94,7 @@ public partial class VirtualValuesEvaluator : CSharpSyntaxWalker
         Results.Add(
             node,
             GetVirtualVariables(
-                node,
-                addNull: true,
-                ignoreNullable: true,
-                ignoreInaccessible: false
-            )
+                node)
         );
     }
 
@@ -410,13 +403,7 @@ public partial class VirtualValuesEvaluator : CSharpSyntaxWalker
                     VirtualValuesUtils.MergeVirtualValuesContainers(
                         Model,
                         falseContainer,
-                        tmpTrueContainer,
-                        copyInternalVariables: true,
-                        mergeIntoFirst: true,
-                        joinStateInfo: true,
-                        ignoreMethodStates: false,
-                        skipConditionalAccesses: false
-                    );
+                        tmpTrueContainer, false);
 
                     Results[node].AddRange(tmpTrueContainer.AllVariables);
                 }

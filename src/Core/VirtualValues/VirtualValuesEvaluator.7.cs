@@ -1,3 +1,4 @@
+using System.Threading;
 using System;
 using System.Collections.Generic;
 using Microsoft.CodeAnalysis.CSharp;
@@ -65,7 +66,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
                 else
                 {
                     ReferenceVariable? containerVariable =
-                        EnumerableExtensions.FirstOrDefault(Container.ReferenceVariables, containerVar =>
+                        Container.ReferenceVariables.FirstOrDefault(containerVar =>
                             SyntaxNodeUtils.AreNodesTheSameVariable(Model, asExpression.Left, containerVar.Node));
                     if (containerVariable != null)
                     {
@@ -400,14 +401,14 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
                     if (!leftIsNull)
                     {
                         var leftVariableClone = leftReferenceVariable.Clone();
-                        leftVariableClone.Value.ExcludeConstant(excludeContract: ContractType.Explicit);
+                        leftVariableClone.Value.ExcludeConstant(null, ContractType.Explicit);
                         listVirtualVariables.Add(leftVariableClone);
                     }
 
                     if (!rightIsNull)
                     {
                         var rightVariableClone = rightReferenceVariable.Clone();
-                        rightVariableClone.Value.ExcludeConstant(excludeContract: ContractType.Explicit);
+                        rightVariableClone.Value.ExcludeConstant(null, ContractType.Explicit);
                         listVirtualVariables.Add(rightVariableClone);
                     }
                 }

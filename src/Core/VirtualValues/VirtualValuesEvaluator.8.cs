@@ -1,3 +1,5 @@
+using System;
+using System.Threading;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
@@ -47,7 +49,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues {
       // A variable reassigned inside the right operand must not keep the state narrowed by the
       // left operand.
       foreach (IVirtualVariable leftVariable in leftVariables) {
-        _ = ResetIfChanged(node.Right, leftVariable);
+        ResetIfChanged(node.Right, leftVariable);
       }
       // For each non-constant node present on both sides with the same variable kind, the result
       // is the AND of both values. A DummyVariable or a kind mismatch yields no combined value,

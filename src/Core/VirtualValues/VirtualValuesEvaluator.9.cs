@@ -1,3 +1,6 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
@@ -59,8 +62,8 @@ public partial class VirtualValuesEvaluator : CSharpSyntaxWalker
                     resultValue.LastAccessNode = null;
                     resultValue.LastNullCheck = null;
                     resultValue.AppendOrigin(node, OriginType.AsCast, leftReferenceValue);
-                    listVirtualVariables.Add(new ReferenceVariable(node, value: resultValue,
-                        isConstant: leftReferenceVariable.IsConstant));
+                    listVirtualVariables.Add(new ReferenceVariable(node, null, resultValue,
+                        leftReferenceVariable.IsConstant));
                     break;
                 }
             }
@@ -380,7 +383,7 @@ public partial class VirtualValuesEvaluator : CSharpSyntaxWalker
 
         // A second variable with an unconstrained Int32 length is added alongside the string.
         var lengthValue = new IntegerVirtualValue(SpecialType.System_Int32);
-        var lengthVar = new ReferenceVirtualValue(node: node, value: lengthValue);
+        var lengthVar = new ReferenceVirtualValue(false, null, lengthValue);
         values.Add(VirtualValuesUtils.GetVariableForValue(lengthVar, node));
     }
 
@@ -440,7 +443,7 @@ public partial class VirtualValuesEvaluator : CSharpSyntaxWalker
             lengthValue = new IntegerVirtualValue(SpecialType.System_Int32);
         }
 
-        var refToArr = new ReferenceVirtualValue(node: node, value: lengthValue);
+        var refToArr = new ReferenceVirtualValue(false, null, lengthValue);
         // Recording the source string as a StringToByteArray origin lets a later byte-to-string
         // conversion recover it.
         refToArr.AppendOrigin(argExpr, OriginType.StringToByteArray, strVar.Value.Clone(false));

@@ -1,3 +1,4 @@
+using System.Threading;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -66,7 +67,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
                     {
                         // Works on a clone, so evaluating the left operand here cannot change this
                         // evaluator's own Container.
-                        var c = Container.Clone(copyDefaultValues: true)
+                        var c = Container.Clone()
                                          .GetContainerWithoutDefaultValues();
 
                         container = new VirtualValuesEvaluator(Model, binary.Left, c, _cancellationToken)
@@ -78,7 +79,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
                     // (Item2) applies.
                     if (binary.Kind() == SyntaxKind.LogicalOrExpression)
                     {
-                        var c = Container.Clone(copyDefaultValues: true)
+                        var c = Container.Clone()
                                          .GetContainerWithoutDefaultValues();
 
                         container = new VirtualValuesEvaluator(
@@ -526,7 +527,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
             out BinaryExpressionSyntax? parent
         ) where T : class, IVirtualVariable where F : class, IVirtualValue
         {
-            var emptyCollection = Enumerable.Empty<(List<IVirtualVariable>, BinaryExpressionSyntax)
+            var emptyCollection = Enumerable.Empty<(List<IVirtualVariable> Variables, BinaryExpressionSyntax Expression)
             >();
             parent = null;
 

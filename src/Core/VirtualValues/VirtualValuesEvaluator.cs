@@ -1,3 +1,7 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
 using System.Diagnostics.CodeAnalysis;
 
 using Microsoft.CodeAnalysis;
@@ -365,8 +369,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
 							var excludedFalseVariable = binaryExpressionVariableInLiteralRoot.Clone();
 							excludedFalseVariable.Value.ExcludeConstant(
 								GetContractExpression(binaryExpressionVariableInLiteralRoot.Value),
-								ContractType.Expression,
-								isNull: true
+								ContractType.Expression
 							);
 
 							processed.Add(binaryExpressionVariableInLiteralRoot);

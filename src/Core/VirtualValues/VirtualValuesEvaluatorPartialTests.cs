@@ -1,3 +1,4 @@
+using System.Threading;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -154,7 +155,7 @@ public partial class VirtualValuesEvaluator : CSharpSyntaxWalker
         Containers.Push(parameterValuesContainer);
 
         // We don't care about return value here, so pass null into "variableToAssign" argument
-        ProcessInterproceduralNode(constructorInitializer, variableToAssign: null, constructorInitializer.ArgumentList);
+        ProcessInterproceduralNode(constructorInitializer, expression: null, constructorInitializer.ArgumentList);
 
         if (Annotations.ContainsKey(constructorInitializer)) {
             parameterAnnotations.UnionWith(Annotations[constructorInitializer].SelectMany(@var => @var.GetValue().Annotations.OfType<VariableAnnotation<UtilizationEventType>>()));
@@ -188,7 +189,7 @@ public partial class VirtualValuesEvaluator : CSharpSyntaxWalker
         // Terminal states are merged with return and throw values included, so throw contracts
         // reached on any exit path are seen.
         var mergedContainer = VirtualValuesUtils.MergeMultipleContainers(
-            invocationEvaluator.VirtualValueTerminalNodeStates.Select(pair => pair.containers),
+            invocationEvaluator.VirtualValueTerminalNodeStates.Select(pair => pair.virtualValues),
             Model,
             considerReturnVal: true,
             mergeThrowVals: true
@@ -240,12 +241,12 @@ public partial class VirtualValuesEvaluator : CSharpSyntaxWalker
                     containerNode is not MemberBindingExpressionSyntax &&
                     VirtualValuesUtils.IsValidMemberForMemberContainingValue(Model, containerNode, out var symbol) &&
                     !ret.ContainsKey(symbol) &&
-                    thisTypeSymbol.IsSubclassOf(Model, symbol.ContainingType, considerSymbolTypesEquality: true)) {
+                    thisTypeSymbol.IsSubclassOf(Model, symbol.ContainingType)) {
                     // Every variable for the same node adds a cloned value with annotations, so
                     // later edits do not change the container's values.
                     ret.Add(symbol, containerVars
                         .Where(@var => VirtualValuesUtils.AreNodesEqual(Model, @var.GetNode(), mergedVariable.GetNode()))
-                        .Select(@var => @var.GetValue().Clone(copyAnnotations: true))
+                        .Select(@var => @var.GetValue().Clone())
                         .ToList());
                 }
             }
@@ -256,7 +257,7 @@ public partial class VirtualValuesEvaluator : CSharpSyntaxWalker
     private HashSet<VariableAnnotation<UtilizationEventType>> GetParameterAnnotations(IEnumerable<SyntaxNode> parameters, InvocationVirtualValuesEvaluator invocationEvaluator) {
         HashSet<VariableAnnotation<UtilizationEventType>> parameterAnnotations = [];
 
-        foreach (var container in invocationEvaluator.VirtualValueTerminalNodeStates.Select(pair => pair.containers)) {
+        foreach (var container in invocationEvaluator.VirtualValueTerminalNodeStates.Select(pair => pair.virtualValues)) {
             foreach (var restoreVar in container) {
                 // Check before the nested foreach cycle (and not in the if below) as a performance gain
                 if (!restoreVar.GetValue().Annotations.Any(annotation => annotation is VariableAnnotation<OriginType> { Type: OriginType.Parameter } origin && parameters.Contains(origin.OriginatingNode)))
@@ -288,7 +289,7 @@ public partial class VirtualValuesEvaluator : CSharpSyntaxWalker
                                     else
                                         areAnnotationsOrigin = SyntaxNodeUtils.AreNodesTheSameVariable(Model, annotation.OriginatingNode, restoreVar.GetNode(), SyntaxNodeUtils.NodesComparrisonOptions.CompareByExpressionValue | SyntaxNodeUtils.NodesComparrisonOptions.CompareEnumsByValue | SyntaxNodeUtils.NodesComparrisonOptions.CompareConstByValue | SyntaxNodeUtils.NodesComparrisonOptions.CompareLiteralByValue | SyntaxNodeUtils.NodesComparrisonOptions.CompareByValueRest | SyntaxNodeUtils.NodesComparrisonOptions.IgnoreCast);
                                     if (areAnnotationsOrigin) {
-                                        parameterAnnotations.Add(AnnotationUtils.UpdateUtilizationEvent<UtilizationEventType>(equivalentParameter, utilizationAnnotation));
+                                        parameterAnnotations.Add(AnnotationUtils.UpdateUtilizationEvent(equivalentParameter, utilizationAnnotation));
                                         // The event has been transferred, so the
                                         // security-annotation check below is skipped for it.
                                         continue;
@@ -301,7 +302,7 @@ public partial class VirtualValuesEvaluator : CSharpSyntaxWalker
                             // the parameter.
                             if (accessType != null && AnnotationUtils.SecurityUtilizationAnnotations.Contains(accessType.Type) && invocationEvaluator.MethodBody.Contains(accessType.OriginatingNode) &&
                                 VirtualValueExtensions.IsConnectedWithParameter(accessType.ValueAtSite, valParamAnnotation.OriginatingNode)) {
-                                parameterAnnotations.Add(AnnotationUtils.UpdateUtilizationEvent<UtilizationEventType>(equivalentParameter, accessType));
+                                parameterAnnotations.Add(AnnotationUtils.UpdateUtilizationEvent(equivalentParameter, accessType));
                             }
                         }
                     }

@@ -140,14 +140,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues {
                 VirtualValuesUtils.MergeVirtualValuesContainers(
                     model,
                     afterContainer,
-                    forLoopContainer,
-                    overrideExistingValues: true,
-                    forceOverrideExistingValues: true,
-                    addUnrealValues: true,
-                    overrideExistingRealStates: false,
-                    removeUnrealValues: false,
-                    overrideExistingUnrealStates: false
-                );
+                    forLoopContainer, false);
                 // The incrementors run on the after-body state, and the result is merged again so
                 // that values seen after an increment (e.g. i + 1) are also possible in the
                 // header.
@@ -161,14 +154,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues {
                 VirtualValuesUtils.MergeVirtualValuesContainers(
                     model,
                     afterContainer,
-                    forLoopContainer,
-                    overrideExistingValues: true,
-                    forceOverrideExistingValues: true,
-                    addUnrealValues: true,
-                    overrideExistingRealStates: false,
-                    removeUnrealValues: false,
-                    overrideExistingUnrealStates: false
-                );
+                    forLoopContainer, false);
                 if (forStatement.Condition != null && isNotInIncrementor) {
                     VirtualValuesEvaluator conditionEvaluator =
                         new VirtualValuesEvaluator(model, forStatement.Condition, forLoopContainer, cancellationToken);
@@ -255,14 +241,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues {
                 VirtualValuesUtils.MergeVirtualValuesContainers(
                     model,
                     afterContainer,
-                    whileLoopContainer,
-                    overrideExistingValues: true,
-                    forceOverrideExistingValues: true,
-                    addUnrealValues: true,
-                    overrideExistingRealStates: false,
-                    removeUnrealValues: false,
-                    overrideExistingUnrealStates: false
-                );
+                    whileLoopContainer, false);
             }
 
             model.AddLoopContainer(stmt, values, false, whileLoopContainer);
@@ -307,14 +286,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues {
             VirtualValuesUtils.MergeVirtualValuesContainers(
                 model,
                 afterContainer,
-                doWhileLoopContainer,
-                overrideExistingValues: true,
-                forceOverrideExistingValues: true,
-                addUnrealValues: true,
-                overrideExistingRealStates: false,
-                removeUnrealValues: false,
-                overrideExistingUnrealStates: false
-            );
+                doWhileLoopContainer, false);
             using (LoopVirtualValuesEvaluator loopEvaluator = new LoopVirtualValuesEvaluator(model, stmt, stmt.Statement,
                        doWhileLoopContainer, cancellationToken, null, true, false)) {
                 loopEvaluator.Evaluate(stmt.Statement);
@@ -325,14 +297,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues {
                     VirtualValuesUtils.MergeVirtualValuesContainers(
                         model,
                         continueContainer,
-                        doWhileLoopContainer,
-                        overrideExistingValues: true,
-                        forceOverrideExistingValues: true,
-                        addUnrealValues: true,
-                        overrideExistingRealStates: false,
-                        removeUnrealValues: false,
-                        overrideExistingUnrealStates: false
-                    );
+                        doWhileLoopContainer, false);
                 }
                 model.AddLoopContainer(stmt, values, false, doWhileLoopContainer);
             }

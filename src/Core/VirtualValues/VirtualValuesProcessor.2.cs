@@ -1,3 +1,4 @@
+using System.Threading;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -425,7 +426,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
 
 				var toReassign = VirtualValuesUtils.FindVirtualVariable(Model, peekObj.ReassignedVariables, variable) != null;
 				var relation = new AssignedValRelatedToConditionAnnotation(peekObj.ConditionVariables, variable.GetValue(), peekObj.ConditionNode, peekObj.BlockNode, toReassign, variable.GetValue().ContractExpression);
-				parentVariable.GetValue().AppendAnnotations(relation);
+				parentVariable.GetValue().AppendAnnotations(new IVariableAnnotation[] { relation });
 			}
 		}
 		void UpdateRelationsForBooleanValue(BooleanVirtualValue value, ExpressionSyntax booleanExpression, VirtualValuesContainer container, SyntaxNode relationSite)

@@ -118,7 +118,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
                             tryVisitInfo.Value.VirtualValues
                         };
                         vvSum.AddRange(tryVisitInfo.Value.CatchContainers.Select(kvp => kvp.Value));
-                        beforeContainer = VirtualValuesUtils.MergeMultipleContainers(vvSum, Model, true, reAssigned: false);
+                        beforeContainer = VirtualValuesUtils.MergeMultipleContainers(vvSum, Model, true);
                     }
                     else
                     {
@@ -369,7 +369,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
 
             ifContainer = containers.Item1;
             elseContainer = containers.Item2;
-            VirtualValuesUtils.ResetChangedVariables(Model, ifStatement.Condition, beforeIfContainer, resetMemberValues: true);
+            VirtualValuesUtils.ResetChangedVariables(Model, ifStatement.Condition, beforeIfContainer);
             EventFrequencyCalculators.Peek().OnEnteringIfStatement(ifStatement, beforeIfContainer, Model);
             CodeFrequencyUtils.CheckBranchesFrequency(ifStatement, Model, out var isNestedIfInBlock, out var isNestedIfReadOnly,
                                                       out var isIfStatementHandlerReadOnly, out var isElseStatementHandlerReadOnly);

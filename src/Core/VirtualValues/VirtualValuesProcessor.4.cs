@@ -1,3 +1,4 @@
+using System.Threading;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -141,7 +142,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
         {
             var elseContainer = VirtualValuesFinder.GetVirtualValuesContainer(elseNode);
             var parentIfTaggingData =
-                elseContainer.ParentVisitInfos.LastOrDefault(visitInfo => visitInfo is IfVisitInfo) as IfVisitInfo;
+                VisitInfoContainer.OfType<IfVisitInfo>().FirstOrDefault(visitInfo => visitInfo.Node == elseNode.Parent);
             if (parentIfTaggingData is { Node: IfStatementSyntax ifStatementSyntax })
             {
                 var parentEnclosingIf = elseNode.Parent as IfStatementSyntax;
@@ -164,8 +165,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
             if (elseNode.Statement is not IfStatementSyntax)
             {
                 var parentIfTaggingData =
-                    VirtualValuesFinder.GetVirtualValuesContainer(elseNode).ParentVisitInfos.LastOrDefault(vi =>
-                        vi is IfVisitInfo) as IfVisitInfo;
+                    VisitInfoContainer.OfType<IfVisitInfo>().FirstOrDefault(vi => vi.Node == elseNode.Parent);
                 if (parentIfTaggingData != null)
                     PopConditionVariablesFromStack(parentIfTaggingData.WhenFalseVirtualValues,
                         parentIfTaggingData.WhenFalseVirtualValues, elseNode);

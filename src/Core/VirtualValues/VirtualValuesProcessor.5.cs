@@ -48,7 +48,7 @@ public partial class VirtualValuesProcessor
         // The merge runs at most once and only when a non-jumping catch exists; the sequences are
         // lazy LINQ queries and are re-enumerated by every Any().
         Lazy<VirtualValuesContainer> lazyMergedCatchConainer = new(
-            () => MergeMultipleContainers(nonJumpCatchContainers, Model), LazyThreadSafetyMode.None);
+            () => MergeMultipleContainers(nonJumpCatchContainers, Model, true), LazyThreadSafetyMode.None);
         if (tryStatement.Finally == null)
         {
             newContainer = nonJumpCatchContainers.Any()
@@ -100,7 +100,7 @@ public partial class VirtualValuesProcessor
         }
 
         // Merge before-catch, after-catch and after-finally containers.
-        MergeBlockContainer(newContainer, SyntaxKind.None, container);
+        MergeBlockContainer(newContainer, SyntaxKind.None, container, tryStatement.Block);
 
         // Updates the originated variables if they require it.
         foreach (var foundedContainer in jumpCatchContainers)
@@ -202,10 +202,10 @@ public partial class VirtualValuesProcessor
                 reachableContainers.AddRange(
                     evaluatedCasesContainers.Where(container => !evaluatedGotoContainers.Contains(container)));
 
-                // Goto, throw and global statements are excluded here. Only other jumps, such as
+                // Goto and throw statements are excluded here. Only other jumps, such as
                 // return, continue or a non-break jump, count as leaving the switch from
                 // mid-section.
-                var hasExplicitJump = switchSection.Statements.Any(s => s is not (GotoStatementSyntax or ThrowStatementSyntax or GlobalStatementSyntax) &&
+                var hasExplicitJump = switchSection.Statements.Any(s => s is not (GotoStatementSyntax or ThrowStatementSyntax) &&
                                                                          VirtualValuesUtils.IsJumpStatement(Model, s));
                 if (!hasExplicitJump)
                 {
@@ -255,24 +255,19 @@ public partial class VirtualValuesProcessor
         var switchContainer = container.Clone(false);
         foreach (var virtualValuesContainer in reachableContainers)
         {
-            VirtualValuesUtils.EnsureVirtualVariables(Model, virtualValuesContainer, workingVariables,
-                makeVariablesBecomeAssigned: false);
+            VirtualValuesUtils.EnsureVirtualVariables(Model, virtualValuesContainer, workingVariables.ToList());
             // Branches are merged by OR rather than by integer union, so the result holds any
             // value a reachable section could leave.
             VirtualValuesUtils.MergeVirtualValuesContainers(
                 Model,
                 virtualValuesContainer,
-                switchContainer,
-                includeUsages: true,
-                mergeByOrInsteadOfGettingIntegerUnion: true);
+                switchContainer, false);
         }
 
         VirtualValuesUtils.MergeVirtualValuesContainers(
             Model,
             switchContainer,
-            container,
-            includeUsages: true,
-            mergeByOrInsteadOfGettingIntegerUnion: true);
+            container, false);
     }
 
     public void ProcessNewMemberValue(
@@ -361,7 +356,7 @@ public partial class VirtualValuesProcessor
           {
               var switchValue =
                   VirtualValuesUtils.GetIntegerVirtualValue(Model, switchSectionContainer, switchExpression);
-              switchValue.AppendUtilizationEvent(switchExpression, UtilizationEventType.ComparedToZero, switchExpression, (IVirtualValue)switchValue.Clone(trackReferenceCreation: false));
+              switchValue.AppendUtilizationEvent(switchExpression, UtilizationEventType.ComparedToZero, switchExpression, (IVirtualValue)switchValue.Clone());
           }
         }
 

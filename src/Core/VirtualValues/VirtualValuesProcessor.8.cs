@@ -1,3 +1,4 @@
+using System.Threading;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 using BelraVex.ObmeRix.Analyzer.Core.Annotations;
@@ -84,7 +85,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
             {
                 // The reference value is created when missing so that annotations and delegate
                 // bodies can still be resolved for a delegate with no tracked origin.
-                var delegateVirtualVal = VirtualValuesUtils.GetReferenceVirtualValue(Model, parentContainer, invocation.Expression, createIfNone: true, Walker.TimeoutAndGlobalCancellationToken);
+                var delegateVirtualVal = VirtualValuesUtils.GetReferenceVirtualValue(Model, parentContainer, invocation.Expression, true, Walker.TimeoutAndGlobalCancellationToken);
 
                 delegateInvocationAnnotations = [];
                 delegateVirtualVal.FindAnnotations<CSharpMethodAnnotation>(CSharpMethodAnnotation.DerivedAnnotationRelation,
@@ -200,7 +201,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
 
                         // Asserting not-null removes the null constant as an explicit contract,
                         // creating the value when it is not tracked yet.
-                        virtualValue.ExcludeConstant(compareNode: null, ContractType.Explicit, createIfNone: true);
+                        virtualValue.ExcludeConstant(null, ContractType.Explicit);
                     }
                 }
 
@@ -236,7 +237,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
                 {
                     var argumentValue = VirtualValuesUtils.GetOrCreateReferenceVirtualValue(Model, parentContainer, argumentExpressions[argumentIndex], Walker.TimeoutAndGlobalCancellationToken);
 
-                    argumentValue.ExcludeConstant(compareNode: null, ContractType.Explicit, createIfNone: true);
+                    argumentValue.ExcludeConstant(null, ContractType.Explicit);
                 }
             }
             else
@@ -401,7 +402,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
                         // is created only when none is found, so later code never sees a null
                         // value.
                         var value = VirtualValuesUtils.FindVirtualVariable<ReferenceVariable>(Model, container.ReferenceVariables, identifier)?.Value
-                                        ?? VirtualValuesUtils.GetReferenceVirtualValue(Model, container, identifier, createIfNone: true);
+                                        ?? VirtualValuesUtils.GetReferenceVirtualValue(Model, container, identifier);
 
                         value.RemoveAnnotations(UtilizationEventType.LazyLinqCallResult);
                     }
@@ -439,7 +440,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
                 return;
             }
 
-            var callerVirtualValue = VirtualValuesUtils.GetReferenceVirtualValue(Model, parentContainer, caller, createIfNone: true, Walker.TimeoutAndGlobalCancellationToken);
+            var callerVirtualValue = VirtualValuesUtils.GetReferenceVirtualValue(Model, parentContainer, caller, true, Walker.TimeoutAndGlobalCancellationToken);
             // A clone of the value is attached, so the event keeps the state at the moment the
             // lazy query was executed.
             callerVirtualValue.AppendUtilizationEvent(caller, UtilizationEventType.LazyLinqExecuted, caller, (IVirtualValue)callerVirtualValue.Clone());
@@ -450,7 +451,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
         {
             // Building an exception marks a failure path, so the node is tagged as rarely executed
             // and performance events are not recorded for it.
-            if (Model.GetSymbol(node)?.ContainingType?.IsSubclassOf(Model, typeof(Exception), isConstructed: false) == true)
+            if (Model.GetSymbol(node)?.ContainingType?.IsSubclassOf(Model, typeof(Exception)) == true)
                 _contextManager.AddNodeContext(node, StaticContext.RarelyExecutedCode);
 
             var parentContainer = VirtualValuesFinder.GetVirtualValuesContainer(node);

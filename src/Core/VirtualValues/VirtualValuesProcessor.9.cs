@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Threading;
 using System;
 using System.Linq;
 using System.Numerics;
@@ -44,12 +46,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues {
                         Model,
                         parentContainer,
                         argExpression,
-                        useContracts: true,
-                        Walker.TimeoutAndGlobalCancellationToken,
-                        considerParentProperties: true,
-                        calculateMaxOverflow: true,
-                        forceCalculateExtendedMethodsValues: true
-                    );
+                        true, Walker.TimeoutAndGlobalCancellationToken);
                     indexArgumentData =
                         new ValueTuple<IntegerVirtualValue, SyntaxNode,
                             CSharpMethodArgumentAnnotation>(indexVV, argExpression, methodArgumentAnnotation);
@@ -65,11 +62,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues {
                         Model,
                         parentContainer,
                         argExpression,
-                        useContracts: true,
-                        Walker.TimeoutAndGlobalCancellationToken,
-                        considerParentProperties: true,
-                        forceCalculateExtendedMethodsValues: true
-                    );
+                        true, Walker.TimeoutAndGlobalCancellationToken);
                     targetCollectionArgumentData = (targetCollectionVV, argExpression);
                     continue;
                 }
@@ -80,12 +73,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues {
                         Model,
                         parentContainer,
                         argExpression,
-                        useContracts: true,
-                        Walker.TimeoutAndGlobalCancellationToken,
-                        considerParentProperties: true,
-                        calculateMaxOverflow: true,
-                        forceCalculateExtendedMethodsValues: true
-                    );
+                        true, Walker.TimeoutAndGlobalCancellationToken);
                     workingSectionSizeArgumentData = (sectionSizeVV, argExpression);
                 }
             }
@@ -98,11 +86,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues {
                     Model,
                     parentContainer,
                     caller,
-                    useContracts: true,
-                    Walker.TimeoutAndGlobalCancellationToken,
-                    considerParentProperties: true,
-                    forceCalculateExtendedMethodsValues: true
-                );
+                    true, Walker.TimeoutAndGlobalCancellationToken);
                 targetCollectionArgumentData = (targetCollectionVV, caller);
             }
 

@@ -1,3 +1,4 @@
+using System.Threading;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 using BelraVex.ObmeRix.Analyzer.Core.Utils;
 using System;
@@ -113,7 +114,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
             VirtualValuesContainer resultContainer =
                 enclosingExpression == null || ifElseOrCoalesceConditionResult != null
                     ? newContainer
-                    : newContainer.Clone(CreateNewVariables: false);
+                    : newContainer.Clone();
 
             VirtualValuesUtils.ProccessAssignmentContainer(assignment, resultContainer, Model, AssignedLoopVariables,
                 Walker.TimeoutAndGlobalCancellationToken,
@@ -277,7 +278,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
             if (conditionAccessTargetInContainer == null)
             {
                 conditionAccessTargetInContainer =
-                    VirtualValuesUtils.GetOrCreateVirtualVariables(Model, conditionalAccess.Expression, container).Find(item => item is ReferenceVariable)
+                    VirtualValuesUtils.GetOrCreateVirtualVariables(Model, conditionalAccess.Expression, container, Walker.TimeoutAndGlobalCancellationToken).Find(item => item is ReferenceVariable)
                     as ReferenceVariable;
                 if (conditionAccessTargetInContainer == null)
                     return;
@@ -530,7 +531,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
 
             // Clones, without renaming, freeze the values as seen at the condition, so later
             // assignments do not change the recorded state.
-            dataToChange.AddRange(involvedVars.Select(v => v.Clone(CreateNewName: false)));
+            dataToChange.AddRange(involvedVars.Select(v => v.Clone()));
             dataToChange.AddRange(variablesFromAssignedVal);
             return dataToChange;
         }

@@ -1,3 +1,5 @@
+using System.Linq;
+using System.Threading;
 using System;
 using System.Collections.Generic;
 
@@ -101,7 +103,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
                         if (parameterType == null || argumentType == null || !SymbolEqualityComparer.Default.Equals(parameterType, argumentType))
                             break;
                         // it's not even a vararg, so no unpacking here
-                        SetAnnotatedArgumentAnnotation<ReferenceVirtualValue, ReferenceVariable>(invocation, arguments, parentContainer, argIndex, UtilizationEventType.ParamsArrayNotNull, x => !x.ContainsValue(null));
+                        SetAnnotatedArgumentAnnotation<ReferenceVirtualValue, ReferenceVariable>(invocation, arguments, parentContainer, argIndex, UtilizationEventType.UsedAsParams, x => !x.ContainsValue(null));
                     }
                 }
             }
@@ -115,7 +117,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
                     // A format argument is marked twice: as a pattern when its string value is
                     // concrete, and as an injection target when it can't be null.
                     SetAnnotatedArgumentAnnotation<StringVirtualValue, StringVariable>(invocation, arguments, parentContainer, argumentAnnotation, UtilizationEventType.FormatPattern, x => !x.IsAbstractValue);
-                    SetAnnotatedArgumentAnnotation<ReferenceVirtualValue, ReferenceVariable>(invocation, arguments, parentContainer, argumentAnnotation, UtilizationEventType.FormatInjectionTarget, x => !(x.ContainsValue(null)));
+                    SetAnnotatedArgumentAnnotation<ReferenceVirtualValue, ReferenceVariable>(invocation, arguments, parentContainer, argumentAnnotation, UtilizationEventType.FormatPattern, x => !(x.ContainsValue(null)));
                 }
                 else if (argumentAnnotation.Regex)
                     SetAnnotatedArgumentAnnotation<StringVirtualValue, StringVariable>(invocation, arguments, parentContainer, argumentAnnotation, UtilizationEventType.RegexPattern, x => !x.IsAbstractValue);
@@ -134,9 +136,9 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
                 if (argumentAnnotation.CommandInjectionTarget)
                     SetAnnotatedArgumentAnnotation<ReferenceVirtualValue, ReferenceVariable>(invocation, arguments, parentContainer, argumentAnnotation, UtilizationEventType.CommandInjectionTarget, x => !x.ContainsValue(null));
                 if (argumentAnnotation.NotNull)
-                    SetAnnotatedArgumentAnnotation<ReferenceVirtualValue, ReferenceVariable>(invocation, arguments, parentContainer, argumentAnnotation, UtilizationEventType.NotNull, x => !x.ContainsValue(null));
+                    SetAnnotatedArgumentAnnotation<ReferenceVirtualValue, ReferenceVariable>(invocation, arguments, parentContainer, argumentAnnotation, UtilizationEventType.NotNullArgumentExpected, x => !x.ContainsValue(null));
                 if (argumentAnnotation.SqlQuery)
-                    SetAnnotatedArgumentAnnotation<ReferenceVirtualValue, ReferenceVariable>(invocation, arguments, parentContainer, argumentAnnotation, UtilizationEventType.SQLQueryTarget, x => !x.ContainsValue(null));
+                    SetAnnotatedArgumentAnnotation<ReferenceVirtualValue, ReferenceVariable>(invocation, arguments, parentContainer, argumentAnnotation, UtilizationEventType.UsedAsSqlQuery, x => !x.ContainsValue(null));
                 if (argumentAnnotation.NoSQLInjectionTarget)
                     SetAnnotatedArgumentAnnotation<ReferenceVirtualValue, ReferenceVariable>(invocation, arguments, parentContainer, argumentAnnotation, UtilizationEventType.NoSQLInjectionTarget, x => !x.ContainsValue(null));
                 if (argumentAnnotation.XssInjectionTarget)
@@ -147,30 +149,30 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
                     SetAnnotatedArgumentAnnotation<IntegerVirtualValue, IntegerVariable>(invocation, arguments, parentContainer, argumentAnnotation, UtilizationEventType.UsedAsTLSProtocol, x => !x.IsAbstractValue);
                 if (argumentAnnotation.XMLSourceToParse)
                 {
-                    SetAnnotatedArgumentAnnotation<ReferenceVirtualValue, ReferenceVariable>(invocation, arguments, parentContainer, argumentAnnotation, UtilizationEventType.XMLParserParsing, x => !x.ContainsValue(null));
+                    SetAnnotatedArgumentAnnotation<ReferenceVirtualValue, ReferenceVariable>(invocation, arguments, parentContainer, argumentAnnotation, UtilizationEventType.XMLSourceToParse, x => !x.ContainsValue(null));
                     // With no known parser value the source is marked as parsed both ways (XEE and
                     // XXE), so an unknown parser is handled like a vulnerable one.
                     if (referenceValue != null)
                     {
                         if (XmlParsersAnalysisUtils.IsXMLParserVulnerableToXEE(referenceValue))
-                            SetAnnotatedArgumentAnnotation<ReferenceVirtualValue, ReferenceVariable>(invocation, arguments, parentContainer, argumentAnnotation, UtilizationEventType.XMLSourceParsedXEE, x => !x.ContainsValue(null));
+                            SetAnnotatedArgumentAnnotation<ReferenceVirtualValue, ReferenceVariable>(invocation, arguments, parentContainer, argumentAnnotation, UtilizationEventType.DataParsedViaParserVulnerableToXEE, x => !x.ContainsValue(null));
                         if (XmlParsersAnalysisUtils.IsXMLParserVulnerableToXXE(referenceValue))
-                            SetAnnotatedArgumentAnnotation<ReferenceVirtualValue, ReferenceVariable>(invocation, arguments, parentContainer, argumentAnnotation, UtilizationEventType.XMLSourceParsedXXE, x => !x.ContainsValue(null));
+                            SetAnnotatedArgumentAnnotation<ReferenceVirtualValue, ReferenceVariable>(invocation, arguments, parentContainer, argumentAnnotation, UtilizationEventType.DataParsedViaParserVulnerableToXXE, x => !x.ContainsValue(null));
                     }
                     else
                     {
-                        SetAnnotatedArgumentAnnotation<ReferenceVirtualValue, ReferenceVariable>(invocation, arguments, parentContainer, argumentAnnotation, UtilizationEventType.XMLSourceParsedXEE, x => !x.ContainsValue(null));
-                        SetAnnotatedArgumentAnnotation<ReferenceVirtualValue, ReferenceVariable>(invocation, arguments, parentContainer, argumentAnnotation, UtilizationEventType.XMLSourceParsedXXE, x => !x.ContainsValue(null));
+                        SetAnnotatedArgumentAnnotation<ReferenceVirtualValue, ReferenceVariable>(invocation, arguments, parentContainer, argumentAnnotation, UtilizationEventType.DataParsedViaParserVulnerableToXEE, x => !x.ContainsValue(null));
+                        SetAnnotatedArgumentAnnotation<ReferenceVirtualValue, ReferenceVariable>(invocation, arguments, parentContainer, argumentAnnotation, UtilizationEventType.DataParsedViaParserVulnerableToXXE, x => !x.ContainsValue(null));
                     }
                 }
                 if (argumentAnnotation.SSRFTarget)
                     SetAnnotatedArgumentAnnotation<ReferenceVirtualValue, ReferenceVariable>(invocation, arguments, parentContainer, argumentAnnotation, UtilizationEventType.SSRFTarget, x => !x.ContainsValue(null));
                 if (argumentAnnotation.LogInjectionTarget)
-                    SetAnnotatedArgumentAnnotation<ReferenceVirtualValue, ReferenceVariable>(invocation, arguments, parentContainer, argumentAnnotation, UtilizationEventType.LogInjectionTarget, x => !x.ContainsValue(null));
+                    SetAnnotatedArgumentAnnotation<ReferenceVirtualValue, ReferenceVariable>(invocation, arguments, parentContainer, argumentAnnotation, UtilizationEventType.UsedForLogMessage, x => !x.ContainsValue(null));
                 if (argumentAnnotation.LDAPITarget)
-                    SetAnnotatedArgumentAnnotation<ReferenceVirtualValue, ReferenceVariable>(invocation, arguments, parentContainer, argumentAnnotation, UtilizationEventType.LDAPIInjectionTarget, x => !x.ContainsValue(null));
+                    SetAnnotatedArgumentAnnotation<ReferenceVirtualValue, ReferenceVariable>(invocation, arguments, parentContainer, argumentAnnotation, UtilizationEventType.LDAPInjectionTarget, x => !x.ContainsValue(null));
                 if (argumentAnnotation.ExposesSensitiveData)
-                    SetAnnotatedArgumentAnnotation<ReferenceVirtualValue, ReferenceVariable>(invocation, arguments, parentContainer, argumentAnnotation, UtilizationEventType.ExposesSensitiveData, x => !x.ContainsValue(null));
+                    SetAnnotatedArgumentAnnotation<ReferenceVirtualValue, ReferenceVariable>(invocation, arguments, parentContainer, argumentAnnotation, UtilizationEventType.SensitiveDataExposed, x => !x.ContainsValue(null));
                 if (argumentAnnotation.XPathInjectionTarget)
                     SetAnnotatedArgumentAnnotation<ReferenceVirtualValue, ReferenceVariable>(invocation, arguments, parentContainer, argumentAnnotation, UtilizationEventType.XPathInjectionTarget, x => !x.ContainsValue(null));
                 if (argumentAnnotation.OpenRedirectTarget)
@@ -192,7 +194,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
                         // call, static or instance.
                         if (isStaticInvocation && VulnerableRegexUtils.IsUnsafeStaticInvocation(invocationSyntax, Model, parentContainer, Walker.TimeoutAndGlobalCancellationToken, out reasons) ||
                             !isStaticInvocation && VulnerableRegexUtils.IsUnsafeNotStaticInvocation(invocationSyntax, Model, parentContainer, Walker.TimeoutAndGlobalCancellationToken, out reasons))
-                            SetAnnotatedArgumentAnnotation<ReferenceVirtualValue, ReferenceVariable>(invocation, arguments, parentContainer, argumentAnnotation, UtilizationEventType.ReDoSTarget, x => !(x.ContainsValue(null)));
+                            SetAnnotatedArgumentAnnotation<ReferenceVirtualValue, ReferenceVariable>(invocation, arguments, parentContainer, argumentAnnotation, UtilizationEventType.ParsedByVulnerableRegex, x => !(x.ContainsValue(null)));
                     }
                 }
                 if (argumentAnnotation.CookieInjectionTarget)
@@ -208,6 +210,27 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
 			where T : class, IVirtualValue
 			where F : class, IVirtualVariable
 				=> SetAnnotatedArgumentAnnotation<T, F>(invocation, arguments, parentContainer, formatArgumentAnnotation.ArgumentIndex, utilizationType, valueChecker);
+
+        /// <summary>
+        /// Records on the value of the argument at argIndex that the called method uses it in the
+        /// given way, so that a caller passing a parameter learns of the use. valueChecker tells
+        /// when the value already meets the expectation (known not null, known non-negative, a
+        /// known string): then nothing is recorded.
+        /// </summary>
+        private void SetAnnotatedArgumentAnnotation<T, F>(ExpressionSyntax invocation, ArgumentListSyntax arguments, VirtualValuesContainer parentContainer, int argIndex, UtilizationEventType utilizationType, Func<T, bool> valueChecker)
+			where T : class, IVirtualValue
+			where F : class, IVirtualVariable
+		{
+			if (arguments == null || argIndex < 0 || argIndex >= arguments.Arguments.Count)
+				return;
+
+			var argument = arguments.Arguments[argIndex].Expression;
+			var value = VirtualValuesUtils.GetVirtualValue<T>(Model, parentContainer, argument, true, Walker.TimeoutAndGlobalCancellationToken);
+			if (value == null || valueChecker(value))
+				return;
+
+			value.AppendUtilizationEvent(new VariableAnnotation<UtilizationEventType>(utilizationType, argument, argument, value));
+		}
 
 	}
 }

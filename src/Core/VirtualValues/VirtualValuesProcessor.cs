@@ -1,3 +1,4 @@
+using System.Threading;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -120,8 +121,8 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
                     var booleanVirtualValuesEvaluator =
                         new BooleanVirtualValuesEvaluator(Model, initExpression,
                                                            container,
-                                                           origin: true,
-                                                           computed: true,
+                                                           true,
+                                                           true,
                                                            Walker.TimeoutAndGlobalCancellationToken);
                     var evaluatedValue = booleanVirtualValuesEvaluator.Evaluate();
 
@@ -196,12 +197,12 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
                                 // this declarator (false) while the declarator itself is marked as
                                 // the target (true) below, so later changes can be propagated both
                                 // ways.
-                                variable.Value.AppendAnnotations(new IntegersRelation(false, declarator));
+                                variable.Value.AppendAnnotations(new IVariableAnnotation[] { new IntegersRelation(false, declarator) });
                             }
                         }
                     }
 
-                    integerVirtualValue.AppendAnnotations(new IntegersRelation(true, declarator));
+                    integerVirtualValue.AppendAnnotations(new IVariableAnnotation[] { new IntegersRelation(true, declarator) });
                 }
                 else
                 {

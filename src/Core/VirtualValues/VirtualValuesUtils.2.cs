@@ -1,3 +1,4 @@
+using System.Threading;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
@@ -509,7 +510,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
             var variablesFinder = VirtualValuesFinder.Create(model, parentContainer, expression, parentContainer.Walker.TimeoutAndGlobalCancellationToken);
             var avInfo = variablesFinder.GetVirtualValuesContainer(expression);
             // The cast assumes AllVariables is backed by a List and throws otherwise.
-            var variables = (List<IVirtualVariable>)avInfo.AllVariables;
+            var variables = avInfo.AllVariables.ToList();
             return IsZeroCheckVirtualValue(model, variables, expression);
         }
 

@@ -1,3 +1,4 @@
+using System.Threading;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -298,7 +299,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
 
                         var leftVar = FindVirtualVariable<IntegerVariable>(model, container.IntegerVariables, readLoc, null);
 
-                        leftVar?.Value.AppendAnnotations(new IntegersRelation(false, assignment));
+                        leftVar?.Value.AppendAnnotations(new IVariableAnnotation[] { new IntegersRelation(false, assignment) });
                     }
 
                     // If the target itself appeared on the right side it already received a
@@ -312,7 +313,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
                     else
                     {
                         relation = new IntegersRelation(true, assignment);
-                        integerVariable.AppendAnnotations(relation);
+                        integerVariable.AppendAnnotations(new IVariableAnnotation[] { relation });
                     }
                 }
             }

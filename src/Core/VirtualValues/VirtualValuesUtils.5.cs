@@ -36,7 +36,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
                 }
                 if (info.LdapInjectionTarget)
                 {
-                    ParseAppend<ReferenceVirtualValue>(model, container, node.Right, cancellationToken, UtilizationEventType.LDAPInjectionTarget, node);
+                    AppendReferenceUtilizationEvent<ReferenceVirtualValue>(model, container, node.Right, cancellationToken, UtilizationEventType.LDAPInjectionTarget, node);
                 }
                 if (info.UsedAsSessionExpirationTime)
                 {
@@ -50,23 +50,23 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
                         // to lie in 10..30 is not reported, while one in 0..200 is.
                         if (!integerValue.IsOneOfDefaultRanges() && (integerValue.GetMinBound() < 0 || integerValue.GetMaxBound() > 119))
                         {
-                            ParseAppend<IntegerVirtualValue>(model, container, node.Right, cancellationToken, UtilizationEventType.UsedAsSessionExpirationTime, node);
+                            AppendReferenceUtilizationEvent<IntegerVirtualValue>(model, container, node.Right, cancellationToken, UtilizationEventType.UsedAsSessionExpirationTime, node);
                         }
                     }
                 }
-                if (info.ConfigurationAttackTarget) { ParseAppend<ReferenceVirtualValue>(model, container, node.Right, cancellationToken, UtilizationEventType.ConfigurationAttackTarget, node); }
-                if (info.NoSqlInjectionTarget) { ParseAppend<ReferenceVirtualValue>(model, container, node.Right, cancellationToken, UtilizationEventType.NoSQLInjectionTarget, node); }
-                if (info.SqlInjectionTarget) { ParseAppend<ReferenceVirtualValue>(model, container, node.Right, cancellationToken, UtilizationEventType.UsedAsSqlQuery, node); }
-                if (info.CommandInjectionTarget) { ParseAppend<ReferenceVirtualValue>(model, container, node.Right, cancellationToken, UtilizationEventType.CommandInjectionTarget, node); }
-                if (info.XSSInjectionTarget) { ParseAppend<ReferenceVirtualValue>(model, container, node.Right, cancellationToken, UtilizationEventType.XSSInjectionTarget, node); }
-                if (info.InsecureDeserializationTarget) { ParseAppend<ReferenceVirtualValue>(model, container, node.Right, cancellationToken, UtilizationEventType.InsecureDeserializationTarget, node); }
-                if (info.WeakTLSTarget) { ParseAppend<ReferenceVirtualValue>(model, container, node.Right, cancellationToken, UtilizationEventType.UsedAsTLSProtocol, node); }
-                if (info.SSRFTarget) { ParseAppend<ReferenceVirtualValue>(model, container, node.Right, cancellationToken, UtilizationEventType.SSRFTarget, node); }
-                if (info.LogInjectionTarget) { ParseAppend<ReferenceVirtualValue>(model, container, node.Right, cancellationToken, UtilizationEventType.UsedForLogMessage, node); }
-                if (info.XPathInjectionTarget) { ParseAppend<ReferenceVirtualValue>(model, container, node.Right, cancellationToken, UtilizationEventType.XPathInjectionTarget, node); }
-                if (info.OpenRedirectTarget) { ParseAppend<ReferenceVirtualValue>(model, container, node.Right, cancellationToken, UtilizationEventType.OpenRedirectTarget, node); }
-                if (info.ZipSlipTarget) { ParseAppend<ReferenceVirtualValue>(model, container, node.Right, cancellationToken, UtilizationEventType.ZipSlipTarget, node); }
-                if (info.PathTraversalTarget) { ParseAppend<ReferenceVirtualValue>(model, container, node.Right, cancellationToken, UtilizationEventType.PathTraversalTarget, node); }
+                if (info.ConfigurationAttackTarget) { AppendReferenceUtilizationEvent<ReferenceVirtualValue>(model, container, node.Right, cancellationToken, UtilizationEventType.ConfigurationAttackTarget, node); }
+                if (info.NoSqlInjectionTarget) { AppendReferenceUtilizationEvent<ReferenceVirtualValue>(model, container, node.Right, cancellationToken, UtilizationEventType.NoSQLInjectionTarget, node); }
+                if (info.SqlInjectionTarget) { AppendReferenceUtilizationEvent<ReferenceVirtualValue>(model, container, node.Right, cancellationToken, UtilizationEventType.UsedAsSqlQuery, node); }
+                if (info.CommandInjectionTarget) { AppendReferenceUtilizationEvent<ReferenceVirtualValue>(model, container, node.Right, cancellationToken, UtilizationEventType.CommandInjectionTarget, node); }
+                if (info.XSSInjectionTarget) { AppendReferenceUtilizationEvent<ReferenceVirtualValue>(model, container, node.Right, cancellationToken, UtilizationEventType.XSSInjectionTarget, node); }
+                if (info.InsecureDeserializationTarget) { AppendReferenceUtilizationEvent<ReferenceVirtualValue>(model, container, node.Right, cancellationToken, UtilizationEventType.InsecureDeserializationTarget, node); }
+                if (info.WeakTLSTarget) { AppendReferenceUtilizationEvent<ReferenceVirtualValue>(model, container, node.Right, cancellationToken, UtilizationEventType.UsedAsTLSProtocol, node); }
+                if (info.SSRFTarget) { AppendReferenceUtilizationEvent<ReferenceVirtualValue>(model, container, node.Right, cancellationToken, UtilizationEventType.SSRFTarget, node); }
+                if (info.LogInjectionTarget) { AppendReferenceUtilizationEvent<ReferenceVirtualValue>(model, container, node.Right, cancellationToken, UtilizationEventType.UsedForLogMessage, node); }
+                if (info.XPathInjectionTarget) { AppendReferenceUtilizationEvent<ReferenceVirtualValue>(model, container, node.Right, cancellationToken, UtilizationEventType.XPathInjectionTarget, node); }
+                if (info.OpenRedirectTarget) { AppendReferenceUtilizationEvent<ReferenceVirtualValue>(model, container, node.Right, cancellationToken, UtilizationEventType.OpenRedirectTarget, node); }
+                if (info.ZipSlipTarget) { AppendReferenceUtilizationEvent<ReferenceVirtualValue>(model, container, node.Right, cancellationToken, UtilizationEventType.ZipSlipTarget, node); }
+                if (info.PathTraversalTarget) { AppendReferenceUtilizationEvent<ReferenceVirtualValue>(model, container, node.Right, cancellationToken, UtilizationEventType.PathTraversalTarget, node); }
                 // Only annotations marked as transferring to the caller let the walk continue to
                 // the owning expression. Otherwise only the innermost property is checked.
                 if (!info.AnnotationsTransferToCaller)
@@ -202,7 +202,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
         /// list can be empty.
         /// </summary>
         public static List<IVirtualVariable> CreateVariablesForNode(
-            SyntaxNode node,
+            this SyntaxNode node,
             SemanticModelAdapter model,
             IVirtualValue valueToSet = null)
         {
@@ -216,13 +216,13 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
             {
                 if (valueToSet == null)
                 {
-                    virtualVariables.Add(new BooleanVariable(node,
-                        value: new BooleanVirtualValue()));
+                    virtualVariables.Add(new BooleanVariable(node, null,
+                        new BooleanVirtualValue()));
                 }
                 else if (valueToSet is BooleanVirtualValue value)
                 {
-                    virtualVariables.Add(new BooleanVariable(node,
-                        value: value));
+                    virtualVariables.Add(new BooleanVariable(node, null,
+                        value));
                 }
             }
 
@@ -231,13 +231,13 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
             {
                 if (valueToSet == null)
                 {
-                    virtualVariables.Add(new IntegerVariable(node,
-                        value: new IntegerVirtualValue(specialType)));
+                    virtualVariables.Add(new IntegerVariable(node, null,
+                        new IntegerVirtualValue(specialType)));
                 }
                 else if (valueToSet is IntegerVirtualValue value)
                 {
-                    virtualVariables.Add(new IntegerVariable(node,
-                        value: value));
+                    virtualVariables.Add(new IntegerVariable(node, null,
+                        value));
                 }
             }
 

@@ -457,7 +457,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
                     var value = constantValue.Value.ConvertToInteger() ?? default;
                     // The constant is marked explicit, meaning it came straight from source rather
                     // than from inference.
-                    integerVirtualValue.SetConstant(value, explicitValue: true);
+                    integerVirtualValue.SetConstant(value);
                     return integerVirtualValue;
                 }
             }

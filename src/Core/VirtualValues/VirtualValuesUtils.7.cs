@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -122,11 +123,10 @@ public static partial class VirtualValuesUtils
                     };
                     var evaluator = new VirtualValuesEvaluator(
                         model,
-                        rootNode: fullExpression,
-                        stopNode: expression,
-                        container: container,
-                        cancellationToken,
-                        analyzeFullContainer: true
+                        fullExpression,
+                        expression,
+                        container,
+                        cancellationToken
                     );
                     // Evaluation runs from the full expression down to the stop node, so the
                     // result reflects the state at that point inside the expression.
@@ -147,7 +147,7 @@ public static partial class VirtualValuesUtils
                 // dropped. Only non-volatile values have ref/out arguments reset.
                 if (IsVolatile(model, expression))
                 {
-                    variable.Value.ResetToDefault(save: false, copyAssignments: false, strictNullCheck: false, resetEstimation: true);
+                    variable.Value.ResetToDefault(false);
                 }
                 else if (fullExpression is not null)
                 {
@@ -341,7 +341,7 @@ public static partial class VirtualValuesUtils
         bool skipOwnerNotNull = false
     )
     {
-        CopyVirtualValuesContainers(model, (List<IVirtualVariable>)from.AllVariables, to, copyAssignments, copyAssignedOnly, skipOwnerNotNull);
+        CopyVirtualValuesContainers(model, from.AllVariables.ToList(), to, copyAssignments, copyAssignedOnly, skipOwnerNotNull);
     }
 
     public static void CopyVirtualValuesContainers(
@@ -372,7 +372,7 @@ public static partial class VirtualValuesUtils
                     continue;
                 }
 
-                toVariable.GetValue().CopyFrom(variable.GetValue(), copyAssignments, copyAssertion: true);
+                toVariable.GetValue().CopyFrom(variable.GetValue(), copyAssignments, copyAnnotations: true);
                 // The copied value remembers its source as its parent.
                 toVariable.GetValue().Parent = variable.GetValue();
             }
@@ -452,7 +452,7 @@ public static partial class VirtualValuesUtils
         {
             // With ensureVariables set, from is first given any variables that to already has.
             // Both sides then take part in the OR.
-            EnsureVirtualVariables(model, from, (List<IVirtualVariable>)to.AllVariables, needToRecreateVariables: true);
+            EnsureVirtualVariables(model, from, to.AllVariables.ToList());
         }
 
         foreach (var fromVar in from)

@@ -213,259 +213,23 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
 
         #region Variables
 
+        /// <summary>
+        /// Gives the container every variable of the list that it lacks, with a default value: a
+        /// variable the container did not track has no known value in it. Declared locals
+        /// (declarators) are taken only with ensureVariableDeclarators.
+        /// </summary>
         public static void EnsureVirtualVariables(SemanticModelAdapter model, VirtualValuesContainer container, List<IVirtualVariable> virtualVariables, bool ensureVariableDeclarators = false)
         {
-            var newVars = new List<IVirtualVariable>();
-
-            // Each variable kind is processed in turn; for each, the variable itself, its local
-            // variables and the values in its field and property dictionaries have their
-            // annotations ensured against that variable's contract symbol.
-            EnsureVars<BooleanVariable, BooleanVirtualValue>(virtualVariables.OfType<BooleanVariable>());
-            EnsureVars<IntegerVariable, IntegerVirtualValue>(virtualVariables.OfType<IntegerVariable>());
-            EnsureVars<StringVariable, StringVirtualValue>(virtualVariables.OfType<StringVariable>());
-            EnsureVars<ReferenceVariable, ReferenceVirtualValue>(virtualVariables.OfType<ReferenceVariable>());
-
-            // Annotations of newly collected variables are processed after all four kinds, so they
-            // see the values ensured above.
-            newVars.ForEach(v => EnsureVarsInAnnotations(v.GetValue().VariableAnnotations, v.GetValue().ContractSymbol));
-
-            void EnsureVars<TVar, TValue>(IEnumerable<TVar> source)
-                where TVar : Variable<TValue> where TValue : IVirtualValue
+            foreach (var variable in virtualVariables)
             {
-                foreach (var variable in source)
+                if (!ensureVariableDeclarators && variable.GetNode() is VariableDeclaratorSyntax)
                 {
-                    var contractSymbol = variable.Value.ContractSymbol;
-
-                    EnsureVarsInVariable(variable, contractSymbol);
-
-                    if (variable.Value.LocalVariables != null)
-                    {
-                        foreach (var localVariable in variable.Value.LocalVariables)
-                        {
-                            EnsureVarsInVariable(localVariable, contractSymbol);
-                        }
-                    }
-
-                    EnsureVarsInMemberDictionaries(variable.Value.Fields, contractSymbol);
-                    EnsureVarsInMemberDictionaries(variable.Value.Properties, contractSymbol);
-                }
-            }
-
-            void EnsureVarsInMemberDictionaries(MemberContainingValueDictionary<SymbolContainingValueDictionary<MemberContainingValue>>? dict, ISymbol? contractSymbol)
-            {
-                if (dict == null)
-                    return;
-
-                dict.Values.ToList().ForEach(e => e.Values.ToList().ForEach(v => EnsureVarsInVirtualValue(v, contractSymbol)));
-            }
-
-            void EnsureVarsInVirtualValue(IVirtualValue? virtualValue, ISymbol? contractSymbol)
-            {
-                if (virtualValue == null)
-                    return;
-
-                EnsureVarsInAnnotations(virtualValue.VariableAnnotations, contractSymbol);
-            }
-
-            void EnsureVarsInVariable(IVirtualVariable? variable, ISymbol? contractSymbol)
-            {
-                if (variable == null)
-                    return;
-
-                EnsureVarsInVirtualValue(variable.GetValue(), contractSymbol);
-            }
-
-            void EnsureVarsInAnnotations(IEnumerable<IVariableAnnotation>? annotations, ISymbol? contractSymbol)
-            {
-                if (annotations == null)
-                    return;
-
-                foreach (var annotation in annotations)
-                {
-                    if (annotation is MethodVariableAnnotation a)
-                    {
-                        if (a.ResultVirtualValue != null)
-                        {
-                            EnsureVarsInVariable(a.ResultVirtualValue, contractSymbol);
-                        }
-                    }
-                    else
-                    {
-                        if (annotation.VirtualValueOrVariable != null)
-                        {
-                            var vv = annotation.VirtualValueOrVariable;
-                            // For a variable wrapping a reference value, the annotations are taken
-                            // from the wrapped value rather than from the variable.
-                            if (vv is IVirtualVariable variable && variable.GetValue() is ReferenceVirtualValue refValue)
-                            {
-                                EnsureVarsInVariableAnnotations(refValue.VariableAnnotations, contractSymbol);
-                            }
-                            else
-                            {
-                                EnsureVarsInVariableAnnotations(vv.VariableAnnotations, contractSymbol);
-                            }
-                        }
-                    }
-                }
-            }
-
-            void EnsureVarsInVariableAnnotations(IEnumerable<IVariableAnnotation> annotations, ISymbol? symbolToCreateDefaultVariableIfNotFound)
-            {
-                // Assignability is checked in both directions so a base type and a derived type
-                // count as a match either way round.
-                bool IsAssignableFromOrEquals(ISymbol? a, ISymbol? b)
-                {
-                    return model.IsAssignableFrom(a, b) || model.IsAssignableFrom(b, a);
+                    continue;
                 }
 
-                // Searches contained values depth-first, descending into nested reference values,
-                // so a symbol held at any depth is found.
-                static bool ContainsSymbol(ContainingList<VeryBaseVirtualValue> containingValues, ISymbol? symbol)
+                if (FindVirtualVariable(model, container, variable) is null)
                 {
-                    foreach (var containingValue in containingValues)
-                    {
-                        if (Equals(containingValue.ContainerSymbol, symbol))
-                        {
-                            return true;
-                        }
-
-                        if (containingValue is ReferenceVirtualValue rv)
-                        {
-                            if (ContainsSymbol(rv.ContainedValues, symbol))
-                                return true;
-                        }
-                    }
-
-                    return false;
-                }
-
-                static bool ContainsContainer(ContainingValue containingValue, ISymbol? containerSymbol)
-                {
-                    VirtualValuesContainer? localContainer = containingValue.GetLocalContainer();
-                    if (localContainer != null && ContainsSymbol(localContainer.ContainedValues, containerSymbol))
-                        return true;
-
-                    VirtualValuesContainer? subordinateContainer = containingValue.GetSubordinateContainer();
-                    if (subordinateContainer != null && ContainsSymbol(subordinateContainer.ContainedValues, containerSymbol))
-                        return true;
-
-                    return false;
-                }
-
-                VirtualValuesContainer? GetContainer(IVirtualValue virtualValue, IVirtualVariable? containingVariable)
-                {
-                    if (virtualValue.ContractSymbol != null)
-                    {
-                        if (containingVariable is ReferenceVariable rv)
-                        {
-                            // A subordinate container of the owning reference variable wins over
-                            // the outer container, but only when both share the same contract
-                            // symbol and one of its contained values already holds that symbol.
-                            if (Equals(rv.Value.ContractSymbol, virtualValue.ContractSymbol) && rv.Value.ContainedValues.Any(v => ContainsContainer(v, virtualValue.ContractSymbol)))
-                                return rv.Value.SubordinateContainer;
-                        }
-
-                        if (container.ContainedValues.Any(v => v.ContainerSymbol != null && IsAssignableFromOrEquals(virtualValue.ContractSymbol, v.ContainerSymbol)))
-                            return container;
-                    }
-
-                    // When no container is found for this value, the chain of duplicated values is
-                    // walked so a copy can resolve through the value it was duplicated from; the
-                    // chain ends at the first value without a DuplicatedValue.
-                    while (virtualValue.DuplicatedValue != null)
-                    {
-                        var res = GetContainer(virtualValue.DuplicatedValue, containingVariable);
-                        if (res != null)
-                            return res;
-
-                        virtualValue = virtualValue.DuplicatedValue;
-                    }
-
-                    return null;
-                }
-
-                bool ShouldCreateDefaultVariable()
-                {
-                    if (container.ContractSymbol == null)
-                        return false;
-
-                    if (symbolToCreateDefaultVariableIfNotFound == null)
-                        return false;
-
-                    if (!IsAssignableFromOrEquals(container.ContractSymbol, symbolToCreateDefaultVariableIfNotFound))
-                        return false;
-
-                    if (!ContainsSymbol(container.ContainedValues, symbolToCreateDefaultVariableIfNotFound))
-                        return false;
-
-                    return true;
-                }
-
-                foreach (var elementAnnotation in annotations)
-                {
-                    // Cancellation is polled through the model rather than the token; once it
-                    // reports a request the remaining annotations are left unprocessed and the
-                    // method returns without throwing.
-                    if (model.ThrowIfCancellationRequested())
-                        break;
-
-                    switch (elementAnnotation)
-                    {
-                        case MethodNameVariableAnnotation annotation:
-                            {
-                                // The container is resolved once and cached on the annotation, so
-                                // later passes keep the first result even if the contained values
-                                // change.
-                                if (annotation.Container == null)
-                                {
-                                    var vv = container.GetValueForVariable(annotation.ContainingVariable);
-                                    annotation.Container = vv != null ? GetContainer(vv.UnderlyingValue, annotation.ContainingVariable) : null;
-                                }
-
-                                break;
-                            }
-                        case MethodVariableAnnotation annotation:
-                            {
-                                var resultVv = annotation.ResultVirtualValue;
-                                if (resultVv != null && resultVv is ReferenceVariable reference)
-                                    EnsureVarsInVariableAnnotations(reference.Value.VariableAnnotations, symbolToCreateDefaultVariableIfNotFound);
-                                else
-                                    EnsureVarsInVariable(resultVv, symbolToCreateDefaultVariableIfNotFound);
-
-                                // The default variable is created only when the annotation still
-                                // has no result and the container's contract symbol is related by
-                                // assignability to the requested symbol and that symbol occurs
-                                // among the contained values.
-                                if (ShouldCreateDefaultVariable())
-                                {
-                                    if (annotation.ResultVirtualValue == null)
-                                    {
-                                        sbyte defaultPriority = 1;
-
-                                        // A default variable can be built only for a field or a
-                                        // property symbol; any other symbol kind throws, so
-                                        // ShouldCreateDefaultVariable must have filtered callers
-                                        // to those two kinds.
-                                        Variable? variableToStore = symbolToCreateDefaultVariableIfNotFound switch
-                                        {
-                                            IFieldSymbol fs => DefaultVariablesGenerator.GetDefaultFieldVariable(model, fs, container, defaultPriority, null),
-                                            IPropertySymbol ps => DefaultVariablesGenerator.GetDefaultPropertyVariable(model, ps, container, defaultPriority, null),
-                                            _ => throw new ArgumentOutOfRangeException(nameof(symbolToCreateDefaultVariableIfNotFound))
-                                        };
-
-                                        annotation.ResultVirtualValue = variableToStore;
-                                    }
-                                }
-
-                                break;
-                            }
-
-                        // Only the two method annotation kinds are expected in this list; any
-                        // other annotation type reaching here is treated as an error instead of
-                        // being skipped.
-                        default:
-                            throw new ArgumentOutOfRangeException(nameof(elementAnnotation));
-                    }
+                    container.Add(variable.CloneWithDefaultValue());
                 }
             }
         }
@@ -476,7 +240,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
             {
                 // The cast requires every child container to expose its variables as a List; any
                 // other collection type throws InvalidCastException.
-                EnsureVirtualVariables(model, container, (List<IVirtualVariable>)ch.AllVariables);
+                EnsureVirtualVariables(model, container, ch.AllVariables.ToList());
             }
         }
 
@@ -527,7 +291,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
                 // Existing constant knowledge is dropped, keeping the current contract type only
                 // when both state and contract type are defined, and using Unknown otherwise.
                 virtualValue.ExcludeConstant(virtualValue.ContractExpression,
-                                             virtualValue.State != PropertyState.Undefined && virtualValue.ContractType != ContractType.Undefined ?
+                                             virtualValue.State != VirtualState.Undefined && virtualValue.ContractType != ContractType.Undefined ?
                                              virtualValue.ContractType :
                                              ContractType.Unknown,
                                              true);
@@ -705,7 +469,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
                     if (variable.GetValue().ContractType == ContractType.OwnerNotNull)
                     {
                         if (variable is ReferenceVariable refVariable)
-                            refVariable.Value.ResetToDefault(resetAssigned: true, resetIfWasChanged: true, resetFields: true, resetProps: true);
+                            refVariable.Value.ResetToDefault(false);
                         else
                             variable.GetValue().ResetToDefault();
                     }
@@ -725,7 +489,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
             }
         }
 
-        public static IVirtualVariable? GetVariableForValue(IVirtualValue value, SyntaxNode node)
+        public static IVirtualVariable? GetVariableForValue(this IVirtualValue value, SyntaxNode node)
         {
             // The value is cloned so the new variable does not share state with the source value.
             var t = value.Clone();

@@ -17,7 +17,8 @@ public static partial class VirtualValuesUtils
 	{
 		SetConstant,
 		AppendConstant,
-		ExcludeConstant
+		ExcludeConstant,
+		AssignToConstant = SetConstant
 	}
 
 	public enum JumpKind
@@ -53,7 +54,7 @@ public static partial class VirtualValuesUtils
 			vars = new List<IVirtualVariable>();
 			
 			var dereference = new ReferenceVariable(expression, null,
-								new ReferenceVirtualValue(isDefinitelyNull: true, contractExpression: contractExpression),
+								new ReferenceVirtualValue(isNull: true, contractExpression: contractExpression),
 								isConstant: true);
 			vars.AddRange(new List<IVirtualVariable> { dereference });
 		}
@@ -174,8 +175,8 @@ public static partial class VirtualValuesUtils
 		ExpressionSyntax node) where T : class, IVirtualValue
 	{
 		bool utilized = false;
-		var virtualValue = GetVirtualValue<T>(model, container, nodeRight, forceOrigin: true,
-											  cancellationToken, withInnerStructures: true);
+		var virtualValue = GetVirtualValue<T>(model, container, nodeRight, true,
+											  cancellationToken);
 
 		// Values that originate from a parameter record the event on themselves; otherwise tainted
 		// objects pass it to their related parameters.

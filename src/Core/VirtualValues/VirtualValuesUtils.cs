@@ -1,3 +1,7 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
@@ -160,7 +164,7 @@ public static partial class VirtualValuesUtils
         var evaluator = new VirtualValuesEvaluator(model, fullExpression, container, token);
         // Only the taint argument is evaluated, which keeps this cheaper than a full evaluation of
         // the expression.
-        evaluator.Evaluate(processOnlyTaintArgument: true);
+        evaluator.Evaluate();
         return evaluator.FindEvents(interprocNode);
     }
 

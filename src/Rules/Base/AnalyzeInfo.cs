@@ -10,5 +10,9 @@ namespace BelraVex.ObmeRix.Rules.Base
         ZeroInRangeCase,
         InterProcMethod,
         InterProcProp,
+        /// <summary>
+        /// The name V3152 gives the no-warning case.
+        /// </summary>
+        NotSuitable = NoError,
     }
 }

@@ -62,7 +62,7 @@ public abstract class CompareWithZeroBaseRule
 
     internal void AfterIfStatementCheckError(AfterBlockVisitEventArgs e, bool isDivisionFirst, Func<
         AnalysisResults,
-        AnalyzeInfo,//critical or high
+        AnalyzeInfo,//general case (single value) or zero in range
         int?,//3125 or 3150
         IEnumerable<SourceFilePosition>,
         SyntaxNode[],
@@ -161,7 +161,7 @@ public abstract class CompareWithZeroBaseRule
                     var rawError = AnalysisResults.GetPositionsOfNodes(nodeDivision, nodeLiteral, dividendAnnotation.Site);
                     appendError(
                         results,
-                        trueSymDiv.Value.IsSingleValue ? AnalyzeInfo.Critical : AnalyzeInfo.High,
+                        trueSymDiv.Value.IsSingleValue ? AnalyzeInfo.GeneralCase : AnalyzeInfo.ZeroInRangeCase,
                         null,
                         rawError,
                         new[] { nodeDivision, nodeLiteral });

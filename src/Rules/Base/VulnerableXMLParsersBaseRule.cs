@@ -388,12 +388,12 @@ namespace BelraVex.ObmeRix.Rules.Base
 
             results.AppendError(
                 this,
-                compilerWarningLocations: nodePositions,
+                positions: nodePositions,
                 message: msgInfo.Message,
                 verboseMessage: msgInfo.VerboseMessage,
-                warningLevel: level,
-                cwe: (uint?)this.CWEId,
-                verboseMessageFormat: msgInfo.VerboseMessageFormat
+                level: level,
+                cweId: (uint?)this.CWEId,
+                verbMsgFormatString: msgInfo.VerboseMessageFormat
             );
         }
 
@@ -417,12 +417,12 @@ namespace BelraVex.ObmeRix.Rules.Base
 
             results.AppendError(
                 this,
-                compilerWarningLocations: nodesToNavigate,
+                nodes: nodesToNavigate,
                 message: msgInfo.Message,
                 verboseMessage: msgInfo.VerboseMessage,
-                warningLevel: level,
-                cwe: (uint?)this.CWEId,
-                verboseMessageFormat: msgInfo.VerboseMessageFormat
+                level: level,
+                cweId: (uint?)this.CWEId,
+                verbMsgFormatString: msgInfo.VerboseMessageFormat
             );
         }
 
@@ -445,11 +445,11 @@ namespace BelraVex.ObmeRix.Rules.Base
 
             results.AppendError(
                 this,
-                compilerWarningLocations: nodesToNavigate,
+                nodes: nodesToNavigate,
                 message: message,
                 verboseMessage: verboseMessage,
-                warningLevel: level,
-                cwe: (uint?)this.CWEId,
+                level: level,
+                cweId: (uint?)this.CWEId,
                 verboseMessageFormat
             );
         }

@@ -1,3 +1,5 @@
+using System;
+
 namespace BelraVex.ObmeRix.Analyzer.Core.Annotations
 {
     /// <summary>

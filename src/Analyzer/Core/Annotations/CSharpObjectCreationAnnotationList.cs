@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using Microsoft.CodeAnalysis;
+using Microsoft.CodeAnalysis.CSharp.Syntax;
 
 namespace BelraVex.ObmeRix.Analyzer.Core.Annotations
 {
@@ -26,6 +28,33 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Annotations
 		static CSharpObjectCreationAnnotationList()
 		{
 			Initialize();
+		}
+
+		/// <summary>
+		/// First annotation that matches a constructor call (object creation or attribute). A user
+		/// annotation loaded for another project is skipped. Without a constructor symbol, the
+		/// arguments are matched by syntax.
+		/// </summary>
+		public static CSharpObjectCreationAnnotation? Find(SemanticModelAdapter model, SyntaxNode? node)
+		{
+			if (node is not (BaseObjectCreationExpressionSyntax or AttributeSyntax))
+				return null;
+
+			var constructor = model.GetSymbol(node) as IMethodSymbol;
+			foreach (var annotation in ObjectCreations)
+			{
+				if (!CSharpMethodAnnotationList.IsForCurrentProject(model, annotation) ||
+					!annotation.EqualsOwnerObjectCreation(model, node))
+					continue;
+
+				var matches = constructor is not null
+					? annotation.EqualsSignatureObjectCreation(model, constructor)
+					: annotation.EqualsSignatureObjectCreationWithNoSymbol(model, node);
+				if (matches)
+					return annotation;
+			}
+
+			return null;
 		}
 
 		// Can use AddArg for arguments

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using Microsoft.CodeAnalysis;
 
 using BelraVex.ObmeRix.Analyzer.Core.Utils;

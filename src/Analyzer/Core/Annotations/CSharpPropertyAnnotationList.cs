@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Microsoft.CodeAnalysis;
 
 namespace BelraVex.ObmeRix.Analyzer.Core.Annotations;
 
@@ -22,6 +23,30 @@ internal static class CSharpPropertyAnnotationList
         // would throw on null.
         Properties = [];
         Initialize();
+    }
+
+    /// <summary>
+    /// The most specific annotation that matches the property (by the number of names it sets; the
+    /// first of equally specific ones). A user annotation loaded for another project is skipped.
+    /// </summary>
+    public static CSharpPropertyAnnotation? Find(SemanticModelAdapter model, IPropertySymbol? propertySymbol)
+    {
+        if (propertySymbol is null)
+            return null;
+
+        CSharpPropertyAnnotation? result = null;
+        foreach (var annotation in Properties)
+        {
+            if (!CSharpMethodAnnotationList.IsForCurrentProject(model, annotation) ||
+                !annotation.EqualsOwnerProperty(model, propertySymbol) ||
+                !annotation.EqualsAnnotationProperty(model, propertySymbol))
+                continue;
+
+            if (result is null || CSharpPropertyAnnotation.InfoFullnessComparer.Compare(annotation, result) > 0)
+                result = annotation;
+        }
+
+        return result;
     }
 
     /// <summary>
@@ -179,7 +204,7 @@ internal static class CSharpPropertyAnnotationList
     /// A type annotation with no owner namespace or class.
     /// </summary>
     private static CSharpPropertyTypeAnnotation? AddPropertyType(PropertyTypeFlags annotation) =>
-         new(annotation, ownerNamespaceName: null, ownerClassName: null);
+         new(annotation, namespaceName: null, className: null);
 
     /// <summary>
     /// Takes the namespace and simple name from a runtime Type. For generic types the name keeps

@@ -1,3 +1,6 @@
+using System;
+using System.Linq;
+using System.Threading;
 using Microsoft.CodeAnalysis;
 using System.Collections.Generic;
 

@@ -1,3 +1,7 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
 using System.Collections.Immutable;
 using System.Runtime.CompilerServices;
 
@@ -53,6 +57,28 @@ public static partial class SyntaxNodeUtils
         return false;
     }
 
+    /// <summary>
+    /// What IsReduceOperandsEqualityExpressions compares a unary condition with: the binary
+    /// equality of the other condition, the model and the comparison options.
+    /// </summary>
+    private struct UnaryToBinarySequenceConditionComparer
+    {
+        public BinaryExpressionSyntax binExpression;
+        public SemanticModelAdapter model;
+        public NodesComparrisonOptions options;
+    }
+
+    /// <summary>
+    /// True for the nodes that join the parts of an access chain: member and element access,
+    /// conditional access and its bindings, calls, parentheses, casts, 'as' and the
+    /// null-forgiving operator.
+    /// </summary>
+    private static bool IsAccessChainNode(SyntaxNode? node)
+        => node is MemberAccessExpressionSyntax or ElementAccessExpressionSyntax or ConditionalAccessExpressionSyntax
+               or MemberBindingExpressionSyntax or ElementBindingExpressionSyntax or InvocationExpressionSyntax
+               or ParenthesizedExpressionSyntax or CastExpressionSyntax
+           || node.IsKindEqual(AsExpression, SuppressNullableWarningExpression);
+
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     internal static bool TargetKindByAnyHalf<T>(SyntaxNode lhs, SyntaxNode rhs)
         where T : SyntaxNode =>
@@ -106,7 +132,7 @@ public static partial class SyntaxNodeUtils
             this.Model = model;
             this.MainNode = main;
             this.IsMemberThisClass =
-                (this.MainNode as ExpressionSyntax)?.IsMemberThisClass(model, isMarkingExtensionMethod: false) ==
+                (this.MainNode as ExpressionSyntax)?.IsMemberThisClass(model, checkSemantic: false) ==
                 true;
             this.FirstNode = firstNode;
             this.LastNode = lastNode;
@@ -294,7 +320,7 @@ public static partial class SyntaxNodeUtils
             // as a global effect.
             if (this.Model.TryGetSymbol(parent, out IPropertySymbol? property))
             {
-                if (TypeUtils.IsTrivialProperty(this.Model, property, isJsonFile: false) != true)
+                if (TypeUtils.IsTrivialProperty(this.Model, property, returnProperty: false) != true)
                 {
                     TestGlobal();
                 }
@@ -319,7 +345,7 @@ public static partial class SyntaxNodeUtils
         {
             // A this or base expression matches any member of this class, because passing or using
             // it can reach that member.
-            if (AreNodesTheSameVariable(this.Model, currentMainNode, node, diffNamespace: true) ||
+            if (AreNodesTheSameVariable(this.Model, currentMainNode, node) ||
                 (this.IsMemberThisClass && node is ThisExpressionSyntax or BaseExpressionSyntax))
             {
                 IsExit = true;
@@ -331,8 +357,7 @@ public static partial class SyntaxNodeUtils
             // deconstructing assignment.
             if (node is TupleExpressionSyntax t &&
                 t.Arguments.Any(argument =>
-                                    AreNodesTheSameVariable(this.Model, currentMainNode, argument?.Expression,
-                                                            diffNamespace: true)))
+                                    AreNodesTheSameVariable(this.Model, currentMainNode, argument?.Expression)))
             {
                 IsExit = true;
                 IsChangedValue = true;

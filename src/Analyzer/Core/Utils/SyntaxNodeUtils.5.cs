@@ -1,3 +1,4 @@
+using System.Threading;
 using System;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
@@ -345,7 +346,7 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Utils
                     rightPropertySymbol = rightSymbol as IPropertySymbol;
                     while (rightPropertySymbol != null)
                     {
-                        if (leftPropertySymbol.ContainingType.EqualsSymbol(rightPropertySymbol.ContainingType, compareByValue: false))
+                        if (leftPropertySymbol.ContainingType.EqualsSymbol(rightPropertySymbol.ContainingType))
                             return true;
 
                         rightPropertySymbol = rightPropertySymbol.OverriddenProperty;
@@ -369,7 +370,7 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Utils
                     rightMethodSymbol = rightSymbol as IMethodSymbol;
                     while (rightMethodSymbol != null)
                     {
-                        if (leftMethodSymbol.ContainingType.EqualsSymbol(rightMethodSymbol.ContainingType, compareByValue: false))
+                        if (leftMethodSymbol.ContainingType.EqualsSymbol(rightMethodSymbol.ContainingType))
                             return true;
 
                         rightMethodSymbol = rightMethodSymbol.OverriddenMethod;

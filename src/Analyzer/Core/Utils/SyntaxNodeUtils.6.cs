@@ -1,3 +1,4 @@
+using System.Threading;
 using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
@@ -157,7 +158,7 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Utils
             return (source & param) == param;
         }
 
-        public static bool IsVariableDeclaredAsOutArgument(SyntaxNode expression, SemanticModelAdapter model,
+        public static bool IsVariableDeclaredAsOutArgument(this SyntaxNode expression, SemanticModelAdapter model,
             out ArgumentSyntax declarationNode)
         {
             // Only a local with exactly one declaration is accepted, and the grandparent of that
@@ -372,7 +373,7 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Utils
             }
         }
 
-        public static bool AreConnectedNodes(SyntaxNode accessNode, SyntaxNode contractNode)
+        public static bool AreConnectedNodes(this SyntaxNode accessNode, SyntaxNode contractNode)
         {
             if (accessNode is null || contractNode is null)
             {
@@ -396,14 +397,14 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Utils
             });
         }
 
-        public static bool IsLeftPartOfConditionalAccess(SyntaxNode curSyntaxNode)
+        public static bool IsLeftPartOfConditionalAccess(this SyntaxNode curSyntaxNode)
         {
             // Parentheses are skipped on both sides, so "(a)?.b" still counts a as the left part.
             return curSyntaxNode.ParentSkippingParenthesized() is ConditionalAccessExpressionSyntax { Expression: { } expr } &&
                    curSyntaxNode == expr.SkipParenthesize();
         }
 
-        public static ExpressionSyntax GetCaller(ExpressionSyntax expression)
+        public static ExpressionSyntax GetCaller(this ExpressionSyntax expression)
         {
             ExpressionSyntax caller;
             if (expression is InvocationExpressionSyntax invocation)
@@ -474,7 +475,7 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Utils
             }
         }
 
-        public static bool IsNodeAVariable(SyntaxNode node)
+        public static bool IsNodeAVariable(this SyntaxNode node)
         {
             return node != null && (node is IdentifierNameSyntax || node is MemberAccessExpressionSyntax);
         }
@@ -516,7 +517,7 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Utils
         /// <para>Функция, получающая синтаксическое дерево для имени токена ExpressionSyntax.</para>
         /// <para>ExpressionSyntax -> Value -> symbol -> DeclaringSyntaxReferences.</para>
         /// </summary>
-        public static SyntaxNode GetDeclaringSyntax(ExpressionSyntax node, SemanticModelAdapter model)
+        public static SyntaxNode GetDeclaringSyntax(this ExpressionSyntax node, SemanticModelAdapter model)
         {
             ISymbol? symbol = model.GetSymbol(node);
             if (symbol == null)
@@ -539,7 +540,7 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Utils
             return symbol.DeclaringSyntaxReferences[0].GetSyntax();
         }
 
-        public static bool IsIsNullOrEmpty(ExpressionSyntax expression)
+        public static bool IsIsNullOrEmpty(this ExpressionSyntax expression)
         {
             if (expression is not InvocationExpressionSyntax invocationExpression)
             {
@@ -558,7 +559,7 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Utils
             return memberAccess.Name.Identifier.Text == "IsNullOrEmpty";
         }
 
-        public static bool IsIsNullOrWhiteSpace(ExpressionSyntax expression)
+        public static bool IsIsNullOrWhiteSpace(this ExpressionSyntax expression)
         {
             if (expression is not InvocationExpressionSyntax invocationExpression)
             {

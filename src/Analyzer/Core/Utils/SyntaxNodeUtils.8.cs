@@ -1,3 +1,7 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 using Microsoft.CodeAnalysis.CSharp;
@@ -110,7 +114,7 @@ public static partial class SyntaxNodeUtils
         /// Numbers 1..10 - returns like "first", "second", ..., "tenth".
         /// Other numbers - returns as string without changes.
         /// </summary>
-        public static string? GetIndexNumberAsString(int index)
+        public static string? GetIndexNumberAsString(this int index)
         {
             return index switch
             {
@@ -220,7 +224,7 @@ public static partial class SyntaxNodeUtils
         /// <summary>
         /// Checks whether subText is placed in source text as a word part. Case sensitive.
         /// </summary>
-        public static bool SearchSubWord(string sourceText, string subText, bool fixUppercaseParts = true)
+        public static bool SearchSubWord(this string sourceText, string subText, bool fixUppercaseParts = true)
         {
             // Uppercase parts are lowered first so that CONST_STYLE names match like other words;
             // the sub text itself is not changed.
@@ -236,7 +240,7 @@ public static partial class SyntaxNodeUtils
         /// Splits source text to pieces where subText was placed. Case sensitive.
         /// Empty and whitespace pieces are skipped.
         /// </summary>
-        public static string[] SplitSubWord(string sourceText, string subText)
+        public static string[] SplitSubWord(this string sourceText, string subText)
         {
             var result = new List<string>();
 
@@ -553,7 +557,7 @@ public static partial class SyntaxNodeUtils
         /// <summary>
         /// Validates Callee method of the type
         /// </summary>
-        public static bool? IsCalleeMethodAnyOf(InvocationExpressionSyntax node, SemanticModelAdapter model, (Type, string)[]? methodsToCheck)
+        public static bool? IsCalleeMethodAnyOf(this InvocationExpressionSyntax node, SemanticModelAdapter model, (Type, string)[]? methodsToCheck)
         {
             var methodSymbol = model.GetSymbol(node);
             var methodTypeSymbol = model.GetTypeSymbol(node?.Expression);
@@ -627,7 +631,7 @@ public static partial class SyntaxNodeUtils
         /// word. "XMLParser" gives ["XML", "Parser"]; "get_Value2" gives ["get", "Value"] when
         /// numbers are ignored.
         /// </summary>
-        public static List<string> GetNameParts(string name, bool ignoreNumbers = true)
+        public static List<string> GetNameParts(this string name, bool ignoreNumbers = true)
         {
             var list = new List<string>();
 

@@ -1,3 +1,4 @@
+using System.Threading;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -23,7 +24,7 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Utils
         /// Параметр, включающий добавление объекта, на котором вызывается extension-метод,
         /// в качестве нулевого аргумента
         /// </param>
-        public static List<ExpressionSyntax> GetArgumentExpressions(ExpressionSyntax invocationNode, SemanticModelAdapter model, bool addCallerArgForExtensionMethods)
+        public static List<ExpressionSyntax> GetArgumentExpressions(this ExpressionSyntax invocationNode, SemanticModelAdapter model, bool addCallerArgForExtensionMethods = false)
         {
             List<ExpressionSyntax> argumentExpressions = new List<ExpressionSyntax>();
 
@@ -64,7 +65,7 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Utils
         }
 
         public static List<int> GetAnnotatedArgsIndices(
-            List<ExpressionSyntax> argsExprsList,
+            this List<ExpressionSyntax> argsExprsList,
             List<CSharpMethodArgumentAnnotation> argAnnotations,
             Predicate<CSharpMethodArgumentAnnotation> argAnnotationPredicate,
             out int? firstParamIndex)
@@ -127,7 +128,7 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Utils
         /// </summary>
         /// <param name="node">Нода</param>
         public static ExpressionSyntax GetFullExpression(
-            SyntaxNode node,
+            this SyntaxNode node,
             bool descendOutOfInvocation = true,
             bool descendOutOfAssignment = true,
             Func<SyntaxNode, bool> ascendOutOfParent = null)

@@ -1,3 +1,4 @@
+using System.Threading;
 using System;
 using System.Buffers;
 using System.Collections.Concurrent;

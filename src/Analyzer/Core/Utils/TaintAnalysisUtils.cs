@@ -1,3 +1,5 @@
+using System;
+using System.Threading;
 using System.Linq;
 using System.Collections.Generic;
 using Microsoft.CodeAnalysis;

@@ -348,7 +348,7 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Utils
                         return true;
 
                     if (controller.BaseType.IsSubclassOf(o, "Microsoft.AspNetCore.Mvc",
-                        "ControllerBase", strict: true))
+                        "ControllerBase"))
                     {
                         return true;
                     }
@@ -357,13 +357,13 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Utils
                 if (o.TFInfo?.Type != TargetFrameworkType.NETCore)
                 {
                     if (controller.BaseType.IsSubclassOf(o, "System.Web.Mvc",
-                        "ControllerBase", strict: true))
+                        "ControllerBase"))
                     {
                         return true;
                     }
 
                     if (controller.BaseType.IsSubclassOf(o, "System.Web.Http",
-                        "ApiController", strict: true))
+                        "ApiController"))
                     {
                         // Web API actions count only when the name starts with an HTTP verb
                         // (case-sensitive, e.g. "GetUser") or carry a System.Web.Http verb

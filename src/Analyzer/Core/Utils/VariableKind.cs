@@ -1,3 +1,6 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
 using System;
 
 namespace BelraVex.ObmeRix.Analyzer.Core.Utils
@@ -30,7 +33,8 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Utils
         LocalMember = 0x80, //instance =localvariable, member = name
         FieldMember = 0x100, //instance = field, member = name
         ParameterMember = 0x200, // instance = function parameter, member = name
-        FunctionReturnValueMember = 0x400 // instance = function return value, member = name
+        FunctionReturnValueMember = 0x400, // instance = function return value, member = name
+        ThisMember = 0x800 // instance = this, member = name
 
     }
 }

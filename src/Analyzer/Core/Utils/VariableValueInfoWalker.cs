@@ -1,5 +1,6 @@
 namespace BelraVex.ObmeRix.Analyzer.Core.Utils
 {
+using System.Threading;
     using System;
     using System.Collections.Generic;
     using System.Collections.Immutable;

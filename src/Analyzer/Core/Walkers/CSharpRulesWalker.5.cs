@@ -225,7 +225,7 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Walkers
                 typeof(IVisitLocalDeclarationStatementRule), node,
                 (rule, visitInfo) => { ((IVisitLocalDeclarationStatementRule)rule).VisitLocalDeclarationStatement(Model, visitInfo, node, Result); },
                 () => base.VisitLocalDeclarationStatement(node),
-                visibleVariablesContainer: node.Declaration?.Variables != null ? new VisibleVariablesContainer(node.Parent, node.Declaration.Variables) : null
+                visibleVariables: node.Declaration?.Variables != null ? new VisibleVariablesContainer(node.Parent, node.Declaration.Variables) : null
             );
         }
 
@@ -265,7 +265,7 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Walkers
                     return Tuple.Create<VirtualValuesContainer, List<VirtualValuesContainer>>(virtualValuesContainer, null);
                 },
                 (containers) => { VirtualValuesProcessor.AfterProcessLambdaExpression(node); },
-                visibleVariablesContainer: node.ParameterList?.Parameters != null ? new VisibleVariablesContainer(node, node.ParameterList.Parameters) : null
+                visibleVariables: node.ParameterList?.Parameters != null ? new VisibleVariablesContainer(node, node.ParameterList.Parameters) : null
             );
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
@@ -54,7 +55,7 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Walkers
                 (rule, visitInfo) => (rule as IVisitMethodDeclarationRule).VisitMethodDeclaration(Model,
                     visitInfo, node, Result),
                 () => base.VisitMethodDeclaration(node),
-                containers: () =>
+                before: () =>
                 {
                     // The processor supplies the method's container through the out parameter. It
                     // is paired with a null list, because a method declaration has no secondary
@@ -64,7 +65,7 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Walkers
                     // be inferred.
                     return Tuple.Create<VirtualValuesContainer, List<VirtualValuesContainer>>(container, null);
                 },
-                visibleVariablesContainer: node.ParameterList != null
+                visibleVariables: node.ParameterList != null
                     ? new VisibleVariablesContainer(node, node.ParameterList.Parameters)
                     : null);
         }
@@ -137,8 +138,8 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Walkers
                 (rule, visitInfo) => (rule as IVisitObjectCreationExpressionRule).VisitObjectCreationExpression(Model,
                     visitInfo, node, Result),
                 () => base.VisitObjectCreationExpression(node),
-                containers: () => VirtualValuesProcessor.BeforeProcessObjectCreation(node),
-                endCollectionAction: containers => { VirtualValuesProcessor.AfterProcessObjectCreation(node); });
+                before: () => VirtualValuesProcessor.BeforeProcessObjectCreation(node),
+                after: containers => { VirtualValuesProcessor.AfterProcessObjectCreation(node); });
         }
 
         /// <summary>
@@ -157,8 +158,8 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Walkers
                         node,
                         Result),
                 () => base.VisitImplicitObjectCreationExpression(node),
-                containers: () => VirtualValuesProcessor.BeforeProcessObjectCreation(node),
-                endCollectionAction: containers => { VirtualValuesProcessor.AfterProcessObjectCreation(node); });
+                before: () => VirtualValuesProcessor.BeforeProcessObjectCreation(node),
+                after: containers => { VirtualValuesProcessor.AfterProcessObjectCreation(node); });
         }
 
         public override void VisitOmittedArraySizeExpression(OmittedArraySizeExpressionSyntax node)
@@ -266,15 +267,15 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Walkers
                 (rule, visitInfo) => (rule as IVisitParenthesizedLambdaExpressionRule).VisitParenthesizedLambdaExpression(
                     Model, visitInfo, node, Result),
                 () => base.VisitParenthesizedLambdaExpression(node),
-                containers: () =>
+                before: () =>
                 {
                     // The container comes back through the out parameter, and the secondary list
                     // is left null.
                     VirtualValuesProcessor.BeforeProcessLambdaExpression(node, out var container);
                     return Tuple.Create<VirtualValuesContainer, List<VirtualValuesContainer>>(container, null);
                 },
-                endCollectionAction: (containers) => { VirtualValuesProcessor.AfterProcessLambdaExpression(node); },
-                visibleVariablesContainer: node.ParameterList != null
+                after: (containers) => { VirtualValuesProcessor.AfterProcessLambdaExpression(node); },
+                visibleVariables: node.ParameterList != null
                     ? new VisibleVariablesContainer(node, node.ParameterList.Parameters)
                     : null);
         }
@@ -306,8 +307,8 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Walkers
                 (rule, visitInfo) => (rule as IVisitPostfixUnaryExpressionRule).VisitPostfixUnaryExpression(Model,
                     visitInfo, node, Result),
                 () => base.VisitPostfixUnaryExpression(node),
-                containers: () => Tuple.Create<VirtualValuesContainer, List<VirtualValuesContainer>>(null, null),
-                endCollectionAction: (containers) => { VirtualValuesProcessor.AfterProcessPostfixUnaryExpressionSyntax(node); });
+                before: () => Tuple.Create<VirtualValuesContainer, List<VirtualValuesContainer>>(null, null),
+                after: (containers) => { VirtualValuesProcessor.AfterProcessPostfixUnaryExpressionSyntax(node); });
         }
 
         /// <summary>
@@ -355,8 +356,8 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Walkers
                 (rule, visitInfo) => (rule as IVisitPrefixUnaryExpressionRule).VisitPrefixUnaryExpression(Model,
                     visitInfo, node, Result),
                 () => base.VisitPrefixUnaryExpression(node),
-                containers: () => Tuple.Create<VirtualValuesContainer, List<VirtualValuesContainer>>(null, null),
-                endCollectionAction: (containers) => { VirtualValuesProcessor.AfterProcessPrefixUnaryExpressionSyntax(node); });
+                before: () => Tuple.Create<VirtualValuesContainer, List<VirtualValuesContainer>>(null, null),
+                after: (containers) => { VirtualValuesProcessor.AfterProcessPrefixUnaryExpressionSyntax(node); });
         }
     }
 }

@@ -27,8 +27,8 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Walkers
             CommonVisit(
                 typeOfRule: typeof(IVisitPropertyDeclarationRule),
                 node: node,
-                visit: (rule, visitInfo) => (rule as IVisitPropertyDeclarationRule).VisitPropertyDeclaration(Model, visitInfo, node, Result),
-                action: () => base.VisitPropertyDeclaration(node));
+                callback: (rule, visitInfo) => (rule as IVisitPropertyDeclarationRule).VisitPropertyDeclaration(Model, visitInfo, node, Result),
+                originalVisit: () => base.VisitPropertyDeclaration(node));
         }
         
 
@@ -39,8 +39,8 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Walkers
             CommonVisit(
                 typeOfRule: typeof(IVisitQualifiedCrefRule),
                 node: node,
-                visit: (rule, visitInfo) => (rule as IVisitQualifiedCrefRule).VisitQualifiedCref(Model, visitInfo, node, Result),
-                action: () => base.VisitQualifiedCref(node));
+                callback: (rule, visitInfo) => (rule as IVisitQualifiedCrefRule).VisitQualifiedCref(Model, visitInfo, node, Result),
+                originalVisit: () => base.VisitQualifiedCref(node));
         }
         
 
@@ -49,8 +49,8 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Walkers
             CommonVisit(
                 typeOfRule: typeof(IVisitQualifiedNameRule),
                 node: node,
-                visit: (rule, visitInfo) => (rule as IVisitQualifiedNameRule).VisitQualifiedName(Model, visitInfo, node, Result),
-                action: () => base.VisitQualifiedName(node));
+                callback: (rule, visitInfo) => (rule as IVisitQualifiedNameRule).VisitQualifiedName(Model, visitInfo, node, Result),
+                originalVisit: () => base.VisitQualifiedName(node));
         }
         
 
@@ -59,8 +59,8 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Walkers
             CommonVisit(
                 typeOfRule: typeof(IVisitQueryBodyRule),
                 node: node,
-                visit: (rule, visitInfo) => (rule as IVisitQueryBodyRule).VisitQueryBody(Model, visitInfo, node, Result),
-                action: () => base.VisitQueryBody(node));
+                callback: (rule, visitInfo) => (rule as IVisitQueryBodyRule).VisitQueryBody(Model, visitInfo, node, Result),
+                originalVisit: () => base.VisitQueryBody(node));
         }
         
 
@@ -69,8 +69,8 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Walkers
             CommonVisit(
                 typeOfRule: typeof(IVisitQueryContinuationRule),
                 node: node,
-                visit: (rule, visitInfo) => (rule as IVisitQueryContinuationRule).VisitQueryContinuation(Model, visitInfo, node, Result),
-                action: () => base.VisitQueryContinuation(node));
+                callback: (rule, visitInfo) => (rule as IVisitQueryContinuationRule).VisitQueryContinuation(Model, visitInfo, node, Result),
+                originalVisit: () => base.VisitQueryContinuation(node));
         }
         
 
@@ -79,8 +79,8 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Walkers
             CommonVisit(
                 typeOfRule: typeof(IVisitQueryExpressionRule),
                 node: node,
-                visit: (rule, visitInfo) => (rule as IVisitQueryExpressionRule).VisitQueryExpression(Model, visitInfo, node, Result),
-                action: () => base.VisitQueryExpression(node));
+                callback: (rule, visitInfo) => (rule as IVisitQueryExpressionRule).VisitQueryExpression(Model, visitInfo, node, Result),
+                originalVisit: () => base.VisitQueryExpression(node));
         }
         
 
@@ -93,8 +93,8 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Walkers
             CommonVisit(
                 typeOfRule: typeof(IVisitReferenceDirectiveTriviaRule),
                 node: node,
-                visit: (rule, visitInfo) => (rule as IVisitReferenceDirectiveTriviaRule).VisitReferenceDirectiveTrivia(Model, visitInfo, node, Result),
-                action: () => base.VisitReferenceDirectiveTrivia(node));
+                callback: (rule, visitInfo) => (rule as IVisitReferenceDirectiveTriviaRule).VisitReferenceDirectiveTrivia(Model, visitInfo, node, Result),
+                originalVisit: () => base.VisitReferenceDirectiveTrivia(node));
         }
         
 
@@ -103,8 +103,8 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Walkers
             CommonVisit(
                 typeOfRule: typeof(IVisitRefTypeExpressionRule),
                 node: node,
-                visit: (rule, visitInfo) => (rule as IVisitRefTypeExpressionRule).VisitRefTypeExpression(Model, visitInfo, node, Result),
-                action: () => base.VisitRefTypeExpression(node));
+                callback: (rule, visitInfo) => (rule as IVisitRefTypeExpressionRule).VisitRefTypeExpression(Model, visitInfo, node, Result),
+                originalVisit: () => base.VisitRefTypeExpression(node));
         }
         
 
@@ -113,8 +113,8 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Walkers
             CommonVisit(
                 typeOfRule: typeof(IVisitRefValueExpressionRule),
                 node: node,
-                visit: (rule, visitInfo) => (rule as IVisitRefValueExpressionRule).VisitRefValueExpression(Model, visitInfo, node, Result),
-                action: () => base.VisitRefValueExpression(node));
+                callback: (rule, visitInfo) => (rule as IVisitRefValueExpressionRule).VisitRefValueExpression(Model, visitInfo, node, Result),
+                originalVisit: () => base.VisitRefValueExpression(node));
         }
         
 
@@ -123,8 +123,8 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Walkers
             CommonVisit(
                 typeOfRule: typeof(IVisitRegionDirectiveTriviaRule),
                 node: node,
-                visit: (rule, visitInfo) => (rule as IVisitRegionDirectiveTriviaRule).VisitRegionDirectiveTrivia(Model, visitInfo, node, Result),
-                action: () => base.VisitRegionDirectiveTrivia(node));
+                callback: (rule, visitInfo) => (rule as IVisitRegionDirectiveTriviaRule).VisitRegionDirectiveTrivia(Model, visitInfo, node, Result),
+                originalVisit: () => base.VisitRegionDirectiveTrivia(node));
         }
         
 
@@ -133,9 +133,9 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Walkers
             CommonVisit(
                 typeOfRule: typeof(IVisitReturnStatementRule),
                 node: node,
-                visit: (rule, visitInfo) => (rule as IVisitReturnStatementRule).VisitReturnStatement(Model, visitInfo, node, Result),
-                action: () => base.VisitReturnStatement(node),
-            beforeAction: () =>
+                callback: (rule, visitInfo) => (rule as IVisitReturnStatementRule).VisitReturnStatement(Model, visitInfo, node, Result),
+                originalVisit: () => base.VisitReturnStatement(node),
+            before: () =>
             {
                 // Return values are recorded before the rules and the child walk run. This step
                 // produces no containers, so the tuple carries nulls and any after-step receives
@@ -151,8 +151,8 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Walkers
             CommonVisit(
                 typeOfRule: typeof(IVisitSelectClauseRule),
                 node: node,
-                visit: (rule, visitInfo) => (rule as IVisitSelectClauseRule).VisitSelectClause(Model, visitInfo, node, Result),
-                action: () => base.VisitSelectClause(node));
+                callback: (rule, visitInfo) => (rule as IVisitSelectClauseRule).VisitSelectClause(Model, visitInfo, node, Result),
+                originalVisit: () => base.VisitSelectClause(node));
         }
         
 
@@ -161,8 +161,8 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Walkers
             CommonVisit(
                 typeOfRule: typeof(IVisitSimpleBaseTypeRule),
                 node: node,
-                visit: (rule, visitInfo) => (rule as IVisitSimpleBaseTypeRule).VisitSimpleBaseType(Model, visitInfo, node, Result),
-                action: () => base.VisitSimpleBaseType(node));
+                callback: (rule, visitInfo) => (rule as IVisitSimpleBaseTypeRule).VisitSimpleBaseType(Model, visitInfo, node, Result),
+                originalVisit: () => base.VisitSimpleBaseType(node));
         }
         
 
@@ -171,21 +171,21 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Walkers
             CommonVisit(
                 typeOfRule: typeof(IVisitSimpleLambdaExpressionRule),
                 node: node,
-                visit: (rule, visitInfo) => (rule as IVisitSimpleLambdaExpressionRule).VisitSimpleLambdaExpression(Model, visitInfo, node, Result),
-                action: () => base.VisitSimpleLambdaExpression(node),
-                beforeAction: () => {
+                callback: (rule, visitInfo) => (rule as IVisitSimpleLambdaExpressionRule).VisitSimpleLambdaExpression(Model, visitInfo, node, Result),
+                originalVisit: () => base.VisitSimpleLambdaExpression(node),
+                before: () => {
                     // Opens a lambda-specific values scope before the body is walked. The
                     // container is passed on as the first tuple item so the common visit can use
                     // it while the body is walked.
                     VirtualValuesProcessor.BeforeProcessLambdaExpression(node, out VirtualValuesContainer virtualValuesContainer);
                     return Tuple.Create(virtualValuesContainer, (List<VirtualValuesContainer>) null);
                 },
-                afterAction: (VirtualValuesContainer) => {
+                after: (VirtualValuesContainer) => {
                     // Closes the scope opened before the walk. It must run after the body so
                     // values assigned inside the lambda are processed before the scope ends.
                     VirtualValuesProcessor.AfterProcessLambdaExpression(node);
                 },
-                visibleVariablesContainer: node.Parameter == null 
+                visibleVariables: node.Parameter == null 
                     ? null 
                     : new VisibleVariablesContainer(node, new[] { node.Parameter })
                 );
@@ -197,8 +197,8 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Walkers
             CommonVisit(
                 typeOfRule: typeof(IVisitSizeOfExpressionRule),
                 node: node,
-                visit: (rule, visitInfo) => (rule as IVisitSizeOfExpressionRule).VisitSizeOfExpression(Model, visitInfo, node, Result),
-                action: () => base.VisitSizeOfExpression(node));
+                callback: (rule, visitInfo) => (rule as IVisitSizeOfExpressionRule).VisitSizeOfExpression(Model, visitInfo, node, Result),
+                originalVisit: () => base.VisitSizeOfExpression(node));
         }
         
 
@@ -211,8 +211,8 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Walkers
             CommonVisit(
                 typeOfRule: typeof(IVisitSkippedTokensTriviaRule),
                 node: node,
-                visit: (rule, visitInfo) => (rule as IVisitSkippedTokensTriviaRule).VisitSkippedTokensTrivia(Model, visitInfo, node, Result),
-                action: () => base.VisitSkippedTokensTrivia(node));
+                callback: (rule, visitInfo) => (rule as IVisitSkippedTokensTriviaRule).VisitSkippedTokensTrivia(Model, visitInfo, node, Result),
+                originalVisit: () => base.VisitSkippedTokensTrivia(node));
         }
         
 
@@ -225,8 +225,8 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Walkers
             CommonVisit(
                 typeOfRule: typeof(IVisitStackAllocArrayCreationExpressionRule),
                 node: node,
-                visit: (rule, visitInfo) => (rule as IVisitStackAllocArrayCreationExpressionRule).VisitStackAllocArrayCreationExpression(Model, visitInfo, node, Result),
-                action: () => base.VisitStackAllocArrayCreationExpression(node));
+                callback: (rule, visitInfo) => (rule as IVisitStackAllocArrayCreationExpressionRule).VisitStackAllocArrayCreationExpression(Model, visitInfo, node, Result),
+                originalVisit: () => base.VisitStackAllocArrayCreationExpression(node));
         }
         
 
@@ -246,9 +246,9 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Walkers
             CommonVisit(
                 typeOfRule: typeof(IVisitStructDeclarationRule),
                 node: node,
-                visit: (rule, visitInfo) => (rule as IVisitStructDeclarationRule).VisitStructDeclaration(Model, visitInfo, node, Result),
-                action: () => base.VisitStructDeclaration(node),
-                visibleVariablesContainer: !visibleVariableNodeParameters.Any() 
+                callback: (rule, visitInfo) => (rule as IVisitStructDeclarationRule).VisitStructDeclaration(Model, visitInfo, node, Result),
+                originalVisit: () => base.VisitStructDeclaration(node),
+                visibleVariables: !visibleVariableNodeParameters.Any() 
                     ? null 
                     : new VisibleVariablesContainer(node, visibleVariableNodeParameters)
             );
@@ -260,15 +260,15 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Walkers
             CommonVisit(
                 typeOfRule: typeof(IVisitSwitchSectionRule),
                 node: node,
-                visit: (rule, visitInfo) => (rule as IVisitSwitchSectionRule).VisitSwitchSection(Model, visitInfo, node, Result),
-                action: () => base.VisitSwitchSection(node),
-                beforeAction: () => {
+                callback: (rule, visitInfo) => (rule as IVisitSwitchSectionRule).VisitSwitchSection(Model, visitInfo, node, Result),
+                originalVisit: () => base.VisitSwitchSection(node),
+                before: () => {
                     // Each switch section gets its own values container before its statements are
                     // walked, so values from one section do not flow into the next.
                     VirtualValuesProcessor.BeforeProcessSwitchSection(node, out VirtualValuesContainer virtualValuesContainer);
                     return Tuple.Create(virtualValuesContainer, (List<VirtualValuesContainer>)null);
                 },
-                afterAction: containers => {
+                after: containers => {
                     // The container created for this section is passed back in, so the processor
                     // closes the same scope it opened.
                     VirtualValuesProcessor.AfterProcessSwitchSection(node, containers.Item1);
@@ -281,9 +281,9 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Walkers
             CommonVisit(
                 typeOfRule: typeof(IVisitWhenClauseRule),
                 node: node,
-                visit: (rule, visitInfo) => (rule as IVisitWhenClauseRule).VisitWhenClause(Model, visitInfo, node, Result),
-                action: () => base.VisitWhenClause(node),
-                beforeAction: () =>  { 
+                callback: (rule, visitInfo) => (rule as IVisitWhenClauseRule).VisitWhenClause(Model, visitInfo, node, Result),
+                originalVisit: () => base.VisitWhenClause(node),
+                before: () =>  { 
                     // The when clause is processed before its condition is walked. There is no
                     // after-step, so whatever scope it opens is left for an enclosing visit to
                     // close.
@@ -298,14 +298,14 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Walkers
             CommonVisit(
                 typeOfRule: typeof(IVisitSwitchStatementRule),
                 node: node,
-                visit: (rule, visitInfo) => (rule as IVisitSwitchStatementRule).VisitSwitchStatement(Model, visitInfo, node, Result),
-                action: () => base.VisitSwitchStatement(node),
-                beforeAction: () => {
+                callback: (rule, visitInfo) => (rule as IVisitSwitchStatementRule).VisitSwitchStatement(Model, visitInfo, node, Result),
+                originalVisit: () => base.VisitSwitchStatement(node),
+                before: () => {
                     // The statement-level step returns the value used as the first tuple item. The
                     // after-step then reads its data from the tuple passed back in.
                     return Tuple.Create(VirtualValuesProcessor.BeforeProcessSwitchStatement(node), (List<VirtualValuesContainer>)null);
                 },
-                afterAction: containers => {
+                after: containers => {
                     VirtualValuesProcessor.AfterProcessSwitchStatement(node, containers.Item3);
                 });
         }
@@ -320,8 +320,8 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Walkers
             CommonVisit(
                 typeOfRule: typeof(IVisitSwitchExpressionRule),
                 node: node,
-                visit: (rule, visitInfo) => (rule as IVisitSwitchExpressionRule).VisitSwitchExpression(Model, visitInfo, node, Result),
-                action: () => base.VisitSwitchExpression(node));
+                callback: (rule, visitInfo) => (rule as IVisitSwitchExpressionRule).VisitSwitchExpression(Model, visitInfo, node, Result),
+                originalVisit: () => base.VisitSwitchExpression(node));
         }
         
 
@@ -330,9 +330,9 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Walkers
             CommonVisit(
                 typeOfRule: typeof(IVisitSwitchExpressionArmRule),
                 node: node,
-                visit: (rule, visitInfo) => (rule as IVisitSwitchExpressionArmRule).VisitSwitchExpressionArm(Model, visitInfo, node, Result),
-                action: () => base.VisitSwitchExpressionArm(node),
-                beforeAction: () => {
+                callback: (rule, visitInfo) => (rule as IVisitSwitchExpressionArmRule).VisitSwitchExpressionArm(Model, visitInfo, node, Result),
+                originalVisit: () => base.VisitSwitchExpressionArm(node),
+                before: () => {
                     // Each switch expression arm is prepared before its pattern and result are
                     // walked. As with the when clause, no after-step follows here.
                     VirtualValuesProcessor.BeforeProcessSwitchExpressionArm(node, out VirtualValuesContainer virtualValuesContainer);
@@ -346,8 +346,8 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Walkers
             CommonVisit(
                 typeOfRule: typeof(IVisitThisExpressionRule),
                 node: node,
-                visit: (rule, visitInfo) => (rule as IVisitThisExpressionRule).VisitThisExpression(Model, visitInfo, node, Result),
-                action: () => base.VisitThisExpression(node));
+                callback: (rule, visitInfo) => (rule as IVisitThisExpressionRule).VisitThisExpression(Model, visitInfo, node, Result),
+                originalVisit: () => base.VisitThisExpression(node));
         }
         
 
@@ -356,10 +356,10 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Walkers
             CommonVisit(
                 typeOfRule: typeof(IVisitThrowStatementRule),
                 node: node,
-                visit: (rule, visitInfo) => (rule as IVisitThrowStatementRule).VisitThrowStatement(Model, visitInfo, node, Result),
-                action: () => base.VisitThrowStatement(node),
-                beforeAction: () => Tuple.Create<VirtualValuesContainer, List<VirtualValuesContainer>>(null, null),
-                afterAction: containers => {
+                callback: (rule, visitInfo) => (rule as IVisitThrowStatementRule).VisitThrowStatement(Model, visitInfo, node, Result),
+                originalVisit: () => base.VisitThrowStatement(node),
+                before: () => Tuple.Create<VirtualValuesContainer, List<VirtualValuesContainer>>(null, null),
+                after: containers => {
                     // Runs after the thrown expression has been walked, so its values are already
                     // processed when the throw is handled.
                     VirtualValuesProcessor.AfterProcessThrowStatement(node);

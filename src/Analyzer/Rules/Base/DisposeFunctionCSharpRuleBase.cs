@@ -74,9 +74,9 @@ namespace BelraVex.ObmeRix.Analyzer.Rules.Base
             return box;
 
             static IEnumerable<AssignmentExpressionSyntax> GetAssigmentExpressions(SyntaxNode a) =>
-                        ((a as BaseMethodDeclarationSyntax)?.Body as SyntaxNode ?? (a as MethodDeclarationSyntax)?.ExpressionBody ?? a as PropertyDeclarationSyntax)?.DescendantNodesAndSelf().OfType<AssignmentExpressionSyntax>() ?? new List<AssignmentExpressionSyntax>();
+                        ((a as BaseMethodDeclarationSyntax)?.Body as SyntaxNode ?? (SyntaxNode)(a as MethodDeclarationSyntax)?.ExpressionBody ?? a as PropertyDeclarationSyntax)?.DescendantNodesAndSelf().OfType<AssignmentExpressionSyntax>() ?? new List<AssignmentExpressionSyntax>();
 
-            static IEnumerable<ArgumentSyntax> GetRefArguments(SyntaxNode a) => ((a as BaseMethodDeclarationSyntax)?.Body as SyntaxNode ?? (a as MethodDeclarationSyntax)?.ExpressionBody ?? a as PropertyDeclarationSyntax)?.DescendantNodesAndSelf()
+            static IEnumerable<ArgumentSyntax> GetRefArguments(SyntaxNode a) => ((a as BaseMethodDeclarationSyntax)?.Body as SyntaxNode ?? (SyntaxNode)(a as MethodDeclarationSyntax)?.ExpressionBody ?? a as PropertyDeclarationSyntax)?.DescendantNodesAndSelf()
                     .OfType<InvocationExpressionSyntax>()
                     .SelectMany(ie => ie.ArgumentList.Arguments.Where(arg => arg.RefOrOutKeyword.IsKindEqual(SyntaxKind.RefKeyword, SyntaxKind.OutKeyword)))
                     ?? new List<ArgumentSyntax>();
@@ -670,7 +670,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules.Base
                 this,
                 new List<int>() { box.ClassDeclaration.Identifier.GetLineNumber() }.Concat(box.Accumulate.Take(countAccamulateElements).Select(a => a.GetLineNumber())),
                 string.Format(message, box.ClassDeclaration.Identifier, string.Join(", ", box.Accumulate.Take(countAccamulateElements)), box.Accumulate.Count <= countAccamulateElements ? "." : "..."),
-                resultLevel: box.ResultLevel);
+                level: box.ResultLevel);
         }
 
         /// <summary>

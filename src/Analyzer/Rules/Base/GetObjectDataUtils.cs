@@ -22,7 +22,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules.Base
         public static readonly string ExplicitGetObjectDataName = $"{typeof(System.Runtime.Serialization.ISerializable)}.{ImplicitGetObjectDataName}";
         public const string ImplicitGetObjectDataName = "GetObjectData";
 
-        public static bool IsGetObjectDataMethod(SemanticModelAdapter model, MethodDeclarationSyntax node)
+        public static bool IsGetObjectDataMethod(this SemanticModelAdapter model, MethodDeclarationSyntax node)
         {
             var mthdName = node.Identifier.ValueText;
 
@@ -247,7 +247,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules.Base
             return smbNode.Name.Identifier.ValueText.Equals(AddValueMethodName);
         }
 
-        public static List<VariableDeclaratorSyntax> GetAssociatedFields(SemanticModelAdapter model, SyntaxNode node)
+        public static List<VariableDeclaratorSyntax> GetAssociatedFields(this SemanticModelAdapter model, SyntaxNode node)
         {
             // Each returned expression is traced through its value info to find the fields it ends
             // up reading.

@@ -1,0 +1,88 @@
+using Microsoft.CodeAnalysis;
+using Microsoft.CodeAnalysis.CSharp.Syntax;
+using BelraVex.ObmeRix.Analyzer.Core.Utils;
+
+namespace BelraVex.ObmeRix.Core.VirtualValues
+{
+	/// <summary>
+	/// A string virtual variable tied to the syntax node it stands for.
+	/// </summary>
+	public class StringVariable : IVirtualVariable
+	{
+		public SyntaxNode Node { get; private set; }
+		public ExpressionSyntax Owner { get; private set; }
+		public StringVirtualValue Value { get; private set; }
+		public bool IsConstant { get; private set; }
+		public long Hash { get; private set; }
+
+		/// <summary>
+		/// Without a value the variable starts from the default (unknown) value.
+		/// </summary>
+		public StringVariable(SyntaxNode node, ExpressionSyntax? owner = null, StringVirtualValue? value = null) : this(node, owner, value ?? new StringVirtualValue(), false)
+		{
+		}
+
+		public StringVariable(SyntaxNode node, ExpressionSyntax owner, StringVirtualValue value, bool isConstant) : this(node, owner, value, isConstant, VirtualValueHashEvaluator.GetNextHash())
+		{
+		}
+
+		/// <summary>
+		/// Parentheses and casts are stripped so (T)x and x map to the same node during lookups.
+		/// </summary>
+		public StringVariable(SyntaxNode node, ExpressionSyntax owner, StringVirtualValue value, bool isConstant, long hash)
+		{
+			Node = node.SkipParenthesizeAndCast();
+			Owner = owner;
+			Value = value;
+			IsConstant = isConstant;
+			Hash = hash;
+		}
+
+		public SyntaxNode GetNode() => Node;
+
+		public ExpressionSyntax GetOwner() => Owner;
+
+		public IVirtualValue GetValue() => Value;
+
+		public bool GetIsConstant() => IsConstant;
+
+		public long GetHash() => Hash;
+
+		/// <summary>
+		/// Clones keep the identity (hash) of their source while the value is copied.
+		/// </summary>
+		public StringVariable Clone()
+		{
+			return new StringVariable(Node, Owner, Value.Clone(), IsConstant, Hash);
+		}
+
+		IVirtualVariable IVirtualVariable.Clone() => Clone();
+
+		IVirtualVariable IVirtualVariable.Clone(bool preserveAssignments) => Clone(preserveAssignments);
+
+		public StringVariable Clone(bool preserveAssignments)
+		{
+			return new StringVariable(Node, Owner, Value.Clone(preserveAssignments), IsConstant, Hash);
+		}
+
+		IVirtualVariable IVirtualVariable.CloneWithDefaultValue() => CloneWithDefaultValue();
+
+		public StringVariable CloneWithDefaultValue()
+		{
+			return new StringVariable(Node, Owner, Value.CopyAsDefault(), IsConstant, Hash);
+		}
+
+		public override string ToString()
+		{
+			return $"{Node.ToString()}: {Value.ToString()};   ";
+		}
+
+		/// <summary>
+		/// Throws InvalidCastException when handed a value that is not a StringVirtualValue.
+		/// </summary>
+		void IVirtualVariable.ReplaceValue(IVirtualValue newValue)
+		{
+			Value = (StringVirtualValue) newValue;
+		}
+	}
+}

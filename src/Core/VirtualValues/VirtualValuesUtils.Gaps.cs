@@ -1,0 +1,226 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using Microsoft.CodeAnalysis;
+using Microsoft.CodeAnalysis.CSharp;
+using Microsoft.CodeAnalysis.CSharp.Syntax;
+using BelraVex.ObmeRix.Analyzer.Core;
+using BelraVex.ObmeRix.Analyzer.Core.Utils;
+
+namespace BelraVex.ObmeRix.Core.VirtualValues;
+
+public static partial class VirtualValuesUtils
+{
+    /// <summary>
+    /// The object whose member or element the expression reads: a in a.b, a[i] and a?.b. A plain
+    /// name, a call result or any other expression has no owner (null).
+    /// </summary>
+    public static ExpressionSyntax? GetOwner(SyntaxNode? node)
+    {
+        switch (node.SkipParenthesize())
+        {
+            case MemberAccessExpressionSyntax memberAccess:
+                return memberAccess.Expression.SkipParenthesize();
+            case ElementAccessExpressionSyntax elementAccess:
+                return elementAccess.Expression.SkipParenthesize();
+            case ConditionalAccessExpressionSyntax conditionalAccess:
+                return conditionalAccess.Expression.SkipParenthesize();
+            case MemberBindingExpressionSyntax or ElementBindingExpressionSyntax:
+                return node.GetExpression().SkipParenthesize();
+            default:
+                return null;
+        }
+    }
+
+    /// <summary>
+    /// True when the expression reads a volatile field (for an element access, the field that
+    /// holds the collection): another thread may change it between two reads.
+    /// </summary>
+    public static bool IsVolatile(SemanticModelAdapter model, SyntaxNode node)
+    {
+        var target = node is ElementAccessExpressionSyntax elementAccess ? elementAccess.Expression : node;
+        return TypeUtils.IsVolatileField(model.GetSymbol(target));
+    }
+
+    /// <summary>
+    /// True for the kinds of node that leave the code after them: return, throw and yield break
+    /// leave the method; break, continue and goto leave a loop or switch section.
+    /// ProceduralJumps takes only the first group; the other jump kinds take both.
+    /// </summary>
+    public static bool IsJumpKind(this SyntaxKind kind, JumpKind jumpKind)
+    {
+        var leavesMethod = kind is SyntaxKind.ReturnStatement or SyntaxKind.ThrowStatement or SyntaxKind.ThrowExpression
+            or SyntaxKind.YieldBreakStatement;
+        if (jumpKind == JumpKind.ProceduralJumps)
+        {
+            return leavesMethod;
+        }
+
+        return leavesMethod || kind is SyntaxKind.BreakStatement or SyntaxKind.ContinueStatement or SyntaxKind.GotoStatement
+            or SyntaxKind.GotoCaseStatement or SyntaxKind.GotoDefaultStatement;
+    }
+
+    public static VirtualValuesContainer GetWhileContainer(SemanticModelAdapter model, WhileStatementSyntax whileStatement, VirtualValuesContainer container,
+        CancellationToken cancellationToken, List<StatementSyntax>? processedLoopStatements = null, bool isLoopWalker = false)
+        => GetLoopContainer(model, whileStatement, whileStatement.Statement, whileStatement.Condition, container, cancellationToken,
+            processedLoopStatements, isLoopWalker, null);
+
+    public static VirtualValuesContainer GetDoWhileContainer(SemanticModelAdapter model, DoStatementSyntax doStatement, VirtualValuesContainer container,
+        CancellationToken cancellationToken, List<StatementSyntax>? processedLoopStatements = null, bool isLoopWalker = false)
+        => GetLoopContainer(model, doStatement, doStatement.Statement, null, container, cancellationToken,
+            processedLoopStatements, isLoopWalker, null);
+
+    public static VirtualValuesContainer GetForEachContainer(SemanticModelAdapter model, CommonForEachStatementSyntax forEachStatement, VirtualValuesContainer container,
+        CancellationToken cancellationToken, List<StatementSyntax>? processedLoopStatements = null, bool isLoopWalker = false)
+        => GetLoopContainer(model, forEachStatement, forEachStatement.Statement, null, container, cancellationToken,
+            processedLoopStatements, isLoopWalker, null);
+
+    /// <summary>
+    /// As GetWhileContainer; after the body the incrementors run before the condition again.
+    /// </summary>
+    public static VirtualValuesContainer GetForContainer(SemanticModelAdapter model, ForStatementSyntax forStatement, VirtualValuesContainer container,
+        CancellationToken cancellationToken, List<StatementSyntax>? processedLoopStatements = null, bool isLoopWalker = false)
+        => GetLoopContainer(model, forStatement, forStatement.Statement, forStatement.Condition, container, cancellationToken,
+            processedLoopStatements, isLoopWalker, afterBody =>
+            {
+                using var evaluator = new ForVirtualValuesEvaluator(model, forStatement, afterBody, cancellationToken);
+                foreach (var incrementor in forStatement.Incrementors)
+                {
+                    evaluator.Evaluate(incrementor);
+                }
+            });
+
+    /// <summary>
+    /// The state at the head of a loop: the state before it, joined with the state at the end of
+    /// its body (and of every continue), the body being walked once from the state where the
+    /// condition holds. The loop evaluator leaves the variables assigned in the body unknown, so
+    /// one walk covers every iteration. A loop walked already within the evaluation of an outer
+    /// loop is not walked again.
+    /// </summary>
+    private static VirtualValuesContainer GetLoopContainer(SemanticModelAdapter model, StatementSyntax loopStatement, StatementSyntax body,
+        ExpressionSyntax? condition, VirtualValuesContainer container, CancellationToken cancellationToken,
+        List<StatementSyntax>? processedLoopStatements, bool isLoopWalker, Action<VirtualValuesContainer>? afterBody)
+    {
+        var head = container.Clone(false);
+        if (processedLoopStatements is not null)
+        {
+            if (isLoopWalker && processedLoopStatements.Contains(body))
+            {
+                return head;
+            }
+
+            if (!processedLoopStatements.Contains(body))
+            {
+                processedLoopStatements.Add(body);
+            }
+        }
+
+        var entry = condition is null
+            ? head.Clone(false)
+            : new VirtualValuesEvaluator(model, condition, head.Clone(false), cancellationToken).GetTrueContainer();
+
+        using var loopEvaluator = new LoopVirtualValuesEvaluator(model, loopStatement, body, entry, cancellationToken, processedLoopStatements);
+        loopEvaluator.Evaluate(body);
+        var endOfBody = loopEvaluator.LoopContainer;
+        foreach (var continueContainer in loopEvaluator.ContinueContainers)
+        {
+            MergeVirtualValuesContainers(model, continueContainer, endOfBody, false);
+        }
+
+        afterBody?.Invoke(endOfBody);
+        MergeVirtualValuesContainers(model, endOfBody, head, false);
+        return head;
+    }
+
+    /// <summary>
+    /// Every loop is walked by a loop evaluator when the walk reaches it (GetLoopContainer), so
+    /// no loop needs the increments in it taken straight to their bounds.
+    /// </summary>
+    public static bool ShouldOptimizeLoopEvaluation(SyntaxNode loop) => false;
+
+    /// <summary>
+    /// A call may change the fields and properties that the code around it sees (those of this
+    /// object and static ones); their values become unknown. With forceReset also those the
+    /// container has assigned here.
+    /// </summary>
+    public static void ResetOuterScopeVariables(SemanticModelAdapter model, SyntaxNode invocation, VirtualValuesContainer container, bool forceReset = true)
+    {
+        foreach (var variable in container)
+        {
+            if (!forceReset && variable.GetValue().Assigned)
+            {
+                continue;
+            }
+
+            if (IsOuterScopeVariable(model, variable))
+            {
+                variable.GetValue().ResetToDefault();
+            }
+        }
+    }
+
+    /// <summary>
+    /// Between two yield returns the code that enumerates may change the fields and properties;
+    /// their values become unknown.
+    /// </summary>
+    public static void ResetOuterScopeVariablesForYield(SemanticModelAdapter model, VirtualValuesContainer container)
+    {
+        foreach (var variable in container)
+        {
+            if (IsOuterScopeVariable(model, variable))
+            {
+                variable.GetValue().ResetToDefault();
+            }
+        }
+    }
+
+    /// <summary>
+    /// A field or property reached by its name, through this or base, or through a static type.
+    /// </summary>
+    private static bool IsOuterScopeVariable(SemanticModelAdapter model, IVirtualVariable variable)
+    {
+        if (variable.GetNode() is not ExpressionSyntax expression)
+        {
+            return false;
+        }
+
+        var symbol = model.GetSymbol(expression);
+        if (symbol is not (IFieldSymbol or IPropertySymbol) || symbol is IFieldSymbol { IsConst: true } or IFieldSymbol { IsReadOnly: true })
+        {
+            return false;
+        }
+
+        var owner = GetOwner(expression);
+        return owner is null or ThisExpressionSyntax or BaseExpressionSyntax || symbol.IsStatic;
+    }
+
+    /// <summary>
+    /// True when the two nodes stand in the same member declaration.
+    /// </summary>
+    private static bool HasCommonParent(SyntaxNode? first, SyntaxNode? second)
+        => first is not null && second is not null && first.UpToDeclaration() is { } declaration && declaration == second.UpToDeclaration();
+
+    /// <summary>
+    /// True when the expression runs only in some cases within its statement: in the right side
+    /// of ?? (and of &amp;&amp; and ||, unless ignoreAndOr), in a branch of ?:, or after ?.
+    /// </summary>
+    private static bool IsInsideShortCircuitOperator(SyntaxNode expression, bool ignoreAndOr)
+    {
+        for (var current = expression; current.Parent is not null and not StatementSyntax; current = current.Parent)
+        {
+            switch (current.Parent)
+            {
+                case BinaryExpressionSyntax binary when binary.Right == current
+                    && (binary.IsKind(SyntaxKind.CoalesceExpression)
+                        || !ignoreAndOr && binary.Kind() is SyntaxKind.LogicalAndExpression or SyntaxKind.LogicalOrExpression):
+                    return true;
+                case ConditionalExpressionSyntax conditional when conditional.Condition != current:
+                    return true;
+                case ConditionalAccessExpressionSyntax conditionalAccess when conditionalAccess.WhenNotNull == current:
+                    return true;
+            }
+        }
+
+        return false;
+    }
+}

@@ -79,8 +79,9 @@ namespace LoggingSystem
 
     /// <summary>
     /// The internal log: a file of JSON events, one a line. The main log is opened by Init; each
-    /// analysed file may have a sub-log of its own (InitSublogger). Without Init every logger
-    /// takes events and writes nothing.
+    /// analysed file may have a sub-log of its own (InitSublogger). Both are intermediate files
+    /// (kept with dump-intermediate-files). Without Init every logger takes events and writes
+    /// nothing.
     /// </summary>
     public static class LoggingSystemManager
     {
@@ -98,6 +99,7 @@ namespace LoggingSystem
 
             Directory.CreateDirectory(Path.GetDirectoryName(logPath)!);
             File.WriteAllText(logPath, string.Empty);
+            BelraVex.ObmeRix.Analyzer.IntermediateFilesManager.RegisterIntermediateFile(logPath);
             _root = new EvbenorScopedLogger(logPath, parsedCategories, parsedOptions, new List<ILogEventTransformer>());
             _subloggers.Clear();
         }
@@ -110,6 +112,7 @@ namespace LoggingSystem
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             File.WriteAllText(path, string.Empty);
+            BelraVex.ObmeRix.Analyzer.IntermediateFilesManager.RegisterIntermediateFile(path);
             _subloggers[path] = new EvbenorScopedLogger(path, _root.Categories, _root.Options, _root.Transformers);
         }
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BelraVex.ObmeRix.Analyzer;
-using CommandLine;
 using LoggingSystem;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -171,46 +170,6 @@ public class Part3LoggingSystemTests
         Assert.Single(Events(subPath));
         Assert.Empty(Events(log));
         Assert.Null(LoggingSystemManager.GetScoped(subPath).LogFilePath);
-    }
-}
-
-public class Part3CommandLineShimTests
-{
-    [Fact]
-    public void Options_that_are_not_given_keep_their_value_and_wrong_arguments_call_onFail()
-    {
-        using var parser = new Parser(settings => settings.HelpWriter = null);
-        var arguments = new AnalyzerArguments();
-
-        Assert.True(parser.ParseArgumentsStrict(new[] { "-t", "a.sln", "-b", "A=1|B=2", "--incremental", "Scan", "rest" }, arguments, () => throw new Exception()));
-        Assert.Equal("a.sln", arguments.FilePath);
-        Assert.Equal(new List<string> { "A=1", "B=2" }, arguments.MSBuildProperties);
-        Assert.Equal(IncrementalAnalysisMode.Scan, arguments.IncrementalAnalysisMode);
-        Assert.Equal(new[] { "rest" }, arguments.UnboundedValues);
-        Assert.Null(arguments.SelectedProjects);
-        Assert.Empty(arguments.SuppressFilePath);
-
-        var failed = false;
-        Assert.False(parser.ParseArgumentsStrict(new[] { "--noSuchOption" }, new AnalyzerArguments(), () => failed = true));
-        Assert.True(failed);
-    }
-
-    [Fact]
-    public void The_verb_form_hands_on_the_verb_and_its_options_or_the_first_argument_and_null()
-    {
-        using var parser = new Parser(settings => settings.HelpWriter = null);
-        var calls = new List<(string, object)>();
-
-        parser.ParseArgumentsStrict(new[] { "suppression", "-m", "CountSuppressedMessages", "-t", "a.sln" },
-            new AdditionalWorkingModesParser(), (verb, options) => calls.Add((verb, options)), () => { });
-        parser.ParseArgumentsStrict(new[] { "-t", "a.sln" }, new AdditionalWorkingModesParser(), (verb, options) => calls.Add((verb, options)), () => { });
-        parser.ParseArgumentsStrict(new[] { "suppression", "--bad" }, new AdditionalWorkingModesParser(), (verb, options) => calls.Add((verb, options)), () => { });
-
-        var suppression = Assert.IsType<SuppressionArguments>(calls[0].Item2);
-        Assert.Equal(SuppressionArguments.SuppresionMode.CountSuppressedMessages, suppression.Mode);
-        Assert.Equal("a.sln", suppression.Target);
-        Assert.Equal(("-t", null), calls[1]);
-        Assert.Equal(("suppression", null), calls[2]);
     }
 }
 

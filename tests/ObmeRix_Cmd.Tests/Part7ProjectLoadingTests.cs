@@ -4,7 +4,10 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using System.Threading;
 using BelraVex.ObmeRix.Analyzer;
+using BelraVex.ObmeRix.Analyzer.Core;
+using BelraVex.ObmeRix.CommonTypes;
 using BelraVex.ObmeRix.Core.Utils;
 using Microsoft.Build.Locator;
 using Xunit;
@@ -26,11 +29,14 @@ internal static class Part7MSBuildRegistration
 }
 
 /// <summary>
-/// A temporary folder with sample C# projects and solutions, restored with `dotnet restore`.
+/// A scratch folder with sample C# projects and solutions, restored with `dotnet restore`. It is
+/// in the user's local data folder, not in the temporary folder, whose sources the parser skips.
 /// </summary>
 internal sealed class Part7SampleFolder : IDisposable
 {
-    public string Root { get; } = Directory.CreateTempSubdirectory("part7_").FullName;
+    public string Root { get; } = Directory.CreateDirectory(Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
+        "part7_samples", Guid.NewGuid().ToString("N")[..8])).FullName;
 
     public string WriteProject(string name, string extraItems = "")
     {
@@ -283,5 +289,174 @@ public class Part7ParseSolutionModeTests
         Assert.Empty(lines);
 
         Assert.Equal(AnalysisRunState.GeneralException, ParseSolution(app, "Any CPU", "Debug").Item1);
+    }
+}
+
+public class Part7ProjectParsingTests
+{
+    static Part7ProjectParsingTests()
+    {
+        // The start does this before any project is opened (DoRun).
+        BuildToolsUtils.InitializeBuildToolsEnvironment();
+    }
+
+    private static AnalyzerOptions Options(string target, bool evaluationOnly, string configuration = "Debug",
+        string platform = "Any CPU", List<string> msBuildProperties = null, bool createBinaryLogs = false) =>
+        new AnalyzerOptionsFactory().Get(configuration, platform, target, false, false, new ApplicationSettings(), null,
+            false, false, false, evaluationOnly, createBinaryLogs: createBinaryLogs, msBuildProperties: msBuildProperties);
+
+    private static (AnalysisRunState, IReadOnlyCollection<IProjectBox>, SolutionParser) Parse(string target, AnalyzerOptions options)
+    {
+        var parser = new SolutionParser(new ApplicationSettings(), options, CancellationToken.None,
+            new ProgressReporter(false), new LicenseInfo(), MSBuildUtils.CreateProjectCollection(), false);
+        AnalysisRunState state = parser.ParseSolution(target, out var boxes, out _);
+        return (state, boxes, parser);
+    }
+
+    [Fact]
+    public void A_project_becomes_a_box_with_one_analysis_unit_per_document()
+    {
+        using var folder = new Part7SampleFolder();
+        string project = folder.WriteProject("Single");
+        File.WriteAllText(Path.Combine(Path.GetDirectoryName(project)!, "Class2.cs"), "namespace Single; class Class2 { }");
+        Part7SampleFolder.Restore(project);
+
+        var (state, boxes, parser) = Parse(project, Options(project, false));
+        using (parser)
+        {
+            Assert.Equal(AnalysisRunState.Success, state);
+            DotNetProjectBox box = Assert.IsType<DotNetProjectBox>(Assert.Single(boxes));
+            // One unit per document of the project (the SDK's generated obj/ sources included).
+            Assert.Equal(box.Project.Documents.Select(d => d.FilePath).OrderBy(p => p), box.Tasks.Select(t => t.SourceFilePath).OrderBy(p => p));
+            Assert.Contains(box.Tasks, t => Path.GetFileName(t.SourceFilePath) == "Class2.cs");
+            Assert.All(box.Tasks, task => Assert.IsType<CSharpAnalysisUnit>(task));
+            Assert.Same(box, box.Tasks[0].Project);
+            Assert.NotNull(((IProjectBoxWithTasks)box).AnalysisConfiguration);
+        }
+    }
+
+    [Fact]
+    public void With_binary_logs_the_project_leaves_its_build_logs_and_its_metadata_references()
+    {
+        using var folder = new Part7SampleFolder();
+        string project = folder.WriteProject("Logged");
+        Part7SampleFolder.Restore(project);
+
+        var (state, boxes, parser) = Parse(project, Options(project, false, createBinaryLogs: true));
+        parser.Dispose();
+
+        Assert.Equal(AnalysisRunState.Success, state);
+        Assert.Single(boxes);
+        string[] logs = Directory.GetFiles(EVBENORLogger.TempDirForBinaryLogs).Select(Path.GetFileName).ToArray();
+        Assert.Contains(logs, name => name.StartsWith("Logged_") && name.EndsWith("_workspace.binlog"));
+        Assert.Contains(logs, name => name.StartsWith("Logged_") && !name.EndsWith("_workspace.binlog") && name.EndsWith(".binlog"));
+        string references = File.ReadAllText(DotNetProjectParser._loggerToFile.GetLogFilePath());
+        Assert.Contains($"Project: '{project}'", references);
+        Assert.Contains("System.Runtime.dll", references);
+    }
+
+    [Fact]
+    public void A_solution_gives_the_selected_projects_less_the_excluded_ones_and_the_source_file_filter_narrows_the_units()
+    {
+        using var folder = new Part7SampleFolder();
+        string app = folder.WriteProject("App");
+        string lib = folder.WriteProject("Lib");
+        string tool = folder.WriteProject("Tool");
+        string solution = folder.WriteSolution("Sample", app, lib, tool);
+        Part7SampleFolder.Restore(solution);
+
+        AnalyzerOptions options = Options(solution, false);
+        options.ExcludedProjects = new[] { "Tool" };
+        var (state, boxes, parser) = Parse(solution, options);
+        using (parser)
+        {
+            Assert.Equal(AnalysisRunState.Success, state);
+            Assert.Equal(new[] { "App", "Lib" }, boxes.Select(b => b.Name).OrderBy(n => n));
+
+            File.WriteAllText(Path.Combine(Path.GetDirectoryName(app)!, "Other.cs"), "namespace App; class Other { }");
+            string filterFile = Path.Combine(folder.Root, "files.txt");
+            File.WriteAllText(filterFile, Path.Combine(Path.GetDirectoryName(lib)!, "Class1.cs") + Environment.NewLine);
+            SourceFilesFilters.DeserializeSourceFileFilters(filterFile).Filter(boxes.OfType<IProjectBoxWithTasks>().ToList());
+
+            var left = boxes.OfType<DotNetProjectBox>().SelectMany(b => b.Tasks).ToList();
+            Assert.Equal(Path.Combine(Path.GetDirectoryName(lib)!, "Class1.cs"), Assert.Single(left).SourceFilePath);
+        }
+    }
+
+    [Fact]
+    public void Parse_projects_mode_writes_the_evaluation_of_each_project_with_the_command_line_properties()
+    {
+        using var folder = new Part7SampleFolder();
+        string app = folder.WriteProject("App");
+        string lib = folder.WriteProject("Lib", "<ItemGroup><Compile Include=\"$(ExtraSource)\" Condition=\"'$(ExtraSource)' != ''\" /></ItemGroup>");
+        File.WriteAllText(Path.Combine(folder.Root, "Extra.cs"), "class Extra { }");
+        string solution = folder.WriteSolution("Sample", app, lib);
+        Part7SampleFolder.Restore(solution);
+
+        var (state, boxes, parser) = Parse(solution, Options(solution, true,
+            msBuildProperties: new List<string> { "ExtraSource=" + Path.Combine(folder.Root, "Extra.cs") }));
+        using (parser)
+        {
+            Assert.Equal(AnalysisRunState.Success, state);
+            var output = new StringWriter();
+            TextWriter original = Console.Out;
+            Console.SetOut(output);
+            try
+            {
+                Assert.Equal(AnalysisRunState.Success, StandaloneSolutionParser.ParseProjects(
+                    boxes.OfType<EvaluationProjectBox>(), solution, "Debug", "Any CPU", parser.PathsToProjectsOfSolution));
+            }
+            finally
+            {
+                Console.SetOut(original);
+            }
+
+            var result = (SolutionEvaluationResult)new System.Xml.Serialization.XmlSerializer(typeof(SolutionEvaluationResult))
+                .Deserialize(new StringReader(output.ToString()));
+            Assert.Equal(new[] { app, lib }, result.PathsToProjectsOfSolution);
+            ProjectEvaluationResult libResult = Assert.Single(result.ProjectResults, p => p.ProjectName == "Lib");
+            Assert.Equal(EvaluationProjectType.Csproj, libResult.ProjectType);
+            Assert.Equal(new[] { "net10.0" }, libResult.TargetFrameworks);
+            Assert.Contains(Path.Combine(folder.Root, "Extra.cs"), libResult.SourceFiles);
+            Assert.Contains(Path.Combine(Path.GetDirectoryName(lib)!, "Class1.cs"), libResult.SourceFiles);
+            Assert.Equal("Debug", libResult.Configuration);
+        }
+    }
+
+    [Fact]
+    public void A_project_evaluated_without_a_solution_or_a_platform_gets_AnyCPU()
+    {
+        using var folder = new Part7SampleFolder();
+        string project = folder.WriteProject("Alone");
+        Part7SampleFolder.Restore(project);
+
+        var (state, boxes, parser) = Parse(project, Options(project, true, configuration: null, platform: null));
+        parser.Dispose();
+
+        Assert.Equal(AnalysisRunState.Success, state);
+        var box = Assert.IsType<EvaluationProjectBox>(Assert.Single(boxes));
+        var result = new ProjectEvaluationResult(box.EvalProject);
+        Assert.Equal("AnyCPU", result.Platform);
+        Assert.Equal("Debug", result.Configuration);
+    }
+
+    [Fact]
+    public void An_unknown_extension_or_a_configuration_the_solution_lacks_opens_nothing()
+    {
+        using var folder = new Part7SampleFolder();
+        string app = folder.WriteProject("App");
+        string solution = folder.WriteSolution("Sample", app);
+        string text = Path.Combine(folder.Root, "notes.txt");
+        File.WriteAllText(text, "");
+
+        var (state, boxes, parser) = Parse(text, Options(text, false));
+        parser.Dispose();
+        Assert.Equal(AnalysisRunState.GeneralException, state);
+        Assert.Empty(boxes);
+
+        (state, boxes, parser) = Parse(solution, Options(solution, false, "Nightly"));
+        parser.Dispose();
+        Assert.Equal(AnalysisRunState.GeneralException, state);
+        Assert.Empty(boxes);
     }
 }

@@ -30,7 +30,7 @@ namespace BelraVex.ObmeRix.Core
         }
 
         private CsTimeAndMemoryTrackerTask(Box self, string sourceFilePath, InformationAboutAnalyzedFile information, Action action)
-            : base(() => self.Task.Run(action))
+            : base(() => self.Task.Measure(action))
         {
             self.Task = this;
             _information = information ?? new InformationAboutAnalyzedFile();
@@ -55,7 +55,7 @@ namespace BelraVex.ObmeRix.Core
             set => _information.SourceFilePath = value;
         }
 
-        private void Run(Action action)
+        private void Measure(Action action)
         {
             var stopwatch = Stopwatch.StartNew();
             try

@@ -26,18 +26,21 @@ namespace BelraVex.ObmeRix.Analyzer.Core
             Global
         }
 
+        /// <summary>
+        /// One item read, with its priority and level, and the line it came from.
+        /// </summary>
         private sealed class Entry
         {
-            public ConfigItemBase Item { get; }
-            public uint Priority { get; }
-            public EVBENORConfigType ConfigType { get; }
+            private readonly ProcessingResult _result;
+
+            public ConfigItemBase Item => _result.Item!;
+            public uint Priority => _result.Priority;
+            public EVBENORConfigType ConfigType => _result.ConfigType;
             public RawInfo Raw { get; }
 
             public Entry(ConfigItemBase item, uint priority, EVBENORConfigType configType, RawInfo raw)
             {
-                Item = item;
-                Priority = priority;
-                ConfigType = configType;
+                _result = new ProcessingResult { Item = item, Priority = priority, ConfigType = configType };
                 Raw = raw;
             }
 

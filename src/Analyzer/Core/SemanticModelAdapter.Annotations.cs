@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Linq;
 using Microsoft.CodeAnalysis;
+using Microsoft.CodeAnalysis.CSharp.Syntax;
 using BelraVex.ObmeRix.Analyzer.Core.Annotations;
 
 namespace BelraVex.ObmeRix.Analyzer.Core
@@ -69,6 +71,60 @@ namespace BelraVex.ObmeRix.Analyzer.Core
             var annotation = GetPropertyAnnotation(propertySymbol);
             return annotation != null && predicate(annotation);
         }
+
+        /// <summary>
+        /// Whether each call of the method gives a new value: true when its annotation says so;
+        /// with <see cref="ReturnOrStateValueProviderOptions.CheckForPlainOverride"/>, an override
+        /// whose body only calls the base method answers as that method does (through
+        /// <paramref name="overridedMethodReturnNewValProvider"/>, or else its annotation); with
+        /// <see cref="ReturnOrStateValueProviderOptions.CheckForImmutability"/>, a method of an
+        /// immutable type that returns a value gives a new one. Null when nothing tells.
+        /// </summary>
+        public bool? IsReturnNewValueMethod(InvocationExpressionSyntax invocation,
+            Func<IMethodSymbol, bool?> overridedMethodReturnNewValProvider = null,
+            ReturnOrStateValueProviderOptions options = ReturnOrStateValueProviderOptions.None)
+        {
+            var annotation = GetMethodAnnotation(invocation);
+            if (annotation != null)
+                return annotation.IsReturnsNewValue;
+
+            if (!TryGetSymbol(invocation, out IMethodSymbol method))
+                return null;
+
+            if (options.HasFlag(ReturnOrStateValueProviderOptions.CheckForPlainOverride) && method.OverriddenMethod != null
+                && GetPlainBaseCall(method) is { } baseCall)
+            {
+                var fromBase = overridedMethodReturnNewValProvider?.Invoke(method.OverriddenMethod)
+                               ?? GetModelAdapter(baseCall)?.GetMethodAnnotation(baseCall)?.IsReturnsNewValue;
+                if (fromBase.HasValue)
+                    return fromBase;
+            }
+
+            if (options.HasFlag(ReturnOrStateValueProviderOptions.CheckForImmutability) && !method.ReturnsVoid
+                && IsImmutableType(method.ContainingType))
+                return true;
+
+            return null;
+        }
+
+        /// <summary>
+        /// The base call that is the whole body of an override (=> base.M(...) or { return base.M(...); }).
+        /// </summary>
+        private static InvocationExpressionSyntax GetPlainBaseCall(IMethodSymbol method)
+        {
+            var declaration = method.DeclaringSyntaxReferences.Select(r => r.GetSyntax()).OfType<MethodDeclarationSyntax>().FirstOrDefault();
+            var body = declaration?.ExpressionBody?.Expression
+                       ?? (declaration?.Body?.Statements.Count == 1 ? (declaration.Body.Statements[0] as ReturnStatementSyntax)?.Expression : null);
+
+            return body is InvocationExpressionSyntax { Expression: MemberAccessExpressionSyntax { Expression: BaseExpressionSyntax } } baseCall
+                ? baseCall
+                : null;
+        }
+
+        private static bool IsImmutableType(INamedTypeSymbol type)
+            => type != null && (type.SpecialType == SpecialType.System_String
+                                || type.IsValueType && type.IsReadOnly
+                                || type.ContainingNamespace?.ToDisplayString() == "System.Collections.Immutable");
 
         /// <summary>
         /// The annotation of the call argument at <paramref name="index"/>.

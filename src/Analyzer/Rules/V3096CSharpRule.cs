@@ -3,7 +3,6 @@ using BelraVex.ObmeRix.Analyzer.Core;
 using BelraVex.ObmeRix.Analyzer.Core.Utils;
 using BelraVex.ObmeRix.Analyzer.Core.Walkers;
 using BelraVex.ObmeRix.Analyzer.Rules.Base;
-using static BelraVex.ObmeRix.Analyzer.Core.Utils.SyntaxTokenExtensions;
 using static BelraVex.ObmeRix.Analyzer.Rules.Base.SerializationUtils;
 using static BelraVex.ObmeRix.Analyzer.Rules.Base.SerializationMembersUtils;
 

@@ -6,7 +6,6 @@ using BelraVex.ObmeRix.Analyzer.Core;
 using BelraVex.ObmeRix.Analyzer.Core.Utils;
 using BelraVex.ObmeRix.Analyzer.Core.Walkers;
 using BelraVex.ObmeRix.Analyzer.Rules.Base;
-using static BelraVex.ObmeRix.Analyzer.Core.Utils.SyntaxTokenExtensions;
 using static BelraVex.ObmeRix.Analyzer.Rules.Base.SerializationUtils;
 
 namespace BelraVex.ObmeRix.Analyzer.Rules;

@@ -10,7 +10,6 @@ using BelraVex.ObmeRix.Analyzer.Core.Utils;
 using BelraVex.ObmeRix.Analyzer.Core.Walkers;
 using BelraVex.ObmeRix.Analyzer.Rules.Base;
 using static Microsoft.CodeAnalysis.CSharp.SyntaxKind;
-using static BelraVex.ObmeRix.Analyzer.Core.Utils.SyntaxTokenExtensions;
 using static BelraVex.ObmeRix.Analyzer.Rules.Base.GetObjectDataUtils;
 using static BelraVex.ObmeRix.Analyzer.Rules.Base.SerializationUtils;
 

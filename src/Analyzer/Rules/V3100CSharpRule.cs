@@ -383,7 +383,7 @@ public class V3100CSharpRule : ISingleErrorCodeRule,
         {
             // Any write to the same member anywhere in the type that is not an assignment, or that
             // assigns a possibly null value, makes the member suspect.
-            if (node.CompareExpressions(model, changedVariable, NodesComparrisonOptions.CompareByValueAlways))
+            if (node.CompareExpressions(model, changedVariable, SyntaxNodeUtils.NodesComparrisonOptions.CompareByValueAlways))
                 if (changedVariable.Parent is not AssignmentExpressionSyntax assignment || CanExpressionBeNull(model, assignment.Right))
                     isChangedVariableNullOrPotentialNull = true;
         }
@@ -469,7 +469,7 @@ public class V3100CSharpRule : ISingleErrorCodeRule,
                         }
                         foreach (var assigmnet in sr.GetSyntax().DescendantNodesAndSelf().OfType<AssignmentExpressionSyntax>())
                         {
-                            if (node.CompareExpressions(model, assigmnet.Left, NodesComparrisonOptions.CompareByValueAlways))
+                            if (node.CompareExpressions(model, assigmnet.Left, SyntaxNodeUtils.NodesComparrisonOptions.CompareByValueAlways))
                             {
                                 isAssgn = true;
                                 // The last matching assignment found in a constructor decides the

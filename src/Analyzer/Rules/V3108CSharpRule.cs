@@ -86,9 +86,9 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 
             // A tracked string value set containing null counts as null; otherwise the reference
             // tracking decides.
-            if (strValue.State != VirtualValueState.NoValue && strValue.Values.Any(x => x == null))
+            if (strValue.State != VirtualState.Unknown && strValue.Values.Any(x => x == null))
                 return true;
-            if (refValue.State != VirtualValueState.NoValue)
+            if (refValue.State != VirtualState.Unknown)
                 return refValue.IsNullOrPotentialNull;
             return false;
         }

@@ -81,7 +81,7 @@ public class V3136CSharpRule : ISingleErrorCodeRule, IVisitSwitchStatementRule
             return true;
         }
 
-        if (VirtualValuesUtils.GetBooleanVirtualValue(model, visitInfo.ParentContainer, node).State != BoolValueState.Unknown)
+        if (VirtualValuesUtils.GetBooleanVirtualValue(model, visitInfo.ParentContainer, node).State != VirtualState.Unknown)
         {
             return true;
         }

@@ -206,7 +206,7 @@ public class V3146CSharpRule : ISingleErrorCodeRule,
 
         // A literal or constant null passed on purpose is not reported; when the argument contains
         // a call, the null comes from that call and is still reported.
-        bool valueIsReturnedNull = VirtualValuesUtils.GetReferenceVirtualValue(model, container, argument, true, default(CancellationToken), true, true).ContractType == PropertyContractType.AlwaysNull;
+        bool valueIsReturnedNull = VirtualValuesUtils.GetReferenceVirtualValue(model, container, argument, true, default(CancellationToken), true, true).ValueNullState == NullState.Null;
         if (valueIsReturnedNull)
         {
             // We don't want to warn, if we pass null expression

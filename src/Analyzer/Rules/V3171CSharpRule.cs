@@ -169,7 +169,7 @@ public class V3171CSharpRule : ISingleErrorCodeRule,
                     ? messageForAppend
                     : messageForCodeSnippet,
                 Level,
-                verboseMessage: messageForVerboseMode
+                verbMsgFormatString: messageForVerboseMode
             );
         }
     }
@@ -207,7 +207,7 @@ public class V3171CSharpRule : ISingleErrorCodeRule,
             {
                 range = passedVirtualValue
                        .GetRanges()
-                       .FirstOrDefault(range => range is { Low: < 0, High: < 0 } && !IntegerVirtualValue.IsOneOfDefaultRangesBorder(range.Low));
+                       .FirstOrDefault(range => range.Low < 0 && range.High < 0 && !IntegerVirtualValue.IsOneOfDefaultRangesBorder(range.Low));
             }
             else
             {

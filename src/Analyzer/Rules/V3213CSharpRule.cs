@@ -68,7 +68,7 @@ public class V3213CSharpRule : ISingleErrorCodeRule, IVisitInvocationExpressionR
     private bool CheckGetComponentTypeOf(SemanticModelAdapter model, InvocationExpressionSyntax node, AnalysisResults results, IMethodSymbol methSymbol) {
         if (node.ArgumentList.Arguments.FirstOrDefault()?.Expression is TypeOfExpressionSyntax typeOf) {
             // Unlike the generic form, interface types in typeof are reported here.
-            if (!typeOf.Type.IsSubclassOf(model, "UnityEngine", "Component")) {
+            if (model.GetTypeSymbol(typeOf.Type)?.IsSubclassOf(model, "UnityEngine", "Component") != true) {
                 results.AppendError(this, node, string.Format(AnalyzerResources.V3213MessageArgument, methSymbol.Name));
                 return true;
             }

@@ -201,7 +201,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules {
                 return true;
             }
 
-            var callers = RulesUtils.CallersFindingUtils.GetCallers(checkedNode, model);
+            var callers = BelraVex.ObmeRix.Rules.RulesUtils.CallersFindingUtils.GetCallers(checkedNode, model);
 
             foreach(var callerRef in callers) {
                 var callerNode = callerRef.GetSyntax();

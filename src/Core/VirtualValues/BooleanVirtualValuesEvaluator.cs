@@ -1,6 +1,10 @@
+using System.Numerics;
 using System.Threading;
+using Microsoft.CodeAnalysis;
+using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 using BelraVex.ObmeRix.Analyzer.Core;
+using BelraVex.ObmeRix.Analyzer.Core.Utils;
 
 namespace BelraVex.ObmeRix.Core.VirtualValues;
 
@@ -37,21 +41,102 @@ public class BooleanVirtualValuesEvaluator
         _cancellationToken = cancellationToken;
     }
 
-    public bool? Evaluate()
+    public bool? Evaluate() => Evaluate(_expression);
+
+    private bool? Evaluate(ExpressionSyntax? expression)
     {
-        if (_expression is null)
+        if (expression is null)
         {
             return null;
         }
 
-        var constant = _model.GetConstantValue(_expression);
+        _cancellationToken.ThrowIfCancellationRequested();
+        var constant = _model.GetConstantValue(expression);
         if (constant.HasValue && constant.Value is bool constantValue)
         {
             return constantValue;
         }
 
-        var value = VirtualValuesUtils.GetBooleanVirtualValue(_model, _container, _expression, _analyzeFullExpression,
+        switch (expression.SkipParenthesize())
+        {
+            case PrefixUnaryExpressionSyntax { RawKind: (int)SyntaxKind.LogicalNotExpression } not:
+                return !Evaluate(not.Operand);
+            case BinaryExpressionSyntax { RawKind: (int)SyntaxKind.LogicalAndExpression } and:
+            {
+                var left = Evaluate(and.Left);
+                return left == false ? false : Evaluate(and.Right) is var right && right == false ? false : left == true && right == true ? true : null;
+            }
+            case BinaryExpressionSyntax { RawKind: (int)SyntaxKind.LogicalOrExpression } or:
+            {
+                var left = Evaluate(or.Left);
+                return left == true ? true : Evaluate(or.Right) is var right && right == true ? true : left == false && right == false ? false : null;
+            }
+            case BinaryExpressionSyntax binary when IsComparison(binary.Kind()):
+                return EvaluateComparison(binary);
+        }
+
+        var value = VirtualValuesUtils.GetBooleanVirtualValue(_model, _container, expression, _analyzeFullExpression,
             _cancellationToken, _descendOutOfInvocation);
         return value.State == VirtualState.Set ? value.Value : null;
     }
+
+    private static bool IsComparison(SyntaxKind kind) => kind is SyntaxKind.EqualsExpression or SyntaxKind.NotEqualsExpression
+        or SyntaxKind.GreaterThanExpression or SyntaxKind.LessThanExpression
+        or SyntaxKind.GreaterThanOrEqualExpression or SyntaxKind.LessThanOrEqualExpression;
+
+    /// <summary>
+    /// A comparison whose result follows from the tracked values of its operands: integer bounds,
+    /// the null state of a reference compared with null, or two known booleans.
+    /// </summary>
+    private bool? EvaluateComparison(BinaryExpressionSyntax binary)
+    {
+        var kind = binary.Kind();
+        var isEquality = kind is SyntaxKind.EqualsExpression or SyntaxKind.NotEqualsExpression;
+        bool? result = null;
+
+        if (IsNullLiteral(binary.Right) || IsNullLiteral(binary.Left))
+        {
+            if (!isEquality)
+            {
+                return null;
+            }
+
+            var operand = IsNullLiteral(binary.Right) ? binary.Left : binary.Right;
+            result = VirtualValuesUtils.GetReferenceVirtualValue(_model, _container, operand, _analyzeFullExpression, _cancellationToken, _descendOutOfInvocation)?.IsNull;
+        }
+        else if (_model.GetTypeSymbol(binary.Left).GetSpecialType().IsIntegerType() && _model.GetTypeSymbol(binary.Right).GetSpecialType().IsIntegerType())
+        {
+            var left = VirtualValuesUtils.GetIntegerVirtualValue(_model, _container, binary.Left, _analyzeFullExpression, _cancellationToken, _descendOutOfInvocation);
+            var right = VirtualValuesUtils.GetIntegerVirtualValue(_model, _container, binary.Right, _analyzeFullExpression, _cancellationToken, _descendOutOfInvocation);
+            // The bounds are what the value may be, also for a value that is not fully known
+            // (a parameter narrowed by a condition).
+            if (left.GetRanges().Count == 0 || right.GetRanges().Count == 0)
+            {
+                return null;
+            }
+
+            BigInteger leftMin = left.GetMinBound(), leftMax = left.GetMaxBound(), rightMin = right.GetMinBound(), rightMax = right.GetMaxBound();
+            result = kind switch
+            {
+                SyntaxKind.LessThanExpression => leftMax < rightMin ? true : leftMin >= rightMax ? false : null,
+                SyntaxKind.LessThanOrEqualExpression => leftMax <= rightMin ? true : leftMin > rightMax ? false : null,
+                SyntaxKind.GreaterThanExpression => leftMin > rightMax ? true : leftMax <= rightMin ? false : null,
+                SyntaxKind.GreaterThanOrEqualExpression => leftMin >= rightMax ? true : leftMax < rightMin ? false : null,
+                _ => leftMin == leftMax && rightMin == rightMax && leftMin == rightMin ? true
+                    : leftMax < rightMin || rightMax < leftMin || AssignedValRelatedToConditionAnnotation.IsEmptyValue(left & right) ? false : null,
+            };
+            return kind == SyntaxKind.NotEqualsExpression ? !result : result;
+        }
+        else if (isEquality && _model.GetTypeSymbol(binary.Left).GetSpecialType() == SpecialType.System_Boolean)
+        {
+            var left = Evaluate(binary.Left);
+            var right = Evaluate(binary.Right);
+            result = left.HasValue && right.HasValue ? left == right : null;
+        }
+
+        return kind == SyntaxKind.NotEqualsExpression ? !result : result;
+    }
+
+    private static bool IsNullLiteral(ExpressionSyntax expression) =>
+        expression.SkipParenthesize() is LiteralExpressionSyntax literal && literal.IsKind(SyntaxKind.NullLiteralExpression);
 }

@@ -1,20 +1,13 @@
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
-using BelraVex.ObmeRix.Analyzer.Core.Utils;
 
 namespace BelraVex.ObmeRix.Core.VirtualValues
 {
 	/// <summary>
 	/// A dummy virtual variable tied to the syntax node it stands for.
 	/// </summary>
-	public class DummyVariable : IVirtualVariable
+	public class DummyVariable : VirtualVariable<DummyVirtualValue>
 	{
-		public SyntaxNode Node { get; private set; }
-		public ExpressionSyntax Owner { get; private set; }
-		public DummyVirtualValue Value { get; private set; }
-		public bool IsConstant { get; private set; }
-		public long Hash { get; private set; }
-
 		/// <summary>
 		/// Without a value the variable starts from the default (unknown) value.
 		/// </summary>
@@ -26,63 +19,24 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
 		{
 		}
 
-		/// <summary>
-		/// Parentheses and casts are stripped so (T)x and x map to the same node during lookups.
-		/// </summary>
 		public DummyVariable(SyntaxNode node, ExpressionSyntax owner, DummyVirtualValue value, bool isConstant, long hash)
+			: base(node, owner, value, isConstant, hash)
 		{
-			Node = node.SkipParenthesizeAndCast();
-			Owner = owner;
-			Value = value;
-			IsConstant = isConstant;
-			Hash = hash;
 		}
-
-		public SyntaxNode GetNode() => Node;
-
-		public ExpressionSyntax GetOwner() => Owner;
-
-		public IVirtualValue GetValue() => Value;
-
-		public bool GetIsConstant() => IsConstant;
-
-		public long GetHash() => Hash;
 
 		/// <summary>
 		/// Clones keep the identity (hash) of their source while the value is copied.
 		/// </summary>
-		public DummyVariable Clone()
-		{
-			return new DummyVariable(Node, Owner, Value.Clone(), IsConstant, Hash);
-		}
+		public DummyVariable Clone() => new DummyVariable(Node, Owner, Value.Clone(), IsConstant, Hash);
 
-		IVirtualVariable IVirtualVariable.Clone() => Clone();
+		public DummyVariable Clone(bool preserveAssignments) => new DummyVariable(Node, Owner, CloneValue(preserveAssignments), IsConstant, Hash);
 
-		IVirtualVariable IVirtualVariable.Clone(bool preserveAssignments) => Clone(preserveAssignments);
+		public DummyVariable CloneWithDefaultValue() => new DummyVariable(Node, Owner, DefaultValue(), IsConstant, Hash);
 
-		public DummyVariable Clone(bool preserveAssignments)
-		{
-			return new DummyVariable(Node, Owner, Value.Clone(), IsConstant, Hash);
-		}
+		protected override IVirtualVariable WithValue(DummyVirtualValue value) => new DummyVariable(Node, Owner, value, IsConstant, Hash);
 
-		IVirtualVariable IVirtualVariable.CloneWithDefaultValue() => CloneWithDefaultValue();
+		protected override DummyVirtualValue CloneValue(bool preserveAssignments) => Value.Clone();
 
-		public DummyVariable CloneWithDefaultValue()
-		{
-			return new DummyVariable(Node, Owner, Value.CopyAsDefault(), IsConstant, Hash);
-		}
-
-		public override string ToString()
-		{
-			return $"{Node.ToString()}: {Value.ToString()};   ";
-		}
-
-		/// <summary>
-		/// Throws InvalidCastException when handed a value that is not a DummyVirtualValue.
-		/// </summary>
-		void IVirtualVariable.ReplaceValue(IVirtualValue newValue)
-		{
-			Value = (DummyVirtualValue) newValue;
-		}
+		protected override DummyVirtualValue DefaultValue() => Value.CopyAsDefault();
 	}
 }

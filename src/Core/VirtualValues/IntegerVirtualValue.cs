@@ -67,6 +67,85 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
         {
         }
 
+        /// <summary>
+        /// An int value that is exactly the given number.
+        /// </summary>
+        public IntegerVirtualValue(BigInteger value) :
+            this(SpecialType.System_Int32)
+        {
+            SetConstant(value);
+        }
+
+        /// <summary>
+        /// An int value that is one of the given numbers.
+        /// </summary>
+        public IntegerVirtualValue(IEnumerable<BigInteger> values) :
+            this(SpecialType.System_Int32)
+        {
+            var first = true;
+            foreach (var value in values)
+            {
+                if (first)
+                {
+                    SetConstant(value);
+                    first = false;
+                }
+                else
+                {
+                    AppendConstant(value);
+                }
+            }
+        }
+
+        /// <summary>
+        /// How many single numbers Integers lists at the most; a value with more possible numbers
+        /// lists none.
+        /// </summary>
+        private const int MaxListedIntegers = 64;
+
+        /// <summary>
+        /// The possible numbers one by one, in increasing order, for a known value with at most
+        /// MaxListedIntegers of them; otherwise none.
+        /// </summary>
+        public IEnumerable<BigInteger> Integers
+        {
+            get
+            {
+                if (State != VirtualState.Set || Ranges.Aggregate(BigInteger.Zero, (count, r) => count + r.High - r.Low + 1) > MaxListedIntegers)
+                {
+                    return Enumerable.Empty<BigInteger>();
+                }
+
+                return Ranges.OrderBy(r => r.Low).SelectMany(r => Enumerable.Range(0, (int)(r.High - r.Low + 1)).Select(i => r.Low + i)).ToList();
+            }
+        }
+
+        /// <summary>
+        /// The smallest possible number of a known value; null when the value is not known.
+        /// </summary>
+        public BigInteger? Minimum => State == VirtualState.Set ? GetMinBound() : null;
+
+        /// <summary>
+        /// The value without the numbers of the interval: every listed number of the interval, or
+        /// its single number, is excluded.
+        /// </summary>
+        public static IntegerVirtualValue ExceptInterval(IntegerVirtualValue value, IntegerVirtualValue interval)
+        {
+            var result = value.Clone();
+            var excluded = interval.Integers.ToList();
+            if (excluded.Count == 0 && interval.IsSingleValue)
+            {
+                excluded.Add(interval.GetMinBound());
+            }
+
+            foreach (var number in excluded)
+            {
+                result.ExcludeConstant(number, value.ContractExpression, value.ContractType, false);
+            }
+
+            return result;
+        }
+
 
         private IntegerVirtualValue(SpecialType type, in BigInteger minValue, in BigInteger maxValue, int rangesCapacity)
             : this(type, false)

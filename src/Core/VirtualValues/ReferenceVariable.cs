@@ -1,20 +1,13 @@
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
-using BelraVex.ObmeRix.Analyzer.Core.Utils;
 
 namespace BelraVex.ObmeRix.Core.VirtualValues
 {
 	/// <summary>
 	/// A reference virtual variable tied to the syntax node it stands for.
 	/// </summary>
-	public class ReferenceVariable : IVirtualVariable
+	public class ReferenceVariable : VirtualVariable<ReferenceVirtualValue>
 	{
-		public SyntaxNode Node { get; private set; }
-		public ExpressionSyntax Owner { get; private set; }
-		public ReferenceVirtualValue Value { get; private set; }
-		public bool IsConstant { get; private set; }
-		public long Hash { get; private set; }
-
 		/// <summary>
 		/// Without a value the variable starts from the default (unknown) value.
 		/// </summary>
@@ -26,63 +19,24 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
 		{
 		}
 
-		/// <summary>
-		/// Parentheses and casts are stripped so (T)x and x map to the same node during lookups.
-		/// </summary>
 		public ReferenceVariable(SyntaxNode node, ExpressionSyntax owner, ReferenceVirtualValue value, bool isConstant, long hash)
+			: base(node, owner, value, isConstant, hash)
 		{
-			Node = node.SkipParenthesizeAndCast();
-			Owner = owner;
-			Value = value;
-			IsConstant = isConstant;
-			Hash = hash;
 		}
-
-		public SyntaxNode GetNode() => Node;
-
-		public ExpressionSyntax GetOwner() => Owner;
-
-		public IVirtualValue GetValue() => Value;
-
-		public bool GetIsConstant() => IsConstant;
-
-		public long GetHash() => Hash;
 
 		/// <summary>
 		/// Clones keep the identity (hash) of their source while the value is copied.
 		/// </summary>
-		public ReferenceVariable Clone()
-		{
-			return new ReferenceVariable(Node, Owner, Value.Clone(), IsConstant, Hash);
-		}
+		public ReferenceVariable Clone() => new ReferenceVariable(Node, Owner, Value.Clone(), IsConstant, Hash);
 
-		IVirtualVariable IVirtualVariable.Clone() => Clone();
+		public ReferenceVariable Clone(bool preserveAssignments) => new ReferenceVariable(Node, Owner, CloneValue(preserveAssignments), IsConstant, Hash);
 
-		IVirtualVariable IVirtualVariable.Clone(bool preserveAssignments) => Clone(preserveAssignments);
+		public ReferenceVariable CloneWithDefaultValue() => new ReferenceVariable(Node, Owner, DefaultValue(), IsConstant, Hash);
 
-		public ReferenceVariable Clone(bool preserveAssignments)
-		{
-			return new ReferenceVariable(Node, Owner, Value.Clone(preserveAssignments), IsConstant, Hash);
-		}
+		protected override IVirtualVariable WithValue(ReferenceVirtualValue value) => new ReferenceVariable(Node, Owner, value, IsConstant, Hash);
 
-		IVirtualVariable IVirtualVariable.CloneWithDefaultValue() => CloneWithDefaultValue();
+		protected override ReferenceVirtualValue CloneValue(bool preserveAssignments) => Value.Clone(preserveAssignments);
 
-		public ReferenceVariable CloneWithDefaultValue()
-		{
-			return new ReferenceVariable(Node, Owner, Value.CopyAsDefault(), IsConstant, Hash);
-		}
-
-		public override string ToString()
-		{
-			return $"{Node.ToString()}: {Value.ToString()};   ";
-		}
-
-		/// <summary>
-		/// Throws InvalidCastException when handed a value that is not a ReferenceVirtualValue.
-		/// </summary>
-		void IVirtualVariable.ReplaceValue(IVirtualValue newValue)
-		{
-			Value = (ReferenceVirtualValue) newValue;
-		}
+		protected override ReferenceVirtualValue DefaultValue() => Value.CopyAsDefault();
 	}
 }

@@ -75,7 +75,10 @@ public class RelationOfRefsAnnotation : VariableAnnotation<OriginType>
 
         foreach (var variable in variables.ToList())
         {
-            if (!ActualizeRelation(variable, model) || ReferenceEquals(variable.GetValue(), common))
+            // A variable is tracked by a value of each kind (reference, string …); only the one of
+            // the common value's kind takes it.
+            if (variable.GetValue().GetType() != common.GetType() || ReferenceEquals(variable.GetValue(), common) ||
+                !ActualizeRelation(variable, model))
                 continue;
 
             variable.GetValue().CopyFrom(common);

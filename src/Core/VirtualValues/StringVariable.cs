@@ -1,20 +1,13 @@
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
-using BelraVex.ObmeRix.Analyzer.Core.Utils;
 
 namespace BelraVex.ObmeRix.Core.VirtualValues
 {
 	/// <summary>
 	/// A string virtual variable tied to the syntax node it stands for.
 	/// </summary>
-	public class StringVariable : IVirtualVariable
+	public class StringVariable : VirtualVariable<StringVirtualValue>
 	{
-		public SyntaxNode Node { get; private set; }
-		public ExpressionSyntax Owner { get; private set; }
-		public StringVirtualValue Value { get; private set; }
-		public bool IsConstant { get; private set; }
-		public long Hash { get; private set; }
-
 		/// <summary>
 		/// Without a value the variable starts from the default (unknown) value.
 		/// </summary>
@@ -26,63 +19,24 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
 		{
 		}
 
-		/// <summary>
-		/// Parentheses and casts are stripped so (T)x and x map to the same node during lookups.
-		/// </summary>
 		public StringVariable(SyntaxNode node, ExpressionSyntax owner, StringVirtualValue value, bool isConstant, long hash)
+			: base(node, owner, value, isConstant, hash)
 		{
-			Node = node.SkipParenthesizeAndCast();
-			Owner = owner;
-			Value = value;
-			IsConstant = isConstant;
-			Hash = hash;
 		}
-
-		public SyntaxNode GetNode() => Node;
-
-		public ExpressionSyntax GetOwner() => Owner;
-
-		public IVirtualValue GetValue() => Value;
-
-		public bool GetIsConstant() => IsConstant;
-
-		public long GetHash() => Hash;
 
 		/// <summary>
 		/// Clones keep the identity (hash) of their source while the value is copied.
 		/// </summary>
-		public StringVariable Clone()
-		{
-			return new StringVariable(Node, Owner, Value.Clone(), IsConstant, Hash);
-		}
+		public StringVariable Clone() => new StringVariable(Node, Owner, Value.Clone(), IsConstant, Hash);
 
-		IVirtualVariable IVirtualVariable.Clone() => Clone();
+		public StringVariable Clone(bool preserveAssignments) => new StringVariable(Node, Owner, CloneValue(preserveAssignments), IsConstant, Hash);
 
-		IVirtualVariable IVirtualVariable.Clone(bool preserveAssignments) => Clone(preserveAssignments);
+		public StringVariable CloneWithDefaultValue() => new StringVariable(Node, Owner, DefaultValue(), IsConstant, Hash);
 
-		public StringVariable Clone(bool preserveAssignments)
-		{
-			return new StringVariable(Node, Owner, Value.Clone(preserveAssignments), IsConstant, Hash);
-		}
+		protected override IVirtualVariable WithValue(StringVirtualValue value) => new StringVariable(Node, Owner, value, IsConstant, Hash);
 
-		IVirtualVariable IVirtualVariable.CloneWithDefaultValue() => CloneWithDefaultValue();
+		protected override StringVirtualValue CloneValue(bool preserveAssignments) => Value.Clone(preserveAssignments);
 
-		public StringVariable CloneWithDefaultValue()
-		{
-			return new StringVariable(Node, Owner, Value.CopyAsDefault(), IsConstant, Hash);
-		}
-
-		public override string ToString()
-		{
-			return $"{Node.ToString()}: {Value.ToString()};   ";
-		}
-
-		/// <summary>
-		/// Throws InvalidCastException when handed a value that is not a StringVirtualValue.
-		/// </summary>
-		void IVirtualVariable.ReplaceValue(IVirtualValue newValue)
-		{
-			Value = (StringVirtualValue) newValue;
-		}
+		protected override StringVirtualValue DefaultValue() => Value.CopyAsDefault();
 	}
 }

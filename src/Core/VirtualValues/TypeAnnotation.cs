@@ -58,8 +58,22 @@ public class TypeAnnotation : IVariableAnnotation
     public void AppendTypeAnd(SemanticModelAdapter model, SyntaxNode typeNode, ObjectTypeInfo info) =>
         Append(model.GetTypeSymbol(typeNode), info, And);
 
-    public ObjectTypeInfo GetInfoAboutType(ITypeSymbol typeSymbol) =>
-        _types.TryGetValue(typeSymbol, out var info) ? info : ObjectTypeInfo.Unknown;
+    /// <summary>
+    /// The fact about the type itself; without one, a hint from the facts about related types
+    /// (Possible when a derived type is known, PossibleNot when a base type is excluded) that
+    /// CheckInParents makes exact.
+    /// </summary>
+    public ObjectTypeInfo GetInfoAboutType(ITypeSymbol typeSymbol)
+    {
+        if (_types.TryGetValue(typeSymbol, out var info))
+            return info;
+        if (_types.Any(pair => pair.Value == ObjectTypeInfo.IsType && IsDerivedFrom(pair.Key, typeSymbol)))
+            return ObjectTypeInfo.Possible;
+        if (_types.Any(pair => pair.Value == ObjectTypeInfo.NotType && IsDerivedFrom(typeSymbol, pair.Key)))
+            return ObjectTypeInfo.PossibleNot;
+
+        return ObjectTypeInfo.Unknown;
+    }
 
     /// <summary>
     /// Adds what the facts about other types say of this one: a value that is a derived type is
@@ -68,7 +82,7 @@ public class TypeAnnotation : IVariableAnnotation
     /// </summary>
     public ObjectTypeInfo CheckInParents(ITypeSymbol typeSymbol)
     {
-        var result = GetInfoAboutType(typeSymbol);
+        var result = _types.TryGetValue(typeSymbol, out var known) ? known : ObjectTypeInfo.Unknown;
         foreach (var (type, info) in _types)
         {
             if (info == ObjectTypeInfo.IsType && IsDerivedFrom(type, typeSymbol))

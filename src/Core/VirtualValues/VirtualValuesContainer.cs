@@ -61,11 +61,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
 
 		public VirtualValuesContainer Clone(bool preserveAssignments)
 		{
-			var clone = new VirtualValuesContainer(_variables.Select(v => v.Clone(preserveAssignments)));
-			// Member values point at the values of the variables they stand for; relink them to
-			// the cloned values, so the clone shares no state with this container.
-			clone.SyncOwnerValues();
-			return clone;
+			return new VirtualValuesContainer(_variables.Select(v => v.Clone(preserveAssignments)));
 		}
 
 		/// <summary>

@@ -588,13 +588,11 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
             InvocationExpressionSyntax node
         )
         {
-            foreach (var constructor in attribute.AttributeClass
-                .Constructors)
+            foreach (var constructorArgument in attribute.ConstructorArguments.Take(1))
             {
-                // The attribute's parameter name is read from the constructor's first argument.
-                // Constructors without a string constant are ignored.
-                if ((constructor.GetFirstAttributeParameter() is not { } parameterSymbolAttr)
-                    || parameterSymbolAttr.ConstantValue is not string parameter)
+                // The attribute's parameter name is read from its first argument. An argument
+                // that is not a string constant is ignored.
+                if (constructorArgument.Value is not string parameter)
                 {
                     continue;
                 }
@@ -605,7 +603,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
                     Model,
                     out IParameterSymbol parameterSymbol,
                     out AnnotationsGroup? annotationsGroup,
-                    out List<VirtualValueBase>? virtualVariables
+                    out List<IVirtualValue>? virtualVariables
                 );
 
                 // A null virtualVariables list does not skip the attribute here. Only an empty

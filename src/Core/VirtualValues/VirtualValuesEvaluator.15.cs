@@ -129,7 +129,7 @@ public partial class VirtualValuesEvaluator : CSharpSyntaxWalker
                     outerVariableAnnotations);
 
                 if (node is ExpressionSyntax expressionNode)
-                    AddParamAndArgRelationIfNeccessary(expressionNode, cachedParameterVariables.Select(item => (item.ParameterNode, item.Expression)).ToList(), results.ContainersForUniqueReturnBoolValues);
+                    AddParamAndArgRelationIfNeccessary(expressionNode, cachedParameterVariables.Select(item => (item.ParamNode, item.ArgExpr)).ToList(), results.ContainersForUniqueReturnBoolValues);
 
                 if (results.IsHaltMethod)
                     HaltInvocations.Add(node);
@@ -299,7 +299,7 @@ public partial class VirtualValuesEvaluator : CSharpSyntaxWalker
         AppendInderectResults(node, parameterAnnotations, throwState, parameterVariables, argsValsNodesAndExpressions, inouts, instanceValues, variableAnnotations);
 
         if (node is ExpressionSyntax expressionNode1)
-            AddParamAndArgRelationIfNeccessary(expressionNode1, parameterVariables.Select(item => (item.ParameterNode, item.Expression)).ToList(), containersForUniqueReturnBoolValues);
+            AddParamAndArgRelationIfNeccessary(expressionNode1, parameterVariables.Select(item => (item.ParamNode, item.ArgExpr)).ToList(), containersForUniqueReturnBoolValues);
 
         if (haltsAnalysis)
             HaltInvocations.Add(node);

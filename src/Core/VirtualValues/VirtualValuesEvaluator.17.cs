@@ -243,7 +243,7 @@ public partial class VirtualValuesEvaluator : CSharpSyntaxWalker
         var creationType = Model.GetTypeSymbol(node);
         if (creationType != null)
         {
-            reference.AppendTypeAnd(Model, node);
+            reference.AppendTypeAnd(Model, node, ObjectTypeInfo.IsType);
         }
 
         // A Nullable<> created with no argument is the null value, so the type-based reference is

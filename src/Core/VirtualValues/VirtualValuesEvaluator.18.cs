@@ -360,10 +360,10 @@ public partial class VirtualValuesEvaluator : CSharpSyntaxWalker
         // in the state and is not removed.
         if (foundInVariables)
         {
-            _state.variables.Remove(referenceVariable);
+            Container.Remove(referenceVariable);
         }
 
-        _state.variables.Add(memberAccessMarkingVar);
+        Container.Add(memberAccessMarkingVar);
     }
 
     private ReferenceVariable FindVariableForMemberAccessExpressionCaller(MemberAccessExpressionSyntax node,
@@ -371,7 +371,7 @@ public partial class VirtualValuesEvaluator : CSharpSyntaxWalker
     {
         var memberAccessExpr = node.Expression;
         var virtualVariable =
-            VirtualValuesUtils.FindVirtualVariable<IVirtualVariable>(Model, _state.variables, memberAccessExpr,
+            VirtualValuesUtils.FindVirtualVariable<IVirtualVariable>(Model, Container, memberAccessExpr,
                 typeof(ReferenceVariable)) as ReferenceVariable;
         if (virtualVariable != null)
         {
@@ -396,7 +396,7 @@ public partial class VirtualValuesEvaluator : CSharpSyntaxWalker
         foundInVariables = false;
 
         var virtualVariable =
-            VirtualValuesUtils.FindVirtualVariable<IVirtualVariable>(Model, _state.variables, _rootCallExpressionCaller,
+            VirtualValuesUtils.FindVirtualVariable<IVirtualVariable>(Model, Container, _rootCallExpressionCaller,
                 typeof(ReferenceVariable)) as ReferenceVariable;
 
         if (virtualVariable == null)
@@ -428,55 +428,6 @@ public partial class VirtualValuesEvaluator : CSharpSyntaxWalker
         {
             var taintAnnotation = new TaintAnnotation(node, SanitizationType.None);
             AppendInitialAnnotationToResults(taintAnnotation, node,
-                TransmissionMode.ExtendedTransmission, virtualVariables);
-        }
-    }
-
-    private void HandleFirstArgumentAsDataSource(
-        MemberAccessExpressionSyntax node,
-        CSharpPropertyAnnotation property,
-        List<IVirtualVariable> virtualVariables)
-    {
-        // Applies only when the property's delegate type says its first argument always is the
-        // data source and names the related member.
-        if (Model.GetDelegateAnnotation(property?.Type) is not
-            { FirstArgumentRelationMember: { } firstArgumentRelationMember, FirstArgumentAlwaysDataSource: true })
-        {
-            return;
-        }
-
-        var parentExpression = node
-            .SkipEnclosingParentheses()
-            .Parent
-            ?.SkipEnclosingParentheses();
-
-        // Only a direct call with exactly one argument is handled.
-        if (parentExpression is not InvocationExpressionSyntax { ArgumentList.Arguments: [var firstArgument] } parentCall)
-        {
-            return;
-        }
-
-        if (!Results.TryGetValue(firstArgument.Expression, out var firstArgumentVirtualVariables))
-        {
-            return;
-        }
-
-        // Values bound through the member binding are tried first; if that gives null the
-        // argument's own origins are used, and only the first taint is propagated.
-        var taintAnnotation = (GetVirtualValuesFromMemberAccessExpression(parentCall.Expression as MemberBindingExpressionSyntax, firstArgument.Expression)
-                ?? GetObjectOrigins(firstArgument.Expression))
-            .OfType<TaintAnnotation>()
-            .FirstOrDefault();
-
-        if (taintAnnotation is not null)
-        {
-            // The call-stack note is added before the taint so the report points at the related
-            // member the data came from.
-            AppendAdditionalAnnotationsToResults(
-                new CallStackAnnotation(node, new CallInfo($" (from {firstArgumentRelationMember.Location})")),
-                node,
-                TransmissionMode.ShortTransmission, virtualVariables);
-            AppendAdditionalAnnotationsToResults(taintAnnotation, node,
                 TransmissionMode.ExtendedTransmission, virtualVariables);
         }
     }

@@ -254,218 +254,23 @@ public partial class VirtualValuesEvaluator : CSharpSyntaxWalker
     }
 
     /// <summary>
-    /// Works on a snapshot array because ProcessDisposedProperty can append to the variables list
-    /// while the loop runs.
+    /// A condition that asserts a property which is true only while its owner is not disposed
+    /// (MemoryStream.CanRead ...) tells that the owner is not disposed on this branch: its value
+    /// is marked NotDisposed. Works on a snapshot array because the marking changes the state.
     /// </summary>
     private void UpdateDisposedState(List<IVirtualVariable> variables)
     {
         //Handling global disposable vars
         foreach (var variable in variables.OfType<BooleanVariable>().ToArray())
         {
-            // Only non-negated property accesses are handled, such as x.IsDisposed on the branch
+            // Only non-negated property accesses are handled, such as x.CanRead on the branch
             // where it is asserted.
             if (variable.Node is MemberAccessExpressionSyntax isDisposedNode &&
                 !IsNegated(isDisposedNode) &&
                 Model.TryGetSymbol(isDisposedNode, out IPropertySymbol? propSymbol))
             {
                 var ownerAnnotation = Model.GetPropertyAnnotation(propSymbol);
-                ProcessDisposedProperty(isDisposedNode, propSymbol, ownerAnnotation);
-            }
-        }
-
-        void ProcessDisposedProperty(MemberAccessExpressionSyntax isDisposedNode, IPropertySymbol? propSymbol, CSharpPropertyAnnotation? ownerAnnotation)
-        {
-            bool analyzeNextNodes = false;
-
-            // Per-instance tracking is done only when the annotation says the true state applies
-            // to the object parameter at index 0.
-            if (ownerAnnotation is { TrueStateConditionDelegate: true, ObjectParameterIndex: 0 })
-            {
-                // When the root is a bare identifier, tracking is keyed on the root itself instead
-                // of on the member access.
-                var node = Root is IdentifierNameSyntax ?
-                    Root :
-                    isDisposedNode;
-                analyzeNextNodes = true;
-                this.AddValuesOfObjectTrackingPerInstance(
-                        node,
-                        isDisposedNode.Expression,
-                        CfgUtils.TryGetContainingMethod(Model, isDisposedNode),
-                        [ownerAnnotation],
-                        this.Visit,
-                        false
-                    );
-            }
-
-            var objInstanceAnnotation = Model.GetInstancePropertyAnnotation(propSymbol);
-
-            if (objInstanceAnnotation is { TrueState: true })
-            {
-                ITypeSymbol? objType = Model.GetTypeSymbol(isDisposedNode.Expression);
-
-                //checking equivalent of disposed property for objType
-                var equivalentProperties = Model.GetFieldAnnotations(propSymbol);
-
-                if (objType is not null)
-                {
-                    //processing variables bind to class-fields
-                    if (OwnershipUtils.CanBeOwner(objType))
-                    {
-                        // analyzing variables that assigned before
-                        HashSet<IVirtualVariable?> variablesToProcess = [];
-                        VariableCollector variableCollector = new(Model, Model.TransformedFile.Adapter);
-
-                        SyntaxNode hProgramNode = isDisposedNode;
-                        // Climbs to the nearest member-access ancestor, starting from
-                        // isDisposedNode itself. Since isDisposedNode is already a
-                        // MemberAccessExpressionSyntax, the loop body never runs.
-                        while (hProgramNode is not MemberAccessExpressionSyntax)
-                        {
-                            hProgramNode = hProgramNode.Parent!;
-                        }
-
-                        // Only assignments that start before StopNode are considered. While
-                        // StopNode is null, the comparison with a null lifted int is false, so no
-                        // assignment passes the filter.
-                        Model.GetAssignments(isDisposedNode.Expression, hProgramNode)
-                            .Where(node => node.SpanStart < StopNode?.SpanStart)
-                            .Do(node =>
-                            {
-                                VirtualValuesUtils.Visit(node, variableCollector);
-                                variablesToProcess.UnionWith(FindPropertyVariables(Model, variables, variableCollector.CollectedVariables));
-                            });
-
-                        foreach (var variable in variablesToProcess.OfType<BooleanVariable>())
-                        {
-                            BooleanVirtualValue variableValue = variable.Value;
-                            switch (variableValue.State)
-                            {
-                                case VirtualState.Null:
-                                    // A variable whose state is unknown is left unchanged.
-                                    continue;
-                                case VirtualState.True:
-                                    {
-                                        var varNotStateDisposed = Model.IsConditionAlwaysFalse(variable.Node);
-                                        var varStateDisposed = Model.IsConditionAlwaysTrue(variable.Node);
-
-                                        var newState = Model.IsConditionAlwaysTrue(isDisposedNode);
-
-                                        // The variable's condition is not decided either way, so
-                                        // it takes the disposed property's always-true result.
-                                        // That result is tagged with an equivalent field
-                                        // annotation when one holds.
-                                        if (varStateDisposed == false && varNotStateDisposed == false)
-                                        {
-                                            if (equivalentProperties.Length != 0)
-                                            {
-                                                PropertyAnnotation? equivalentAnnotation = equivalentProperties.FirstOrDefault(p => Model.IsConditionAlwaysTrue(p.Symbol.AssociateNode!));
-
-                                                if (equivalentAnnotation is not null)
-                                                {
-                                                    variableValue.SetConstant(newState, equivalentAnnotation);
-                                                }
-                                            }
-
-                                            if (variable is not ReferenceVariable { IsClassField: true })
-                                            {
-                                                variableValue.SetConstant(newState, GetContractExpression(null), ContractType.Expression);
-                                            }
-                                        }
-                                        else if (newState)
-                                        {
-                                            if (variable is ReferenceVariable { IsClassField: true })
-                                            {
-                                                break;
-                                            }
-
-                                            // only for var that was declared out of condition scope
-                                            if (isDisposedNode.Expression is IdentifierNameSyntax an)
-                                            {
-                                                ISymbol? owner = null;
-
-                                                ISymbol? varOwner = variable.GetNode().GetOwner(Model);
-                                                // Parameters are set to false right away and skip
-                                                // the ownership checks below.
-                                                if (varOwner is IParameterSymbol)
-                                                {
-                                                    variableValue.SetConstant(false, GetContractExpression(null), ContractType.Expression);
-                                                    break;
-                                                }
-
-                                                // The loop body does not depend on i. The loop runs
-                                                // once per child of Root, repeating the same
-                                                // comparison.
-                                                for (int i = 0; i < Root.ChildNodes().Count(); i++)
-                                                {
-                                                    if (VirtualValuesUtils.AreSyntaxNodesEqual(
-                                                        variable.GetNode(),
-                                                        an,
-                                                        Model.TransformedFile.Comparer) &&
-                                                        Model.TryGetSymbol(an, out owner))
-                                                    {
-                                                        break;
-                                                    }
-                                                }
-
-                                                // Variables owned by a symbol other than the one in
-                                                // the disposed check are forced to false.
-                                                if (owner is not null &&
-                                                    !varOwner?.Equals(owner, SymbolEqualityComparer.Default) == true)
-                                                {
-                                                    variableValue.SetConstant(false, GetContractExpression(null), ContractType.Expression);
-                                                    break;
-                                                }
-                                                // Assignment targets and operands of binary
-                                                // expressions inside an if statement keep their
-                                                // state.
-                                                if (variable.GetNode().Parent is AssignmentExpressionSyntax)
-                                                {
-                                                    break;
-                                                }
-                                                if (variable.GetNode().Parent is BinaryExpressionSyntax binary)
-                                                {
-                                                    bool inCondition = binary.GetFirstParent<IfStatementSyntax>() is not null;
-                                                    if (inCondition)
-                                                    {
-                                                        break;
-                                                    }
-                                                }
-                                            }
-
-                                            variableValue.SetConstant(false, GetContractExpression(null), ContractType.Expression);
-                                        }
-
-                                        break;
-                                    }
-                                case VirtualState.False:
-                                    // The result is true exactly when one of the two nodes is
-                                    // always false and the other is not.
-                                    variableValue.SetConstant(Model.IsConditionAlwaysFalse(variable.Node) != Model.IsConditionAlwaysFalse(isDisposedNode), GetContractExpression(null), ContractType.Expression);
-                                    break;
-                                default:
-                                    break;
-                            }
-
-                            // A variable is added back only if it is not already present, if its
-                            // last access is its own node, and if that access is not the target of
-                            // an assignment statement.
-                            if (!variables.Contains(variable) &&
-                               variable.Node.ToString() == variable.GetValue().LastAccessNode?.ToString() &&
-                               (variable.GetValue().LastAccessNode?.GetFirstParent<ExpressionStatementSyntax>() is null || variable.GetValue().LastAccessNode?.Parent is not AssignmentExpressionSyntax))
-                            {
-                                variables.Add(variable);
-                            }
-                        }
-                    }
-                }
-            }
-
-            if (analyzeNextNodes)
-            {
-                // StopNode is kept when already set, so a nested evaluation stops at the original
-                // stop point.
-                StopNode ??= isDisposedNode;
-                Evaluate();
+                HandleMemberAccessExpressionCallerPossiblyNotDisposed(isDisposedNode, ownerAnnotation);
             }
         }
     }
@@ -508,17 +313,14 @@ public partial class VirtualValuesEvaluator : CSharpSyntaxWalker
             // The lookup order is the current results first, then the container's reference
             // variables. The assignments inside the condition capture whichever one matched.
             found = VirtualValuesUtils.ExpressionCanBeValuable(caller) && (
-                (VirtualValuesUtils.FindVirtualVariable<ReferenceVariable>(Model, variables, caller) is { } variable && (callerVar = variable) is not null) ||
+                (VirtualValuesUtils.FindVirtualVariable<ReferenceVariable>(Model, variables.OfType<ReferenceVariable>(), caller) is { } variable && (callerVar = variable) is not null) ||
                 Container.ReferenceVariables.FirstOrDefault(rv => VirtualValuesUtils.AreNodesEqual(Model, rv.GetNode(), caller)) is { } reference && (callerVar = reference) is not null
             );
 
             if (callerVar is null)
             {
-                // A fresh variable starts as Set and not fixed, so constraining its count does not
-                // clash with a fixed state.
-                callerVar = new ReferenceVariable(caller, caller.GetOwner(Model));
-                callerVar.Value.State = VirtualState.Set;
-                callerVar.Value.IsFixed = false;
+                // A fresh variable starts as Set, so its count can be constrained.
+                callerVar = new ReferenceVariable(caller, caller.GetOwner(Model), new ReferenceVirtualValue(VirtualState.Set, NullState.Unknown));
             }
 
             return callerVar;

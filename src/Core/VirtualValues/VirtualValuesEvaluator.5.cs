@@ -525,8 +525,8 @@ public partial class VirtualValuesEvaluator : CSharpSyntaxWalker
                             .ToArray();
 
                         return new IntegerVariable(
-                            item.Node,
-                            item.Owner,
+                            integerVariable.Node,
+                            integerVariable.Owner,
                             integersInInterval.Length > 0
                                 ? new IntegerVirtualValue(integersInInterval)
                                 : new IntegerVirtualValue(integerVariable.Value.Minimum.GetValueOrDefault()),

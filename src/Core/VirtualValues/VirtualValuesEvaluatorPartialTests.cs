@@ -191,8 +191,7 @@ public partial class VirtualValuesEvaluator : CSharpSyntaxWalker
         var mergedContainer = VirtualValuesUtils.MergeMultipleContainers(
             invocationEvaluator.VirtualValueTerminalNodeStates.Select(pair => pair.virtualValues),
             Model,
-            considerReturnVal: true,
-            mergeThrowVals: true
+            true
         );
 
         foreach (var terminalVar in mergedContainer) {

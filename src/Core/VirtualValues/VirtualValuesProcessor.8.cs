@@ -71,7 +71,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
 
             var calledMethodSymbol = Model.GetSymbol(invocation) as IMethodSymbol;
 
-            AllocCastEvent.AppendIfNecessary(calledMethodSymbol, message => AppendEvent(new AllocCastEvent(invocation, message, Walker.Cfg.EntryPoint.Method)));
+            AllocCastEvent.AppendIfNecessary(calledMethodSymbol, message => AppendEvent(new AllocCastEvent(invocation, EventFrequencyCalculators.Peek().CalculateFrequency(invocation), message)));
 
             // Calling a local function can change captured variables, so those changed in its body
             // are reset in the caller's container.
@@ -87,16 +87,18 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
                 // bodies can still be resolved for a delegate with no tracked origin.
                 var delegateVirtualVal = VirtualValuesUtils.GetReferenceVirtualValue(Model, parentContainer, invocation.Expression, true, Walker.TimeoutAndGlobalCancellationToken);
 
-                delegateInvocationAnnotations = [];
-                delegateVirtualVal.FindAnnotations<CSharpMethodAnnotation>(CSharpMethodAnnotation.DerivedAnnotationRelation,
-                                                               (annotation, _, info) => info.Add(annotation),
-                                                               delegateInvocationAnnotations);
+                // The annotations of the methods whose groups were assigned to the delegate.
+                delegateInvocationAnnotations = delegateVirtualVal.FindAnnotations(OriginType.Value)
+                                                                  .Where(origin => Model.GetSymbol(origin.OriginatingNode) is IMethodSymbol)
+                                                                  .Select(origin => Model.GetMethodAnnotation(origin.OriginatingNode))
+                                                                  .Where(annotation => annotation != null)
+                                                                  .ToList();
                 // Collect the annotations before updating by the delegate body, so the list
                 // reflects the delegate's value as it was at the call.
                 UpdateVirtualValuesByDelegateBody(delegateVirtualVal, parentContainer, invocation);
             }
 
-            SwitchingThreadInAsyncUnityCodeEvent.AppendIfNecessary(calledMethodSymbol, switchingTargetKind => AppendEvent(new SwitchingThreadInAsyncUnityCodeEvent(Walker.Cfg.EntryPoint.Method, invocation, switchingTargetKind)));
+            SwitchingThreadInAsyncUnityCodeEvent.AppendIfNecessary(calledMethodSymbol, switchingTargetKind => AppendEvent(new SwitchingThreadInAsyncUnityCodeEvent(invocation, switchingTargetKind)));
 
             // The potential thread-unsafe event is skipped once a definite thread-unsafe event has
             // been recorded, so the same code is not reported twice at different certainty levels.
@@ -104,7 +106,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
             {
                 UsingPotentialThreadUnsafeUnityAPIEvent.AppendIfNecessary(invocation,
                                                                           Model,
-                                                                          action: () => AppendEvent(new UsingPotentialThreadUnsafeUnityAPIEvent(Walker.Cfg.EntryPoint.Method, invocation)));
+                                                                          action: () => AppendEvent(new UsingPotentialThreadUnsafeUnityAPIEvent(invocation)));
             }
 
             // Performance events are not recorded for code marked as rarely executed, such as

@@ -15,6 +15,31 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
     public partial class VirtualValuesProcessor
     {
         /// <summary>
+        /// An assignment to a setting of an XML parser object (<c>settings.DtdProcessing = ...</c>)
+        /// updates the parser state kept on the value of the object it is made on.
+        /// </summary>
+        private void SetXmlReaderState(AssignmentExpressionSyntax assignment, VirtualValuesContainer container)
+        {
+            if (assignment.Left is not MemberAccessExpressionSyntax memberAccess)
+            {
+                return;
+            }
+
+            var ct = Walker.TimeoutAndGlobalCancellationToken;
+            var state = XmlParsersAnalysisUtils.GetAssignedSettingState(Model, assignment,
+                expr => VirtualValuesUtils.GetIntegerVirtualValue(Model, container, expr, cancellationToken: ct),
+                expr => VirtualValuesUtils.GetBooleanVirtualValue(Model, container, expr, cancellationToken: ct),
+                expr => VirtualValuesUtils.GetReferenceVirtualValue(Model, container, expr, cancellationToken: ct));
+            if (state == null)
+            {
+                return;
+            }
+
+            VirtualValuesUtils.FindVirtualVariable<ReferenceVariable>(Model, container.ReferenceVariables, memberAccess.Expression)?
+                .Value.AppendXmlReaderStateAnnotation(state);
+        }
+
+        /// <summary>
         /// Records on the value of the expression that it is used in a way that fails on null
         /// (thrown, awaited, enumerated), while the value may still be null.
         /// </summary>
@@ -279,6 +304,41 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
             identifier = null;
             expression = null;
             return false;
+        }
+
+        /// <summary>
+        /// An arithmetic operation whose result may overflow (or underflow) its type is recorded
+        /// on the values of its operands that come from parameters: a caller passing a large
+        /// argument learns that the method overflows with it.
+        /// </summary>
+        private void ArithmeticOverflowAnnotation(BinaryExpressionSyntax binary, VirtualValuesContainer container)
+        {
+            if (container == null || !Model.GetTypeSymbol(binary).GetSpecialType().IsIntegerType())
+            {
+                return;
+            }
+
+            var result = VirtualValuesUtils.GetIntegerVirtualValue(Model, container, binary, true, Walker.TimeoutAndGlobalCancellationToken);
+            var eventType = result.PossiblyOverflowed switch
+            {
+                IntegerVirtualValue.OverflowState.Overflow or IntegerVirtualValue.OverflowState.OverflowWithoutRestriction => UtilizationEventType.ArithmeticOverflow,
+                IntegerVirtualValue.OverflowState.Underflow or IntegerVirtualValue.OverflowState.UnderflowWithoutRestriction => UtilizationEventType.ArithmeticUnderflow,
+                _ => (UtilizationEventType?)null
+            };
+
+            if (eventType == null)
+            {
+                return;
+            }
+
+            foreach (var operand in new[] { binary.Left, binary.Right })
+            {
+                var value = VirtualValuesUtils.GetIntegerVirtualValue(Model, container, operand, true, Walker.TimeoutAndGlobalCancellationToken);
+                if (value.ContainsAnnotation(OriginType.Parameter))
+                {
+                    value.AppendUtilizationEvent(operand, eventType.Value, binary, value.Clone(false));
+                }
+            }
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
@@ -43,21 +44,23 @@ public static partial class VirtualValuesUtils
     }
 
     /// <summary>
-    /// True for the kinds of node that leave the code after them: return, throw and yield break
-    /// leave the method; break, continue and goto leave a loop or switch section.
-    /// ProceduralJumps takes only the first group; the other jump kinds take both.
+    /// True for the kinds of node that leave the code after them. Return, throw and yield break
+    /// leave the method (ProceduralJumps, InterProceduralJumps). Break, goto case and goto default
+    /// leave a switch section (SwitchJumps, with the first group). AllJumps is the first group with
+    /// continue and goto to a label; a break is not one of them, because the state at a break is
+    /// taken by the loop or switch it leaves (BreakContainers) and the section's end is merged by
+    /// the switch (AfterProcessSwitchStatement counts "return, continue or a non-break jump").
     /// </summary>
     public static bool IsJumpKind(this SyntaxKind kind, JumpKind jumpKind)
     {
         var leavesMethod = kind is SyntaxKind.ReturnStatement or SyntaxKind.ThrowStatement or SyntaxKind.ThrowExpression
             or SyntaxKind.YieldBreakStatement;
-        if (jumpKind == JumpKind.ProceduralJumps)
+        return jumpKind switch
         {
-            return leavesMethod;
-        }
-
-        return leavesMethod || kind is SyntaxKind.BreakStatement or SyntaxKind.ContinueStatement or SyntaxKind.GotoStatement
-            or SyntaxKind.GotoCaseStatement or SyntaxKind.GotoDefaultStatement;
+            JumpKind.ProceduralJumps or JumpKind.InterProceduralJumps => leavesMethod,
+            JumpKind.SwitchJumps => leavesMethod || kind is SyntaxKind.BreakStatement or SyntaxKind.GotoCaseStatement or SyntaxKind.GotoDefaultStatement,
+            _ => leavesMethod || kind is SyntaxKind.ContinueStatement or SyntaxKind.GotoStatement,
+        };
     }
 
     public static VirtualValuesContainer GetWhileContainer(SemanticModelAdapter model, WhileStatementSyntax whileStatement, VirtualValuesContainer container,
@@ -76,18 +79,21 @@ public static partial class VirtualValuesUtils
             processedLoopStatements, isLoopWalker, null);
 
     /// <summary>
-    /// As GetWhileContainer; after the body the incrementors run before the condition again.
+    /// As GetWhileContainer; after the body the incrementors run before the condition again. They
+    /// run in a loop evaluator, as the body does, so that i++ covers every iteration at once.
     /// </summary>
     public static VirtualValuesContainer GetForContainer(SemanticModelAdapter model, ForStatementSyntax forStatement, VirtualValuesContainer container,
         CancellationToken cancellationToken, List<StatementSyntax>? processedLoopStatements = null, bool isLoopWalker = false)
         => GetLoopContainer(model, forStatement, forStatement.Statement, forStatement.Condition, container, cancellationToken,
             processedLoopStatements, isLoopWalker, afterBody =>
             {
-                using var evaluator = new ForVirtualValuesEvaluator(model, forStatement, afterBody, cancellationToken);
+                using var evaluator = new LoopVirtualValuesEvaluator(model, forStatement, forStatement.Statement, afterBody, cancellationToken,
+                    processedLoopStatements, true, false);
                 foreach (var incrementor in forStatement.Incrementors)
                 {
                     evaluator.Evaluate(incrementor);
                 }
+                return evaluator.LoopContainer;
             });
 
     /// <summary>
@@ -99,7 +105,7 @@ public static partial class VirtualValuesUtils
     /// </summary>
     private static VirtualValuesContainer GetLoopContainer(SemanticModelAdapter model, StatementSyntax loopStatement, StatementSyntax body,
         ExpressionSyntax? condition, VirtualValuesContainer container, CancellationToken cancellationToken,
-        List<StatementSyntax>? processedLoopStatements, bool isLoopWalker, Action<VirtualValuesContainer>? afterBody)
+        List<StatementSyntax>? processedLoopStatements, bool isLoopWalker, Func<VirtualValuesContainer, VirtualValuesContainer>? afterBody)
     {
         var head = container.Clone(false);
         if (processedLoopStatements is not null)
@@ -127,7 +133,10 @@ public static partial class VirtualValuesUtils
             MergeVirtualValuesContainers(model, continueContainer, endOfBody, false);
         }
 
-        afterBody?.Invoke(endOfBody);
+        if (afterBody is not null)
+        {
+            endOfBody = afterBody(endOfBody);
+        }
         MergeVirtualValuesContainers(model, endOfBody, head, false);
         return head;
     }
@@ -223,4 +232,28 @@ public static partial class VirtualValuesUtils
 
         return false;
     }
+
+    /// <summary>
+    /// The state of the parameters of the method declared at definitionNode, taken from the
+    /// state at one exit of that method: its variables that stand for the parameters. Null when
+    /// the method is not known.
+    /// </summary>
+    public static VirtualValuesContainer? GetOuterChainsFromContainerIfNotConflictWithCurrentOuterChain(VirtualValuesContainer container,
+        SyntaxNode? definitionNode, SyntaxNode invocation)
+    {
+        if (definitionNode is null)
+        {
+            return null;
+        }
+
+        var parameters = definitionNode.DescendantNodes().OfType<ParameterSyntax>().ToList();
+        return new VirtualValuesContainer(container.Where(variable => parameters.Contains(variable.GetNode())).Select(variable => variable.Clone()));
+    }
+
+    /// <summary>
+    /// True for an expression whose value can be tracked as a variable: a name, this, or a
+    /// member or element access.
+    /// </summary>
+    public static bool ExpressionCanBeValuable(ExpressionSyntax? expression)
+        => expression.SkipParenthesize() is IdentifierNameSyntax or ThisExpressionSyntax or MemberAccessExpressionSyntax or ElementAccessExpressionSyntax;
 }

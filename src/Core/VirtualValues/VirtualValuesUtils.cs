@@ -633,7 +633,9 @@ public static partial class VirtualValuesUtils
         foreach (var initNode in expression.DescendantNodesAndSelf().OfType<BaseObjectCreationExpressionSyntax>())
         {
             // Object creations are processed again with both reset flags on, whatever flags this
-            // call received.
+            // call received; the expression itself only when it was not processed so already.
+            if (initNode == expression && resetFlowSensitiveVars && resetAssignments)
+                continue;
             ResetChangedVariables(model, initNode, container);
         }
     }

@@ -10,7 +10,6 @@ using BelraVex.ObmeRix.Analyzer.Core;
 using BelraVex.ObmeRix.Analyzer.Core.Utils;
 using static BelraVex.ObmeRix.Analyzer.Core.Utils.ExpressionSyntaxExtensions;
 using static BelraVex.ObmeRix.Analyzer.Core.Utils.SyntaxNodeExtensions;
-using static BelraVex.ObmeRix.Analyzer.Core.Utils.SymbolUtils;
 
 
 namespace BelraVex.ObmeRix.Rules.RulesUtils;

@@ -189,7 +189,7 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Annotations
 						return false;
 			}
 			// может быть унаследованный класс, тогда uint==12, где 12 - int
-			else if (!parameterType.IsSubclassOf(model, annotArg.NamespaceName, annotArg.ClassName, checkBaseItselfToo: false))
+			else if (!parameterType.IsSubclassOf(model, annotArg.NamespaceName, annotArg.ClassName))
 				return false;
 
 			return true;
@@ -309,7 +309,7 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Annotations
 
 			// проверки сверки сигнатуры
 			if (MethodName != null)
-				if (!MethodName.Equals(nodeMethodName.Value.Value))
+				if (!MethodName.Equals(nodeMethodName.ToString()))
 					return false;
 
 			if (AreEqualFlags(MethodFlags.ArgIndifferent))

@@ -617,6 +617,40 @@ public static partial class SyntaxNodeExtensions
 
     #endregion
 
+    /// <summary>
+    /// True when a try, catch or finally block, a lock, a using or a loop of the same member
+    /// holds the node; blockType is the nearest such block.
+    /// </summary>
+    public static bool IsInsideSpecificBlock(this SyntaxNode? node, out BlockOriginType blockType)
+    {
+        for (var current = node; current?.Parent is not null; current = current.Parent)
+        {
+            blockType = current.Parent switch
+            {
+                TryStatementSyntax tryStatement when tryStatement.Block == current => BlockOriginType.Try,
+                CatchClauseSyntax => BlockOriginType.Catch,
+                FinallyClauseSyntax => BlockOriginType.Finally,
+                LockStatementSyntax => BlockOriginType.Lock,
+                UsingStatementSyntax => BlockOriginType.Using,
+                ForStatementSyntax or CommonForEachStatementSyntax or WhileStatementSyntax or DoStatementSyntax => BlockOriginType.Loop,
+                _ => BlockOriginType.None
+            };
+
+            if (blockType != BlockOriginType.None)
+            {
+                return true;
+            }
+
+            if (current.Parent is MemberDeclarationSyntax or AnonymousFunctionExpressionSyntax)
+            {
+                break;
+            }
+        }
+
+        blockType = BlockOriginType.None;
+        return false;
+    }
+
     #region Operators
 
     public static bool IsPrefixOperation(this SyntaxNode? node)

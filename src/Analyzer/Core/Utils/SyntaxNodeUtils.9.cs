@@ -480,8 +480,8 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Utils
                         // As float
                         if (!options.HasFlag(NodesComparrisonOptions.CompareEnumsByValue))
                         {
-                            var operandFloat = CSharpAnalysisContext.floatParseUnwrap(operand);
-                            var searchedFloat = CSharpAnalysisContext.floatParseUnwrap(searchedExpression);
+                            var operandFloat = FloatParseUnwrap(operand);
+                            var searchedFloat = FloatParseUnwrap(searchedExpression);
 
                             if (operandFloat != null && searchedFloat != null)
                                 return CompareExpressions(model, operandFloat, searchedFloat, 0);

@@ -178,4 +178,18 @@ public static partial class SyntaxNodeUtils
     public static bool IsLazyLinqCall(SemanticModelAdapter model, InvocationExpressionSyntax invocation) => invocation.IsLazyLinqCall(model);
 
     public static bool IsMethodResetLazyLinqStatus(SemanticModelAdapter model, InvocationExpressionSyntax invocation) => invocation.IsMethodResetLazyLinqStatus(model);
+
+    /// <summary>
+    /// The text that float.Parse(text) parses, or null for any other expression.
+    /// </summary>
+    private static ExpressionSyntax? FloatParseUnwrap(ExpressionSyntax? expression)
+    {
+        return expression.SkipParenthesize() is InvocationExpressionSyntax
+               {
+                   Expression: MemberAccessExpressionSyntax { Name.Identifier.ValueText: "Parse" } memberAccess,
+                   ArgumentList.Arguments: { Count: > 0 } arguments
+               } && memberAccess.Expression.GetNormalizedText() is "float" or "Single" or "System.Single"
+            ? arguments[0].Expression
+            : null;
+    }
 }

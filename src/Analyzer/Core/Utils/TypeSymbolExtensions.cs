@@ -155,8 +155,31 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Utils
             return typeSymbol.IsSubclassOf(model, type.Namespace, type.Name, checkEnumUnderlyingType);
         }
 
-        public static bool IsSubclassOf(this ITypeSymbol typeSymbol, SemanticModelAdapter model, string? namespaceName, string? className, bool checkEnumUnderlyingType = true)
+        /// <summary>
+        /// With checkBaseItselfToo false only the base types and interfaces count, not the type
+        /// itself. An object creation looks for the class whose constructor runs, so with
+        /// isSearchingForObjectCreation the interfaces of the type do not count.
+        /// </summary>
+        public static bool IsSubclassOf(this ITypeSymbol typeSymbol, SemanticModelAdapter model, string? namespaceName, string? className, bool checkEnumUnderlyingType = true,
+            bool checkBaseItselfToo = true, bool isSearchingForObjectCreation = false)
         {
+            if (typeSymbol is not null && !checkBaseItselfToo
+                && CheckTypeSymbol(typeSymbol, namespaceName, className, (val1, val2) => val1.Equals(val2), out _)
+                && !model.GetBaseTypesAndSelf(typeSymbol).Skip(1).Any(t => CheckTypeSymbol(t, namespaceName, className, (val1, val2) => val1.Equals(val2), out _)))
+            {
+                return false;
+            }
+
+            if (isSearchingForObjectCreation && typeSymbol is INamedTypeSymbol { TypeKind: TypeKind.Class } && className is not null)
+            {
+                for (var current = typeSymbol; current != null; current = current.BaseType)
+                {
+                    if (CheckTypeSymbol(current, namespaceName, className, (val1, val2) => val1.Equals(val2), out _))
+                        return true;
+                }
+                return namespaceName == typeof(object).Namespace && className == typeof(object).Name;
+            }
+
             return typeSymbol.IsSubclassOf(model, namespaceName, className, (val1, val2) => val1.Equals(val2), checkEnumUnderlyingType);
         }
 

@@ -108,16 +108,7 @@ public class Part5DataFlowTests
 
     private static string Seen(string body, string members = "") => string.Join(" | ", Walk(body, members));
 
-    /// <summary>
-    /// The after-steps of the data-flow engine (AfterProcessIf, AfterProcessSwitchStatement,
-    /// AfterProcessTryStatement, AfterProcessWhile ...) look up the scope around the node through
-    /// VirtualValuesFinder, so the walker must take the node's own visit record off the stack
-    /// before it calls them; CommonVisit still pops it after. These tests pass with that order.
-    /// </summary>
-    private const string NeedsWalkerPopBeforeAfterStep =
-        "CSharpRulesWalker.CommonVisit must pop the node's VisitInfo before calling the after-step (issue 4)";
-
-    [Theory(Skip = NeedsWalkerPopBeforeAfterStep)]
+    [Theory]
     // A value assigned on one branch only may still be the old null after the if; assigned on
     // both branches it is not.
     [InlineData("string s = null;\n if (c) s = \"a\";\n Probe(s);", "maybe null")]
@@ -142,7 +133,7 @@ public class Part5DataFlowTests
         Assert.Equal(expected, Seen(body));
     }
 
-    [Theory(Skip = NeedsWalkerPopBeforeAfterStep)]
+    [Theory]
     [InlineData("int x = 0;\n while (c) { x = 5; }\n Probe(x);", "0..5")]
     [InlineData("int x = 0;\n while (c) { Probe(x); }", "0..0")]
     [InlineData("int i = 0;\n while (i < 10) { Probe(i); i++; }", "0..9")]
@@ -153,7 +144,7 @@ public class Part5DataFlowTests
         Assert.Equal(expected, Seen(body).Replace("Unknown ", ""));
     }
 
-    [Theory(Skip = NeedsWalkerPopBeforeAfterStep)]
+    [Theory]
     // The call may throw before the assignment, so after an empty catch the value is no longer
     // known to be null or not; a catch that leaves the method leaves only the assigned state.
     [InlineData("string s = null;\n try { s = Make(); } catch (Exception) { }\n Probe(s);", "unknown")]
@@ -164,7 +155,7 @@ public class Part5DataFlowTests
         Assert.Equal(expected, Seen(body, "static string Make() => \"m\";"));
     }
 
-    [Theory(Skip = NeedsWalkerPopBeforeAfterStep)]
+    [Theory]
     [InlineData("string s = null;\n switch (k) { case 1: s = \"a\"; break; default: s = \"b\"; break; }\n Probe(s);", "not null")]
     [InlineData("string s = null;\n switch (k) { case 1: s = \"a\"; break; }\n Probe(s);", "maybe null")]
     [InlineData("int x = 0;\n switch (k) { case 1: x = 1; Probe(x); break; }\n Probe(x);", "1..1 | 0..1")]

@@ -437,7 +437,8 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 
         private string GetCases(SwitchLabelSyntax item)
         {
-            if (item.IsTerminal())
+            // A label without child nodes (default:) is compared by its whole text.
+            if (!item.ChildNodes().Any())
             {
                 return item.ToString();
             }
@@ -448,7 +449,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
             var childNode = item.ChildNodes().Last();
             string childString = string.Empty;
 
-            if (childNode.IsTerminal())
+            if (!childNode.ChildNodes().Any())
                 childString = childNode.ToString();
             else
                 childString = childNode.ChildNodes().Last().ToString();

@@ -237,12 +237,12 @@ public class V3007CSharpRule : ISingleErrorCodeRule,
             return 0;
         }
 
-        // Single throws if no whitespace trivia is found on that line, or if more than one is
-        // found.
+        // A node at the start of its line, after a comment line for instance, has leading trivia
+        // but no whitespace on its own line: it counts as zero.
         string whiteSpaces = node.GetLeadingTrivia()
                                  .Where(tr => tr.IsKind(SyntaxKind.WhitespaceTrivia))
                                  .Where(ws => ws.GetLineNumber() == node.GetLineNumber())
-                                 .Single()
+                                 .SingleOrDefault()
                                  .ToFullString();
 
         return whiteSpaces.Count(smb => char.IsWhiteSpace(smb));

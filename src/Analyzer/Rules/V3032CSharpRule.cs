@@ -132,7 +132,9 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                 return false;
 
             var symbol = model.GetSymbol(invocationExpr);
-            var classSymbol = model.GetTypeSymbol(invocationExpr.Expression);
+            // The called method's own type: the callee expression is a method group, which has
+            // no type of its own.
+            var classSymbol = symbol?.ContainingType;
 
             if (symbol is null || classSymbol is null)
                 return false;

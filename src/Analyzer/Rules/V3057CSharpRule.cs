@@ -178,7 +178,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                 return string.Format(msgMethod, EnvironmentUtils.GetOrdinal((uint)argumentNumber), argument.GetNormalizedText(), annotation.Site.GetNormalizedText());
         }
 
-        private void ApplyRule(SemanticModelAdapter model, VisitInfo visitInfo, SyntaxNode node, SyntaxToken? tokenName, string tokenType, AnalysisResults results, List<CSharpMethodArgumentAnnotation> annotationArguments, List<ExpressionSyntax> argumentExpressionList)
+        private void ApplyRule(SemanticModelAdapter model, VisitInfo visitInfo, SyntaxNode node, string tokenName, string tokenType, AnalysisResults results, List<CSharpMethodArgumentAnnotation> annotationArguments, List<ExpressionSyntax> argumentExpressionList)
         {
             // Annotations are matched to arguments by position; if the call supplies fewer
             // arguments than annotated (e.g. 3 annotated, 2 passed), indexing would run past the

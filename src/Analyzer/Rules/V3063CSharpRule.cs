@@ -98,7 +98,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                                                            // in the invocation chain has a name containing
                                                            // "assert", ignoring case. This covers Debug.Assert
                                                            // as well as Assert.IsTrue.
-                                                           SyntaxToken? method = expression.GetTokenName();
+                                                           string? method = expression.GetTokenName();
                                                            if (method is null)
                                                                return false;
 

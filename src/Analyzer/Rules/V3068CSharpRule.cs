@@ -93,7 +93,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                 results.AppendError(this,
                     desc,
                     AnalyzerResources.V3068Message,
-                    string.Format(AnalyzerResources.V3068VerboseMessage, desc.GetTokenName().Value), level);
+                    string.Format(AnalyzerResources.V3068VerboseMessage, desc.GetTokenName()), level);
             }
         }
 

@@ -229,7 +229,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
            
             // Matches a call named "nameof" by token text, because it is recognized by name rather
             // than by symbol.
-            return Equals(invokedExpr?.Expression?.GetTokenName()?.ValueText, "nameof");
+            return Equals(invokedExpr?.Expression?.GetTokenName(), "nameof");
         }
 
         private static void CreateMessages(KeyValuePair<SyntaxToken, List<SyntaxToken>> errMemPair, out string message, out string verboseMessage)

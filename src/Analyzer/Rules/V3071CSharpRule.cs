@@ -158,7 +158,7 @@ public class V3071CSharpRule
                     )
                     !,
                     av,
-                    nodeComparisonOptions: SyntaxNodeUtils.NodesComparrisonOptions.IgnoreVolatile
+                    options: SyntaxNodeUtils.NodesComparrisonOptions.IgnoreVolatile
                         | SyntaxNodeUtils.NodesComparrisonOptions.NoCompareObjectCreationExpressions
                         | SyntaxNodeUtils.NodesComparrisonOptions.NoCompareInvocations
                 )

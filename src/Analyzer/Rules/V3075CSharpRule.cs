@@ -18,18 +18,19 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
         public uint lowLevel = 3;
         public void VisitPrefixUnaryExpression(SemanticModelAdapter model, Core.Walkers.VisitInfo visitInfo, PrefixUnaryExpressionSyntax node, AnalysisResults results)
         {
-            if (ApplyRule(model, node))
+            if (ApplyRule(model, node, out var level))
             {
                 results.AppendError(this, node,
                     string.Format(AnalyzerResources.V3075Message, node.OperatorToken),
                     string.Format(AnalyzerResources.V3075VerboseMessage,
                     node.OperatorToken, node.GetNormalizedText()),
-                    Level);
+                    level);
             }
         }
 
-        private bool ApplyRule(SemanticModelAdapter model, PrefixUnaryExpressionSyntax node)
+        private bool ApplyRule(SemanticModelAdapter model, PrefixUnaryExpressionSyntax node, out uint level)
         {
+            level = Level;
             var unwrappedExpr = node.Operand.SkipParenthesize();
             // Kinds must match exactly, so mixed pairs like "-!x" or "!-x" are never reported.
             if (node.Kind() != unwrappedExpr.Kind()) return false;
@@ -41,9 +42,8 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                 // Double negation on an operand of reference type is not reported. An operand
                 // whose type cannot be resolved is not reported either.
                 if (unwrappedSub == null || unwrappedSub.IsReferenceType) return false;
-                // The level is stored on the instance and never reset, so once a value-typed "!!"
-                // is found, every later report from this instance also uses the lower priority.
-                Level = lowLevel;
+                // Only this report gets the lower priority; the rule's own level stays.
+                level = lowLevel;
             }
 
             return true;

@@ -83,7 +83,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
             out string methodName, out string prevMethodName)
         {
             prevMethodName = null;
-            methodName = node.GetTokenName()?.ValueText;
+            methodName = node.GetTokenName();
 
             if (String.IsNullOrEmpty(methodName))
                 return false;
@@ -109,7 +109,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                 return (null, null);
             var t = model.GetTypeSymbol(exprPart);
 
-            return (t, exprPart.GetTokenName()?.ValueText);
+            return (t, exprPart.GetTokenName());
         }
 
         private SyntaxNode GetPrevClauseSyntax(QueryClauseSyntax node, QueryBodySyntax queryBody)

@@ -90,7 +90,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 
                 // The base list is matched by token name only, so any type named IEquatable counts
                 // here, whatever its type argument.
-                if (classSyntax.BaseList != null && classSyntax.BaseList.Types.Any(type => type.Type.GetTokenName()?.Text == IEquatableName))
+                if (classSyntax.BaseList != null && classSyntax.BaseList.Types.Any(type => type.Type.GetTokenName() == IEquatableName))
                 {
                     notBestChoices.Add(classSyntax);
                     // A part that both lists IEquatable and holds the Equals method is preferred

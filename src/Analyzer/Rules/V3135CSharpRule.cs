@@ -89,8 +89,10 @@ public class V3135CSharpRule : ISingleErrorCodeRule, IVisitForStatementRule
 
         foreach (var result in operands)
         {
+            // The rule has only a verbose text; it is passed as the message, since an empty message
+            // with a verbose one fails the results' check.
             results.AppendError(this, [result.Item1, result.Item2],
-                string.Empty, string.Format(AnalyzerResources.V3135VerboseMessage, result.Item1.GetNormalizedText()));
+                string.Format(AnalyzerResources.V3135VerboseMessage, result.Item1.GetNormalizedText()));
 
 
         }

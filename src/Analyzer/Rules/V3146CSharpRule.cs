@@ -78,7 +78,7 @@ public class V3146CSharpRule : ISingleErrorCodeRule,
         if (TargetNodes.Any(x => SyntaxNodeUtils.AreNodesTheSameVariable(model, x.SkipParenthesizeCastAndAs(), expression.SkipParenthesizeCastAndAs(), SyntaxNodeUtils.NodesComparrisonOptions.CompareByValueAlways, null, null, true)))
             return;
 
-        if (NullDerefRuleBase.CheckConnectedVariablesException(expressionVV, expression, checkUnitTestedVariable: true))
+        if (NullDerefRuleBase.CheckConnectedVariablesException(expressionVV, expression))
             return;
 
         TargetNodes.Add(expression);
@@ -215,7 +215,7 @@ public class V3146CSharpRule : ISingleErrorCodeRule,
                 return;
         }
 
-        if (NullDerefRuleBase.CheckConnectedVariablesException(vv, argument, checkUnitTestedVariable: true))
+        if (NullDerefRuleBase.CheckConnectedVariablesException(vv, argument))
             return;
 
         // Value-type arguments are never reported, since they cannot be null.

@@ -361,7 +361,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
             if (node is not IdentifierNameSyntax identifier)
                 return false;
 
-            var sentence = SyntaxNodeUtils.UpToDeclaration(identifier);
+            var sentence = SyntaxNodeExtensions.UpToDeclaration(identifier);
             if (sentence == null)
                 return false;
             

@@ -145,7 +145,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 					&& IsNullOrPotentialNull(virtualValue)
 					&& !FindDiagnosticExceptions(model, invocationExpression)
 					&& !IsDirectNullInsideLambda(model, argumentExpression)
-					&& !NullDerefRuleBase.CheckConnectedVariablesException(virtualValue, expressionArguments[i], checkCallers: false))
+					&& !NullDerefRuleBase.CheckConnectedVariablesException(virtualValue, expressionArguments[i]))
 				{
 					var warningLevel = GetWarningLevel(model, argumentExpression);
 					AppendErrorStandard(model, argumentExpression, invocationExpression, results, i, warningLevel);
@@ -178,7 +178,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 			if (IsNullOrPotentialNull(VirtualValuesUtils.GetReferenceVirtualValue(model, visitInfo.ParentContainer, argument))
 				&& !FindDiagnosticExceptions(model, invocationExpression)
 				&& !FindDiagnosticExceptions(model, utilizationEventAnnotation.Site)
-				&& !NullDerefRuleBase.CheckConnectedVariablesException(virtualValue, argument, checkCallers: false))
+				&& !NullDerefRuleBase.CheckConnectedVariablesException(virtualValue, argument))
 			{
 				AppendErrorInterProcedural(model, argument, invocationExpression, utilizationEventAnnotation.Site, results, index);
 			}

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 using EvbenorReportsLibrary.AnalyzerReport.Enums;
 using BelraVex.ObmeRix.Analyzer.Core;
@@ -28,9 +29,9 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                 return;
             if (node.GetMethodName() != "SingleOrDefault")
                 return;
-            // The unbound generic name is compared, so only the Enumerable extension on
-            // IEnumerable<T> matches.
-            if (model.GetTypeSymbol(node.Expression)?.FullName() != "System.Collections.Generic.IEnumerable<TSource>")
+            // The unbound type of the extension's first (this) parameter is compared, so only the
+            // Enumerable extension on IEnumerable<T> matches.
+            if ((model.GetSymbol(node) as IMethodSymbol)?.ReducedFrom?.OriginalDefinition.Parameters[0].Type.FullName() != "System.Collections.Generic.IEnumerable<TSource>")
                 return;
 
             ApplyRule3166(model, visitInfo, results, node.Expression?.GetExpression(), node);

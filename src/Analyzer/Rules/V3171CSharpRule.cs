@@ -134,12 +134,12 @@ public class V3171CSharpRule : ISingleErrorCodeRule,
                 {
                     name = invocType == InvocationType.MethodInvoc ? "method" : "constructor";
                     messageForAppend = string.Format(AnalyzerResources.V3171InterprocMessage,
-                                                     argumentCounter.GetOrdinal(),
+                                                     EnvironmentUtils.GetOrdinal(argumentCounter),
                                                      argumentName,
                                                      name);
 
                     messageForCodeSnippet = string.Format(AnalyzerResources.V3171InterprocMessageVerbose,
-                                                          argumentCounter.GetOrdinal(),
+                                                          EnvironmentUtils.GetOrdinal(argumentCounter),
                                                           argument.GetNormalizedText(),
                                                           argumentName,
                                                           name);

@@ -84,10 +84,9 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                     IEnumerable<char> exist = syntaxTrivia.ToString().Where(_dangerousSymbols.Keys.Contains);
                     if (exist.Any())
                     {
-                        // A comment whose only hidden characters are zero-width spaces lowers the
-                        // level to 3.
-                        if (!exist.Any(static x => x != '\u200B')) //zero width space, inside comments is OK
-                            Level = 3;
+                        // A comment whose only hidden characters are zero-width spaces is reported at
+                        // level 3; any other hidden character at level 1.
+                        Level = exist.Any(static x => x != '\u200B') ? 1u : 3u; //zero width space, inside comments is OK
 
                         int lineNumber = syntaxTrivia.GetLineNumber();
                         // An unknown line number of -1 is reported as line 0.
@@ -131,6 +130,8 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                         if (!exist.Any(static x => x == '\u200B') && Regex.IsMatch(text, @"[\u0591-\u097F]"))
                             continue;
 
+                        // A literal is always reported at level 1, whatever an earlier finding set.
+                        Level = 1;
                         // Each listed character is counted, so a literal holding two LRM marks
                         // gets the plural form and "[LRM], [LRM]".
                         if (exist.Count() == 1)

@@ -13,7 +13,11 @@ public class AdvancedAnnotationAttribute : Attribute
 
     public AdditionalAnnotationInfo AdditionalInformation { get; } = AdditionalAnnotationInfo.None;
 
-    public TransmissionMode TransmissionMode { get; } = TransmissionMode.RegularTransmission;
+    /// <summary>
+    /// A bare attribute (taint, sensitive data, file paths ...) passes on to values derived from
+    /// the one carrying it, such as a concatenation; the other kinds name their mode.
+    /// </summary>
+    public TransmissionMode TransmissionMode { get; } = TransmissionMode.ExtendedTransmission;
 
     public AdvancedAnnotationAttribute()
     {

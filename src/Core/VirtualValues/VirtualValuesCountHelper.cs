@@ -78,7 +78,8 @@ public static class VirtualValuesCountHelper
                         ReferenceVirtualValue intializerVirtualValue = VirtualValuesUtils.GetReferenceVirtualValue(
                             model,
                             container,
-                            node.ArgumentList.Arguments[0].Expression);
+                            node.ArgumentList.Arguments[0].Expression,
+                            analyzeFullExpression: false);
                         virtualValue.Count.CopyFrom(intializerVirtualValue.Count);
                     }
                 }
@@ -127,7 +128,8 @@ public static class VirtualValuesCountHelper
                         IntegerVirtualValue virtualValueCount = VirtualValuesUtils.GetIntegerVirtualValue(
                             model,
                             container,
-                            sizeExpression);
+                            sizeExpression,
+                            analyzeFullExpression: false);
                         virtualValue.Count.CopyFrom(virtualValueCount);
                         return;
                     }

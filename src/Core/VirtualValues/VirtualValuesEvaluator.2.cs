@@ -670,6 +670,10 @@ public partial class VirtualValuesEvaluator : CSharpSyntaxWalker
         // Filter results, e.g. there could be situations when condition creates variables that normally don't exist in certain language construction.
         foreach (var variable in from)
         {
+            // A dummy variable (a call's result and the like) holds no value to merge or keep.
+            if (variable is DummyVariable)
+                continue;
+
             var containerVariable = VirtualValuesUtils.FindVirtualVariable(Model, to, variable);
             if (containerVariable is not null)
             {

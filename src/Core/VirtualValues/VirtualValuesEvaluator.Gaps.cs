@@ -12,10 +12,14 @@ public partial class VirtualValuesEvaluator
 {
     /// <summary>
     /// A call that cannot be followed may change what it can reach (the object it is called on,
-    /// its ref and out arguments): the values of those variables become unknown.
+    /// its ref and out arguments): the values of those variables become unknown after it.
     /// </summary>
     private void SetAllCurrentValuesUnknown(SyntaxNode node)
     {
+        // A value read inside the call (its object or an argument) is the one before the call.
+        if (StopNode != null && node.Contains(StopNode))
+            return;
+
         VirtualValuesUtils.ResetChangedVariables(Model, node, Container);
     }
 

@@ -138,7 +138,9 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
                     return;
                 }
 
-                variables.AddRange(GetVirtualVariables(StopNode, false, true, checkInResults));
+                // A created object is held by no variable of the container: its value (with the
+                // marks its creation gave it) is only in the results.
+                variables.AddRange(GetVirtualVariables(StopNode, false, true, checkInResults || StopNode is BaseObjectCreationExpressionSyntax));
                 return;
             }
         }

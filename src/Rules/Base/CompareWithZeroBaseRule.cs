@@ -156,7 +156,7 @@ public abstract class CompareWithZeroBaseRule
                 // nodes refer to the same variable by value.
                 if (dividendAnnotation.ValueAtSite is IntegerVirtualValue ivv && ivv.IsInRange(BigInteger.Zero) &&
                     SyntaxNodeUtils.AreNodesTheSameVariable(model, nodeDivision, nodeLiteral,
-                        comparisonOptions: SyntaxNodeUtils.NodesComparrisonOptions.CompareByValueAlways))
+                        options: SyntaxNodeUtils.NodesComparrisonOptions.CompareByValueAlways))
                 {
                     var rawError = AnalysisResults.GetPositionsOfNodes(nodeDivision, nodeLiteral, dividendAnnotation.Site);
                     appendError(

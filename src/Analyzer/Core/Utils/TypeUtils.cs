@@ -26,7 +26,8 @@ public static partial class TypeUtils
     public static bool IsBooleanType(this SpecialType? type) => type == SpecialType.System_Boolean;
 
     /// <summary>
-    /// The special type of the type, or of the type under Nullable&lt;T&gt;; None for no type.
+    /// The special type of the type, of the type under Nullable&lt;T&gt;, or of an enum's underlying
+    /// type; None for no type.
     /// </summary>
     public static SpecialType GetSpecialType(this ITypeSymbol? type)
     {
@@ -37,7 +38,12 @@ public static partial class TypeUtils
 
         if (type.OriginalDefinition.SpecialType == SpecialType.System_Nullable_T && type is INamedTypeSymbol { TypeArguments.Length: 1 } nullable)
         {
-            return nullable.TypeArguments[0].SpecialType;
+            return nullable.TypeArguments[0].GetSpecialType();
+        }
+
+        if (type is INamedTypeSymbol { TypeKind: TypeKind.Enum, EnumUnderlyingType: { } underlying })
+        {
+            return underlying.SpecialType;
         }
 
         return type.SpecialType;

@@ -244,6 +244,10 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Walkers
                 VisitRules(typeOfRule, node, callback, visitInfo);
                 originalVisit();
 
+                // The data-flow step after the node looks for the scope around it, so the node's own
+                // record leaves the stack first.
+                if (VisitInfoContainer.Count > 0 && VisitInfoContainer.Peek() == visitInfo)
+                    VisitInfoContainer.Pop();
                 if (!virtualValuesDisabled && after != null && !InterruptRequired)
                     after(Tuple.Create(containers?.Item1, containers?.Item2, visitInfo));
 

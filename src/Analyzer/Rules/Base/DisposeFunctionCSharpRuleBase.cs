@@ -542,9 +542,9 @@ namespace BelraVex.ObmeRix.Analyzer.Rules.Base
                 if (invocation.ArgumentList.Arguments.Count == 1)
                 {
                     var token = invocation.GetTokenName();
-                    if (token?.ValueText == "SuppressFinalize")
+                    if (token == "SuppressFinalize")
                     {
-                        return (invocation.Expression as MemberAccessExpressionSyntax)?.Expression.GetTokenName()?.ValueText == "GC";
+                        return (invocation.Expression as MemberAccessExpressionSyntax)?.Expression.GetTokenName() == "GC";
                     }
                 }
             }

@@ -1,0 +1,79 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using BelraVex.ObmeRix.Analyzer;
+using BelraVex.ObmeRix.Analyzer.Core.Annotations;
+using Xunit;
+
+namespace BelraVex.ObmeRix.Tests;
+
+/// <summary>
+/// Faults of the data-flow engine seen through the rules that read its values, run as the
+/// analysis unit runs them; each source has the fault, and the same source without it gives nothing.
+/// </summary>
+public class Part5EngineFaultTests
+{
+    [Theory]
+    // The taint of a concatenation's operand reaches the sink (V5609, V5608).
+    [InlineData("V5609", "", "System.IO.File.ReadAllText(\"/d/\" + s)")]
+    [InlineData("V5608", "namespace System.Data.SqlClient { public class SqlCommand { public SqlCommand(string q) { _ = q; } } }", "new System.Data.SqlClient.SqlCommand(\"select \" + s)")]
+    public void Taint_passes_through_string_concatenation(string code, string stubs, string sink)
+    {
+        Assert.Equal(new[] { 5 }, Part10RuleRunner.Lines(code, Part10V4000to5629TaintRuleTests.Source(stubs, sink, "System.Console.ReadLine()")));
+        Assert.Empty(Part10RuleRunner.Lines(code, Part10V4000to5629TaintRuleTests.Source(stubs, sink, "\"a\"")));
+    }
+
+    [Theory]
+    // The parser's settings, made at its creation, are on the value read at the parsing call.
+    [InlineData("V5614", "class C {\n void F() {\n  var s = System.Console.ReadLine();\n  new System.Xml.XmlDocument { XmlResolver = new System.Xml.XmlUrlResolver() }.LoadXml(s);\n }\n}", "new System.Xml.XmlUrlResolver()", "null", 4)]
+    // An enum constant gives the protocol its value.
+    [InlineData("V5612", "class C {\n void F() {\n  System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls;\n }\n}", "Tls;", "Tls12;", 3)]
+    // The message of a caught exception is sensitive data.
+    [InlineData("V5621", "namespace Microsoft.AspNetCore.Mvc { public class ObjectResult { public ObjectResult(object v) { _ = v; } } }\nclass C {\n object F() {\n  try { return null; }\n  catch (System.Exception ex) { return new Microsoft.AspNetCore.Mvc.ObjectResult($\"Error: {ex.Message}\"); }\n }\n}", "{ex.Message}", "{1}", 5)]
+    public void Rule_reports_the_fault_at_its_line_and_not_without_it(string code, string faulty, string fault, string fix, int line)
+    {
+        Assert.Equal(new[] { line }, Part10RuleRunner.Lines(code, faulty));
+        Assert.Empty(Part10RuleRunner.Lines(code, faulty.Replace(fault, fix)));
+    }
+
+    [Fact]
+    public void Else_if_on_a_value_compared_again_ends_without_failure()
+    {
+        // Lines asserts that no rule ends in an analyser failure.
+        const string source = "class C {\n int F(System.Random r) {\n  if (r.Next() == 1) return 1;\n  else if (r.Next() == 1) return 3;\n  return 0;\n }\n}";
+        Assert.Empty(Part10RuleRunner.Lines("V3022", source));
+    }
+}
+
+/// <summary>
+/// V5626 needs a sink annotated as a ReDoS target, which the built-in tables don't name: a user
+/// annotation file marks the input of Regex.IsMatch, read as the project parser reads it. It adds to
+/// the shared tables, so it runs in the user-annotation collection.
+/// </summary>
+[Collection("Part6UserAnnotationTests")]
+public class Part5EngineFaultUserAnnotatedTests
+{
+    [Fact]
+    public void Vulnerable_regex_mark_of_the_created_object_is_on_its_value_at_the_call()
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"part5c_{Guid.NewGuid()}.json");
+        File.WriteAllText(path, "{ \"version\": 1, \"language\": \"CS\", \"annotations\": [ { \"type\": \"Method\", \"namespace_name\": \"System.Text.RegularExpressions\", " +
+                                "\"type_name\": \"Regex\", \"method_name\": \"IsMatch\", \"params\": [ { \"attributes\": [ \"RedosTarget\" ] } ] } ] }");
+        List<CSharpUserMethodAnnotation> methods;
+        using (var logger = new ErrorLoggerToTempDirectory("Part5cTests"))
+            Assert.True(new UserAnnotationsParser(path, logger).TryGetAllUserAnnotations(out methods, out _, out _, null));
+        File.Delete(path);
+
+        const string faulty = "class C {\n bool F() {\n  var s = System.Console.ReadLine();\n  var r = new System.Text.RegularExpressions.Regex(\"^(a+)+$\");\n  return r.IsMatch(s);\n }\n}";
+        CSharpMethodAnnotationList.Methods.AddRange(methods);
+        try
+        {
+            Assert.Equal(new[] { 5 }, Part10RuleRunner.Lines("V5626", faulty));
+            Assert.Empty(Part10RuleRunner.Lines("V5626", faulty.Replace("^(a+)+$", "^a+$")));
+        }
+        finally
+        {
+            methods.ForEach(m => CSharpMethodAnnotationList.Methods.Remove(m));
+        }
+    }
+}

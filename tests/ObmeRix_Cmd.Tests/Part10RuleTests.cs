@@ -30,7 +30,9 @@ internal static class Part10RuleRunner
 
     public static List<ErrorInfo> Run(string source, params MetadataReference[] references)
     {
-        var path = Path.Combine(Path.GetTempPath(), "Part10Sample.cs");
+        // A path of its own per run: CallersFindingUtils caches the root types of a file by path
+        // for the whole process.
+        var path = Path.Combine(Path.GetTempPath(), $"Part10Sample{Guid.NewGuid():N}.cs");
         var tree = CSharpSyntaxTree.ParseText(source, path: path);
         var compilation = CSharpCompilation.Create("Part10Sample", new[] { tree }, PlatformReferences.Concat(references),
                                                    new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary));

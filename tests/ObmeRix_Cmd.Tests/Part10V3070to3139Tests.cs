@@ -106,14 +106,14 @@ public class Part10V3070to3139DataFlowRuleTests
     public void Rule_reports_the_fault_at_its_line_and_level_and_not_without_it(string code, string faulty, string clean, int line, uint level)
         => Part10V3070to3139Check.Reports(code, faulty, clean, line, level);
 
-    [Fact(Skip = "The rule drops a repeated report by the text before \"Check lines:\" in its message; the message in src/AnalyzerResources.resx (issue 3) lacks it, so the second report throws in Substring")]
+    [Fact]
     public void V3095_two_checks_after_one_use_report_the_use_once()
     {
         const string source = "class C {\n int F(string s) {\n  int n = s.Length;\n  if (s == null) return 0;\n  if (s == null) return 1;\n  return n;\n }\n}";
         Assert.Equal(new[] { 3 }, Part10RuleRunner.Lines("V3095", source));
     }
 
-    [Fact(Skip = "After 'if (s == null) return 0;' the engine does not know s is not null: the walker must pop the if's visit record before the after-step (issue 4; see Part5DataFlowTests)")]
+    [Fact]
     public void V3125_a_check_that_returns_on_null_guards_the_later_use()
     {
         const string source = "class C {\n int F(string s) {\n  if (s == null) return 0;\n  return s.Length;\n }\n}";
@@ -127,21 +127,21 @@ public class Part10V3070to3139DataFlowRuleTests
         Assert.Equal(new[] { 6 }, Part10RuleRunner.Lines("V3100", source));
     }
 
-    [Fact(Skip = "The walker's visible variables of a class hold every member's children, the method body included (CSharpRulesWalker.2.cs, issue 4), so the rule's alias exclusion always holds and a null dereference in Equals is never kept")]
+    [Fact]
     public void V3115_Equals_dereferences_its_argument_when_it_is_null()
     {
         const string source = "class C {\n int _v;\n public override bool Equals(object o) {\n  if (o == null) return o.GetHashCode() == 0;\n  return false;\n }\n public override int GetHashCode() => _v;\n}";
         Assert.Equal(new[] { 4 }, Part10RuleRunner.Lines("V3115", source));
     }
 
-    [Fact(Skip = "The engine gives s.ToLower() no letter case (GetStringVirtualValue yields Unknown, issue 5), so the lower-case side is not known")]
+    [Fact]
     public void V3122_ToLower_result_compared_with_an_upper_case_literal()
     {
         const string source = "class C {\n bool F(string s) {\n  return s.ToLower() == \"ABC\";\n }\n}";
         Assert.Equal(new[] { 3 }, Part10RuleRunner.Lines("V3122", source));
     }
 
-    [Fact(Skip = "A negated call in an if condition, as in !d1.ContainsKey(k), makes the engine fail with \"'AND' operator is not supported for Dummy Value\" (issue 5)")]
+    [Fact]
     public void V3124_negated_check_on_one_dictionary_then_Add_to_another()
     {
         const string source = "using System.Collections.Generic;\nclass C {\n void F(Dictionary<string, int> d1, Dictionary<string, int> d2, string k) {\n  if (!d1.ContainsKey(k))\n   d2.Add(k, 1);\n }\n}";

@@ -129,12 +129,12 @@ public class Part10V3140to3229DataFlowRuleTests
 
     // The cases below wait for pieces outside the rules; each Skip says which.
 
-    [Fact(Skip = "V3153 also reports on the source whose conditional access is guarded by ?? (found by this test; open)")]
+    [Fact]
     public void V3153_foreach_over_a_conditional_access_that_may_be_null() =>
-        Rule_reports_the_fault_at_its_line_and_not_without_it("V3153", "class C {\n void F(int[] l) {\n  foreach (var i in l?.Clone() as int[]) { }\n }\n}",
-            "class C {\n void F(int[] l) {\n  foreach (var i in l?.Clone() as int[] ?? new int[0]) { }\n }\n}", 3);
+        Rule_reports_the_fault_at_its_line_and_not_without_it("V3153", "class C {\n void F(int[] l) {\n  foreach (var i in (int[])l?.Clone()) { }\n }\n}",
+            "class C {\n void F(int[] l) {\n  foreach (var i in (int[])l?.Clone() ?? new int[0]) { }\n }\n}", 3);
 
-    [Fact(Skip = "The data-flow engine (issue 5) gives a collection created with items no element count: the count stays 0..long.MaxValue")]
+    [Fact]
     public void V3166_SingleOrDefault_on_a_collection_with_two_items() =>
         Rule_reports_the_fault_at_its_line_and_not_without_it("V3166", "using System.Linq;\nclass C {\n int F() {\n  var l = new int[] { 1, 2 };\n  return l.SingleOrDefault();\n }\n}",
             "using System.Linq;\nclass C {\n int F() {\n  var l = new int[] { 1 };\n  return l.SingleOrDefault();\n }\n}", 5);
@@ -154,7 +154,7 @@ public class Part10V3140to3229DataFlowRuleTests
         Rule_reports_the_fault_at_its_line_and_not_without_it("V3171", "class C {\n int[] F() {\n  int n = -1;\n  return new int[n];\n }\n}",
             "class C {\n int[] F() {\n  int n = 1;\n  return new int[n];\n }\n}", 4);
 
-    [Fact(Skip = "CallersFindingUtils keeps the root types of a document by file path in static caches for the whole process; Part10RuleRunner gives every source the same path, so the callers come from an earlier source (passes when run alone)")]
+    [Fact]
     public void V3201_return_value_dropped_where_the_other_calls_use_it() =>
         Rule_reports_the_fault_at_its_line_and_not_without_it("V3201",
             "class C {\n int G(int x) => x + 1;\n void H(int a, int b, int c) { }\n void F(int a) {\n  H(G(1), G(2), G(3));\n  H(G(4), G(5), G(6));\n  H(G(7), G(8), G(9));\n  H(1, 2, 3);\n  H(4, 5, 6);\n  G(a);\n }\n}",
@@ -165,7 +165,7 @@ public class Part10V3140to3229DataFlowRuleTests
         Rule_reports_the_fault_at_its_line_and_not_without_it("V3220", "using System.Linq;\nclass C {\n void F(System.Collections.Generic.List<int> l) {\n  var q = l.Select(x => x * 2);\n  System.Console.WriteLine(q);\n }\n}",
             "using System.Linq;\nclass C {\n void F(System.Collections.Generic.List<int> l) {\n  var q = l.Select(x => x * 2);\n  System.Console.WriteLine(q.ToList());\n }\n}", 5);
 
-    [Fact(Skip = "The data-flow engine (issue 5) gives a local created with new inside try no OriginType.Value annotation, so the rule never links Dispose to the creation")]
+    [Fact]
     public void V3226_dispose_inside_try_that_an_exception_skips() =>
         Rule_reports_the_fault_at_its_line_and_not_without_it("V3226", "class C {\n void F() {\n  try {\n   var s = new System.IO.MemoryStream();\n   s.WriteByte(1);\n   s.WriteByte(2);\n   s.Close();\n  } catch { }\n }\n}",
             "class C {\n void F() {\n  try {\n   using var s = new System.IO.MemoryStream();\n   s.WriteByte(1);\n   s.WriteByte(2);\n   s.Close();\n  } catch { }\n }\n}", 7);

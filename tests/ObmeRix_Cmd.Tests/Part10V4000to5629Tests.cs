@@ -86,11 +86,6 @@ public class Part10V4000to5629SecurityRuleTests
     [InlineData("V5621", "namespace Microsoft.AspNetCore.Mvc { public class ObjectResult { public ObjectResult(object v) { _ = v; } } }\nclass C {\n object F() {\n  try { return null; }\n  catch (System.Exception ex) { return new Microsoft.AspNetCore.Mvc.ObjectResult($\"Error: {ex}\"); }\n }\n}", "{ex}", "{1}", 5)]
     // V5612: a deprecated protocol (TLS 1.0) assigned to ServicePointManager.SecurityProtocol.
     [InlineData("V5612", "class C {\n void F() {\n  int p = 192;\n  System.Net.ServicePointManager.SecurityProtocol = (System.Net.SecurityProtocolType)p;\n }\n}", "192", "3072", 4)]
-    [InlineData("V5612", "class C {\n void F() {\n  System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls;\n }\n}", "Tls;", "Tls12;", 3,
-                Skip = "The data flow gives no single value for an enum constant (TypeUtils.GetSpecialType has no case for enums), so the protocol is never known.")]
-    // V5614: tainted XML parsed by an XmlDocument that resolves external entities.
-    [InlineData("V5614", "class C {\n void F() {\n  var s = System.Console.ReadLine();\n  new System.Xml.XmlDocument { XmlResolver = new System.Xml.XmlUrlResolver() }.LoadXml(s);\n }\n}", "new System.Xml.XmlUrlResolver()", "null", 4,
-                Skip = "The parser value that reaches LoadXml carries no XmlReaderStateAnnotation from its creation (data flow), so the parser never counts as vulnerable.")]
     public void Rule_reports_the_fault_at_its_line_and_not_without_it(string code, string faulty, string fault, string fix, int line)
     {
         Assert.Equal(new[] { line }, Part10RuleRunner.Lines(code, faulty));

@@ -26,6 +26,8 @@ public class Part5EngineFaultTests
     [Theory]
     // The parser's settings, made at its creation, are on the value read at the parsing call.
     [InlineData("V5614", "class C {\n void F() {\n  var s = System.Console.ReadLine();\n  new System.Xml.XmlDocument { XmlResolver = new System.Xml.XmlUrlResolver() }.LoadXml(s);\n }\n}", "new System.Xml.XmlUrlResolver()", "null", 4)]
+    // Reading the parser held in a variable at the call does not undo its settings.
+    [InlineData("V5614", "class C {\n void F() {\n  var s = System.Console.ReadLine();\n  var d = new System.Xml.XmlDocument { XmlResolver = new System.Xml.XmlUrlResolver() };\n  d.LoadXml(s);\n }\n}", "new System.Xml.XmlUrlResolver()", "null", 5)]
     // An enum constant gives the protocol its value.
     [InlineData("V5612", "class C {\n void F() {\n  System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls;\n }\n}", "Tls;", "Tls12;", 3)]
     // The message of a caught exception is sensitive data.
@@ -64,7 +66,7 @@ public class Part5EngineFaultUserAnnotatedTests
             Assert.True(new UserAnnotationsParser(path, logger).TryGetAllUserAnnotations(out methods, out _, out _, null));
         File.Delete(path);
 
-        const string faulty = "class C {\n bool F() {\n  var s = System.Console.ReadLine();\n  var r = new System.Text.RegularExpressions.Regex(\"^(a+)+$\");\n  return r.IsMatch(s);\n }\n}";
+        const string faulty = "class C {\n void F() {\n  var s = System.Console.ReadLine();\n  var r = new System.Text.RegularExpressions.Regex(\"^(a+)+$\");\n  r.IsMatch(s);\n }\n}";
         CSharpMethodAnnotationList.Methods.AddRange(methods);
         try
         {

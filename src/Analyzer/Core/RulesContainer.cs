@@ -232,7 +232,7 @@ namespace BelraVex.ObmeRix.Analyzer.Core
 			EvbenorReportsLibrary.AnalyzerReport.Enums.AnalyzerType.GA
 				 when settings is not null
 					  && settings.DisableGAAnalysisCs => true,
-			EvbenorReportsLibrary.AnalyzerReport.Enums.AnalyzerType.OWASP
+			EvbenorReportsLibrary.AnalyzerReport.Enums.AnalyzerType.OWASP or EvbenorReportsLibrary.AnalyzerReport.Enums.AnalyzerType.VUDiscover
 				 when settings is not null
 					  && settings.DisableOWASPAnalysisCs => true,
 			EvbenorReportsLibrary.AnalyzerReport.Enums.AnalyzerType.OP

@@ -211,7 +211,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 				}
 			}
 
-			if (operatorToken.IsOperatorEqual("|", "^", "&", "%"))
+			if (operatorToken.IsOperatorEqual("|") || operatorToken.IsOperatorEqual("^") || operatorToken.IsOperatorEqual("&") || operatorToken.IsOperatorEqual("%"))
 			{
 				// '|', '^', '&' and '%' are only checked when at least one side has a base type
 				// and not both sides are reference types, since overloaded operators on classes

@@ -149,7 +149,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 			{
 				// When the last pair targets a property whose accessors are not trivial, assigning
 				// it to itself may have side effects, so nothing is reported.
-				if (checkTriviality && model.IsTrivialProperty(propSymbol, checkArgumentsStorage: false) == false)
+				if (checkTriviality && model.IsTrivialProperty(propSymbol) == false)
 					return false;
 				var cl = GetCurrentClass(node);
 				var properties = cl?.Members.Where(p => p.IsKind(SyntaxKind.PropertyDeclaration)).Select(p => p as PropertyDeclarationSyntax);

@@ -157,7 +157,7 @@ public class V3027CSharpRule : ISingleErrorCodeRule, IVisitBinaryExpressionRule
         // Collects HasValue member accesses as null checks. Accesses inside nameof are skipped
         // because nameof does not evaluate anything.
         List<ExpressionSyntax> nullableCheckNulls = exprs
-            .Where(p => p.IsKind(SyntaxKind.SimpleMemberAccessExpression) && !p.IsInNameOf())
+            .Where(p => p.IsKind(SyntaxKind.SimpleMemberAccessExpression) && !p.IsInsideNameof())
             .Cast<MemberAccessExpressionSyntax>()
             .Where(p => IsMemberCheckForNull(model, p, "HasValue"))
             .Cast<ExpressionSyntax>().ToList();
@@ -173,7 +173,7 @@ public class V3027CSharpRule : ISingleErrorCodeRule, IVisitBinaryExpressionRule
     private List<ExpressionSyntax> GetMemberAccessExprs(List<SyntaxNode> exprs)
     {
         return exprs.Where(
-            p => !p.IsInNameOf() && (p.IsKind(SyntaxKind.ElementAccessExpression) ||
+            p => !p.IsInsideNameof() && (p.IsKind(SyntaxKind.ElementAccessExpression) ||
                                      p.IsKind(SyntaxKind.SimpleMemberAccessExpression))
         ).Select(p => p as ExpressionSyntax).ToList();
     }

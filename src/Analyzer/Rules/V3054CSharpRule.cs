@@ -134,7 +134,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 			.Where(descendant => (descendant is MemberAccessExpressionSyntax or IdentifierNameSyntax or InvocationExpressionSyntax))
 			.Select(descendant => (descendant, symbol: model.GetSymbol(descendant)))
 			.Where(a => a.symbol is IFieldSymbol { IsVolatile: true } ||
-					 a.symbol is IPropertySymbol property && TypeUtils.IsTrivialProperty(model, property) is not true  ||
+					 a.symbol is IPropertySymbol property && TypeUtils.IsTrivialProperty(model, property, false) is not true  ||
 					 a.symbol is IMethodSymbol && IsReentrantMethod(model, a.descendant as InvocationExpressionSyntax) is not true
 			)
 			.Select(a => a.descendant)
@@ -182,7 +182,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 				foreach (SyntaxNode node in allVars) {
 					if (CheckNodesSimilarity(model, var, node, NodesComparrisonOptions.CompareByValueAlways)
 					) {
-						if (AnalyzeUsageBetween(model, var, node, UsageAnalysisOptions.WriteValue | UsageAnalysisOptions.IncludingLastLine, NodesComparrisonOptions.CompareByValueAlways, false) is not true)
+						if (SyntaxNodeUtils.AnalyzeUsageBetween(model, var, node, UsageAnalysisOptions.WriteValue | UsageAnalysisOptions.IncludingLastLine, NodesComparrisonOptions.CompareByValueAlways, false) is not true)
 							return true;
 					}
 				}

@@ -64,7 +64,7 @@ public class V3066CSharpRule : ISingleErrorCodeRule,IVisitInvocationExpressionRu
         if (IgnoreMethods.Any(x => fncName.Contains(x)))
             return;
 
-        var own = SyntaxNodeExtensions.UpToDeclaration(node);
+        var own = BelraVex.ObmeRix.Analyzer.Core.Utils.SyntaxNodeExtensions.UpToDeclaration(node);
         if (own is null)
             return;
 

@@ -187,6 +187,13 @@ public class V3073CSharpRule : DisposeFunctionCSharpRuleBase, IVisitClassDeclara
     }
 
     /// <summary>
+    /// Drops from the list the fields that the node releases: a disposing call made on the field,
+    /// or the field held by a using statement.
+    /// </summary>
+    private static void RemoveVariableDeclarators(BoxDisposableCSharp box, List<VariableDeclaratorInfo> variableDeclarators, SyntaxNode node)
+        => variableDeclarators.RemoveAll(declarator => CheckInvocationAndUsing(box, declarator, node));
+
+    /// <summary>
     /// Collects the members the method reaches plus the values held by its using statements, since
     /// both count as disposing a field.
     /// </summary>

@@ -1029,7 +1029,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                 var isMethod = argumentSymbol != null && argumentSymbol.Kind == SymbolKind.Method;
 
                 // Non-method static symbols other than literals are skipped.
-                if (!argument.IsLiteralExpression() && (!isMethod && argumentSymbol is { IsStatic: true }))
+                if (!argument.IsLiteral() && (!isMethod && argumentSymbol is { IsStatic: true }))
                     continue;
 
                 var virtualValue = VirtualValuesUtils.GetAnnotatedValuesFromArgument(model, container, invocation,

@@ -117,7 +117,7 @@ public class V3137CSharpRule :
 
     // Any variable named inside an unsafe block of the enclosing declaration is exempt, since
     // pointers may read it.
-    var node2 = SyntaxNodeExtensions.UpToDeclaration(lineNode)?.DescendantNodes(node => node is not UnsafeStatementSyntax).OfType<UnsafeStatementSyntax>();
+    var node2 = BelraVex.ObmeRix.Analyzer.Core.Utils.SyntaxNodeExtensions.UpToDeclaration(lineNode)?.DescendantNodes(node => node is not UnsafeStatementSyntax).OfType<UnsafeStatementSyntax>();
     if (node2 != null)
     {
       foreach (var test in node2)

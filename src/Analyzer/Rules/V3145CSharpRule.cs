@@ -66,7 +66,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 			// Each expression is reported once: an earlier report on the same variable, compared
 			// by value, silences later uses. TargetNodes lives on the rule instance, so it carries
 			// over between visits.
-			if(TargetNodes.Any(x => node.AreNodesTheSameVariable(model, x, compareOptions)))
+			if(TargetNodes.Any(x => SyntaxNodeUtils.AreNodesTheSameVariable(model, node, x, compareOptions)))
 				return;
 			
 			var multipleUsageWarning = CheckIsAliveInParent(model, visitInfo, node, weakAnnotation.Site);

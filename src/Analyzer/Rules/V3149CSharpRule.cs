@@ -238,7 +238,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                         // evidence of a mismatch.
                         if (symbol.FullName() != typeof(object).FullName)
                         {
-                            var upper = binaryStatement.FirstAncestorOrSelf(x => x.Kind() 
+                            var upper = binaryStatement.FirstAncestorOrSelf<SyntaxNode>(x => x.Kind() 
                                             is SyntaxKind.PropertyDeclaration 
                                             or SyntaxKind.MethodDeclaration
                                             or SyntaxKind.ConstructorDeclaration

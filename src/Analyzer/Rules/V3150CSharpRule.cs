@@ -316,7 +316,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
         /// on its old value. A plain = is left out.
         /// </summary>
         private bool IsAssignee(SyntaxNode? node) =>
-            node.Kind() is SyntaxKind.PreIncrementExpression
+            node?.Kind() is SyntaxKind.PreIncrementExpression
                 or SyntaxKind.PreDecrementExpression
                 or SyntaxKind.PostDecrementExpression
                 or SyntaxKind.PostIncrementExpression
@@ -361,7 +361,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
             if (node is not IdentifierNameSyntax identifier)
                 return false;
 
-            var sentence = SyntaxNodeExtensions.UpToDeclaration(identifier);
+            var sentence = BelraVex.ObmeRix.Analyzer.Core.Utils.SyntaxNodeExtensions.UpToDeclaration(identifier);
             if (sentence == null)
                 return false;
             

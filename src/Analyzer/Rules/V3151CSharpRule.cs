@@ -317,7 +317,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
             if (CheckContractsExclude(condition, integerValue))
                 return AnalyzeInfo.NoError;
 
-            if (VirtualValuesUtils.IsVariableComparedToZero(model, condition, (List<IVirtualVariable>)virtualValues, variableToCheck))
+            if (VirtualValuesUtils.IsVariableComparedToZero(model, condition, virtualValues.ToList(), variableToCheck))
             {
                 annotationSite = divisionAnnotation.Site;
                 // A single known value gives the general message. A range that only includes zero

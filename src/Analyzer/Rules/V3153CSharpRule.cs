@@ -78,9 +78,9 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 				x => x is MemberAccessExpressionSyntax or ElementAccessExpressionSyntax,
 				x => !IsPartyStopNode(x));
 
-			// A parent that is itself a conditional access carries the null on, and it never
-			// throws.
-			if (parent is ConditionalAccessExpressionSyntax)
+			// Without a member or element access on the result nothing is dereferenced; a parent
+			// that is itself a conditional access carries the null on, and it never throws.
+			if (parent is null or ConditionalAccessExpressionSyntax)
 				return;
 
 			if (parent is MemberAccessExpressionSyntax mae)

@@ -124,8 +124,8 @@ public class V3162CSharpRule : ISingleErrorCodeRule, IVisitReturnStatementRule, 
                 if (warningNode.UpToKind([SyntaxKind.Block]) is BlockSyntax expressionBlock)
                 {
                     var expressionSymbol = model.GetSymbol(warningNode);
-                    var expressionDefinition = UpTo<StatementSyntax>(expressionSymbol?.DeclaringSyntaxReferences.FirstOrDefault()?.GetSyntax());
-                    var warningStatement = UpTo<StatementSyntax>(warningNode);
+                    var expressionDefinition = (expressionSymbol?.DeclaringSyntaxReferences.FirstOrDefault()?.GetSyntax()).UpTo<StatementSyntax>();
+                    var warningStatement = warningNode.UpTo<StatementSyntax>();
 
                     if (expressionDefinition != null)
                     {
@@ -216,12 +216,12 @@ public class V3162CSharpRule : ISingleErrorCodeRule, IVisitReturnStatementRule, 
     private static bool NodeWasUsedBetweenDeclarationAndSelf(SemanticModelAdapter model, SyntaxNode node, SyntaxNode nodeDeclaration)
     {
         // A null result from the usage analysis is treated as "no usage".
-        return !(AnalyzeUsageBetween(model, nodeDeclaration, node, UsageAnalysisOptions.ReadWriteValue, NodesComparrisonOptions.CompareByValueAlways) ?? false);
+        return !(SyntaxNodeUtils.AnalyzeUsageBetween(model, nodeDeclaration, node, UsageAnalysisOptions.ReadWriteValue, NodesComparrisonOptions.CompareByValueAlways) ?? false);
     }
 
     private static bool NodeWasUsedAfterSelf(SemanticModelAdapter model, SyntaxNode node, SyntaxNode nodeDeclaration)
     {
-        var nodeBlock = UpTo<BlockSyntax>(nodeDeclaration);
+        var nodeBlock = nodeDeclaration.UpTo<BlockSyntax>();
         if (nodeBlock == null)
         {
             // Without an enclosing block, for example an expression-bodied member, the variable is
@@ -229,7 +229,7 @@ public class V3162CSharpRule : ISingleErrorCodeRule, IVisitReturnStatementRule, 
             return true;
         }
 
-        return !(AnalyzeUsageInBlockAfterValue(model, node, nodeBlock, UsageAnalysisOptions.ReadWriteValue) ?? false);
+        return !(SyntaxNodeUtils.AnalyzeUsageInBlockAfterValue(model, node, nodeBlock, UsageAnalysisOptions.ReadWriteValue) ?? false);
     }
 
     private static SyntaxNode? GetAreaInWhichIsLocated(SyntaxNode? node)

@@ -664,8 +664,8 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 		/// </summary>
 		private bool PossibleCheckedByConditon(SemanticModelAdapter model, BinaryExpressionSyntax node, BinaryExpressionSyntax binaryExpression)
 		{
-			IEnumerable<SyntaxNode> ifExpresstionParts = binaryExpression.ExpandBinaryExpression().Item1;
-			List<ExpressionSyntax> nodeOperators = node.ExpandBinaryExpression().Item1;
+			IEnumerable<SyntaxNode> ifExpresstionParts = SyntaxNodeUtils.ExpandBinaryExpression(binaryExpression).Item1;
+			List<ExpressionSyntax> nodeOperators = SyntaxNodeUtils.ExpandBinaryExpression(node).Item1;
 
 			bool isEqual = true;
 

@@ -176,7 +176,7 @@ public class V4003CSharpRule : FrequentlyExecutedCodeRuleBase<LambdaUsageEvent>,
                                                   item.InterprocNodeName,
                                                   item.InterprocNodeKindAsString),
                                     Level,
-                                    message: AnalyzerResources.V4003MessageInterproceduralVerbose);
+                                    verbMsgFormatString: AnalyzerResources.V4003MessageInterproceduralVerbose);
             }
         }
     }
@@ -195,7 +195,7 @@ public class V4003CSharpRule : FrequentlyExecutedCodeRuleBase<LambdaUsageEvent>,
                                           string.Join(", ", variables.Select(s => '\'' + s + '\'')),
                                           variables.Count == 1 ? "variable" : "variables"),
                             Level,
-                            message: AnalyzerResources.V4003MessageVerbose);
+                            verbMsgFormatString: AnalyzerResources.V4003MessageVerbose);
     }
 
     private IEnumerable<ISymbol>? GetCapturedSymbols(SemanticModelAdapter model, SyntaxNode site)

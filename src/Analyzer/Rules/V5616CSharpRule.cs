@@ -141,7 +141,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 				// Walks up through concatenation, interpolation and member access or calls on the
 				// tainted value, so that for "a" + uri.ToString() the outermost expression is the
 				// one checked against a property or constructor argument.
-				while (expr.IsKind(SyntaxKind.AddExpression, SyntaxKind.InterpolatedStringExpression, SyntaxKind.Interpolation) 
+				while (expr.IsKind(SyntaxKind.AddExpression) || expr.IsKind(SyntaxKind.InterpolatedStringExpression) || expr.IsKind(SyntaxKind.Interpolation)
 					|| (expr as MemberAccessExpressionSyntax)?.Expression == currentInfector // uri.ToString()
 					|| (expr as InvocationExpressionSyntax)?.Expression == currentInfector) // `uri.ToString(...)` and not `foo(uri)`
 				{

@@ -176,7 +176,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
             ExpressionSyntax invocation,
             AnalysisResults results)
         {
-            var args = invocation.GetArgumentExpressions(model, includeVariableArguments: true);
+            var args = invocation.GetArgumentExpressions(model);
             // With no arguments nothing can flow, so the virtual-value search is skipped.
             if (args.Count == 0)
                 return;

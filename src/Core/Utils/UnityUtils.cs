@@ -32,4 +32,17 @@ public static class UnityUtils
         }
         return false;
     }
+
+    /// <summary>
+    /// True for the UnityEngine namespace and the namespaces inside it (UnityEngine.UI …).
+    /// </summary>
+    public static bool IsUnityNamespace(INamespaceSymbol? ns)
+    {
+        for (var current = ns; current is { IsGlobalNamespace: false }; current = current.ContainingNamespace)
+        {
+            if (current.ContainingNamespace is { IsGlobalNamespace: true } && current.Name == UnityEngineNamespace)
+                return true;
+        }
+        return false;
+    }
 }

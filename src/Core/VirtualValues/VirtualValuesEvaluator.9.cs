@@ -42,7 +42,7 @@ public partial class VirtualValuesEvaluator : CSharpSyntaxWalker
                             leftReferenceValue.Annotations.WhereOrEmpty(x => x is not TypeAnnotation));
                     }
                     else if (compRes is ObjectTypeInfo.Unknown or ObjectTypeInfo.NotType or ObjectTypeInfo.PossibleNot 
-                             && TypeUtils.IsEqualOrBaseType(rightType, declType) is false)
+                             && TypeUtils.IsEqualOrBaseType(declType, rightType) is false)
                     {
                         resultValue = new ReferenceVirtualValue(NullState.PotentialNull,
                             annotations: leftReferenceValue.Annotations.WhereOrEmpty(x => x is not TypeAnnotation or TypeAnnotation));

@@ -12,15 +12,13 @@ public partial class VirtualValuesEvaluator
 {
     /// <summary>
     /// A call that cannot be followed may change what it can reach (the object it is called on,
-    /// its ref and out arguments): the values of those variables become unknown after it.
+    /// its ref and out arguments): its result stays unknown here. The container is the live state
+    /// of the code, which a rule's read of a value at the call must not change: the processor
+    /// makes the values the call reaches unknown after it (AfterProcessInvocation), as the
+    /// branch containers of a condition are after the condition.
     /// </summary>
     private void SetAllCurrentValuesUnknown(SyntaxNode node)
     {
-        // A value read inside the call (its object or an argument) is the one before the call.
-        if (StopNode != null && node.Contains(StopNode))
-            return;
-
-        VirtualValuesUtils.ResetChangedVariables(Model, node, Container);
     }
 
     /// <summary>

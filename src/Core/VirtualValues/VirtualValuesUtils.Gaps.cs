@@ -13,8 +13,8 @@ namespace BelraVex.ObmeRix.Core.VirtualValues;
 public static partial class VirtualValuesUtils
 {
     /// <summary>
-    /// The object whose member or element the expression reads: a in a.b, a[i] and a?.b. A plain
-    /// name, a call result or any other expression has no owner (null).
+    /// The object whose member or element the expression reads: a in a.b, a[i], a?.b and a.M().
+    /// A plain name or any other expression has no owner (null).
     /// </summary>
     public static ExpressionSyntax? GetOwner(SyntaxNode? node)
     {
@@ -26,6 +26,8 @@ public static partial class VirtualValuesUtils
                 return elementAccess.Expression.SkipParenthesize();
             case ConditionalAccessExpressionSyntax conditionalAccess:
                 return conditionalAccess.Expression.SkipParenthesize();
+            case InvocationExpressionSyntax invocation:
+                return GetOwner(invocation.Expression);
             case MemberBindingExpressionSyntax or ElementBindingExpressionSyntax:
                 return node.GetExpression().SkipParenthesize();
             default:

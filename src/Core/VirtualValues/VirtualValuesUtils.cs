@@ -609,7 +609,9 @@ public static partial class VirtualValuesUtils
             }
         }
 
-        var changedVariablesNodes = ChangedVariablesCollector.Collect(model, expression, resetFlowSensitiveVars, resetAssignments);
+        // A call does not reset the object it is called on here (its counts, origins and marks
+        // stay); what a call may change outside is reset with the flow-sensitive variables below.
+        var changedVariablesNodes = ChangedVariablesCollector.Collect(model, expression, false, resetAssignments);
         foreach (var changedVarNode in changedVariablesNodes)
         {
             foreach (var variable in container)

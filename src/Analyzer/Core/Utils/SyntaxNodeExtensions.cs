@@ -193,9 +193,9 @@ public static partial class SyntaxNodeExtensions
 
     /// <summary>
     /// Unwraps the kinds of wrapper the flags name (casts, 'as', element access, parentheses and
-    /// the null-forgiving operator), as many as are nested.
+    /// the null-forgiving operator; all of them when none is named), as many as are nested.
     /// </summary>
-    public static ExpressionSyntax? RetrieveExpression(this ExpressionSyntax? node, WrappingExpressions wrappers)
+    public static ExpressionSyntax? RetrieveExpression(this ExpressionSyntax? node, WrappingExpressions wrappers = WrappingExpressions.All)
         => (ExpressionSyntax?)((SyntaxNode?)node).RetrieveExpression(wrappers);
 
     public static SyntaxNode? RetrieveExpression(this SyntaxNode? node, WrappingExpressions wrappers)

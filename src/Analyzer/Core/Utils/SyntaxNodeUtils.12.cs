@@ -16,7 +16,7 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Utils
         /// part present on one side must be present on the other, and each pair found is compared
         /// recursively.
         /// </summary>
-        private static bool ComparePatterns(
+        public static bool ComparePatterns(
             SemanticModelAdapter model,
             PatternSyntax pattern1,
             PatternSyntax pattern2,

@@ -151,7 +151,7 @@ public static partial class SyntaxNodeUtils
     /// True when the identifier is read inside a lambda or local function that the local it
     /// names is declared outside of: the function may run after the local is assigned later.
     /// </summary>
-    private static bool IsCaptured(SemanticModelAdapter model, SyntaxNode identifier, ISymbol localSymbol)
+    public static bool IsCaptured(SemanticModelAdapter model, SyntaxNode identifier, ISymbol localSymbol)
     {
         var function = identifier.Ancestors().FirstOrDefault(a => a is AnonymousFunctionExpressionSyntax or LocalFunctionStatementSyntax);
         if (function is null)

@@ -10,6 +10,13 @@ public static partial class TypeUtils
     public static bool IsNullableMember(SemanticModelAdapter model, MemberAccessExpressionSyntax memberAccess, string memberName)
         => model.IsNullableMember(memberAccess, memberName);
 
+    /// <summary>
+    /// A member of Nullable&lt;T&gt; other than Value: reading it does not throw on a null receiver.
+    /// </summary>
+    public static bool IsNullableMember(SemanticModelAdapter model, MemberAccessExpressionSyntax memberAccess)
+        => model.GetTypeSymbol(memberAccess.Expression) is { OriginalDefinition.SpecialType: SpecialType.System_Nullable_T }
+           && memberAccess.Name.Identifier.ValueText != "Value";
+
     public static bool IsNullableMemberOrExtensionMethod(SemanticModelAdapter model, MemberAccessExpressionSyntax memberAccess)
         => model.IsNullableMemberOrExtensionMethod(memberAccess);
 
@@ -26,7 +33,22 @@ public static partial class TypeUtils
     /// the property cannot be seen.
     /// </summary>
     public static bool? IsTrivialProperty(SemanticModelAdapter model, IPropertySymbol? property, bool returnProperty)
+        => IsTrivialProperty(model, property, returnProperty, out ISymbol? _);
+
+    /// <summary>
+    /// The same, with the declarator of the field (or the declaration of the property) that a
+    /// trivial getter returns; null for an auto-property.
+    /// </summary>
+    public static bool? IsTrivialProperty(SemanticModelAdapter model, IPropertySymbol? property, out SyntaxNode? declarator, bool returnProperty)
     {
+        var result = IsTrivialProperty(model, property, returnProperty, out ISymbol? member);
+        declarator = result == true ? member?.DeclaringSyntaxReferences.FirstOrDefault()?.GetSyntax() : null;
+        return result;
+    }
+
+    private static bool? IsTrivialProperty(SemanticModelAdapter model, IPropertySymbol? property, bool returnProperty, out ISymbol? member)
+    {
+        member = null;
         if (property is null)
         {
             return null;
@@ -77,7 +99,7 @@ public static partial class TypeUtils
             return false;
         }
 
-        var member = property.ContainingType.GetMembers(identifier.Identifier.ValueText).FirstOrDefault();
+        member = property.ContainingType.GetMembers(identifier.Identifier.ValueText).FirstOrDefault();
         return member is IFieldSymbol || returnProperty && member is IPropertySymbol;
     }
 }

@@ -189,9 +189,9 @@ public partial class CSharpRulesWalker : CSharpSyntaxWalker, IDisposable
 			return;
 		}
 
-		// Collects grandchildren of the class node, such as the variables under a field
-		// declaration, as candidates for the scope's visible variables.
-		var childrenNodes = node.ChildNodes().SelectMany(x => x.ChildNodes()).Where(x => x != null);
+		// Collects the grandchildren of the class node under its field declarations (not the
+		// methods' parameters and bodies) as the scope's visible variables.
+		var childrenNodes = node.ChildNodes().OfType<BaseFieldDeclarationSyntax>().SelectMany(x => x.ChildNodes()).Where(x => x != null);
 
 		CommonVisit(
 			typeof(IVisitClassDeclarationRule),
@@ -209,7 +209,7 @@ public partial class CSharpRulesWalker : CSharpSyntaxWalker, IDisposable
 			return;
 		}
 
-		var childrenNodes = node.ChildNodes().SelectMany(x => x.ChildNodes()).Where(x => x != null);
+		var childrenNodes = node.ChildNodes().OfType<BaseFieldDeclarationSyntax>().SelectMany(x => x.ChildNodes()).Where(x => x != null);
 
 		CommonVisit(
 			typeof(IVisitRecordDeclarationRule),

@@ -110,3 +110,27 @@ public class Part10RemainingTaintRuleTests
         Assert.Empty(Part10RuleRunner.Lines(code, Part10V4000to5629TaintRuleTests.Source("", sink, "\"a\"")));
     }
 }
+
+/// <summary>
+/// Null-argument and null-dereference rules brought in late, on the data-flow engine.
+/// </summary>
+public class Part10RemainingNullRuleTests
+{
+    [Fact]
+    public void V3156_null_passed_where_the_annotation_requires_a_value()
+    {
+        const string faulty = "class C {\n bool F(string p) {\n  string s = null;\n  return System.Text.RegularExpressions.Regex.IsMatch(s, p);\n }\n}";
+        Assert.Equal(new[] { 4 }, Part10RuleRunner.Lines("V3156", faulty));
+        Assert.Empty(Part10RuleRunner.Lines("V3156", faulty.Replace("s = null", "s = \"a\"")));
+    }
+
+    [Fact]
+    public void V3080_dereference_after_a_null_check_that_lets_null_through()
+    {
+        // The earlier check against null makes the unknown parameter potentially null
+        // (considerConditionals); returning on null leaves nothing to report.
+        const string faulty = "class C {\n int F(string s) {\n  if (s == null) System.Console.WriteLine();\n  return s.Length;\n }\n}";
+        Assert.Equal(new[] { 4 }, Part10RuleRunner.Lines("V3080", faulty));
+        Assert.Empty(Part10RuleRunner.Lines("V3080", faulty.Replace("System.Console.WriteLine()", "return 0")));
+    }
+}

@@ -148,6 +148,14 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
 			=> new VirtualValuesContainer(_variables.Where(v => !v.GetValue().IsDefault).Select(v => v.Clone()));
 
 		/// <summary>
+		/// The values that the call's body gives the argument (what it requires of it and does
+		/// with it), read from this container's state at the call.
+		/// </summary>
+		public IEnumerable<IVirtualValue> GetAnnotatedValuesFromArgument(SemanticModelAdapter model,
+			ExpressionSyntax invocationExpression, ExpressionSyntax argumentNode, System.Threading.CancellationToken token)
+			=> VirtualValuesUtils.GetAnnotatedValuesFromArgument(model, this, invocationExpression, argumentNode, token);
+
+		/// <summary>
 		/// The boolean value that the container holds for the node, when it is known.
 		/// </summary>
 		public bool TryGetAsBoolVirtualValue(SyntaxNode node, out BooleanVirtualValue value)

@@ -163,17 +163,23 @@ public static partial class VirtualValuesUtils
 
     /// <summary>
     /// Uses the walker's timeout and global cancellation token, so a slow evaluation stops together
-    /// with the walk.
+    /// with the walk. With considerConditionals, a value left unknown after an earlier condition
+    /// compared it with null counts as potentially null: the check says that the code expects a
+    /// null there.
     /// </summary>
     public static ReferenceVirtualValue? GetReferenceVirtualValue(
         SemanticModelAdapter model,
         VisitInfoContainer visitInfoContainer,
         ExpressionSyntax expression,
-        bool descendOutOfInvocation = true
+        bool descendOutOfInvocation = true,
+        bool considerConditionals = false
     )
     {
         var cancellation = visitInfoContainer.Walker.TimeoutAndGlobalCancellationToken;
-        return GetReferenceVirtualValue(model, visitInfoContainer, expression, cancellation, descendOutOfInvocation);
+        var value = GetReferenceVirtualValue(model, visitInfoContainer, expression, cancellation, descendOutOfInvocation);
+        return considerConditionals && value is { State: VirtualState.Unknown, LastNullCheck: not null }
+            ? new ReferenceVirtualValue(NullState.PotentialNull, value.LastNullCheck, value.Count, annotations: value.Annotations)
+            : value;
     }
 
     public static ReferenceVirtualValue? GetReferenceVirtualValue(

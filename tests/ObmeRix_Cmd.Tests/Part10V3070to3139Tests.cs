@@ -120,7 +120,7 @@ public class Part10V3070to3139DataFlowRuleTests
         Assert.Empty(Part10RuleRunner.Lines("V3125", source));
     }
 
-    [Fact(Skip = "ExpressionSyntaxExtensions.IsMemberThisClass (issue 5) returns false for an invocation, which the rule (and DisposeFunctionCSharpRuleBase) pass to it, so calls from the finalizer are never followed")]
+    [Fact]
     public void V3100_a_field_dereferenced_in_a_method_the_finalizer_calls()
     {
         const string source = "class C {\n public string S;\n ~C() {\n  Log();\n }\n void Log() { System.Console.WriteLine(S.Length); }\n}";

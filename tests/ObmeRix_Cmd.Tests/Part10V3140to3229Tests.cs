@@ -139,12 +139,12 @@ public class Part10V3140to3229DataFlowRuleTests
         Rule_reports_the_fault_at_its_line_and_not_without_it("V3166", "using System.Linq;\nclass C {\n int F() {\n  var l = new int[] { 1, 2 };\n  return l.SingleOrDefault();\n }\n}",
             "using System.Linq;\nclass C {\n int F() {\n  var l = new int[] { 1 };\n  return l.SingleOrDefault();\n }\n}", 5);
 
-    [Fact(Skip = "The data-flow engine (issue 5) tracks no enum values: TypeUtils.GetSpecialType gives None for an enum type, so GetIntegerVirtualValue knows no constant")]
+    [Fact]
     public void V3180_HasFlag_with_a_zero_argument() =>
         Rule_reports_the_fault_at_its_line_and_not_without_it("V3180", "enum E { None = 0, A = 1 }\nclass C {\n bool F(E e) {\n  return e.HasFlag(E.None);\n }\n}",
             "enum E { None = 0, A = 1 }\nclass C {\n bool F(E e) {\n  return e.HasFlag(E.A);\n }\n}", 4);
 
-    [Fact(Skip = "The data-flow engine (issue 5) tracks no enum values: TypeUtils.GetSpecialType gives None for an enum type, so GetIntegerVirtualValue knows no constant")]
+    [Fact]
     public void V3181_enum_and_with_a_zero_operand() =>
         Rule_reports_the_fault_at_its_line_and_not_without_it("V3181", "[System.Flags] enum E { None = 0, A = 1 }\nclass C {\n E F(E e) {\n  return e & E.None;\n }\n}",
             "[System.Flags] enum E { None = 0, A = 1 }\nclass C {\n E F(E e) {\n  return e & E.A;\n }\n}", 4);

@@ -22,7 +22,7 @@ public static class ExpressionSyntaxExtensions
     /// True for this, base, and a member of the class that holds the expression: this.x, base.x,
     /// or a plain name that is a field, property, event or method of that class. Without
     /// checkSemantic only the shape is looked at: this/base and access through them, and any
-    /// plain name.
+    /// plain name. A call is judged by the member it calls.
     /// </summary>
     public static bool IsMemberThisClass(this ExpressionSyntax? expression, SemanticModelAdapter model, bool checkSemantic = true)
     {
@@ -31,6 +31,8 @@ public static class ExpressionSyntaxExtensions
         {
             case ThisExpressionSyntax or BaseExpressionSyntax:
                 return true;
+            case InvocationExpressionSyntax invocation:
+                return invocation.Expression.IsMemberThisClass(model, checkSemantic);
             case MemberAccessExpressionSyntax { Expression: ThisExpressionSyntax or BaseExpressionSyntax }:
                 return true;
             case IdentifierNameSyntax identifier:

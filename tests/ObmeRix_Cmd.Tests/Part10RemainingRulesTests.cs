@@ -39,7 +39,7 @@ public class Part10RemainingFrequentCodeRuleTests
         Assert.Empty(Part10RuleRunner.Lines(code, Source("Start", body)));
     }
 
-    [Fact(Skip = "engine: FindInterproceduralEvents gives no events for a call into a source method (VirtualValuesEvaluator tracked events, part5c)")]
+    [Fact]
     public void Costly_call_reached_through_a_call_is_reported_at_the_call()
     {
         // V4008 through the events that the data-flow engine records in the callee G.
@@ -88,7 +88,7 @@ public class Part10RemainingSyntaxRuleTests
         Assert.Empty(Part10RuleRunner.Lines("V3167", source));
     }
 
-    [Fact(Skip = "engine: GetAllVariableValueInfos gives no value of the loop counter inside the loop, so V3150 reports a plain counted loop (data-flow part)")]
+    [Fact]
     public void V3150_is_silent_on_a_counted_loop()
     {
         Assert.Empty(Part10RuleRunner.Lines("V3150", "class C {\n void F() {\n  for (int i = 0; i < 10; i++) { }\n }\n}"));

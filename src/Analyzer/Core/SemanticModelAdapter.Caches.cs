@@ -63,8 +63,9 @@ namespace BelraVex.ObmeRix.Analyzer.Core
                 return Enumerable.Empty<VariableValueInfo>();
 
             return GetFunctionValues(function)
-                   .Where(t => t.Item2 != null && SymbolEqualityComparer.Default.Equals(t.Item2.Symbol ?? GetSymbol(t.Item1), symbol))
-                   .Select(t => t.Item2)
+                   .Select(t => (node: t.Item1, info: t.Item2 ?? t.Item3))
+                   .Where(t => t.info != null && SymbolEqualityComparer.Default.Equals(t.info.Symbol ?? GetSymbol(t.node), symbol))
+                   .Select(t => t.info)
                    .ToList();
         }
 

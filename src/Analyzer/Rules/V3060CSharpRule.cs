@@ -237,25 +237,19 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                         "0" && operand.Left.DescendantTokens().All(t => t.ValueText.ToLower() != constNone) || (constRight.Value?.ToString() ==
                         "0" && operand.Right.DescendantTokens().All(t => t.ValueText.ToLower() != constNone));
 
-                        // positiveOnly and isLoopAware narrow the range. A range of exactly [0, 0]
-                        // means the operand is zero on every path.
+                        // The range follows the flow context, guards and loops included. A range
+                        // of exactly [0, 0] means the operand is zero on every path.
                         var refRangeOp1 = VirtualValuesUtils.GetIntegerVirtualValue(
                             model,
                             analyzer.GetVirtualValuesContainer(operand.Left),
                             operand.Left,
-                            true,
-                            positiveOnly: true,
-                            isLoopAware: true,
-                            functionalOperationsEnabled: true);
+                            true);
 
                         var refRangeOp2 = VirtualValuesUtils.GetIntegerVirtualValue(
                             model,
                             analyzer.GetVirtualValuesContainer(operand.Right),
                             operand.Right,
-                            true,
-                            positiveOnly: true,
-                            isLoopAware: true,
-                            functionalOperationsEnabled: true);
+                            true);
 
                         bool enumCondition = false;
 
@@ -307,10 +301,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                             model,
                             analyzer.GetVirtualValuesContainer(operand.Left),
                             operand.Left,
-                            true,
-                            positiveOnly: true,
-                            isLoopAware: true,
-                            functionalOperationsEnabled: true);
+                            true);
 
                         // A null range means no value could be found, and in that case only the
                         // literal-zero test can flag the shift.

@@ -74,7 +74,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 
             var firstArg = node.ArgumentList.Arguments.Single();
             SyntaxNodeUtils.TryExplodeAccessExpression(node.Expression, out var objExpr, out var methodNameNode,
-                exploreConditionallyAccess: true);
+                processConditionalAccess: true);
 
             var result = SyntaxNodeUtils.CompareExpressions(
                 model, firstArg.Expression, objExpr,

@@ -1024,7 +1024,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                     continue;
                 foreach (var tag in VarTags)
                 {
-                    if (tag.Symbol.EqualsSymbol(symbol, diveInRange: false))
+                    if (tag.Symbol.EqualsSymbol(symbol))
                     {
                         tag.Success = false; // Ignore
                     }

@@ -51,7 +51,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
             // not required.
             var isInheritorOfEqualsMethods = classTypeSymbol.GetMembers().OfType<IMethodSymbol>().Any(item => item.IsOverride && (item.Name == GetHashCodeName || item.Name == EqualsName));
 
-            if (isInterfaceImplemented || isInheritorOfEqualsMethods)
+            if (!isInterfaceImplemented || isInheritorOfEqualsMethods)
                 return;
 
             var bestNodeToAppend = GetBestDeclarationToAppendError(model, classTypeSymbol);

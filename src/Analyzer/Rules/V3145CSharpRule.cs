@@ -137,7 +137,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 				
 				foreach (var memberAccess in condition.DescendantNodesAndSelf().OfType<MemberAccessExpressionSyntax>())
 				{
-					if (SymbolNameCache.GetCachedSymbolString(model.GetTypeSymbol(memberAccess.Expression)) != typeof(WeakReference).FullName + ".IsAlive")
+					if (SymbolNameCache.GetCachedSymbolString(model.GetSymbol(memberAccess)) == typeof(WeakReference).FullName + ".IsAlive")
 						return CheckIsAliveOrder(condition, weakSite);
 				}
 			}

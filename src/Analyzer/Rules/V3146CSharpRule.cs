@@ -63,7 +63,7 @@ public class V3146CSharpRule : ISingleErrorCodeRule,
         var expressionVV = VirtualValuesUtils.GetReferenceVirtualValue(model, visitInfo.ParentContainer, expression, true);
         // Requires a value that is set and null or potentially null, and not null-suppressed;
         // anything unknown produces no warning.
-        if (expressionVV.State != VirtualState.Set || !expressionVV.IsNullOrPotentialNull || expressionVV.IsNullSuppressedValue(ignoreObjectMetadata: true))
+        if (expressionVV.State != VirtualState.Set || !expressionVV.IsNullOrPotentialNull || expressionVV.IsNullSuppressedValue(considerPotentialNullOnly: false))
             return;
 
         var defaultNullAnnotation = expressionVV.FindAnnotation(OriginType.DefaultNullValue);
@@ -200,7 +200,7 @@ public class V3146CSharpRule : ISingleErrorCodeRule,
         if (dereferenceValue is null || !dereferenceValue.ContainsAnnotation(OriginType.DefaultNullValue))
             return;
 
-        if (dereferenceValue is ReferenceVirtualValue dereferenceReferenceValue && dereferenceReferenceValue.IsNullSuppressedValue(ignoreObjectMetadata: true))
+        if (dereferenceValue is ReferenceVirtualValue dereferenceReferenceValue && dereferenceReferenceValue.IsNullSuppressedValue(considerPotentialNullOnly: false))
             // [NotNull]
             return;
 

@@ -273,7 +273,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                     if (IsSymbolUpdating(model, envVariable.Initializer?.Value, cycleBody)) return true;
 
                 if (IsAssignee(variable.EnvironmentNode.FirstAncestorOrSelf(
-                        x => x is AssignmentExpressionSyntax or PostfixUnaryExpressionSyntax,
+                        x => x is AssignmentExpressionSyntax or PostfixUnaryExpressionSyntax or PrefixUnaryExpressionSyntax,
                         x => !ReferenceEquals(x, cycleBody))))
                     return true;
                 

@@ -67,7 +67,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                     // The divisor's possible values are computed with type limits and enclosing
                     // guards applied, so a divisor narrowed to 1 by a condition still counts.
                     var integerVV = VirtualValuesUtils.GetIntegerVirtualValue(model, visitInfo.ParentContainer, rightOpSrcValue,
-                        default, addType: true, addGuard: true);
+                        default);
 
                     return CheckRangeByOne(integerVV);
                 }

@@ -128,24 +128,27 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 			List<CSharpMethodArgumentAnnotation> annotationArguments,
 			List<ExpressionSyntax> expressionArguments)
 		{
-			for (var i = 0; i < annotationArguments.Count; i++)
+			// A reduced extension call has its receiver as annotated argument 0, which
+			// ApplyRuleV3156ThisArgument checks, so the written arguments start at 1.
+			var offset = _isExtensionMethod ? 1 : 0;
+			for (var i = offset; i < annotationArguments.Count; i++)
 			{
 				// A params parameter is only checked when exactly one argument fills it; with zero
 				// or several arguments in the params slot, checking stops at this parameter.
-				if (annotationArguments[i].Params && expressionArguments.Count != i + 1)
+				if (annotationArguments[i].Params && expressionArguments.Count != i + 1 - offset)
 				{
 					return;
 				}
 
 				// Assumes at least as many arguments as annotated parameters before any params
 				// entry.
-				var argumentExpression = expressionArguments[i];
+				var argumentExpression = expressionArguments[i - offset];
 				var virtualValue = VirtualValuesUtils.GetReferenceVirtualValue(model, visitInfo.ParentContainer, argumentExpression);
 				if (annotationArguments[i].NotNull
 					&& IsNullOrPotentialNull(virtualValue)
 					&& !FindDiagnosticExceptions(model, invocationExpression)
 					&& !IsDirectNullInsideLambda(model, argumentExpression)
-					&& !NullDerefRuleBase.CheckConnectedVariablesException(virtualValue, expressionArguments[i]))
+					&& !NullDerefRuleBase.CheckConnectedVariablesException(virtualValue, argumentExpression))
 				{
 					var warningLevel = GetWarningLevel(model, argumentExpression);
 					AppendErrorStandard(model, argumentExpression, invocationExpression, results, i, warningLevel);

@@ -124,7 +124,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
             // Usage is checked only in the returned expression; the warning is queued for output
             // without passing the goto and copy-paste filters.
             if (SyntaxNodeUtils.AnalyzeUsageInBlockAfterValue(model, node.Operand, returnStatement.Expression,
-                    SyntaxNodeUtils.UsageAnalysisOptions.ReadWriteValue, false) == true)
+                    SyntaxNodeUtils.UsageAnalysisOptions.ReadWriteValue) == true)
             {
                 ApplyRuleV3159(model, node, node.Operand, true);
             }
@@ -159,7 +159,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                 // A warning needs the analysis to return true; null (unknown) is treated like
                 // false.
                 if (SyntaxNodeUtils.AnalyzeUsageInBlockAfterValue(model, operand, body,
-                        SyntaxNodeUtils.UsageAnalysisOptions.ReadWriteValue, false) == true)
+                        SyntaxNodeUtils.UsageAnalysisOptions.ReadWriteValue) == true)
                 {
                     ApplyRuleV3159(model, unaryExpr, operand, false);
                 }

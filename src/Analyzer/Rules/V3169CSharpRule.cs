@@ -138,11 +138,11 @@ public class V3169CSharpRule : ISingleErrorCodeRule,
         }
 
         var referenceValue = VirtualValuesUtils.GetReferenceVirtualValue(
-            model, visitInfo.ParentContainer, expression, includeGeneratedValues: true);
+            model, visitInfo.ParentContainer, expression);
 
         // IsNull is nullable; only a definite true counts. Only the first qualifying expression is
         // kept.
-        if (referenceValue.IsNull == true &&
+        if (referenceValue?.IsNull == true &&
             methodInfo.SuspiciousReturnStatement is null)
         {
             methodInfo.SuspiciousReturnStatement = expression;

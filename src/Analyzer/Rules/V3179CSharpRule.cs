@@ -161,8 +161,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                 if (emptyCollectionExceptionHappens is null)
                     continue;
                 
-                // Unlike the receiver check, this lookup asks for destroyed state to be checked.
-                ReferenceVirtualValue? argumentVirtualValue = VirtualValuesUtils.GetReferenceVirtualValue(model, virtualValuesContainer, argument, checkDestroyedState: true);
+                ReferenceVirtualValue? argumentVirtualValue = VirtualValuesUtils.GetReferenceVirtualValue(model, virtualValuesContainer, argument);
                 if (IsCollectionPotentiallyEmpty(argumentVirtualValue, out uint level) is not true)
                     continue;
                 

@@ -175,7 +175,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                 }
                 // The identifier's type must equal the parameter's type or be a base of it, so
                 // that the parameter could have been used in its place.
-                if (!identifierType.IsEqualOrBaseType(parameterType))
+                if (!parameterType.IsEqualOrBaseType(identifierType))
                 {
                     continue;
                 }

@@ -338,14 +338,15 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
 
             // All annotation handlers run before the generic results are stored. Some of them add
             // the node's entry themselves, and then the ContainsKey check below keeps their entry.
-            CheckWeakReference(node, virtualVariables);
+            var weakTargetStored = CheckWeakReference(node, virtualVariables);
             AppendTaintAnnotation(node, virtualVariables);
             HandleSensitiveDataAnnotationOnMemberAccess(node, virtualVariables);
             HandleReturnFilePath(node, virtualVariables);
             
             TransferAnnotationInsideMemberAccess(node, virtualVariables);
 
-            CheckStopNode(node);
+            // A weak-reference target read at the stop node keeps the marked entry stored above.
+            CheckStopNode(node, weakTargetStored);
             if (!Results.ContainsKey(node))
             {
                 Results.Add(node, virtualVariables);
@@ -548,23 +549,24 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
 
         /// <summary>
         /// `WeakReference.Target` can become null at any time, so a result not proven null is
-        /// replaced by an Unknown-null reference marked as a weak-reference target.
+        /// replaced by an Unknown-null reference marked as a weak-reference target. True when that
+        /// entry was stored for the node.
         /// </summary>
-        private void CheckWeakReference(MemberAccessExpressionSyntax node, List<IVirtualVariable> results)
+        private bool CheckWeakReference(MemberAccessExpressionSyntax node, List<IVirtualVariable> results)
         {
             if (node.Name.Identifier.Text != "Target")
             {
-                return;
+                return false;
             }
 
             if (results.OfType<ReferenceVariable>().Any(var => var.Value.IsNull == true))
             {
-                return;
+                return false;
             }
 
             if (Model.GetTypeSymbol(node.Expression)?.FullName() != typeof(WeakReference).FullName)
             {
-                return;
+                return false;
             }
             
             // This new list is stored only when the node has no entry yet. The caller's list is
@@ -577,7 +579,10 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
             if (!Results.ContainsKey(node))
             {
                 Results.Add(node, results);
+                return true;
             }
+
+            return false;
         }
         
         private void HandleReturnFilePath(MemberAccessExpressionSyntax expr, List<IVirtualVariable> virtualVariables)

@@ -98,6 +98,14 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
                 return;
             }
 
+            // A value that may still be null is dereferenced here, as the foreach does with its
+            // collection: a caller passing null learns that the method dereferences it.
+            if (!Model.IsNullableMemberOrExtensionMethod(memberAccess) && Model.GetSymbol(memberAccess.Expression) is not (ITypeSymbol or INamespaceSymbol)
+                && Model.GetTypeSymbol(memberAccess.Expression)?.IsReferenceType == true)
+            {
+                SetAnnotationForPotentialNull(memberAccess.Expression, container, UtilizationEventType.Dereference);
+            }
+
             VirtualValuesUtils.SetLastAccessNode(Model, memberAccess, container, true, Walker.TimeoutAndGlobalCancellationToken);
             VirtualValuesUtils.SetOwnersNotNull(Model, container.ReferenceVariables, memberAccess, false, false);
         }

@@ -229,7 +229,9 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
 			if (value == null || valueChecker(value))
 				return;
 
-			value.AppendUtilizationEvent(new VariableAnnotation<UtilizationEventType>(utilizationType, argument, argument, value));
+			// The call is the site, with the argument's position: the rules name the called method
+			// and read the argument from it.
+			value.AppendUtilizationEvent(new AnnotatedArgumentAnnotation(argument, utilizationType, invocation, value, argIndex));
 		}
 
 	}

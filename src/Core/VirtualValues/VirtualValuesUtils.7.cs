@@ -511,7 +511,9 @@ public static partial class VirtualValuesUtils
                     integersRelOrigins = toValue.FindAnnotations(OriginType.IntegersRelation).ToList();
                 }
 
-                toValue.CopyFrom(toVar.GetValue().OrOperator(fromVar.GetValue()));
+                // A placeholder (DummyVirtualValue) has no value to join, and its operators throw.
+                if (toValue is not DummyVirtualValue && fromVar.GetValue() is not DummyVirtualValue)
+                    toValue.CopyFrom(toVar.GetValue().OrOperator(fromVar.GetValue()));
                 if (integersRelOrigins is not null)
                 {
                     toValue.RemoveAnnotations(OriginType.IntegersRelation);

@@ -184,14 +184,14 @@ public abstract class FrequentlyExecutedCodeRuleBase<T> : IRule,
     /// </summary>
     private void CollectInterproceduralEvents(SemanticModelAdapter model, VisitInfo visitInfo, ExpressionSyntax node)
     {
-        if (visitInfo.VirtualValues == null)
-            return;
-
         var callee = model.GetSymbol(node);
         if (callee == null || callee.DeclaringSyntaxReferences.Length == 0)
             return;
 
-        var events = VirtualValuesUtils.FindInterproceduralEvents(node, model, visitInfo.VirtualValues,
+        // The visit info of an expression holds no values of its own: the values at the node are
+        // found through the enclosing statements.
+        var container = VirtualValuesFinder.Create(model, visitInfo, node).GetVirtualValuesContainer(node);
+        var events = VirtualValuesUtils.FindInterproceduralEvents(node, model, container,
                                                                    visitInfo.ParentContainer.Walker.TimeoutAndGlobalCancellationToken)
                                        ?.Where(@event => IsAppropriateEvent(@event, model))
                                        .ToList();

@@ -206,6 +206,8 @@ internal static partial class CSharpMethodAnnotationList
 			AddArg(ArgFlags.NotNull | ArgFlags.XMLSourceToParse, typeof(string)));
 		Add(MethodFlags.CallerIsXMLParser, "System.Xml", "XmlDocument", "Load",
 			AddArg(ArgFlags.NotNull | ArgFlags.XMLSourceToParse));
+		// A reader parses its input with its own settings when it is read (V5614, V5615).
+		Add(MethodFlags.CallerIsXMLParser, "System.Xml", "XmlReader", "Read");
 		Add(MethodFlags.None, "System.Runtime.Serialization.Formatters.Binary", "BinaryFormatter", "Deserialize",
 			AddArg(ArgFlags.NotNull | ArgFlags.InsecureDeserializationTarget));
 
@@ -230,8 +232,18 @@ internal static partial class CSharpMethodAnnotationList
 		Add(MethodFlags.ModifiesCollection, "System.Collections.Generic", "List", "Insert",
 			AddArg(ArgFlags.Index | ArgFlags.ShouldBeLessThanOrEqualCollectionCount, typeof(int)),
 			AddArg(ArgFlags.None));
+		// Sections (V3186): GetRange(index, count) takes count elements forward from index.
+		Add(MethodFlags.FormForwardSection, "System.Collections.Generic", "List", "GetRange",
+			AddArg(ArgFlags.Index | ArgFlags.ShouldBeLessThanOrEqualCollectionCount, typeof(int)),
+			AddArg(ArgFlags.Index | ArgFlags.WorkingSectionSize, typeof(int)));
+		// Results that are never below 0 (V3225): Read(buffer, offset, count) returns 0 at the end.
+		Methods.Add(new CSharpMethodAnnotation(new CSharpMethodReturnTypeAnnotation(ReturnFlags.None, null, null, Tuple.Create(0L, false)),
+			MethodFlags.PossibleWrongExpectedReturnValue, "System.IO", "Stream", "Read",
+			[AddArg(ArgFlags.None), AddArg(ArgFlags.None, typeof(int)), AddArg(ArgFlags.None, typeof(int))]));
 		foreach (var name in new[] { "First", "Last", "Single" })
 			Add(MethodFlags.EmptyCollectionException | MethodFlags.ArgIndifferent, "System.Linq", "Enumerable", name);
+		foreach (var name in new[] { "FirstOrDefault", "LastOrDefault", "SingleOrDefault" })
+			Add(ReturnFlags.CanReturnDefaultNullValue, MethodFlags.ArgIndifferent, "System.Linq", "Enumerable", name);
 
 		// Threads (V3010, V3201) and control flow (the engine's asserts and halts).
 		Add(MethodFlags.ThreadSync, "System.Threading", "Monitor", "Enter",

@@ -401,7 +401,8 @@ public static partial class SyntaxNodeExtensions
 
     /// <summary>
     /// The node itself or its nearest ancestor that matches, looking up only while the nodes
-    /// pass whileCondition: null when a node that fails it comes first.
+    /// pass whileCondition: the node itself when none matches before a node that fails it (the
+    /// callers compare the result with the node).
     /// </summary>
     public static SyntaxNode? FirstAncestorOrSelf(this SyntaxNode? node, Func<SyntaxNode, bool> predicate, Func<SyntaxNode, bool> whileCondition)
     {
@@ -414,11 +415,11 @@ public static partial class SyntaxNodeExtensions
 
             if (!whileCondition(current))
             {
-                return null;
+                return node;
             }
         }
 
-        return null;
+        return node;
     }
 
     /// <summary>

@@ -1,6 +1,9 @@
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.CodeAnalysis;
+using Microsoft.CodeAnalysis.CSharp;
+using Microsoft.CodeAnalysis.CSharp.Syntax;
+using BelraVex.ObmeRix.Core.Utils;
 
 namespace BelraVex.ObmeRix.Analyzer.Core.Utils;
 
@@ -32,7 +35,7 @@ public static partial class SyntaxNodeUtils
             return null;
         }
 
-        var walker = new UsageAnalysisWalker(model, firstNode, firstNode, lastNode, new List<SyntaxNode>(), options);
+        var walker = new UsageAnalysisWalker(model, firstNode, firstNode, lastNode, GetKeyNodes(firstNode), options);
         WalkAfter(walker, root, firstNode);
         if (requireLastNode && !walker.IsFindLastNode)
         {
@@ -55,7 +58,7 @@ public static partial class SyntaxNodeUtils
             return null;
         }
 
-        var walker = new UsageAnalysisWalker(model, node, null, null, new List<SyntaxNode>(), options);
+        var walker = new UsageAnalysisWalker(model, node, null, null, GetKeyNodes(node), options);
         walker.Visit(block);
         changeSite = walker.ValueChangeSite;
         return GetUsageResult(walker);
@@ -72,7 +75,7 @@ public static partial class SyntaxNodeUtils
             return null;
         }
 
-        var walker = new UsageAnalysisWalker(model, node, node, null, new List<SyntaxNode>(), options);
+        var walker = new UsageAnalysisWalker(model, node, node, null, GetKeyNodes(node), options);
         if (block.Contains(node))
         {
             WalkAfter(walker, block, node);
@@ -83,6 +86,65 @@ public static partial class SyntaxNodeUtils
         }
 
         return GetUsageResult(walker);
+    }
+
+    /// <summary>
+    /// Whether the variables that lastNode reads keep their values from firstNode up to lastNode,
+    /// as the declaration info of the enclosing member tells it: false when one of them may be
+    /// reassigned there (an assignment, an increment, a ref or out argument, a library call on
+    /// it, or a call of a member of the source that changes it), and when lastNode is missing.
+    /// </summary>
+    public static bool AnalyzeUsageBetweenWithInfoDeclaration(SemanticModelAdapter model, SyntaxNode firstNode, SyntaxNode lastNode)
+    {
+        if (firstNode is null || lastNode is null)
+        {
+            return false;
+        }
+
+        var changes = firstNode.GetInfoOfContainingDeclaration(model).ChangePositionsOfDependencies;
+        foreach (var name in lastNode.DescendantNodesAndSelf().OfType<IdentifierNameSyntax>())
+        {
+            // Only the values that lastNode reads matter: a plain assignment target or an out
+            // argument there is written, not read.
+            var target = name.Parent is MemberAccessExpressionSyntax access && access.Name == name ? (ExpressionSyntax)access : name;
+            if (target.Parent is AssignmentExpressionSyntax { RawKind: (int)SyntaxKind.SimpleAssignmentExpression } assignment && assignment.Left == target ||
+                target.Parent is ArgumentSyntax argument && argument.RefKindKeyword.IsKind(SyntaxKind.OutKeyword))
+            {
+                continue;
+            }
+
+            if (model.GetSymbol(name) is not { } symbol || !changes.TryGetValue(symbol, out var positions))
+            {
+                continue;
+            }
+
+            if (positions.Any(position => (position.Item3 & ValueChangeFlags.PotentialReassignment) != 0 &&
+                                          position.Item1.SyntaxTree == firstNode.SyntaxTree &&
+                                          position.Item1.Span.Start >= firstNode.SpanStart &&
+                                          position.Item1.Span.Start < lastNode.SpanStart))
+            {
+                return false;
+            }
+        }
+
+        return true;
+    }
+
+    /// <summary>
+    /// The nodes whose writes change the value of node: node itself and, for an expression, the
+    /// accesses and names it is built from (for "a.b[i]": "a.b", "a" and "i").
+    /// </summary>
+    private static List<SyntaxNode> GetKeyNodes(SyntaxNode node)
+    {
+        var keyNodes = new List<SyntaxNode> { node };
+        if (node is ExpressionSyntax)
+        {
+            var walker = new ExpressionWalkerForEqualValues();
+            walker.Visit(node);
+            keyNodes.AddRange(walker.KeyNodes.Where(keyNode => keyNode != node));
+        }
+
+        return keyNodes;
     }
 
     private static bool? GetUsageResult(UsageAnalysisWalker walker)

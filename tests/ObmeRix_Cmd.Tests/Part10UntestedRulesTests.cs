@@ -80,6 +80,8 @@ public class Part10UntestedRulesAnnotationTests
     [Theory]
     // V3186: GetRange takes more elements than the list holds.
     [InlineData("V3186", "using System.Collections.Generic;\nclass C {\n List<int> F() {\n  var l = new List<int>();\n  return l.GetRange(0, 1);\n }\n}", "using System.Collections.Generic;\nclass C {\n List<int> F() {\n  var l = new List<int>();\n  return l.GetRange(0, 0);\n }\n}", 5)]
+    // V3186: LastIndexOf searches back over more chars than lie before its start.
+    [InlineData("V3186", "class C {\n int F(string s) {\n  return s.LastIndexOf('a', 1, 3);\n }\n}", "class C {\n int F(string s) {\n  return s.LastIndexOf('a', 1, 2);\n }\n}", 3)]
     // V3225: Stream.Read returns 0 at the end, never -1.
     [InlineData("V3225", "class C {\n bool F(System.IO.Stream s, byte[] b) {\n  return s.Read(b, 0, 4) == -1;\n }\n}", "class C {\n bool F(System.IO.Stream s, byte[] b) {\n  return s.Read(b, 0, 4) == 0;\n }\n}", 3)]
     // V5617: a request timeout of more than two hours.

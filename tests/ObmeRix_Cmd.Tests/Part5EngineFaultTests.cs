@@ -48,34 +48,19 @@ public class Part5EngineFaultTests
 }
 
 /// <summary>
-/// V5626 needs a sink annotated as a ReDoS target, which the built-in tables don't name: a user
-/// annotation file marks the input of Regex.IsMatch, read as the project parser reads it. It adds to
-/// the shared tables, so it runs in the user-annotation collection.
+/// V5626: the input of a regular expression built from a pattern with a nested repetition is the
+/// target of ReDoS; the Regex methods' input is annotated as such in the built-in table.
 /// </summary>
-[Collection("Part6UserAnnotationTests")]
-public class Part5EngineFaultUserAnnotatedTests
+public class Part5EngineFaultRegexTests
 {
-    [Fact]
-    public void Vulnerable_regex_mark_of_the_created_object_is_on_its_value_at_the_call()
+    [Theory]
+    [InlineData("var r = new System.Text.RegularExpressions.Regex(\"^(a+)+$\");\n  r.IsMatch(s);")]
+    [InlineData("System.Text.RegularExpressions.Regex.IsMatch(s, \"^(a+)+$\");")]
+    public void Vulnerable_regex_run_on_user_input_is_reported_at_the_call(string call)
     {
-        var path = Path.Combine(Path.GetTempPath(), $"part5c_{Guid.NewGuid()}.json");
-        File.WriteAllText(path, "{ \"version\": 1, \"language\": \"CS\", \"annotations\": [ { \"type\": \"Method\", \"namespace_name\": \"System.Text.RegularExpressions\", " +
-                                "\"type_name\": \"Regex\", \"method_name\": \"IsMatch\", \"params\": [ { \"attributes\": [ \"RedosTarget\" ] } ] } ] }");
-        List<CSharpUserMethodAnnotation> methods;
-        using (var logger = new ErrorLoggerToTempDirectory("Part5cTests"))
-            Assert.True(new UserAnnotationsParser(path, logger).TryGetAllUserAnnotations(out methods, out _, out _, null));
-        File.Delete(path);
-
-        const string faulty = "class C {\n void F() {\n  var s = System.Console.ReadLine();\n  var r = new System.Text.RegularExpressions.Regex(\"^(a+)+$\");\n  r.IsMatch(s);\n }\n}";
-        CSharpMethodAnnotationList.Methods.AddRange(methods);
-        try
-        {
-            Assert.Equal(new[] { 5 }, Part10RuleRunner.Lines("V5626", faulty));
-            Assert.Empty(Part10RuleRunner.Lines("V5626", faulty.Replace("^(a+)+$", "^a+$")));
-        }
-        finally
-        {
-            methods.ForEach(m => CSharpMethodAnnotationList.Methods.Remove(m));
-        }
+        var faulty = "class C {\n void F() {\n  var s = System.Console.ReadLine();\n  " + call + "\n }\n}";
+        var line = call.Contains('\n') ? 5 : 4;
+        Assert.Equal(new[] { line }, Part10RuleRunner.Lines("V5626", faulty));
+        Assert.Empty(Part10RuleRunner.Lines("V5626", faulty.Replace("^(a+)+$", "^a+$")));
     }
 }

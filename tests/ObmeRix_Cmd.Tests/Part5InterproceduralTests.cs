@@ -18,6 +18,8 @@ public class Part5InterproceduralTests
     [InlineData("V3156", "bool G(string p) { return System.Text.RegularExpressions.Regex.IsMatch(p, \"a\"); }")]
     // V3080: the callee dereferences its parameter (a Dereference event on the parameter).
     [InlineData("V3080", "void G(string p) { var n = p.Length; }")]
+    // V3080: the same dereference in an expression-bodied callee.
+    [InlineData("V3080", "int G(string p) => p.Length;")]
     public void Null_argument_used_by_the_callee_is_reported_at_the_call(string code, string callee)
     {
         Assert.Equal(new[] { 4 }, Part10RuleRunner.Lines(code, Source("null", callee)));

@@ -391,6 +391,11 @@ public class InvocationVirtualValuesEvaluator : BlockVirtualValuesEvaluator
     {
         base.AfterVisitInfoCreated(visitInfo);
 
+        // An expression body starts from the call's container itself, as a block body does (see
+        // BeforeProcessBlock), so that the uses of the parameters inside it stay on their values.
+        if (visitInfo.Node == MethodBody && MethodBody is ArrowExpressionClauseSyntax && visitInfo.VirtualValues == null)
+            visitInfo.VirtualValues = VisitInfoContainer.First().VirtualValues;
+
         if (visitInfo is SwitchVisitInfo switchVisitInfo)
             switchVisitInfo.AfterNodeVisit += SwitchVisitInfo_AfterBlockVisit;
     }
@@ -429,9 +434,9 @@ public class InvocationVirtualValuesEvaluator : BlockVirtualValuesEvaluator
 
         if (returnType == SpecialType.System_Boolean)
         {
-            var scopeVirtualValuesContainer =
-                new VirtualValuesFinder(Model, VisitInfoContainer, TimeoutAndGlobalCancellationToken)
-                    .GetVirtualValuesContainer(expression);
+            // The container given is the scope's: a return statement finds it through the visit
+            // records, and an expression body, which has no record yet, is given the call's.
+            var scopeVirtualValuesContainer = parentContainer;
                 
             var virtualValuesEvaluator = new BooleanVirtualValuesEvaluator(Model, expression,
                 scopeVirtualValuesContainer, true, false, TimeoutAndGlobalCancellationToken);
@@ -491,7 +496,10 @@ public class InvocationVirtualValuesEvaluator : BlockVirtualValuesEvaluator
             var arrowFunctionVirtualValuesContainer =
                 GetVirtualValuesContainer(arrowFunction.Expression, returnType,
                     VisitInfoContainer.First().VirtualValues!);
-            
+            // The body is walked as a block's statements are, after its value is taken as a
+            // return's is, so that the uses of the parameters inside it are recorded.
+            Visit(arrowFunction);
+
             // An expression body is a single exit, using the throw expression as the node when the
             // body only throws, so the halt check can recognize it.
             var returnNode = arrowFunction.Expression is ThrowExpressionSyntax throwExpression

@@ -345,8 +345,9 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
             
             TransferAnnotationInsideMemberAccess(node, virtualVariables);
 
-            // A weak-reference target read at the stop node keeps the marked entry stored above.
-            CheckStopNode(node, weakTargetStored);
+            // A stop node keeps the entry that a handler above stored (a weak-reference target, a
+            // taint or a mark passed from the object), rather than reading it again from the container.
+            CheckStopNode(node, weakTargetStored || Results.ContainsKey(node));
             if (!Results.ContainsKey(node))
             {
                 Results.Add(node, virtualVariables);
@@ -476,7 +477,9 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
                         newAnnotations.Add(variable);
                     }
                     
-                    virtualVariables?.AddRange(newAnnotations);
+                    // The stored list may be the caller's own list: then it holds the group already.
+                    if (!ReferenceEquals(virtualVariables, Results[destinationNode]))
+                        virtualVariables?.AddRange(newAnnotations);
                     return;
                 }
             }

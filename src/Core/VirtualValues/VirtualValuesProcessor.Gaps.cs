@@ -67,7 +67,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
                 return;
             }
 
-            var value = VirtualValuesUtils.GetIntegerVirtualValue(Model, container, divisor, true, Walker.TimeoutAndGlobalCancellationToken);
+            var value = VirtualValuesUtils.GetOrCreateIntegerVirtualValue(Model, container, divisor, Walker.TimeoutAndGlobalCancellationToken);
             if (value.GetMinBound() <= 0 && value.GetMaxBound() >= 0)
             {
                 value.AppendUtilizationEvent(divisor, UtilizationEventType.Division, divisor, value.Clone(false));

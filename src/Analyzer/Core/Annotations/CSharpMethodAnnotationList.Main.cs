@@ -162,12 +162,16 @@ internal static partial class CSharpMethodAnnotationList
 		Add(MethodFlags.UseReturn, "System", "String", "Substring",
 			AddArg(ArgFlags.Index, typeof(int)),
 			AddArg(ArgFlags.Index, typeof(int)));
+		// The input that a regular expression is run on is the target of ReDoS (V5626).
 		foreach (var name in new[] { "IsMatch", "Match", "Matches", "Split" })
 			Add(MethodFlags.None, "System.Text.RegularExpressions", "Regex", name,
-				AddArg(ArgFlags.NotNull, typeof(string)),
+				AddArg(ArgFlags.NotNull | ArgFlags.ReDoSTarget, typeof(string)),
 				AddArg(ArgFlags.NotNull | ArgFlags.Regex, typeof(string)));
+		foreach (var name in new[] { "IsMatch", "Match", "Matches", "Split" })
+			Add(MethodFlags.None, "System.Text.RegularExpressions", "Regex", name,
+				AddArg(ArgFlags.NotNull | ArgFlags.ReDoSTarget, typeof(string)));
 		Add(MethodFlags.None, "System.Text.RegularExpressions", "Regex", "Replace",
-			AddArg(ArgFlags.NotNull, typeof(string)),
+			AddArg(ArgFlags.NotNull | ArgFlags.ReDoSTarget, typeof(string)),
 			AddArg(ArgFlags.NotNull | ArgFlags.Regex, typeof(string)),
 			AddArg(ArgFlags.NotNull, typeof(string)));
 		Add(MethodFlags.None, "System.Threading", "Thread", "Sleep",
@@ -235,6 +239,11 @@ internal static partial class CSharpMethodAnnotationList
 		// Sections (V3186): GetRange(index, count) takes count elements forward from index.
 		Add(MethodFlags.FormForwardSection, "System.Collections.Generic", "List", "GetRange",
 			AddArg(ArgFlags.Index | ArgFlags.ShouldBeLessThanOrEqualCollectionCount, typeof(int)),
+			AddArg(ArgFlags.Index | ArgFlags.WorkingSectionSize, typeof(int)));
+		// LastIndexOf(value, startIndex, count) searches count chars backward from startIndex.
+		Add(MethodFlags.FormBackwardSection, "System", "String", "LastIndexOf",
+			AddArg(ArgFlags.None, typeof(char)),
+			AddArg(ArgFlags.Index | ArgFlags.ShouldBeLessThanCollectionCount, typeof(int)),
 			AddArg(ArgFlags.Index | ArgFlags.WorkingSectionSize, typeof(int)));
 		// Results that are never below 0 (V3225): Read(buffer, offset, count) returns 0 at the end.
 		Methods.Add(new CSharpMethodAnnotation(new CSharpMethodReturnTypeAnnotation(ReturnFlags.None, null, null, Tuple.Create(0L, false)),

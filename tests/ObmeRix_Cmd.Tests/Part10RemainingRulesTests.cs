@@ -124,6 +124,13 @@ public class Part10RemainingNullRuleTests
         Assert.Empty(Part10RuleRunner.Lines("V3156", faulty.Replace("s = null", "s = \"a\"")));
     }
 
+    [Theory]
+    // An extension call after ?. and a call that leaves an optional parameter out (Debug.Assert's
+    // message) have fewer written arguments than annotated ones.
+    [InlineData("using System.Linq;\nclass C {\n bool F(System.Collections.Generic.List<int> l) {\n  return l?.Where(x => x > 1).Any() == true;\n }\n}")]
+    [InlineData("class C {\n void F(int x) {\n  System.Diagnostics.Debug.Assert(x != 0);\n }\n}")]
+    public void V3156_checks_only_the_written_arguments(string source) => Assert.Empty(Part10RuleRunner.Lines("V3156", source));
+
     [Fact]
     public void V3080_dereference_after_a_null_check_that_lets_null_through()
     {

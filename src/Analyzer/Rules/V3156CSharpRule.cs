@@ -131,7 +131,8 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 			// A reduced extension call has its receiver as annotated argument 0, which
 			// ApplyRuleV3156ThisArgument checks, so the written arguments start at 1.
 			var offset = _isExtensionMethod ? 1 : 0;
-			for (var i = offset; i < annotationArguments.Count; i++)
+			// Optional parameters left out have no written argument to check.
+			for (var i = offset; i < annotationArguments.Count && i - offset < expressionArguments.Count; i++)
 			{
 				// A params parameter is only checked when exactly one argument fills it; with zero
 				// or several arguments in the params slot, checking stops at this parameter.
@@ -140,8 +141,6 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 					return;
 				}
 
-				// Assumes at least as many arguments as annotated parameters before any params
-				// entry.
 				var argumentExpression = expressionArguments[i - offset];
 				var virtualValue = VirtualValuesUtils.GetReferenceVirtualValue(model, visitInfo.ParentContainer, argumentExpression);
 				if (annotationArguments[i].NotNull
@@ -199,6 +198,12 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 				ApplyRuleV3156InterProcedural(
 					model, visitInfo, invocation,
 					access.Expression, results, index: 0);
+			}
+			// After ?. the receiver is not null; the written arguments are shifted all the same.
+			else if (invocation.Expression is MemberBindingExpressionSyntax binding
+				&& model.GetSymbol(binding) is IMethodSymbol { MethodKind: MethodKind.ReducedExtension })
+			{
+				_isExtensionMethod = true;
 			}
 		}
 

@@ -60,9 +60,14 @@ public class AssignedValRelatedToConditionAnnotation : VariableAnnotation<Origin
 
     public static bool IsUnknownValue(IVirtualValue value) => value.State == VirtualState.Unknown;
 
+    /// <summary>
+    /// The variable of the same kind on the same node: a string, for one, has both a reference and
+    /// a string variable, and only values of one kind can be AND-ed.
+    /// </summary>
     public static IVirtualVariable? FindVariable(SemanticModelAdapter model, IEnumerable<IVirtualVariable> variables,
         IVirtualVariable pattern) =>
-        variables.FirstOrDefault(variable => SyntaxNodeUtils.AreNodesTheSameVariable(model, variable.GetNode(), pattern.GetNode()));
+        variables.FirstOrDefault(variable => variable.GetType() == pattern.GetType() &&
+                                             SyntaxNodeUtils.AreNodesTheSameVariable(model, variable.GetNode(), pattern.GetNode()));
 
     /// <summary>
     /// The current condition's variable for a variable of the relation's condition. It is the

@@ -986,13 +986,13 @@ public class ReferenceVirtualValue : MemberContainingValue, IVirtualValue
 			var destroyState = GetMergedDestroyStateAnd(out var stateSource, out var sourceType);
 			ReferenceVirtualValue value;
 
-			// Same definite null state on both sides keeps it; the PotentialNull test comes first
-			// because IsNull is null for PotentialNull, so two PotentialNull values would pass the
-			// equality and then fail on the forced Value.
+			// Same null state on both sides keeps it: Null, NotNull, or Unknown (a Set value whose
+			// null state is not known, as the count variable of a collection that Any or Contains
+			// narrows); IsNull is null for Unknown, so the state itself is passed on.
 			if (left.ValueNullState != NullState.PotentialNull
 					&& left.IsNull == right.IsNull)
 			{
-				value = new ReferenceVirtualValue(left.IsNull!.Value,
+				value = new ReferenceVirtualValue(left.ValueNullState,
 					left.ContractExpression ?? right.ContractExpression,
 					count,
 					contractType: ContainerUtils.GetContractType(left, right),
@@ -1282,12 +1282,13 @@ public class ReferenceVirtualValue : MemberContainingValue, IVirtualValue
 		var destroyState = GetMergedDestroyState(left, right, out var stateSource, out var sourceType);
 
 		ReferenceVirtualValue value = null!;
-		// The PotentialNull guard keeps IsNull!.Value from being read when both sides are
-		// PotentialNull and IsNull is null on both.
+		// Same null state on both sides keeps it: Null, NotNull, or Unknown (a Set value whose
+		// null state is not known, as the count variable of a collection that Any or Contains
+		// narrows); IsNull is null for Unknown, so the state itself is passed on.
 		if (left.ValueNullState != NullState.PotentialNull
 				&& left.IsNull == right.IsNull)
 		{
-			value = new ReferenceVirtualValue(left.IsNull!.Value,
+			value = new ReferenceVirtualValue(left.ValueNullState,
 				left.ContractExpression ?? right.ContractExpression,
 				count,
 				ContainerUtils.GetContractType(left, right),

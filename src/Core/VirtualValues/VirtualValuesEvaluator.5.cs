@@ -537,6 +537,12 @@ public partial class VirtualValuesEvaluator : CSharpSyntaxWalker
                 ).Cast<IVirtualVariable>().ToList()
                 : variables;
 
+            // The other operand is narrowed by, or narrows by, its first integer: a ?. operand
+            // also holds the null it may give, and an operand with no integer gives nothing.
+            var valuesVariable = valueVariables.OfType<IntegerVariable>().FirstOrDefault();
+            if (valuesVariable == null)
+                return;
+
             foreach (var variable in integers.OfType<IntegerVariable>())
             {
                 if (variable.Value.State != VirtualState.Set)
@@ -551,11 +557,7 @@ public partial class VirtualValuesEvaluator : CSharpSyntaxWalker
                 {
                     if (inverseLogic)
                     {
-                        // With inverted logic, the other operand is the one narrowed. Only the
-                        // first variable of the other operand is used, and it is assumed to be an
-                        // IntegerVariable; any other kind throws InvalidCastException.
-                        var valuesVariable = (IntegerVariable)valueVariables[0];
-
+                        // With inverted logic, the other operand is the one narrowed.
                         if (valuesVariable.Value.State != VirtualState.Set)
                             continue;
 
@@ -579,9 +581,9 @@ public partial class VirtualValuesEvaluator : CSharpSyntaxWalker
                                 variable.Owner,
                                 IntegerVirtualValue.ExceptInterval(
                                     variable.Value,
-                                    ((IntegerVariable)valueVariables[0]).Value
+                                    valuesVariable.Value
                                 ),
-                                variable.IsConstant && valueVariables[0].GetIsConstant())
+                                variable.IsConstant && valuesVariable.IsConstant)
                         );
                     }
                 }
@@ -596,9 +598,9 @@ public partial class VirtualValuesEvaluator : CSharpSyntaxWalker
                             variable.Owner,
                             IntegerVirtualValue.ExceptInterval(
                                 variable.Value,
-                                ((IntegerVariable)valueVariables[0]).Value
+                                valuesVariable.Value
                             ),
-                            variable.IsConstant && valueVariables[0].GetIsConstant()
+                            variable.IsConstant && valuesVariable.IsConstant
                         )
                     );
                 }

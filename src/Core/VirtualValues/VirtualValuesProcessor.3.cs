@@ -310,8 +310,11 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
                     {
                         // Otherwise the value after the try/catch is the union (OrOperator) of the
                         // state before the catch and the state at its end, because either path may
-                        // reach the code that follows.
-                        vv.GetValue().CopyFrom(isParentJumpStatement && vvInBlock.GetValue().Assigned ? vvInBlock.GetValue() : vv.GetValue().OrOperator(vvInBlock.GetValue()));
+                        // reach the code that follows. A placeholder (DummyVirtualValue, such as the
+                        // name of a method called in a condition) has no value to join, and its
+                        // operators throw.
+                        if (vv.GetValue() is not DummyVirtualValue)
+                            vv.GetValue().CopyFrom(isParentJumpStatement && vvInBlock.GetValue().Assigned ? vvInBlock.GetValue() : vv.GetValue().OrOperator(vvInBlock.GetValue()));
                     }
                     else
                     {

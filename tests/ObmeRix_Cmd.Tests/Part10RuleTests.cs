@@ -68,6 +68,8 @@ internal static class Part10RuleRunner
 public class Part10SyntaxRuleTests
 {
     [Theory]
+    // V3001: the same sub-expression on both sides of &&.
+    [InlineData("V3001", "class C {\n bool F(int a, int b, int c) {\n  return a == b && a == b;\n }\n}", "class C {\n bool F(int a, int b, int c) {\n  return a == b && a == c;\n }\n}", 3)]
     // V3004: then and else branches are the same.
     [InlineData("V3004", "class C {\n int F(bool b) {\n  int x; if (b) { x = 1; } else { x = 1; }\n  return x;\n }\n}", "class C {\n int F(bool b) {\n  int x; if (b) { x = 1; } else { x = 2; }\n  return x;\n }\n}", 3)]
     // V3012: both results of ?: are the same.

@@ -237,4 +237,33 @@ public class Part4WalkerTests
         Assert.False(file.Unit.Successed);
         Assert.DoesNotContain(errors, e => e.ErrorCode == CSharpRulesWalker.AnalysisTimeoutErrorCode);
     }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void StaticMethodsAndOperators_ReachTheRulesAndTheEngine(bool faulty)
+    {
+        using var file = new Part4AnalysedFile($$"""
+            class Sample
+            {
+                static void Main(string[] args)
+                {
+                    string name = args.Length > 0 ? args[0] : {{(faulty ? "null" : "\"\"")}};
+                    System.Console.WriteLine(name.Length);
+                    {{(faulty ? "" : "name = ")}}"abc".Replace("a", "b");
+                }
+                static bool Same(int a, int b, int c) => a == b && a == {{(faulty ? "b" : "c")}};
+                int V, W;
+                public static bool operator ==(Sample x, Sample y) => x.V == y.V && x.{{(faulty ? "V" : "W")}} == y.{{(faulty ? "V" : "W")}};
+                public static bool operator !=(Sample x, Sample y) => !(x == y);
+                public override bool Equals(object o) => false;
+                public override int GetHashCode() => 0;
+            }
+            """);
+
+        var found = file.Analyse().Where(e => e.ErrorCode is "V3080" or "V3010" or "V3001")
+                        .Select(e => (e.ErrorCode, e.LineNumber)).OrderBy(e => e.LineNumber).ToArray();
+
+        Assert.Equal(faulty ? new[] { ("V3080", 6), ("V3010", 7), ("V3001", 9), ("V3001", 11) } : Array.Empty<(string, int)>(), found);
+    }
 }

@@ -33,16 +33,11 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Walkers
         protected VirtualValuesProcessor VirtualValuesProcessor { get; set; }
 
         /// <summary>
-        /// Static methods are skipped entirely. No rules run for them, and because the base visit
-        /// is never reached, nothing inside their bodies is visited either.
+        /// Static and instance methods alike reach the rules, the virtual-values setup and their bodies.
         /// </summary>
         public override void VisitMethodDeclaration(MethodDeclarationSyntax node)
         {
-            // Returning here also skips the virtual-values setup below, so no container is created
-            // for a static method.
-            if (node.Modifiers.Any(m => m.IsKind(SyntaxKind.StaticKeyword)))
-                return;
-            // Methods recognised as Razor build-tree methods are skipped in the same way, with
+            // Methods recognised as Razor build-tree methods are skipped, with
             // neither their rules nor their children visited.
             if (IsRazorBuildTreeMethod(node))
                 return;
@@ -182,14 +177,10 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Walkers
         }
 
         /// <summary>
-        /// C# requires most operator declarations to be static. This check therefore skips them
-        /// together with their bodies, and only non-static operators reach the rules.
+        /// Operator declarations, static or not, reach the rules together with their bodies.
         /// </summary>
         public override void VisitOperatorDeclaration(OperatorDeclarationSyntax node)
         {
-            if (node.Modifiers.Any(m => m.IsKind(SyntaxKind.StaticKeyword)))
-                return;
-
             CommonVisit(
                 typeof(IVisitOperatorDeclarationRule),
                 node,

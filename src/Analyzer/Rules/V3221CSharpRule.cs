@@ -331,8 +331,7 @@ public class V3221CSharpRule : ISingleErrorCodeRule, IVisitInvocationExpressionR
                     descendantNode,
                 },
                 AnalyzerResources.V3221Message,
-                string.Format(AnalyzerResources.V3221MessageVerbose,
-                    descendantNode.GetMethodName(), node.GetCaller()),
+                string.Format(AnalyzerResources.V3221MessageVerbose, node.GetCaller()),
                 null,
                 null,
                 AnalyzerResources.V3221MessageVerbose);

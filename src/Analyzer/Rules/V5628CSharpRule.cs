@@ -91,7 +91,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
             string methodKindStr, string indexNumberAsString, uint cweId)
         {
             return new MessageInfo(AnalyzerResources.V5628MessageInterprocedural,
-                AnalyzerResources.V5628MessageInterproceduralVerbose,
+                AnalyzerResources.V5628MessageInterprocedural,
                 methodKindStr, indexNumberAsString);
         }
 

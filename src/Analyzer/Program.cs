@@ -426,7 +426,7 @@ internal class AnalyzerRunner
         // license.
         if (analyzerArguments.ParseSolutionMode)
         {
-            return StandaloneSolutionParser.ParseSolution(analyzerArguments.FilePath,
+            return StandaloneSolutionParser.ParseSolution(Path.GetFullPath(analyzerArguments.FilePath),
                 analyzerArguments.Platform, analyzerArguments.Configuration);
         }
 

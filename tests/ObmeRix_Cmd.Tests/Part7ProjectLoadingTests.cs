@@ -187,6 +187,7 @@ public class Part7IncrementalAnalysisTests
     }
 }
 
+[Collection(Part3ConsoleCollection.Name)]
 public class Part7ParseSolutionModeTests
 {
     private const string AppGuid = "{11111111-2222-3333-4444-555555555555}";
@@ -227,15 +228,21 @@ public class Part7ParseSolutionModeTests
     {
         var output = new StringWriter();
         TextWriter original = Console.Out;
+        string cwd = Environment.CurrentDirectory;
         Console.SetOut(output);
+        // As a user runs it: in the target's folder, with the target's name alone.
+        Environment.CurrentDirectory = Path.GetDirectoryName(solution)!;
         try
         {
-            AnalysisRunState state = StandaloneSolutionParser.ParseSolution(solution, platform, configuration);
+            var state = (AnalysisRunState)AnalyzerRunner.Run(new[] { "-t", Path.GetFileName(solution), "--parseSolution", "-p", platform, "-c", configuration });
             return (state, output.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
                 .Where(line => line.Contains(Path.GetDirectoryName(solution)!)).ToArray());
         }
         finally
         {
+            // The mode silences the logger for the rest of the process.
+            EVBENORLogger.SilentMode = false;
+            Environment.CurrentDirectory = cwd;
             Console.SetOut(original);
         }
     }

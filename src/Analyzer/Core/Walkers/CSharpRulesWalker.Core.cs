@@ -60,6 +60,8 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Walkers
         private readonly SyntaxTree _fullTree;
         private readonly CancellationTokenSource _timeoutSource;
         private readonly CancellationTokenSource _linkedSource;
+        // The token the model had before this walk; given back when the walk is disposed.
+        private readonly CancellationToken _modelTokenBeforeWalk;
         private readonly List<VisibleVariablesContainer> _visibleVariables = new();
         private readonly Dictionary<SyntaxNode, (ShortcutType? nodeType, bool reachable)> _reachabilityResults = new();
         private readonly bool _calculateReachability;
@@ -114,7 +116,10 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Walkers
             _linkedSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, _timeoutSource.Token);
             TimeoutAndGlobalCancellationToken = _linkedSource.Token;
             if (model != null)
+            {
+                _modelTokenBeforeWalk = model.CancellationToken;
                 model.CancellationToken = TimeoutAndGlobalCancellationToken;
+            }
 
             _calculateReachability = calculateReachability;
             _calculateHaltReachability = calculateReachability;
@@ -515,6 +520,10 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Walkers
 
             if (disposing)
             {
+                // Other files of the project reach this model through their calls: they must not
+                // meet the token of this walk once it timed out.
+                if (_linkedSource != null && Model != null)
+                    Model.CancellationToken = _modelTokenBeforeWalk;
                 _linkedSource?.Dispose();
                 _timeoutSource?.Dispose();
             }

@@ -28,6 +28,15 @@ public class Part4StaticCodeTests
         Assert.Empty(Part10RuleRunner.Lines(code, clean));
     }
 
+    [Theory]
+    // ?? of two nullable structs (placeholder values), in a static method called from an anonymous object.
+    [InlineData("struct S { public int V; }\nclass L { public S Args; }\nclass O { public L List; }\nclass C {\n static S Pick(O a, O b) => (a?.List?.Args ?? b?.List?.Args).GetValueOrDefault();\n object F(O a, O b) => new { p = Pick(a, b) };\n}")]
+    public void Engine_follows_static_code_without_failing(string source)
+    {
+        var failure = Part10RuleRunner.Run(source).FirstOrDefault(e => e.ErrorCode == CSharpRulesWalker.AnalyzerFailErrorCode);
+        Assert.True(failure == null, failure?.Message);
+    }
+
     /// <summary>
     /// Two files of one project walked one after the other, as the analysis units of a project
     /// share its models: the walk of the first ends cancelled (as at its timeout), and the second

@@ -49,7 +49,8 @@ public partial class VirtualValuesEvaluator
 
                 result.Add(new ReferenceVariable(node, null, value));
             }
-            else if (rightVariable != null)
+            // Placeholders of values the engine does not model cannot be OR-ed.
+            else if (rightVariable != null && leftVariable is not DummyVariable)
             {
                 result.Add(VirtualValuesUtils.GetVariableForValue(leftVariable.GetValue().OrOperator(rightVariable.GetValue()), node));
             }

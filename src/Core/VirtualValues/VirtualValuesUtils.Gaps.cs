@@ -102,8 +102,9 @@ public static partial class VirtualValuesUtils
     /// The state at the head of a loop: the state before it, joined with the state at the end of
     /// its body (and of every continue), the body being walked once from the state where the
     /// condition holds. The loop evaluator leaves the variables assigned in the body unknown, so
-    /// one walk covers every iteration. A loop walked already within the evaluation of an outer
-    /// loop is not walked again.
+    /// one walk covers every iteration; a value first tracked in the body (a call's result, a
+    /// parameter first read there) is unknown at the head, as the first iteration has not set it.
+    /// A loop walked already within the evaluation of an outer loop is not walked again.
     /// </summary>
     private static VirtualValuesContainer GetLoopContainer(SemanticModelAdapter model, StatementSyntax loopStatement, StatementSyntax body,
         ExpressionSyntax? condition, VirtualValuesContainer container, CancellationToken cancellationToken,
@@ -139,7 +140,7 @@ public static partial class VirtualValuesUtils
         {
             endOfBody = afterBody(endOfBody);
         }
-        MergeVirtualValuesContainers(model, endOfBody, head, false);
+        MergeVirtualValuesContainers(model, endOfBody, head, true);
         return head;
     }
 

@@ -293,7 +293,7 @@ public class InvocationVirtualValuesEvaluator : BlockVirtualValuesEvaluator
         if (throwCondition != null)
         {
             var container = VisitInfoContainer.Last(vi => vi.VirtualValues != null).VirtualValues;
-            var evaluator = new VirtualValuesEvaluator(Model, throwCondition, container!);
+            var evaluator = new VirtualValuesEvaluator(Model, throwCondition, container!, TimeoutAndGlobalCancellationToken);
             // The false container holds the states in which the throw condition does not hold,
             // that is, the states after the throw is passed.
             var negatedContainer = evaluator.GetFalseContainer(false);

@@ -88,7 +88,8 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
 			Model = model;
 			Root = root;
 			Containers.Push(container);
-			_cancellationToken = cancellationToken;
+			// Without a token of its own the evaluation ends with the walk of the model's file.
+			_cancellationToken = cancellationToken == default && model != null ? model.CancellationToken : cancellationToken;
 		}
 
 		public VirtualValuesEvaluator(

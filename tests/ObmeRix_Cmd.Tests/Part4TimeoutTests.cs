@@ -18,16 +18,17 @@ public class Part4TimeoutTests
 {
     /// <summary>
     /// V3022 evaluates the returned condition with an evaluator given no token, and follows the call
-    /// in it into another file of the project through minutes of nested evaluation: that evaluation
-    /// ends when the time of the walked file is up.
+    /// in it into another file of the project through minutes of nested evaluation, where the walks
+    /// of the called bodies evaluate their arguments again with no token: that evaluation ends when
+    /// the time of the walked file is up.
     /// </summary>
     [Fact]
     public void RuleEvaluationIntoAnotherFile_EndsWithTheTimeOfTheWalkedFile()
     {
         var dir = Path.Combine(Path.GetTempPath(), $"Part4Timeout{Guid.NewGuid():N}");
         var check = CSharpSyntaxTree.ParseText("partial class C {\n static bool Check(int y) {\n  return A4(y) | y > 0;\n }\n}", path: Path.Combine(dir, "Check.cs"));
-        var calls = CSharpSyntaxTree.ParseText("partial class C {\n static bool A0(int x) => x > 5;\n" + string.Concat(Enumerable.Range(1, 4).Select(k =>
-            $" static bool A{k}(int x) => A{k - 1}(x * 2) | A{k - 1}(x * 2 + 1);\n")) + "}", path: Path.Combine(dir, "Calls.cs"));
+        var calls = CSharpSyntaxTree.ParseText("using System.Collections.Generic;\npartial class C {\n static bool A0(int x) => x > 5;\n static bool Use(bool b, int x) => b;\n" + string.Concat(Enumerable.Range(1, 4).Select(k =>
+            $" static bool A{k}(int x) {{ var s = new List<int>(); s.Add(A{k - 1}(x * 2) ? 1 : 0); return Use(A{k - 1}(x * 2 + 1), s.Count); }}\n")) + "}", path: Path.Combine(dir, "Calls.cs"));
         var references = ((string)AppContext.GetData("TRUSTED_PLATFORM_ASSEMBLIES")).Split(Path.PathSeparator).Select(p => MetadataReference.CreateFromFile(p));
         var compilation = CSharpCompilation.Create("Part4Timeout", new[] { check, calls }, references, new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary));
         var caches = new SemanticModelCachesContainer(compilation, Array.Empty<Document>(), CancellationToken.None, TargetFrameworkInfo.Default);

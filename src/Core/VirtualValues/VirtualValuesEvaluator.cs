@@ -88,8 +88,8 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
 			Model = model;
 			Root = root;
 			Containers.Push(container);
-			// Without a token of its own the evaluation ends with the walk of the model's file.
-			_cancellationToken = cancellationToken == default && model != null ? model.CancellationToken : cancellationToken;
+			// Without a token of its own the evaluation ends with the file walk that runs it.
+			_cancellationToken = cancellationToken.CanBeCanceled ? cancellationToken : Analyzer.Core.Walkers.CSharpRulesWalker.CurrentWalkToken;
 		}
 
 		public VirtualValuesEvaluator(

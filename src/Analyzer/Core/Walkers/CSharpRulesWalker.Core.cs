@@ -62,6 +62,11 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Walkers
         private readonly CancellationTokenSource _linkedSource;
         // The token the model had before this walk; given back when the walk is disposed.
         private readonly CancellationToken _modelTokenBeforeWalk;
+        // The token of the file walk on this thread: a walk or an evaluation given no token of its
+        // own, also one that follows a call into another file, ends with it.
+        [ThreadStatic]
+        private static CancellationToken t_walkToken;
+        internal static CancellationToken CurrentWalkToken => t_walkToken;
         private readonly List<VisibleVariablesContainer> _visibleVariables = new();
         private readonly Dictionary<SyntaxNode, (ShortcutType? nodeType, bool reachable)> _reachabilityResults = new();
         private readonly bool _calculateReachability;
@@ -137,7 +142,7 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Walkers
         {
             Model = model;
             _fullTree = node?.SyntaxTree ?? model?.SyntaxTree;
-            TimeoutAndGlobalCancellationToken = cancellationToken;
+            TimeoutAndGlobalCancellationToken = cancellationToken.CanBeCanceled ? cancellationToken : t_walkToken;
             _calculateReachability = true;
             _calculateHaltReachability = true;
             VisitInfoContainer = new VisitInfoContainer(this);
@@ -160,6 +165,8 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Walkers
             if (_disposed)
                 throw new ObjectDisposedException(nameof(CSharpRulesWalker));
 
+            var walkTokenBefore = t_walkToken;
+            t_walkToken = TimeoutAndGlobalCancellationToken;
             try
             {
                 Visit(_fullTree.GetRoot(TimeoutAndGlobalCancellationToken));
@@ -172,6 +179,10 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Walkers
                 var node = (ex as AnalyzerRuleException)?.Node;
                 Result?.AppendAnalyzerFail(1, AnalyzerFailErrorCode, ex.Message, node);
                 return false;
+            }
+            finally
+            {
+                t_walkToken = walkTokenBefore;
             }
 
             if (InterruptRequired)

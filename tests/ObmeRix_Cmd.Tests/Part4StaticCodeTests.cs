@@ -31,6 +31,8 @@ public class Part4StaticCodeTests
     [Theory]
     // ?? of two nullable structs (placeholder values), in a static method called from an anonymous object.
     [InlineData("struct S { public int V; }\nclass L { public S Args; }\nclass O { public L List; }\nclass C {\n static S Pick(O a, O b) => (a?.List?.Args ?? b?.List?.Args).GetValueOrDefault();\n object F(O a, O b) => new { p = Pick(a, b) };\n}")]
+    // A lambda with a block body in the expression of a foreach, in a static method.
+    [InlineData("using System.Linq;\nclass C {\n static int F(string[] names) {\n  var n = 0;\n  foreach (var p in names.Where(x => { var e = x.Length; return e > 0; }))\n   n++;\n  return n;\n }\n}")]
     public void Engine_follows_static_code_without_failing(string source)
     {
         var failure = Part10RuleRunner.Run(source).FirstOrDefault(e => e.ErrorCode == CSharpRulesWalker.AnalyzerFailErrorCode);

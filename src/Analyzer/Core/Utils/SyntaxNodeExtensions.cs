@@ -510,7 +510,8 @@ public static partial class SyntaxNodeExtensions
     }
 
     /// <summary>
-    /// True when a T statement of the same member holds the node in one of the given parts.
+    /// True when a T statement of the same member holds the node in one of the given parts. A block
+    /// between them (the body of a lambda in the part) ends the search, as the loop finders end it.
     /// </summary>
     private static bool IsInside<T>(SyntaxNode? node, Func<T, IEnumerable<SyntaxNode?>> parts) where T : SyntaxNode
     {
@@ -521,7 +522,7 @@ public static partial class SyntaxNodeExtensions
                 return true;
             }
 
-            if (current is MemberDeclarationSyntax)
+            if (current is MemberDeclarationSyntax or BlockSyntax)
             {
                 return false;
             }

@@ -18,4 +18,10 @@ public class Part5StaticUtilityCodeTests
     {
         Assert.Empty(Part10RuleRunner.Lines("V3022", source));
     }
+
+    [Fact]
+    public void The_result_of_FirstOrDefault_with_a_predicate_may_be_null()
+    {
+        Assert.Empty(Part10RuleRunner.Lines("V3022", "using System.Linq;\nclass C {\n static string F(string[] a, string line) {\n  var p = a.FirstOrDefault(x => line.StartsWith(x));\n  if (p != null) return p;\n  return \"\";\n }\n}"));
+    }
 }

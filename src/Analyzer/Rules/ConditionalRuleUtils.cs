@@ -15,12 +15,17 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
     {
         /// <summary>
         /// A constant condition is expected, and not reported, when it is built on a constant
-        /// variable: its value is a setting of the program, not a slip.
+        /// variable: its value is a setting of the program, not a slip. Nor is one built on a value
+        /// that the engine holds not null although it may be the default null of a call such as
+        /// FirstOrDefault (its null state is not reported, as with V3080).
         /// </summary>
         public static bool CheckExceptionForV3022And3063(bool? result, ExpressionSyntax condition,
                                                          VirtualValuesContainer container, SemanticModelAdapter model)
         {
-            return result.HasValue && IsConstVarUsedInBinaryExpression(condition, model, isStatic: false);
+            return result.HasValue && (IsConstVarUsedInBinaryExpression(condition, model, isStatic: false)
+                || container != null && condition.DescendantNodesAndSelf().OfType<IdentifierNameSyntax>().Any(identifier =>
+                    VirtualValuesUtils.FindVirtualVariable<ReferenceVariable>(model, container.ReferenceVariables, identifier)?.Value
+                        .ContainsAnnotation(OriginType.DefaultNullValue) == true));
         }
 
         /// <summary>

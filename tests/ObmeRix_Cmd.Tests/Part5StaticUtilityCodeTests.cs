@@ -24,4 +24,12 @@ public class Part5StaticUtilityCodeTests
     {
         Assert.Empty(Part10RuleRunner.Lines("V3022", "using System.Linq;\nclass C {\n static string F(string[] a, string line) {\n  var p = a.FirstOrDefault(x => line.StartsWith(x));\n  if (p != null) return p;\n  return \"\";\n }\n}"));
     }
+
+    // The right operand of || is a call the engine does not follow: the false branch still holds
+    // the left operand's check.
+    [Fact]
+    public void A_null_check_holds_past_an_unfollowed_call_in_the_same_condition()
+    {
+        Assert.Empty(Part10RuleRunner.Lines("V3080", "class C {\n public string N;\n static string F(C other, C me) {\n  if (other == null || object.ReferenceEquals(other, me))\n   return \"\";\n  return other.N;\n }\n}"));
+    }
 }

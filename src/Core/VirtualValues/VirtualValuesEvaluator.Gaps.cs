@@ -12,13 +12,16 @@ public partial class VirtualValuesEvaluator
 {
     /// <summary>
     /// A call that cannot be followed may change what it can reach (the object it is called on,
-    /// its ref and out arguments): its result stays unknown here. The container is the live state
+    /// its ref and out arguments): its result is an unknown value of its type, so an && or || it
+    /// is an operand of still narrows by its other operand. The container is the live state
     /// of the code, which a rule's read of a value at the call must not change: the processor
     /// makes the values the call reaches unknown after it (AfterProcessInvocation), as the
     /// branch containers of a condition are after the condition.
     /// </summary>
     private void SetAllCurrentValuesUnknown(SyntaxNode node)
     {
+        if (node is InvocationExpressionSyntax && !Results.ContainsKey(node) && node.CreateVariablesForNode(Model) is { Count: > 0 } unknown)
+            Results.Add(node, unknown);
     }
 
     /// <summary>

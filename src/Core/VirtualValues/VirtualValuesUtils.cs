@@ -610,7 +610,8 @@ public static partial class VirtualValuesUtils
         }
 
         // A call does not reset the object it is called on here (its counts, origins and marks
-        // stay); what a call may change outside is reset with the flow-sensitive variables below.
+        // stay); what it may change in that object and outside is reset with the flow-sensitive
+        // variables below.
         var changedVariablesNodes = ChangedVariablesCollector.Collect(model, expression, false, resetAssignments);
         foreach (var changedVarNode in changedVariablesNodes)
         {
@@ -628,6 +629,16 @@ public static partial class VirtualValuesUtils
             foreach (var node in expression.DescendantNodesAndSelf().OfType<InvocationExpressionSyntax>())
             {
                 ResetOuterScopeVariables(model, node, container);
+
+                // The members read through the called object (reader.IsEmptyElement after
+                // reader.Read()) may change with the call.
+                if (node.GetCaller() is { } caller)
+                {
+                    foreach (var variable in container)
+                    {
+                        ProcessVirtualVariableAndDependentVariables(model, variable, caller, ResetVariableValue, true);
+                    }
+                }
             }
         }
 

@@ -637,6 +637,14 @@ public static partial class VirtualValuesUtils
                     foreach (var variable in container)
                     {
                         ProcessVirtualVariableAndDependentVariables(model, variable, caller, ResetVariableValue, true);
+
+                        // Either branch of a conditional object ((c ? p : q).Add(i)) may be the
+                        // one called, so both become unknown.
+                        if (caller is ConditionalExpressionSyntax conditional)
+                        {
+                            ProcessVirtualVariableAndDependentVariables(model, variable, conditional.WhenTrue.SkipParenthesize(), ResetVariableValue, false);
+                            ProcessVirtualVariableAndDependentVariables(model, variable, conditional.WhenFalse.SkipParenthesize(), ResetVariableValue, false);
+                        }
                     }
                 }
             }

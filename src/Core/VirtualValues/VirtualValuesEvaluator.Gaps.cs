@@ -64,7 +64,8 @@ public partial class VirtualValuesEvaluator
 
     /// <summary>
     /// The value one side of an equality has where the equality holds: null when the other side
-    /// is null, not null when the other side is not null, else its value as it is.
+    /// is null, not null when the other side is not null or of a non-nullable value type, else its
+    /// value as it is.
     /// </summary>
     private void GetReferenceValueForEqualExpression(ReferenceVariable variable, bool isComplex, bool isOtherComplex,
         ExpressionSyntax node, ExpressionSyntax otherNode, IVirtualVariable otherVariable, out ReferenceVirtualValue value)
@@ -78,6 +79,10 @@ public partial class VirtualValuesEvaluator
         value = variable.Value.Clone();
         if (otherVariable is not ReferenceVariable other)
         {
+            // A value of a non-nullable value type (x?.B == true) is never null, so neither is this side.
+            HandleBinaryOperatorWithNullableMemberAndAnotherOperand(variable, isComplex, isOtherComplex, node, otherNode,
+                otherVariable, out var narrowed);
+            value = narrowed ?? value;
             return;
         }
 

@@ -475,7 +475,7 @@ namespace BelraVex.ObmeRix.Analyzer
                 AnalyzerType = type,
                 ErrorCode = errorCode,
                 FalseAlarmMark = !hasDoubtPosition
-                    && ((IsFalseAlarm(positionFile[inLineNumber], errorCode) && FalseAlarmsManager.IsValidHashOrNoHash(positionFile[inLineNumber])) || CheckFalseAlarmLine(errorCode, inLineNumber)),
+                    && ((IsFalseAlarm(positionFile[inLineNumber], errorCode) && FalseAlarmsManager.IsValidHashOrNoHash(positionFile[inLineNumber])) || CheckFalseAlarmLine(errorCode, positionFile[inLineNumber])),
                 FileName = TransformPathToRelativeOrGetTrialRestrictionMessage(positionFile.FilePath),
                 IsRetired = false,
                 Level = level,
@@ -587,14 +587,14 @@ namespace BelraVex.ObmeRix.Analyzer
             return verboseMessage;
         }
 
-        private bool CheckFalseAlarmLine(string errorCode, int lineNumber)
+        private bool CheckFalseAlarmLine(string errorCode, string line)
         {
             if (FilterLines.Count == 0)
                 return false;
 
             // Spaces and tabs are removed before matching, so a filter text has to be written
             // without whitespace to match.
-            var preparedLineString = SourceFileInfo[lineNumber].Replace(" ", "").Replace("\t", "");
+            var preparedLineString = line.Replace(" ", "").Replace("\t", "");
             foreach (var fl in FilterLines.Where(fl => fl.RuleCode == errorCode))
                 if (preparedLineString.Contains(fl.Text))
                     return true;

@@ -206,9 +206,9 @@ namespace BelraVex.ObmeRix.Analyzer.Core
             // Version 2023 from either the command line or the settings is enough. When AUTOSAR
             // analysis is disabled, this is true only if some config still sets a state for the
             // MisraAutosar group.
-            if ((_analyzerArguments?.MisraCppVersion == MisraCppVersion.Version2023) || (_settings.MisraCppVersion == MisraCppVersion.Version2023))
+            if ((_analyzerArguments?.MisraCppVersion == MisraCppVersion.Version2023) || (_settings?.MisraCppVersion == MisraCppVersion.Version2023))
             {
-                if (_settings.DisableAUTOSARAnalysis)
+                if (_settings?.DisableAUTOSARAnalysis == true)
                 {
                     return analyzersGroupModes.Any(itemGroup => itemGroup.AnalyzerGroup == AnalyzerType.MisraAutosar);
                 }

@@ -1814,6 +1814,8 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Annotations
 				AddArg(ArgFlags.Skip)
 			);
 			
+			AddTestAnnotations();
+
 			// Unity entries are appended last, after every library entry.
 			AddUnityAnnotations();
 		}

@@ -43,23 +43,29 @@ namespace BelraVex.ObmeRix.Analyzer.Core
             {
                 File.Delete(privateLog);
             }
-            // With no semantic model the walk is skipped, and Successed keeps whatever value it
-            // had before.
-            if (model != null)
+            try
             {
-                var rules = RulesContainer.GetOriginalRulesContainer(Options.GetAllMergedRulesConfigs(), Settings);
+                // With no semantic model the walk is skipped, and Successed keeps whatever value it
+                // had before.
+                if (model != null)
+                {
+                    var rules = RulesContainer.GetOriginalRulesContainer(Options.GetAllMergedRulesConfigs(), Settings);
 
-                // The walker is disposed at the end of this block, before Roslyn resources are
-                // released below.
-                using var csWalker = new CSharpRulesWalker(model, model.SyntaxTree, Options, rules, AnalysisResults, cancellationToken);
+                    // The walker is disposed at the end of this block, before Roslyn resources are
+                    // released below.
+                    using var csWalker = new CSharpRulesWalker(model, model.SyntaxTree, Options, rules, AnalysisResults, cancellationToken);
 
-                Successed = csWalker.WalkFullTree();
+                    Successed = csWalker.WalkFullTree();
+                }
+            }
+            finally
+            {
+                // Resources are released even when an exception is thrown.
+                ReleaseRoslynResources();
             }
 
-            // This runs only when no exception occurred. If an exception is thrown, resources stay
-            // held and _executed stays false.
-            ReleaseRoslynResources();
-
+            // This runs only when no exception occurred. If an exception is thrown, _executed
+            // stays false.
             _executed = true;
         }
     }

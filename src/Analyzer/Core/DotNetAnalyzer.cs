@@ -323,15 +323,17 @@ namespace BelraVex.ObmeRix.Analyzer.Core
                     var elapsed = EvbenorTimer.Time(() => analysisUnit.Execute(cancellationToken, shouldObsuscateResults), EvbenorTimer.TimeUnit.Nanoseconds);
 
                     var subloggerPath = LogginigSystemHelpers.GetSubloggerPathFrom(analysisUnit);
+                    bool subloggerInited = true;
                     try
                     {
                         LoggingSystemManager.InitSublogger(subloggerPath);
                     }
                     catch (IOException)
                     {
-                        return;
+                        subloggerInited = false;
                     }
 
+                    if (subloggerInited)
                     using (var evbenorSublogger = LoggingSystemManager.GetScoped(subloggerPath))
                     {
                         var processPath = System.Environment.ProcessPath;

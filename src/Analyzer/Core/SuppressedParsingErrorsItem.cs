@@ -44,15 +44,20 @@ namespace BelraVex.ObmeRix.Analyzer.Core
             {
                 if (!isFirst)
                     sb.Append(",");
-                // Keys and values are written as they are, with no escaping. A quote inside a
-                // value would change the structure of the written object.
-                sb.Append($"\"{info.Key}\":\"{info.Value}\"");
+                // Backslashes and quotes in keys and values are escaped so the written object
+                // keeps its structure.
+                sb.Append($"\"{Escape(info.Key)}\":\"{Escape(info.Value)}\"");
                 isFirst = false;
             }
 
             sb.Append("}");
 
             return $"//V_EXCLUDE_PARSING_ERROR:{RuleCode}:{sb}";
+        }
+
+        private static string Escape(string value)
+        {
+            return value.Replace("\\", "\\\\").Replace("\"", "\\\"");
         }
     }
 }

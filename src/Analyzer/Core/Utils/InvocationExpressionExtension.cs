@@ -41,6 +41,7 @@ internal static class InvocationExpressionExtension
             {
 				QualifiedNameSyntax qualifiedName => qualifiedName.Right.Identifier.ValueText,
                 IdentifierNameSyntax identifierName => identifierName.Identifier.ValueText,
+                GenericNameSyntax genericName => genericName.Identifier.ValueText,
                 _ => null
             },
             _ => model.GetTypeSymbol(node) is not { } typeSymbol ? null : typeSymbol.GetCachedSymbolString().Split('.').LastOrDefault()
@@ -70,12 +71,14 @@ internal static class InvocationExpressionExtension
         }
 
         // Both offsets are in the same tree, so their difference is the length of the prefix up to
-        // the method's name token, which is then cut off.
+        // the method's name token, which is then cut off. Whitespace runs and line breaks of a
+        // chain written over several lines become one space, as in the normalized text.
         var lastTokenSpanStart = node.Expression.GetLastToken().Span.Start;
         var rootNodeStart = root.SpanStart;
-        var fullConditionText = root.GetNormalizedText()
+        var fullConditionText = string.Join(" ", root.ToString()
             .Substring(0, lastTokenSpanStart - rootNodeStart)
-            .TrimEnd('.', '?', '!');
+            .Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries))
+            .TrimEnd('.', '?', '!', ' ');
         return !string.IsNullOrEmpty(fullConditionText) ? fullConditionText : null;
     }
 

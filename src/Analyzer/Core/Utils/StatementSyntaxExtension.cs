@@ -29,7 +29,7 @@ internal static class StatementSyntaxExtension
             case IfStatementSyntax ifStatement:
                 // An if with no else can fall through, so it counts only when both branches
                 // return.
-                return ifStatement.Statement.AlwaysReturn() && (ifStatement.Else == null || ifStatement.Else.Statement.AlwaysReturn());
+                return ifStatement.Statement.AlwaysReturn() && ifStatement.Else != null && ifStatement.Else.Statement.AlwaysReturn();
             case ReturnStatementSyntax:
                 return true;
         }

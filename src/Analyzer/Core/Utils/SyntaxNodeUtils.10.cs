@@ -149,7 +149,9 @@ public static partial class SyntaxNodeUtils
             // The starting node is skipped, so the reference that begins the range is never
             // counted as a use.
             if (FirstNode == node) return;
-            if (CheckLastNode(node)) return;
+            if (CheckLastNode(node) &&
+                !(node is VariableDeclaratorSyntax or AssignmentExpressionSyntax &&
+                  !AreEqualFlags(UsageAnalysisOptions.IncludingLastLine))) return;
             base.Visit(node);
             // Base visiting has already run, so the first node to finish after a change was found
             // is the innermost one containing it.

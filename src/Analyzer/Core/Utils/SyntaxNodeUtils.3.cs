@@ -151,9 +151,9 @@ public static partial class SyntaxNodeUtils
         GenericNameSyntax val2,
         NodesComparrisonOptions options = NodesComparrisonOptions.CompareByValueAlways)
     {
-        // Identifier.Value holds the name text; an object comparison still works for equal names
-        // because the compiler interns identifier strings.
-        if (val1.Identifier.Value != val2.Identifier.Value)
+        // Identifier.ValueText holds the name text; a string comparison matches equal names
+        // even when their identifier strings are separate instances.
+        if (val1.Identifier.ValueText != val2.Identifier.ValueText)
             return false;
 
         var list1 = val1.TypeArgumentList.Arguments;

@@ -378,6 +378,8 @@ public static partial class SyntaxNodeUtils {
 						.Select(label => model.GetSymbol(label.Value))
 						.Any(childSymbol => enumMember.EqualsSymbol(childSymbol)
 							|| childSymbol is IFieldSymbol fs && fs.Type.EqualsSymbol(typeSymbol)
+							&& enumMember is IFieldSymbol em && fs.HasConstantValue
+							&& object.Equals(fs.ConstantValue, em.ConstantValue)
 						)
 				)
 			) {

@@ -261,17 +261,17 @@ public static partial class SyntaxNodeUtils
 
                 for (var i = 0; i < splittedStringsList.Count; i++)
                 {
-                    // Only the last piece is split again against the whole source text; any pieces
+                    // Only the last piece is split again by the sub text; any pieces
                     // it yields are appended, so the loop keeps walking until a split gives at
                     // most one piece.
                     if (splittedStringsList.Count - 1 == i)
                     {
-                        var springs = SplitSubWord_internal(sourceText, splittedStringsList[i]);
+                        var springs = SplitSubWord_internal(splittedStringsList[i], subText);
                         splittedStrings = springs?.Where(s => !string.IsNullOrWhiteSpace(s));
 
                         if (splittedStrings == null || splittedStrings!.Count() <= 1)
                         {
-                            result.Add(splittedStringsList[i]);
+                            result.AddRange(splittedStrings ?? new[] { splittedStringsList[i] });
                             break;
                         }
                         splittedStringsList.AddRange(splittedStrings);

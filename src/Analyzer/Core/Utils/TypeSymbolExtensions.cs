@@ -123,13 +123,13 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Utils
                 {
                     if (namedTypeSymbolView.TypeArguments.Length >= 1)
                     {
-                        return $"{FullName(namedTypeSymbolView.TypeArguments[0])}?";
+                        return $"{FullName(namedTypeSymbolView.TypeArguments[0])}?{postFixArray}";
                     }
                 }
 
                 if (namedTypeSymbolView.IsGenericType)
                 {
-                    return namedTypeSymbolView.GetCachedSymbolString();
+                    return namedTypeSymbolView.GetCachedSymbolString() + postFixArray;
                 }
             }
 
@@ -352,7 +352,7 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Utils
         {
             // Operators may be declared on either the source type or the target type, so both are
             // searched, source type first.
-            foreach (var m in typeConvertFrom.GetConversionOperatorsDefinitions(ConversionOperatorOfOptions.All).Concat(typeConvertTo.GetConversionOperatorsDefinitions(ConversionOperatorOfOptions.All)))
+            foreach (var m in typeConvertFrom.GetConversionOperatorsDefinitions(options).Concat(typeConvertTo.GetConversionOperatorsDefinitions(options)))
             {
                 if (m.ReturnType.EqualsSymbol(typeConvertTo))
                 {
@@ -588,7 +588,7 @@ namespace BelraVex.ObmeRix.Analyzer.Core.Utils
                     patternParamType = _typeAssociations[patternParamType];
 
                 if (!methodParam.Type.FullName().Equals(patternParamType, StringComparison.InvariantCulture) ||
-                    !methodParam.Name.Equals(patternParamName, StringComparison.InvariantCulture))
+                    !(patternParamName.Equals("*", StringComparison.InvariantCulture) || methodParam.Name.Equals(patternParamName, StringComparison.InvariantCulture)))
                     return false;
             }
 

@@ -112,10 +112,9 @@ using System.Threading;
                         continue;
                     }
 
-                    // The node's assignment sources are marked as processed before recursing into
-                    // them, so each is listed through this node and not visited again from a
-                    // sibling.
-                    processedNodes.UnionWith(variableValue.LastAssignments.Select(la => la.Node));
+                    // The node is marked as processed before recursing into its sources, so it is
+                    // not visited again through a cycle or from a sibling.
+                    processedNodes.Add(variableValue.Node);
 
                     if (!resultRelatedNode.Contains(variableValue.Node))
                     {

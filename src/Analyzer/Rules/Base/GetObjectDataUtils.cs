@@ -163,7 +163,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules.Base
 
             // Only AddValue calls made on that same SerializationInfo parameter are collected;
             // calls on other SerializationInfo objects are ignored.
-            var usedMemsExprs = methodDecl.Body.DescendantNodes().
+            var usedMemsExprs = ((SyntaxNode) methodDecl.Body ?? methodDecl.ExpressionBody).DescendantNodes().
                                 OfType<InvocationExpressionSyntax>().
                                 Where(inv => IsAddValueMethod(model, inv, serInfoParamSmb));
 
@@ -278,7 +278,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules.Base
                 if (propDecl.AccessorList == null)     // => b.m().Field;
                 {
                     returnedExprs.AddRange(propDecl.ExpressionBody.
-                                            DescendantNodes(dn => dn.IsKind(SyntaxKind.SimpleMemberAccessExpression)).
+                                            DescendantNodes(dn => dn == propDecl.ExpressionBody || dn.IsKind(SyntaxKind.SimpleMemberAccessExpression)).
                                             OfType<IdentifierNameSyntax>());
                 }
                 else

@@ -47,7 +47,7 @@ public class GeneralDeclarationSyntax
     {
         // Operators have no name, so the operator token, such as "+", serves as the identifier.
         Identifier = node.OperatorToken;
-        _body = node.Body;
+        _body = (CSharp.CSharpSyntaxNode)node.Body ?? node.ExpressionBody;
         ReturnType = node.ReturnType;
         ParameterList = node.ParameterList;
         AllAttributes = node.GetAllAttributes();

@@ -151,11 +151,11 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                         // text for default:, which the check below compares against.
                         if (caseStmt.Count == 1)
                         {
-                            result.Add(GetCases(caseStmt.Single()));
+                            result.AddRange(GetLabelCases(caseStmt.Single()));
                         }
                         else
                         {
-                            result.AddRange(caseStmt.Select(GetCases));
+                            result.AddRange(caseStmt.SelectMany(GetLabelCases));
                         }
                     }
 
@@ -455,6 +455,24 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                 childString = childNode.ChildNodes().Last().ToString();
 
             return childString.TrimStart('@');
+        }
+
+        private IEnumerable<string> GetLabelCases(SwitchLabelSyntax item)
+        {
+            if (item is not CasePatternSwitchLabelSyntax patternLabel)
+                return new[] { GetCases(item) };
+
+            List<string> names = new();
+            foreach (var patternNode in patternLabel.Pattern.DescendantNodesAndSelf())
+            {
+                if (patternNode is MemberAccessExpressionSyntax memberAccess
+                    && memberAccess.Parent is not ExpressionSyntax)
+                    names.Add(memberAccess.Name.Identifier.Text.TrimStart('@'));
+                else if (patternNode is IdentifierNameSyntax identifier
+                    && identifier.Parent is ConstantPatternSyntax)
+                    names.Add(identifier.Identifier.Text.TrimStart('@'));
+            }
+            return names;
         }
 
         private string GetAbsentEnumConstsForMessage(IEnumerable<string> notInSwitch) =>

@@ -152,7 +152,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 			VirtualValuesFinder virtFinderSecond = VirtualValuesFinder.Create(model, visitInfo.ParentContainer,
 				blockSyntax, visitInfo.ParentContainer.Walker.TimeoutAndGlobalCancellationToken);
 			var secondStatementVVC = virtFinder.GetVirtualValuesContainer(blockSyntax).Clone(false);
-			VirtualValuesEvaluator trueVceSecond = new VirtualValuesEvaluator(model, secondStatement.Condition, virtContainer, visitInfo.ParentContainer.Walker.TimeoutAndGlobalCancellationToken);
+			VirtualValuesEvaluator trueVceSecond = new VirtualValuesEvaluator(model, secondStatement.Condition, secondStatementVVC, visitInfo.ParentContainer.Walker.TimeoutAndGlobalCancellationToken);
 			var trueSecondContainer = trueVceSecond.GetTrueContainer(true);
 
 			Dictionary<SyntaxNode, IVirtualValue> intersections = new Dictionary<SyntaxNode, IVirtualValue>();

@@ -1012,7 +1012,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
         {
             // Every descendant node is resolved, so a volatile field reached through a member
             // access is caught too.
-            var symbols = anExpression.DescendantNodes().ToArray().Select(model.GetSymbol);
+            var symbols = anExpression.DescendantNodesAndSelf().ToArray().Select(model.GetSymbol);
             return symbols.OfType<IFieldSymbol>().Any(fieldSymbol => fieldSymbol.IsVolatile);
         }
 

@@ -224,6 +224,11 @@ public class V3027CSharpRule : ISingleErrorCodeRule, IVisitBinaryExpressionRule
             // An argumentless call is treated as an instance method, so the receiver is the
             // checked value. Otherwise exactly one argument is expected, as in
             // string.IsNullOrEmpty(x).
+            if (args.Count > 1)
+            {
+                return false;
+            }
+
             checkedExpr = args.Count == 0 ? (
                     invocationNullCheckExpr.Expression as
                         MemberAccessExpressionSyntax

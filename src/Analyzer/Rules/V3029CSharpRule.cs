@@ -28,8 +28,8 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
         public const string errorCode = "V3029";
 
         /// <summary>
-        /// This field is mutable, and DecreaseWarningLevel can lower it. Level reads it, so a
-        /// lowered value persists in this instance for later reports.
+        /// This field is mutable, and DecreaseWarningLevel can lower it. Level reads it, and
+        /// VisitIfStatement restores it after each check so later reports are not affected.
         /// </summary>
         private uint defaultLevel = 2;
 
@@ -41,10 +41,12 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
         {
             int firstLine = 0;
             int secondLine = 0;
+            var savedLevel = defaultLevel;
             if (ApplyRuleV3029(model, node, ref firstLine, ref secondLine))
             {
                 results.AppendError(this, new List<int> { firstLine, secondLine }, AnalyzerResources.V3029Message, string.Format(AnalyzerResources.V3029VerboseMessage, firstLine, secondLine));
             }
+            defaultLevel = savedLevel;
         }
 
         private bool ApplyRuleV3029(SemanticModelAdapter model, IfStatementSyntax node, ref int firstLine, ref int secondLine)

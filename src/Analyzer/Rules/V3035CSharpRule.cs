@@ -24,10 +24,6 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
             if (node.Kind() != SyntaxKind.SimpleAssignmentExpression)
                 return;
 
-            // A Right that parsed as a unary plus returns here, before the text check.
-            if (node.Right.Kind() == SyntaxKind.UnaryPlusExpression)
-                return;
-
             // Report only when '+' follows '=' directly, as in "x =+y". ToFullString includes
             // leading trivia, so a space after '=' makes the text start with that space instead.
             if (node.OperatorToken.TrailingTrivia.Count == 0 

@@ -24,10 +24,6 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
             if (node.Kind() != SyntaxKind.SimpleAssignmentExpression)
                 return;
 
-            // A Right that parsed as a unary minus returns here, before the text checks below.
-            if (node.Right.Kind() == SyntaxKind.UnaryMinusExpression)
-                return;
-
             if(node.OperatorToken.TrailingTrivia.Count == 0)
             {
                 // The minus must touch '=' and be followed by a space or tab, as in "x =- y". "x =

@@ -157,7 +157,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                     // Only auto-properties, whose getter has no body, hold a backing value that is
                     // still default. A computed getter is evaluated on demand, so reading it is
                     // not reported.
-                    return getter != null && getter.Body == null;
+                    return getter != null && getter.Body == null && getter.ExpressionBody == null;
                 }
             }
 

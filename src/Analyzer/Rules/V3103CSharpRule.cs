@@ -67,8 +67,8 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                 return false;
             }
             // Abstract types cannot be instantiated directly, so their serialization constructor's
-            // access is not reported.
-            if (typeSmb.IsAbstract)
+            // access is not reported unless it is private.
+            if (typeSmb.IsAbstract && ctorSmb.DeclaredAccessibility != Accessibility.Private)
             {
                 return false;
             }

@@ -103,11 +103,11 @@ public class V3115CSharpRule : ISingleErrorCodeRule
         Target.Declaration = node;
         Target.Objects = new List<SyntaxNode>();
 
-        for (var i = 0; i < 2; i++)
+        for (var i = 0; i < 2 && i < node.ParameterList.Parameters.Count; i++)
         {
-            if (model.GetTypeSymbol(node.ParameterList.Parameters[0])?.IsReferenceType == true)
+            if (model.GetTypeSymbol(node.ParameterList.Parameters[i])?.IsReferenceType == true)
             {
-                Target.Objects.Add(node.ParameterList.Parameters[0]);
+                Target.Objects.Add(node.ParameterList.Parameters[i]);
             }
         }
 

@@ -120,7 +120,26 @@ public class V3122CSharpRule : ISingleErrorCodeRule, IVisitBinaryExpressionRule,
                 break;
 
             case InvocationForAnalyseContains:
+                if (argumentsCount == 2)
+                {
+                    // overload with StringComparison
+                    ignoreCaseExpression = node.ArgumentList.Arguments[1].Expression;
+                }
+
+                break;
+
             case InvocationForAnalyseReplace:
+                if (argumentsCount == 3)
+                {
+                    // overload with StringComparison
+                    ignoreCaseExpression = node.ArgumentList.Arguments[2].Expression;
+                }
+                else if (argumentsCount == 4)
+                {
+                    // overload with bool ignoreCase
+                    ordinalIgnoreCaseExpression = node.ArgumentList.Arguments[2].Expression;
+                }
+
                 break;
 
             case InvocationForAnalyseEndsWith: // no break

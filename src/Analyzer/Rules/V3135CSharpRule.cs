@@ -169,10 +169,10 @@ public class V3135CSharpRule : ISingleErrorCodeRule, IVisitForStatementRule
                             }
                             else if (controlVariable.IsKind(SyntaxKind.SimpleMemberAccessExpression))
                             {
-                                // Compares against the inner initialiser's member name, so an
+                                // Compares against the outer member access's name, so an
                                 // outer control variable given as a member access matches only
                                 // when both loops refer to the same member name.
-                                var memberAccess = (IdentifierNameSyntax)((MemberAccessExpressionSyntax)vD.Initializer.Value.SkipParenthesize()).Name;
+                                var memberAccess = ((MemberAccessExpressionSyntax)controlVariable).Name;
 
                                 if (!SyntaxNodeUtils.AreNodesTheSameVariable(
                                     model,

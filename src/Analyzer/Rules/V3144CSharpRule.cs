@@ -96,7 +96,10 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 
 					if (str.Contains("\n"))
 					{
-						str = str.Substring(0, str.IndexOf('\n'));
+						int idStart = Regex.Match(str, SPDXIdentifier, RegexOptions.IgnoreCase).Index;
+						int lineStart = str.LastIndexOf('\n', idStart) + 1;
+						int lineEnd = str.IndexOf('\n', idStart);
+						str = lineEnd < 0 ? str.Substring(lineStart) : str.Substring(lineStart, lineEnd - lineStart);
 					}
 					
 					var strongMatch = StrongIdRegex.Match(str);

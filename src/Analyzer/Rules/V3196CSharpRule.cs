@@ -144,7 +144,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
             }
             // Qualified members such as 'this.x' or 'a.x' are written on purpose, so they are not
             // taken for typos.
-            if (identifier.Parent is MemberAccessExpressionSyntax)
+            if (identifier.Parent is MemberAccessExpressionSyntax memberAccess && memberAccess.Name == identifier)
             {
                 return SimilarityKind.NoSimilarity;
             }

@@ -222,7 +222,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules {
                         }
                         // Passing the field by ref or out may also reassign it, which suppresses
                         // the warning in the same way.
-                        if(currentNode is ArgumentSyntax argument && !argument.RefKindKeyword.IsMissing){
+                        if(currentNode is ArgumentSyntax argument && (argument.RefKindKeyword.IsKind(SyntaxKind.RefKeyword) || argument.RefKindKeyword.IsKind(SyntaxKind.OutKeyword))){
                             return;
                         }
                         previousNode = currentNode;

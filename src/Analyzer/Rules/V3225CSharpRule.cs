@@ -139,8 +139,9 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                 return;
             }
 
-            // An abstract target raises the rule's stored level to 3. The field is never reset, so
-            // this also affects reports made later by this instance.
+            // An abstract target raises the rule's stored level to 3. The level is set again for
+            // each checked call, so it does not carry over to later reports by this instance.
+            _level = 1;
             if (model.GetSymbol(invocation)?.IsAbstract ?? false)
             {
                 _level = 3;

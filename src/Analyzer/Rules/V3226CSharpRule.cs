@@ -37,8 +37,8 @@ public class V3226CSharpRule : ISingleErrorCodeRule, IVisitInvocationExpressionR
     private Dictionary<SyntaxNode, InvocationExpressionSyntax> _disposeMethodsInTry = new();
 
     /// <summary>
-    /// This is a single flag, not a depth counter. An inner try's end clears it even while an outer
-    /// try is still open.
+    /// This is a single flag, not a depth counter. An inner try's end restores the value it had
+    /// before that try began.
     /// </summary>
     private bool _isInsideTry;
 
@@ -170,13 +170,14 @@ public class V3226CSharpRule : ISingleErrorCodeRule, IVisitInvocationExpressionR
             return;
         }
 
+        var wasInsideTry = _isInsideTry;
         _isInsideTry = true;
 
         visitInfo.AfterNodeVisit += ((object e, AfterBlockVisitEventArgs obj) =>
         {
             // Runs after the whole try statement, including its finally, so any removals made in
             // the finally have already happened.
-            _isInsideTry = false;
+            _isInsideTry = wasInsideTry;
             var dictionaryItemsToDelete = new Dictionary<SyntaxNode, InvocationExpressionSyntax>();
             foreach (var item in _disposeMethodsInTry)
             {

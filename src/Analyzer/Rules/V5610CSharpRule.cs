@@ -118,8 +118,9 @@ public sealed class V5610CSharpRule : TaintRuleBase, ISASTRuleInfo
                 // also kept when the value set is empty, because then nothing proves a non-HTML
                 // type.
                 if (invocation.ArgumentList.Arguments.Count <= 1 ||
-                    !model.GetStringVirtualValue(container, invocation.ArgumentList.Arguments[1].Expression).Values
-                        .Any(str => str.Equals("text/html", StringComparison.OrdinalIgnoreCase)))
+                    model.GetStringVirtualValue(container, invocation.ArgumentList.Arguments[1].Expression).Values
+                        is var values && values.Any() &&
+                    !values.Any(str => str.Equals("text/html", StringComparison.OrdinalIgnoreCase)))
                 {
                     return true;
                 }

@@ -175,7 +175,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
             // Only the vulnerability lookup is skipped for known-clean assemblies. Their
             // references are still walked below, since a clean assembly can depend on a vulnerable
             // one.
-            if (!IsAssemblyWithoutVulnerabilities(assemblyName))
+            if (!IsAssemblyWithoutVulnerabilities($"{assemblyName}:{assembly.Identity.Version}"))
             {
                 ProcessPotentiallyVulnerableAssembly(assembly, results, transitiveChain);
             }
@@ -208,10 +208,10 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
             }
             else
             {
-                // Names are cached without version in a static set shared across analyses. Once
-                // any version of a name has no findings, later lookups for every version of that
-                // name are skipped.
-                AddSafeAssembly(assemblyIdentity.Name);
+                // Names are cached together with their version in a static set shared across
+                // analyses. Once a version of a name has no findings, later lookups for that same
+                // version are skipped.
+                AddSafeAssembly($"{assemblyIdentity.Name}:{assemblyIdentity.Version}");
             }
         }
 

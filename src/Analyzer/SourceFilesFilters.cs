@@ -108,14 +108,14 @@ namespace BelraVex.ObmeRix.Analyzer
             );
 
             // "*" is prepended so a mask matches anywhere in a path, and a SourcesRoot prefix is
-            // cut, e.g. "C:\src\a.cs" with root "C:\src" becomes "*\a.cs".
+            // cut, e.g. "C:\src\a.cs" with root "C:\src" or "C:\src\" becomes "*\a.cs".
             SourceFiles = new HashSet<string>(
                 SourceFiles
                 .Where(pathFilter => !string.IsNullOrWhiteSpace(pathFilter))
                 .Select(pathFilter => pathFilter.StartsWith("*") ? pathFilter : "*" + pathFilter)
                 .Select(pathFilter => _pathNormalizerRegex.Replace(pathFilter, Path.DirectorySeparatorChar.ToString()))
                 .Select(pathFilter => SourcesRoot != null && pathFilter.StartsWith("*" + SourcesRoot, StringComparison.OrdinalIgnoreCase)
-                    ? "*" + pathFilter.Substring(SourcesRoot.Length)
+                    ? "*" + pathFilter.Substring(SourcesRoot.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).Length + 1)
                     : pathFilter),
                 EnvironmentUtils.OSDependentPathComparer
             );

@@ -1300,11 +1300,12 @@ namespace BelraVex.ObmeRix.Analyzer
 				}
 				else
 				{
-					// An existing directory matches every file under it by prefix, so "C:\src"
-					// also matches "C:\src2\a.cpp".
+					// An existing directory matches every file under it by prefix ending in a
+					// separator, so "C:\src" does not match "C:\src2\a.cpp".
 					if (new DirectoryInfo(_filePath).Exists)
 					{
-						return errorFileFullPath.StartsWith(_filePath, EnvironmentUtils.OSDependentPathComparisonOption);
+						string directoryPrefix = _filePath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+						return errorFileFullPath.StartsWith(directoryPrefix, EnvironmentUtils.OSDependentPathComparisonOption);
 					}
 					else
 					{

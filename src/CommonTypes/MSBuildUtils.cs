@@ -481,10 +481,10 @@ namespace BelraVex.ObmeRix.CommonTypes
                                 var res = ReevaluateProjectIfNecessary(projectCollection, project, projectPath, buildProps.GlobalProperties,
                                         buildProps.ToolsVersion, toolset, projectLoadException, projectType, vsVersionVar);
                                 LoggingSystemManager.Get().Log(new LogEventBuilder<ProjectEvent>(() =>
-                                            new ProjectEvent() { projectId = LoggingSystemUuidManager.GetUuidFor(project), projectFile = project.FullPath }));
+                                            new ProjectEvent() { projectId = LoggingSystemUuidManager.GetUuidFor(res), projectFile = res.FullPath }));
                                 LoggingSystemManager.Get().Log(new LogEventBuilder<ProjectEvaluationContextEvent>(() => new ProjectEvaluationContextEvent()
                                 {
-                                    projectId = LoggingSystemUuidManager.GetUuidFor(project),
+                                    projectId = LoggingSystemUuidManager.GetUuidFor(res),
                                     isSuccess = true,
                                     properties = res.Properties.ToDictionary(p => p.Name, p => p.EvaluatedValue),
                                     environment = Environment.GetEnvironmentVariables().Cast<DictionaryEntry>().ToDictionary(entry => (string)entry.Key, entry => (string)entry.Value),
@@ -525,10 +525,10 @@ namespace BelraVex.ObmeRix.CommonTypes
                 var res = ReevaluateProjectIfNecessary(projectCollection, project, projectPath, buildProps.GlobalProperties, 
                     buildProps.ToolsVersion, platformToolset, projectLoadException, projectType, vsVersionVar);
                 LoggingSystemManager.Get().Log(new LogEventBuilder<ProjectEvent>(() =>
-                            new ProjectEvent() { projectId = LoggingSystemUuidManager.GetUuidFor(project), projectFile = project.FullPath }));
+                            new ProjectEvent() { projectId = LoggingSystemUuidManager.GetUuidFor(res), projectFile = res.FullPath }));
                 LoggingSystemManager.Get().Log(new LogEventBuilder<ProjectEvaluationContextEvent>(() => new ProjectEvaluationContextEvent()
                 {
-                    projectId = LoggingSystemUuidManager.GetUuidFor(project),
+                    projectId = LoggingSystemUuidManager.GetUuidFor(res),
                     isSuccess = true,
                     properties = res.Properties.ToDictionary(p => p.Name, p => p.EvaluatedValue),
                     environment = Environment.GetEnvironmentVariables().Cast<DictionaryEntry>().ToDictionary(entry => (string)entry.Key, entry => (string)entry.Value),

@@ -121,10 +121,10 @@ internal static class MacOsNativeMethods {
     /// the native layout.
     /// </summary>
     internal struct vm_statistics64 {
-        internal ulong free_count;
-        internal ulong active_count;
-        internal ulong inactive_count;
-        internal ulong wire_count;
+        internal uint free_count;
+        internal uint active_count;
+        internal uint inactive_count;
+        internal uint wire_count;
         internal ulong zero_fill_count;
         internal ulong reactivations;
         internal ulong pageins;
@@ -134,16 +134,16 @@ internal static class MacOsNativeMethods {
         internal ulong lookups;
         internal ulong hits;
         internal ulong purges;
-        internal ulong purgeable_count;
-        internal ulong speculative_count;
+        internal uint purgeable_count;
+        internal uint speculative_count;
         internal ulong decompressions;
         internal ulong compressions;
         internal ulong swapins;
         internal ulong swapouts;
-        internal ulong compressor_page_count;
-        internal ulong throttled_count;
-        internal ulong external_page_count;
-        internal ulong internal_page_count;
+        internal uint compressor_page_count;
+        internal uint throttled_count;
+        internal uint external_page_count;
+        internal uint internal_page_count;
         internal ulong total_uncompressed_pages_in_compressor;
     }
 

@@ -24,7 +24,7 @@ namespace BelraVex.ObmeRix.CommonTypes
       // merged.
       return typeof(TInstance).GetMember(memberName, bindingFlags)
                              .ToList()
-                             .SelectMany(memberInfo => memberInfo.GetCustomAttributes(typeof(TAttribute), searchInheritance))
+                             .SelectMany(memberInfo => Attribute.GetCustomAttributes(memberInfo, typeof(TAttribute), searchInheritance))
                              .Select(attribute => attribute as TAttribute)
                              .Where(attribute => attribute != null)
                              .ToList();

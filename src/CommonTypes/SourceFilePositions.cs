@@ -183,9 +183,9 @@ namespace BelraVex.ObmeRix.CommonTypes
 				}
 				else if (reader.NodeType == XmlNodeType.Element)
 				{
-					// Only the first element after a reset is tracked, so elements nested inside a
-					// Position are ignored.
-					if (string.IsNullOrEmpty(lastElementName))
+					// Once a Position is tracked, elements nested inside it are ignored until the
+					// next reset.
+					if (!lastElementName.Equals(POSITION_NODE_NAME))
 					{
 						lastElementName = reader.Name;
 

@@ -253,8 +253,15 @@ namespace BelraVex.ObmeRix.CommonTypes.SpecificCompilation
                 // identity by exact string match.
                 bool groupRemainder = identity.Groups.Any(group =>
                 {
-                    return new SecurityIdentifier(group.Value)
-                    .Translate(typeof(NTAccount)).Value == rule.IdentityReference.Value;
+                    try
+                    {
+                        return new SecurityIdentifier(group.Value)
+                        .Translate(typeof(NTAccount)).Value == rule.IdentityReference.Value;
+                    }
+                    catch (IdentityNotMappedException)
+                    {
+                        return false;
+                    }
                 });
 
                 // HasFlag needs every requested bit in the rule; a rule that grants only part of
@@ -283,8 +290,9 @@ namespace BelraVex.ObmeRix.CommonTypes.SpecificCompilation
 
             try
             {
-                // On Windows memSize stays zero, so the memory limit is zero and the result is
-                // always one.
+                // On Windows the memory available to the runtime is used.
+                if (EnvironmentUtils.IsWindows)
+                    memSize = (ulong)GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / 1_073_741_824; // bytes to GB
                 if (EnvironmentUtils.IsWindows is false)
                 {
                     if (EnvironmentUtils.IsLinux)

@@ -124,9 +124,9 @@ namespace BelraVex.ObmeRix.CommonTypes.SpecificCompilation
             if (spec.Contains("*") || spec.Contains("?"))
             {
                 // Wildcards become regex: star is any run of characters, question mark one
-                // character. Only the end is anchored, so "b.cs" matches "ab.cs"; the regex match
-                // is case-sensitive on every OS.
-                string pattern = Regex.Escape(spec)
+                // character. Both ends are anchored, so "b*.cs" does not match "ab.cs"; the regex
+                // match is case-sensitive on every OS.
+                string pattern = "^" + Regex.Escape(spec)
                     .Replace("\\*", ".*")
                     .Replace("\\?", ".") + "$";
 

@@ -514,13 +514,12 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
 
         /// <summary>
         /// This compares magnitudes only, so the sign of val is ignored. Any val whose magnitude is
-        /// at least one less than some default bound counts, which includes every value with |val|
-        /// &gt;= 32766.
+        /// within one of some default bound counts.
         /// </summary>
         public static bool IsOneOfDefaultRangesBorder(BigInteger val)
             => _defaultRanges
-                .Any(item => BigInteger.Abs(item.Item2) - BigInteger.Abs(val) <= 1
-                             || BigInteger.Abs(item.Item1) - BigInteger.Abs(val) <= 1);
+                .Any(item => BigInteger.Abs(BigInteger.Abs(item.Item2) - BigInteger.Abs(val)) <= 1
+                             || BigInteger.Abs(BigInteger.Abs(item.Item1) - BigInteger.Abs(val)) <= 1);
 
         public bool IsOneOfDefaultRanges()
         {
@@ -809,9 +808,10 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
                     var anyValueExcluded = false;
                     foreach (var constRange in other.Ranges)
                     {
-                        // This test also matches constant ranges that do not overlap the value
-                        // range, so the removal below can fire without overlap.
-                        if (valueRange.Low <= constRange.Low || valueRange.High >= constRange.High)
+                        // Only constant ranges that overlap the value range are subtracted; one
+                        // that strictly covers it on both ends is skipped.
+                        if ((valueRange.Low <= constRange.Low || valueRange.High >= constRange.High) &&
+                            valueRange.Low <= constRange.High && constRange.Low <= valueRange.High)
                         {
                             if (constRange.High >= valueRange.High && valueRange.Low < constRange.Low)
                             {
@@ -1178,6 +1178,8 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
                 }
             }
             sumValue.BalanceRanges();
+
+            sumValue.State = left.State == VirtualState.Set && right.State == VirtualState.Set ? VirtualState.Set : VirtualState.Unknown;
 
             // An Irrelevant overflow state spreads from either operand.
             if (left.PossiblyOverflowed == OverflowState.Irrelevant || right.PossiblyOverflowed == OverflowState.Irrelevant)

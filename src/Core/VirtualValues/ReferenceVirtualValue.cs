@@ -195,15 +195,15 @@ public class ReferenceVirtualValue : MemberContainingValue, IVirtualValue
 			ContractType = contractType;
 		}
 
-		if (ValueNullState == NullState.Null)
-		{
-			SetUnityObjDestroyState(UnityObjectDestroyState.UnknownOrNotDestroyed);
-		}
-
 		if (annotations != null && annotations.Any())
 		{
 			_annotations = new HashSet<IVariableAnnotation>();
 			_annotations.UnionWith(annotations);
+		}
+
+		if (ValueNullState == NullState.Null)
+		{
+			SetUnityObjDestroyState(UnityObjectDestroyState.UnknownOrNotDestroyed);
 		}
 
 		if (memberValues is not null)
@@ -353,8 +353,8 @@ public class ReferenceVirtualValue : MemberContainingValue, IVirtualValue
 		_annotations ??= new HashSet<IVariableAnnotation>();
 		foreach (var annotation in annotations)
 		{
-			originatingNode ??= annotation.OriginatingNode;
-			_annotations.Add(new VariableAnnotation<OriginType>(annotation.Type, originatingNode, annotation.Site, annotation.ValueAtSite));
+			var node = originatingNode ?? annotation.OriginatingNode;
+			_annotations.Add(new VariableAnnotation<OriginType>(annotation.Type, node, annotation.Site, annotation.ValueAtSite));
 		}
 	}
 
@@ -1406,7 +1406,7 @@ public class ReferenceVirtualValue : MemberContainingValue, IVirtualValue
 	/// Hashes only the null state, which equal values always share; values with different
 	/// annotations may collide.
 	/// </summary>
-	public override int GetHashCode() => ValueNullState.GetHashCode();
+	public override int GetHashCode() => IsNull.GetHashCode();
 
 	public static bool operator ==(ReferenceVirtualValue? a, ReferenceVirtualValue? b)
 	{

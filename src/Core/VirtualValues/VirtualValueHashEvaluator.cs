@@ -14,10 +14,8 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
 
 		public static int GetNextHash()
 		{
-			Interlocked.Increment(ref hash);
-			// Reading the field again may return a later number if another thread increments in
-			// between; the value from Increment would be exact.
-			return hash;
+			// The value from Increment is exact even if another thread increments at the same time.
+			return Interlocked.Increment(ref hash);
 		}
 	}
 }

@@ -63,7 +63,7 @@ public partial class VirtualValuesEvaluator : CSharpSyntaxWalker
                                     variableList.Add(VirtualValuesUtils.GetVariableForValue(new BooleanVirtualValue(!negated), node));
                                     result = true;
                                 }
-                                else if (stringVirtualValue.Values.Count > 0 && stringVirtualValue.Values.Any<string>(val => !string.IsNullOrWhiteSpace(val)))
+                                else if (stringVirtualValue.Values.Count > 0 && stringVirtualValue.Values.All<string>(val => !string.IsNullOrWhiteSpace(val)))
                                 {
                                     variableList.Add(VirtualValuesUtils.GetVariableForValue(new BooleanVirtualValue(negated), node));
                                     result = true;

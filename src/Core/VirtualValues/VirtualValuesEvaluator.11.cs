@@ -224,6 +224,8 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
     					index = indexStr.IndexOf(
     						argStr, (int)startIndex.GetRanges().First().High
     					);
+    				else if (compType != null)
+    					index = indexStr.IndexOf(argStr, sc);
     				else
     					index = indexStr.IndexOf(argStr);
 

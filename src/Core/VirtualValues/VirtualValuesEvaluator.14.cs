@@ -33,10 +33,12 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
 
             if (methodAnnotation.ReturnValue?.FilePath == true)
             {
-                // Only the first reference result receives the file path origin; other results are
+                // Every reference result receives the file path origin; other results are
                 // left untouched.
-                var referenceVar = Results[node].FirstOrDefault(v => v is ReferenceVariable);
-                referenceVar?.GetValue().AppendOrigin(node, OriginType.FilePath);
+                foreach (var referenceVar in Results[node].Where(v => v is ReferenceVariable))
+                {
+                    referenceVar.GetValue().AppendOrigin(node, OriginType.FilePath);
+                }
             }
 
             if (!IncorrectConcatenationUtils.IsIncorrectFormatting(node, Model, GetValueFromResults<StringVirtualValue>,

@@ -80,6 +80,14 @@ public partial class VirtualValuesEvaluator : CSharpSyntaxWalker
                                 );
                             }
                         }
+
+                        if (node.IsKind(SyntaxKind.DivideAssignmentExpression) ||
+                            node.IsKind(SyntaxKind.ModuloAssignmentExpression))
+                        {
+                            SetDivisionAnnotation(node.Right,
+                                                  Results[node.Right].OfType<IntegerVariable>()
+                                                 );
+                        }
                     }
                     else
                     {

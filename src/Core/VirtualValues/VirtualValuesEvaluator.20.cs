@@ -166,8 +166,8 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
                     {
                         // The coalesce is tried in both positions; the second call swaps operands
                         // and passes true so the ordering comparisons flip.
-                        HandleCoalesceOperation(binaryOperation.Left, binaryOperationVars, binaryOperation.Right, [leftVar], false);
-                        HandleCoalesceOperation(binaryOperation.Right, binaryOperationVars, binaryOperation.Left, [rightVar], true);
+                        HandleCoalesceOperation(binaryOperation.Left, binaryOperationVars, binaryOperation.Right, [rightVar], false);
+                        HandleCoalesceOperation(binaryOperation.Right, binaryOperationVars, binaryOperation.Left, [leftVar], true);
                     };
                     break;
                 // Only equality, is and ordering comparisons narrow values; any other operator
@@ -261,14 +261,14 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
                                 nullRefRightVar.Value.LastNullCheck = null;
 
                             isCmpDoneSecondary = false;
-                        }
 
-                        // The null state is inverted for every reference operand with an access
-                        // node, whether or not the comparison above held.
-                        if (nullRefLeftVar != null)
-                            nullRefLeftVar.Value.IsNull = !nullRefLeftVar.Value.IsNull;
-                        if (nullRefRightVar != null)
-                            nullRefRightVar.Value.IsNull = !nullRefRightVar.Value.IsNull;
+                            // The null state is inverted for every reference operand with an
+                            // access node when the comparison above is contradicted.
+                            if (nullRefLeftVar != null)
+                                nullRefLeftVar.Value.IsNull = !nullRefLeftVar.Value.IsNull;
+                            if (nullRefRightVar != null)
+                                nullRefRightVar.Value.IsNull = !nullRefRightVar.Value.IsNull;
+                        }
 
                         // The third element is true when the comparison is already finished or the
                         // values compared equal; CheckConditions runs only when it is false and
@@ -475,7 +475,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
             {
                 if (semanticModel.TryGetSymbol(node, out ISymbol? symbol))
                 {
-                    if (symbol is null or IMethodSymbol or IPropertySymbol)
+                    if (symbol is IMethodSymbol or IPropertySymbol)
                     {
                         // Comparing source definitions rather than the symbols themselves lets a
                         // generic instantiation match its open definition on the stack.

@@ -103,7 +103,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
 
                                 // A null reference prints as an empty string inside an
                                 // interpolation.
-                                if (referenceVariable.Value.IsNull == true)
+                                if (referenceVariable.Value?.IsNull == true)
                                 {
                                     valueToAppend = string.Empty;
                                 }
@@ -438,8 +438,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
                     foreach (var annotation in existingAnnotations)
                     {
                         // Without a caller list, the stored variables are changed in place. With a
-                        // list, clones are changed and given back, and the stored results stay as
-                        // they were.
+                        // list, clones are given back as well.
                         var variable = virtualVariables == null 
                             ? annotation 
                             : annotation.Clone();
@@ -457,9 +456,8 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
                             continue;
                         }
                         
-                        // The group is added to annotation.GetValue(), the stored variable, and
-                        // not to the clone. So with a caller list, the stored results are also
-                        // changed.
+                        // The group is added to annotation.GetValue(), the stored variable, which
+                        // the node's stored results keep; the clone given back lacks it.
                         switch (annotation.GetValue())
                         {
                             case ReferenceVirtualValue referenceVirtualValue:
@@ -517,9 +515,9 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
                         }
                     }
                     
-                    // The node is known to be missing from Results here, so Add cannot hit a
-                    // duplicate key.
-                    Results.Add(destinationNode, virtualVariables!);
+                    // The node may already have results with no reference or integer variable;
+                    // they are replaced by the caller's list.
+                    Results[destinationNode] = virtualVariables!;
                     return;
                 }
             }
@@ -616,9 +614,11 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
             var referenceVirtualValue = new ReferenceVirtualValue();
             referenceVirtualValue.AppendOrigin(expr, OriginType.FilePath);
             virtualVariables.Add(new ReferenceVariable(expr, null, referenceVirtualValue));
-            // Reaching here means TryAppendOriginAnnotation found no entry for expr and an empty
-            // list, so Add cannot hit a duplicate key.
-            Results.Add(expr, virtualVariables);
+            // TryAppendOriginAnnotation may already have stored this list for expr.
+            if (!Results.ContainsKey(expr))
+            {
+                Results.Add(expr, virtualVariables);
+            }
         }
         
         private void HandleSensitiveDataAnnotationOnMemberAccess(MemberAccessExpressionSyntax expr,
@@ -661,7 +661,11 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
                 var referenceVirtualValue = new ReferenceVirtualValue(NullState.Unknown, expr);
                 referenceVirtualValue.AppendOrigin(expr, OriginType.SensitiveData);
                 virtualVariables.Add(new ReferenceVariable(expr, null, referenceVirtualValue));
-                Results.Add(expr, virtualVariables);
+                // TryAppendOriginAnnotation may already have stored this list for expr.
+                if (!Results.ContainsKey(expr))
+                {
+                    Results.Add(expr, virtualVariables);
+                }
             }
         }
 

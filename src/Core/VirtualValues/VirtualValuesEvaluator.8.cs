@@ -92,24 +92,19 @@ namespace BelraVex.ObmeRix.Core.VirtualValues {
         if (VirtualValuesUtils.FindVirtualVariable(Model, processedLeftVariables, leftVariable) == null) {
           listVirtualVariables.Add(leftVariable.Clone(true));
         }
+        SetIntermediateVariables(leftVariable, node, false);
       }
-      // Right-side variables are recorded as intermediates for the whole node. The value used is
-      // the one already combined with the left side if one exists, otherwise the right value
-      // itself.
+      // Right-side variables with no combined pair keep their own value. Intermediates for the
+      // whole node come from the left side, since the right operand runs only when it was true.
       for (int i = 0; i < rightVariables.Count; ++i) {
         if (rightVariables[i].GetIsConstant()) {
           continue;
         }
         IVirtualVariable rightVariable = rightVariables[i];
         IVirtualVariable? processedRightVariable = VirtualValuesUtils.FindVirtualVariable(Model, processedRightVariables, rightVariable);
-        IVirtualVariable variableForIntermediate;
         if (processedRightVariable == null) {
           listVirtualVariables.Add(rightVariable.Clone(true));
-          variableForIntermediate = rightVariable;
-        } else {
-          variableForIntermediate = processedRightVariable;
         }
-        SetIntermediateVariables(variableForIntermediate, node, false);
       }
     }
 

@@ -594,7 +594,7 @@ public partial class VirtualValuesEvaluator : CSharpSyntaxWalker
                                         new BooleanVirtualValue(!negated), node));
                                     success = true;
                                 }
-                                else if (stringValue.Values.Count > 0 && stringValue.Values.Any(val => !string.IsNullOrEmpty(val)))
+                                else if (stringValue.Values.Count > 0 && stringValue.Values.All(val => !string.IsNullOrEmpty(val)))
                                 {
                                     fromMethod.Add(VirtualValuesUtils.GetVariableForValue(
                                         new BooleanVirtualValue(negated), node));

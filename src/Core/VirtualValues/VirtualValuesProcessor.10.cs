@@ -111,8 +111,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
 				context.owner = this;
 				// The ancestor search stops at the first statement, so only an assignment or
 				// declarator within the same statement is found. When none matches,
-				// FirstAncestorOrSelf returns null, which is not the invocation, so this path is
-				// also taken.
+				// FirstAncestorOrSelf returns null and the merge runs at once.
 				context.assignmentNode = invocation.FirstAncestorOrSelf(delegate(SyntaxNode anc)
 				{
 					AssignmentExpressionSyntax assignmentExpressionSyntax = anc as AssignmentExpressionSyntax;
@@ -123,9 +122,9 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
 					}
 					return true;
 				}, (SyntaxNode node) => !(node is StatementSyntax));
-				// Reaching the else branch needs assignmentNode to be the invocation itself, which
-				// the predicate never accepts for an invocation node.
-				if ((object)context.assignmentNode != invocation)
+				// The else branch is reached when no assignment or declarator encloses the
+				// invocation.
+				if ((object)context.assignmentNode != null)
 				{
 					// If no visit record matches the assignment node, nothing is subscribed and no
 					// merge runs for this call.
@@ -243,9 +242,9 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
 				{
 					syntaxNode = assignmentExpressionSyntax.Left;
 				}
-				else if (assignmentNode is VariableDeclarationSyntax variableDeclarationSyntax)
+				else if (assignmentNode is VariableDeclaratorSyntax variableDeclaratorSyntax)
 				{
-					syntaxNode = variableDeclarationSyntax;
+					syntaxNode = variableDeclaratorSyntax;
 				}
 				// Returning true when no target node is known keeps every variable in the merge.
 				if ((object)syntaxNode == null)

@@ -560,8 +560,9 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
 
 			// Loop evaluation jumps straight to the extreme bound instead of stepping once per
 			// iteration.
-			if (Walker is LoopVirtualValuesEvaluator ||
-			    node.IsInsideLoop(out var hostingLoopNode) && VirtualValuesUtils.ShouldOptimizeLoopEvaluation(hostingLoopNode))
+			if ((node.Kind() == SyntaxKind.PreIncrementExpression || node.Kind() == SyntaxKind.PreDecrementExpression) &&
+			    (Walker is LoopVirtualValuesEvaluator ||
+			    node.IsInsideLoop(out var hostingLoopNode) && VirtualValuesUtils.ShouldOptimizeLoopEvaluation(hostingLoopNode)))
 			{
 				ProcessIncrementAndDecrementForLoop(node.Operand, node.Kind(), container);
 			}

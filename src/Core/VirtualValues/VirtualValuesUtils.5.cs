@@ -357,7 +357,7 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
                 var accessors = propertyDeclaration.AccessorList?.Accessors;
 
                 if (accessors is not null && accessors.Value.Any() &&
-                    propertyDeclaration.AccessorList.Accessors.All(acc => acc.Body is null))
+                    propertyDeclaration.AccessorList.Accessors.All(acc => acc.Body is null && acc.ExpressionBody is null))
                 {
                     return true;
                 }
@@ -475,8 +475,8 @@ namespace BelraVex.ObmeRix.Core.VirtualValues
 
             var comparisonResult = AreNodesTheSameVariable(model, st1, st2, out var canCache, comparisonOptions, comparisonNodesAnnotation1, comparisonNodesAnnotation2);
 
-            // The result is stored only when canCache comes back false from
-            // AreNodesTheSameVariable.
+            // canCache receives the callee's fastCalculation flag: only a result that took the
+            // slow path is stored, a fast one is cheap to compute again.
             if (!canCache)
             {
                 model.SetCachedAreNodesTheSameVariable(node1, node2, comparisonOptions, comparisonResult);

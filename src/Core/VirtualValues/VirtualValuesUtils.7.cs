@@ -505,7 +505,8 @@ public static partial class VirtualValuesUtils
                 var toValue = toVar.GetValue();
                 List<VariableAnnotation<OriginType>>? integersRelOrigins = null;
                 // Integer relation annotations of the target are saved before the OR, then
-                // restored after it, together with the source's reference-relation annotations.
+                // restored after it, together with the source's integer-relation and
+                // reference-relation annotations.
                 if (unionIntegersRelAnnotations && toValue is IntegerVirtualValue)
                 {
                     integersRelOrigins = toValue.FindAnnotations(OriginType.IntegersRelation).ToList();
@@ -518,6 +519,7 @@ public static partial class VirtualValuesUtils
                 {
                     toValue.RemoveAnnotations(OriginType.IntegersRelation);
                     toValue.AppendAnnotations(integersRelOrigins);
+                    toValue.AppendAnnotations(fromVar.GetValue().FindAnnotations(OriginType.IntegersRelation));
                     toValue.AppendAnnotations(fromVar.GetValue().FindAnnotations(OriginType.RelationOfRefsAnnotation));
                 }
 

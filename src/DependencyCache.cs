@@ -416,12 +416,13 @@ namespace BelraVex.ObmeRix
                 {
                     return false;
                 }
-                // Marked paths without a root are reported but still processed, so they get joined
-                // to a null root below.
+                // Marked paths without a root are reported and the load fails, because they
+                // cannot be joined to a root.
                 if (string.IsNullOrWhiteSpace(_dependencyCacheSourcesRoot) &&
                     _records.Any(record => record.Key.TranslationUnit.StartsWith(RelativePathMarker) || record.Key.Dependencies.Any(dep => dep.Key.StartsWith(RelativePathMarker))))
                 {
                     OnRootPathUnresolved();
+                    return false;
                 }
                 var records = new ConcurrentDictionary<DependencyUnit, object>();
                 foreach (var record in _records)
@@ -488,7 +489,7 @@ namespace BelraVex.ObmeRix
             // hash seen wins.
             var dependencies = _records
                 .SelectMany(dep => dep.Key.Dependencies)
-                .DistinctBy(x => x.Key)
+                .DistinctBy(x => x.Key, DependencyUnit.comparer)
                 .ToDictionary(x => x.Key, x => x.Value, DependencyUnit.comparer);
             if (!TryMakeHashForRecords(out ConcurrentDictionary<DependencyUnit, object> absoluteRecords))
             {
@@ -500,7 +501,7 @@ namespace BelraVex.ObmeRix
             // empty and nothing is reported.
             absoluteRecords
                 .SelectMany(dep => dep.Key.Dependencies)
-                .DistinctBy(x => x.Key)
+                .DistinctBy(x => x.Key, DependencyUnit.comparer)
                 .ToDictionary(x => x.Key, x => x.Value, DependencyUnit.comparer)
                 .Except(dependencies)
                 .Select(x => x.Key)

@@ -9,7 +9,7 @@ namespace BelraVex.ObmeRix
         /// </summary>
         public static DependencyUnit Order(this DependencyUnit unit)
         {
-            unit.Dependencies = new System.Collections.Concurrent.ConcurrentDictionary<string, string>(unit.Dependencies.OrderBy(dep => dep.Key));
+            unit.Dependencies = new System.Collections.Concurrent.ConcurrentDictionary<string, string>(unit.Dependencies.OrderBy(dep => dep.Key), unit.Dependencies.Comparer);
             return unit;
         }
     }

@@ -120,8 +120,7 @@ namespace BelraVex.ObmeRix
             }
             
             Task.WaitAll(taskArray);
-            // OpenProject adds to _projects directly, which is a plain List, while these tasks run
-            // in parallel.
+            // OpenProject adds to _projects under a lock, because these tasks run in parallel.
             return projectRunStates.Aggregate(AnalysisRunState.Success, (aggregated, next) => aggregated | next);
         }
 
@@ -142,10 +141,14 @@ namespace BelraVex.ObmeRix
                 "",
                 AnalyzerOptions.MSBuildProperties);
 
-            AnalyzerOptions = AnalyzerOptions.WithGlobalPVSRulesConfigs();
+            lock (_projects) {
+                AnalyzerOptions = AnalyzerOptions.WithGlobalPVSRulesConfigs();
+            }
             try {      
                 var evaluationProjectBox = CreateEvaluationProjectBox(filePath, globalProperties);
-                _projects.Add(evaluationProjectBox);
+                lock (_projects) {
+                    _projects.Add(evaluationProjectBox);
+                }
             } catch (Exception ex) {
                 // The flag is true for any exception type other than these listed I/O,
                 // project-file, VC targets, access and tool exceptions.

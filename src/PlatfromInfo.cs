@@ -70,7 +70,7 @@ namespace BelraVex.ObmeRix {
 		public string OS { get; }
 		public string Arch { get; }
 	/// <summary>
-	/// Arch is not assigned in this constructor.
+	/// Arch is assigned from the operating system architecture in this constructor.
 	/// </summary>
 	public PlatformHost() {
 			// Windows is checked first, then Linux, then OSX; a host matching none is reported as
@@ -80,6 +80,7 @@ namespace BelraVex.ObmeRix {
 				: IsLinux 
 					? "Linux" 
 					: IsOSX ? "macOS" : "Unknown";
+			Arch = RuntimeInformation.OSArchitecture.ToString();
 		} 
 	}
 

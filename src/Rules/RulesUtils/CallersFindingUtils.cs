@@ -57,9 +57,9 @@ internal static class CallersFindingUtils
                 else
                 {
                     // Waits for another thread (or this one) to finish walking this root type; the
-                    // flag only turns true after the walker has merged its results into the cache,
-                    // so reading the cache before that could return a partial list. If a walk
-                    // throws before the flag is set, this loop never ends.
+                    // flag turns true after the walker has merged its results into the cache or
+                    // after the walk has ended with an exception, so reading the cache before that
+                    // could return a partial list.
                     Thread.Sleep(100);
                 }
             };
@@ -271,6 +271,8 @@ internal static class CallersFindingUtils
                     _callers = new(SimpleSymbolComparer.Instance);
                 }
 
+                try
+                {
                 foreach (var reference in symbol.DeclaringSyntaxReferences)
                 {
                     SyntaxNode childNode = reference.GetSyntax();
@@ -328,7 +330,11 @@ internal static class CallersFindingUtils
                             (symb, callers) => { return callers.Union(kvp.Value, SyntaxReferenceComparer.Instance).OrderBy(r => r.GetSyntax().GetLineNumber()).ToList(); });
                 }
 
-                _findingStates[symbol] = true;
+                }
+                finally
+                {
+                    _findingStates[symbol] = true;
+                }
             }
         }
 

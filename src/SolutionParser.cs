@@ -378,11 +378,11 @@ class SolutionParser: IDisposable
         {
             Task.WaitAll(parseProjectTasks.ToArray());
         }
-        catch (OperationCanceledException)
+        catch (AggregateException e) when (e.Flatten().InnerExceptions.All(inner => inner is OperationCanceledException))
         {
             // wait for all tasks to complete before moving on because
             // ProjectBoxes needs to be filled correctly before it is used below
-            Task.WaitAll(parseProjectTasks.ToArray());
+            Task.WhenAll(parseProjectTasks).ContinueWith(_ => { }).Wait();
         }
 
         parsers.ForEach(parser =>

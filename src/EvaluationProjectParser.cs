@@ -91,10 +91,10 @@ namespace BelraVex.ObmeRix
 
             try {
                 Task.WaitAll(taskArray);
-            } catch (OperationCanceledException) {
+            } catch (AggregateException e) when (e.Flatten().InnerExceptions.All(inner => inner is OperationCanceledException)) {
                 // After cancellation the tasks are awaited again so none of them still writes to
                 // shared state. The opened projects are then left out of _projects.
-                Task.WaitAll(taskArray);
+                Task.WhenAll(taskArray).ContinueWith(_ => { }).Wait();
                 return projectRunStates.Aggregate(AnalysisRunState.Success, (accumulated, next) => accumulated | next);
             }
 

@@ -86,8 +86,7 @@ public class DependencyUnitDictionaryConverter: JsonConverter<KeyValuePair<Depen
 {
     /// <summary>
     /// Each array element becomes a key with a null value; when two entries share a
-    /// TranslationUnit, only the first is kept. That distinction uses ordinal string equality, not
-    /// the path comparer.
+    /// TranslationUnit under the path comparer, only the first is kept.
     /// </summary>
     public override KeyValuePair<DependencyUnit, object>[] ReadJson(
         JsonReader reader,
@@ -98,7 +97,7 @@ public class DependencyUnitDictionaryConverter: JsonConverter<KeyValuePair<Depen
         JArray.Load(reader).
                Select(item => new KeyValuePair<DependencyUnit, object>(item.ToObject<DependencyUnit>(), null)).
                ToArray().
-               DistinctBy(x => x.Key.TranslationUnit).ToArray();
+               DistinctBy(x => x.Key.TranslationUnit, DependencyUnit.comparer).ToArray();
 
     /// <summary>
     /// Entries are written sorted by TranslationUnit, so the same set of units always serializes in

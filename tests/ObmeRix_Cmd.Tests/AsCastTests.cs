@@ -14,9 +14,8 @@ using Xunit;
 namespace BelraVex.ObmeRix.Tests;
 
 /// <summary>
-/// Further faults of the data-flow engine, read as a rule reads them (ProbeRule) while the
-/// walker goes through the source as the analysis unit does. (The ToLower case and the negated
-/// check are the V3122 and V3124 cases of V3070to3139RuleTests.)
+/// The null state the data-flow engine gives the result of an 'as' cast, read as a rule reads it
+/// (ProbeRule) while the walker goes through the source as the analysis unit does.
 /// </summary>
 public class AsCastTests
 {

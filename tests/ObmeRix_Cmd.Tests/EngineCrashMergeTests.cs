@@ -3,8 +3,8 @@ using Xunit;
 namespace BelraVex.ObmeRix.Tests;
 
 /// <summary>
-/// Sources on which the engine once failed (V003) and stopped reporting for the method: the
-/// always-false check after the construct is still reported.
+/// Sources whose merges the engine must pass without a failure (V003), which would stop reporting
+/// for the method: the always-false check after the construct is still reported.
 /// </summary>
 public class EngineCrashMergeTests
 {

@@ -50,7 +50,7 @@ public class FrequentlyExecutedCodeRuleTests
 }
 
 /// <summary>
-/// Rules brought into the build late that rest on the syntax, the model and the usage helpers;
+/// Rules that rest on the syntax, the model and the usage helpers;
 /// each source has the fault, and the same source without it gives nothing.
 /// </summary>
 public class StatementRuleTests
@@ -96,7 +96,7 @@ public class StatementRuleTests
 }
 
 /// <summary>
-/// Taint rules brought in late: user input reaching the rule's sink is reported at the sink's
+/// Taint rules: user input reaching the rule's sink is reported at the sink's
 /// line; a constant in its place gives nothing.
 /// </summary>
 public class CommandInjectionRuleTests
@@ -112,7 +112,7 @@ public class CommandInjectionRuleTests
 }
 
 /// <summary>
-/// Null-argument and null-dereference rules brought in late, on the data-flow engine.
+/// Null-argument and null-dereference rules, on the data-flow engine.
 /// </summary>
 public class NullArgumentRuleTests
 {

@@ -3,9 +3,8 @@ using Xunit;
 namespace BelraVex.ObmeRix.Tests;
 
 /// <summary>
-/// Rules that rest on the null state and count of tracked reference values, brought into the build
-/// with their calls mended to the engine's parameters; each source has the fault, and the same
-/// source without it gives nothing.
+/// Rules that rest on the null state and count of tracked reference values; each source has the
+/// fault, and the same source without it gives nothing.
 /// </summary>
 public class NullStateRuleTests
 {

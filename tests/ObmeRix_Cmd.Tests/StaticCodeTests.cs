@@ -14,8 +14,8 @@ using Xunit;
 namespace BelraVex.ObmeRix.Tests;
 
 /// <summary>
-/// Rules and the engine on static methods and operators, which reach them since the walker no
-/// longer skips static code: each source has the fault, and the same source without it gives nothing.
+/// Rules and the engine on static methods and operators, which the walker visits as it does other
+/// code: each source has the fault, and the same source without it gives nothing.
 /// </summary>
 public class StaticCodeTests
 {

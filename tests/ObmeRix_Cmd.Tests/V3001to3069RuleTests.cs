@@ -4,7 +4,7 @@ using Xunit;
 namespace BelraVex.ObmeRix.Tests;
 
 /// <summary>
-/// Rules V3001 to V3069 (those in the build that RuleTests.cs does not cover): each source
+/// Rules V3001 to V3069: each source
 /// has the rule's fault and is reported at its line; the same source without the fault gives nothing.
 /// </summary>
 public class V3001to3069RuleTests

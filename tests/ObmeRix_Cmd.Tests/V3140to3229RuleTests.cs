@@ -127,8 +127,6 @@ public class V3140to3229DataFlowRuleTests
         Assert.Empty(RuleRunner.Lines(code, clean));
     }
 
-    // The cases below wait for pieces outside the rules; each Skip says which.
-
     [Fact]
     public void V3153_foreach_over_a_conditional_access_that_may_be_null() =>
         Rule_reports_the_fault_at_its_line_and_not_without_it("V3153", "class C {\n void F(int[] l) {\n  foreach (var i in (int[])l?.Clone()) { }\n }\n}",

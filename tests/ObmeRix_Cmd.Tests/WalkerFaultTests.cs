@@ -7,7 +7,7 @@ using Xunit;
 namespace BelraVex.ObmeRix.Tests;
 
 /// <summary>
-/// Faults of the walker and rule framework that the rule tests found.
+/// How the walker and the rule framework hand a source to the rules, and the code a rule reports under.
 /// </summary>
 public class WalkerFaultTests
 {
@@ -21,8 +21,8 @@ public class WalkerFaultTests
     [Fact]
     public void V3115_the_visible_variables_of_a_class_leave_out_its_methods()
     {
-        // With the method body among the class's visible variables, the rule took o for an alias
-        // and dropped the report.
+        // With the method body among the class's visible variables, the rule would take o for an
+        // alias and drop the report.
         const string source = "class C {\n int _v;\n public override bool Equals(object o) {\n  if (o == null) o.GetHashCode();\n  return false;\n }\n public override int GetHashCode() => _v;\n}";
         Assert.Equal(new[] { 4 }, RuleRunner.Lines("V3115", source));
     }

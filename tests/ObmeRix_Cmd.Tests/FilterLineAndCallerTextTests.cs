@@ -15,7 +15,7 @@ namespace BelraVex.ObmeRix.Tests;
 /// A config filter checks the line of the warning's own file, even when that file is not the
 /// analysed one and is longer than it.
 /// </summary>
-public sealed class AnalyzerCoreMendFilterTests : IDisposable
+public sealed class FilterLineTests : IDisposable
 {
     private sealed class Rule : IRuleInfo
     {
@@ -25,7 +25,7 @@ public sealed class AnalyzerCoreMendFilterTests : IDisposable
         public AnalyzerType AnalyzerType => AnalyzerType.GA;
     }
 
-    private readonly string _dir = Directory.CreateTempSubdirectory("coremend").FullName;
+    private readonly string _dir = Directory.CreateTempSubdirectory("filterline").FullName;
 
     public void Dispose() => Directory.Delete(_dir, true);
 
@@ -55,14 +55,14 @@ public sealed class AnalyzerCoreMendFilterTests : IDisposable
 /// <summary>
 /// Rule messages that name the caller of a call chain written over several lines.
 /// </summary>
-public class AnalyzerCoreMendRuleTests
+public class CallerTextTests
 {
     [Fact]
     public void A_chain_over_several_lines_is_named_by_its_caller_on_one_line()
     {
         var source = "using System.Collections.Generic; using System.Linq;\nclass C {\n int F() {\n  var items = new List<int>();\n  return items\n\n\n\n     .First();\n }\n}";
 
-        Assert.Equal(new[] { 5 }, Part10RuleRunner.Lines("V3179", source));
-        Assert.Contains("'items' collection", Part10RuleRunner.Run(source).Single(e => e.ErrorCode == "V3179").Message);
+        Assert.Equal(new[] { 5 }, RuleRunner.Lines("V3179", source));
+        Assert.Contains("'items' collection", RuleRunner.Run(source).Single(e => e.ErrorCode == "V3179").Message);
     }
 }

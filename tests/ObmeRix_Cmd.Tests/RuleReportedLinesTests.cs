@@ -10,7 +10,7 @@ namespace BelraVex.ObmeRix.Tests;
 /// Rules V3135 to V3226 on sources that a listed fault met: each gives the warnings (or none) that
 /// the rule means to give, without an analyser failure.
 /// </summary>
-public class RulesBMendTests
+public class RuleReportedLinesTests
 {
     private const string Unity = "using UnityEngine;\nnamespace UnityEngine { public class Object { } public class Component : Object { } public class MonoBehaviour : Component { } public class Transform : Component { } }\n";
 
@@ -29,12 +29,12 @@ public class RulesBMendTests
     // V3226: an inner try ends before the outer finally disposes the stream.
     [InlineData("V3226", "class C {\n void F() {\n  System.IO.MemoryStream s = null;\n  try {\n   s = new System.IO.MemoryStream();\n   s.WriteByte(1);\n   s.WriteByte(2);\n   s.Close();\n   try { } catch { }\n  } finally {\n   s.Dispose();\n  }\n }\n}")]
     public void Rule_reports_only_the_meant_lines(string code, string source, params int[] lines)
-        => Assert.Equal(lines, Part10RuleRunner.Lines(code, source));
+        => Assert.Equal(lines, RuleRunner.Lines(code, source));
 
     // V3225: a call of an abstract method gives level 3, a later one of a concrete method level 1.
     [Fact]
     public void V3225_level_of_one_report_does_not_carry_over_to_the_next() =>
-        Assert.Equal(new uint[] { 3, 1 }, Part10RuleRunner.Run("class C {\n bool F(System.IO.Stream s, System.IO.MemoryStream m, byte[] b) {\n  bool x = s.Read(b, 0, 4) == -1;\n  bool y = m.Read(b, 0, 4) == -1;\n  return x && y;\n }\n}")
+        Assert.Equal(new uint[] { 3, 1 }, RuleRunner.Run("class C {\n bool F(System.IO.Stream s, System.IO.MemoryStream m, byte[] b) {\n  bool x = s.Read(b, 0, 4) == -1;\n  bool y = m.Read(b, 0, 4) == -1;\n  return x && y;\n }\n}")
             .Where(e => e.ErrorCode == "V3225").OrderBy(e => e.LineNumber).Select(e => e.Level));
 }
 
@@ -42,15 +42,15 @@ public class RulesBMendTests
 /// V5625: a version of an assembly without findings leaves another version of the same name
 /// checked.
 /// </summary>
-[Collection(Part3ConsoleCollection.Name)]
-public class RulesBMendProjectTests
+[Collection(ConsoleCollection.Name)]
+public class VulnerablePackageCacheTests
 {
     [Fact]
     public void V5625_clean_version_seen_first_leaves_the_vulnerable_one_reported()
     {
         // The test host's own Newtonsoft.Json (13.0.0.0) is clean in the store.
-        Part10RuleRunner.Run("class C {\n string F() => Newtonsoft.Json.JsonConvert.SerializeObject(1);\n}");
-        var run = typeof(Part10UntestedRulesProjectTests).GetMethod("Run", BindingFlags.NonPublic | BindingFlags.Static)!;
+        RuleRunner.Run("class C {\n string F() => Newtonsoft.Json.JsonConvert.SerializeObject(1);\n}");
+        var run = typeof(VulnerablePackageRuleTests).GetMethod("Run", BindingFlags.NonPublic | BindingFlags.Static)!;
         Assert.Single((List<ErrorInfo>)run.Invoke(null, new object[] { "12.0.3" })!);
     }
 }

@@ -4,9 +4,9 @@ using Xunit;
 namespace BelraVex.ObmeRix.Tests;
 
 /// <summary>
-/// Mended rules (issue 20): each source gave a wrong warning, missed one or crashed the rule.
+/// Rules on sources that gave a wrong warning, missed one or crashed the rule.
 /// </summary>
-public class RulesAMendTests
+public class RuleWarningCasesTests
 {
     [Theory]
     // V3035 / V3036: a bare 'x =+y' or 'x =- y', where the right side parses as a unary operator.
@@ -16,8 +16,8 @@ public class RulesAMendTests
     [InlineData("V3103", "using System; using System.Runtime.Serialization;\n[Serializable] abstract class C : ISerializable {\n public C() { }\n C(SerializationInfo i, StreamingContext c) { }\n public virtual void GetObjectData(SerializationInfo i, StreamingContext c) { }\n}", 4)]
     // V3115: operator == dereferences its second operand when it is null.
     [InlineData("V3115", "class C {\n int _v;\n public static bool operator ==(C a, C b) {\n  if ((object)b == null) return b._v == 0;\n  return false;\n }\n public static bool operator !=(C a, C b) => !(a == b);\n public override bool Equals(object o) => false;\n public override int GetHashCode() => _v;\n}", 4)]
-    public void Mended_rule_reports_the_fault(string code, string source, int line) =>
-        Assert.Equal(new[] { line }, Part10RuleRunner.Lines(code, source));
+    public void Rule_reports_the_fault(string code, string source, int line) =>
+        Assert.Equal(new[] { line }, RuleRunner.Lines(code, source));
 
     [Theory]
     // V3002: 'case E.A or E.B' covers both members.
@@ -33,13 +33,13 @@ public class RulesAMendTests
     // V3122: Contains and Replace told to ignore case.
     [InlineData("V3122", "using System;\nclass C {\n bool F(bool b) {\n  string t = b ? \"abc\" : \"def\";\n  return t.Contains(\"ABC\", StringComparison.OrdinalIgnoreCase);\n }\n}")]
     [InlineData("V3122", "using System;\nclass C {\n string F(bool b) {\n  string t = b ? \"abc\" : \"def\";\n  return t.Replace(\"ABC\", \"x\", true, null);\n }\n}")]
-    public void Mended_rule_gives_no_wrong_warning(string code, string source) =>
-        Assert.Empty(Part10RuleRunner.Lines(code, source));
+    public void Rule_gives_no_wrong_warning(string code, string source) =>
+        Assert.Empty(RuleRunner.Lines(code, source));
 
     [Fact]
     public void V3029_a_lowered_level_does_not_carry_over_to_the_next_report()
     {
         const string source = "interface I { void G(); }\nclass C {\n int _f;\n int F(I i) {\n  int r = 0;\n  if (_f > 0) { i.G(); }\n  if (_f > 0) { r = 2; }\n  return r;\n }\n int H(int x) {\n  int r = 0;\n  if (x > 0) { r = 1; }\n  if (x > 0) { r = 2; }\n  return r;\n }\n}";
-        Assert.Equal(new uint[] { 3, 2 }, Part10RuleRunner.Run(source).Where(e => e.ErrorCode == "V3029").OrderBy(e => e.LineNumber).Select(e => e.Level));
+        Assert.Equal(new uint[] { 3, 2 }, RuleRunner.Run(source).Where(e => e.ErrorCode == "V3029").OrderBy(e => e.LineNumber).Select(e => e.Level));
     }
 }

@@ -5,24 +5,24 @@ using Xunit;
 
 namespace BelraVex.ObmeRix.Tests;
 
-/// <summary>Suppress-file filters and the dependency cache, as the mends of issue 20 left them.</summary>
-public class InfrastructureMendTests
+/// <summary>Suppress-file filters and the dependency cache.</summary>
+public class SuppressFilterAndCacheTests
 {
     [Fact]
     public void A_directory_filter_matches_warnings_under_it_and_not_in_a_sibling_directory()
     {
-        using var folder = new Part8Folder();
+        using var folder = new ReportFolder();
         Directory.CreateDirectory(folder["src"]);
         var filter = new SuppressionBaseHelper.FileNameExtentionWithLineNumberMatcher(folder["src"], new ApplicationSettings(), null, false);
 
-        Assert.True(filter.Match(Part8Folder.Warning("V3001", Path.Combine(folder["src"], "A.cs"), 1, "under")));
-        Assert.False(filter.Match(Part8Folder.Warning("V3001", Path.Combine(folder["src2"], "A.cs"), 1, "sibling")));
+        Assert.True(filter.Match(ReportFolder.Warning("V3001", Path.Combine(folder["src"], "A.cs"), 1, "under")));
+        Assert.False(filter.Match(ReportFolder.Warning("V3001", Path.Combine(folder["src2"], "A.cs"), 1, "sibling")));
     }
 
     [Fact]
     public void A_cache_saved_with_a_sources_root_loads_with_it_and_is_refused_without_it()
     {
-        using var folder = new Part8Folder();
+        using var folder = new ReportFolder();
         string project = folder["Lib.csproj"];
         var saved = new DependencyCache(project, dependencyCacheSourcesRoot: folder.Root);
         saved.AddDependenciesForFile(folder["A.cs"], new[] { folder["B.cs"] });

@@ -7,10 +7,6 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
     {
         public const string V3102 = "V3102";
         public const string V3103 = "V3103";
-    }
-
-    public static class Vxxxx
-    {
         public const string V3154 = "V3154";
     }
 

@@ -17,7 +17,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
     {
         public AnalyzerType AnalyzerType => AnalyzerType.CSharp;
 
-        public string ErrorCode => Vxxxx.V3154;
+        public string ErrorCode => ErrorCodes.V3154;
 
         public uint Level => (uint)RuleLevel.Lvl2;
 

@@ -21,7 +21,7 @@ public class V3082CSharpRule : ISingleErrorCodeRule, IVisitObjectCreationExpress
     public const string errorCode = "V3082";
 
     public uint Level => level;
-    public uint CWEId => 563;
+    public uint CWEId => CWE.CWE563;
     const uint defaultLevel = 2;
 
     public void VisitObjectCreationExpression(SemanticModelAdapter model, VisitInfo visitInfo, ObjectCreationExpressionSyntax node, AnalysisResults results)

@@ -27,7 +27,7 @@ public class V3137CSharpRule :
   public Reports.Enums.AnalyzerType AnalyzerType => Reports.Enums.AnalyzerType.CSharp;
   public string ErrorCode => errorCode;
   public const string errorCode = "V3137";
-  public uint CWEId => 563;
+  public uint CWEId => CWE.CWE563;
   public uint Level { get; private set; } = DefaultLevel;
   public const uint DefaultLevel = 2;
   private SemanticModelAdapter? _model;

@@ -22,7 +22,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 
         public uint Level => 2;
 
-        public uint CWEId => 563;
+        public uint CWEId => CWE.CWE563;
 
         public AnalyzerType AnalyzerType => AnalyzerType.CSharp;
 

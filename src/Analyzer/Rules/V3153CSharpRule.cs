@@ -76,7 +76,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 			// node.
 			var parent = node.FirstAncestorOrSelf(
 				x => x is MemberAccessExpressionSyntax or ElementAccessExpressionSyntax,
-				x => !IsPartyStopNode(x));
+				x => !IsSearchStopNode(x));
 
 			// Without a member or element access on the result nothing is dereferenced; a parent
 			// that is itself a conditional access carries the null on, and it never throws.
@@ -137,7 +137,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 			return expr as ConditionalAccessExpressionSyntax;
 		}
 
-		private bool IsPartyStopNode(SyntaxNode node)
+		private bool IsSearchStopNode(SyntaxNode node)
 		{
 			return node is StatementSyntax or // e.g, x && User?.Identity.Name ? 1 : 0;
 				   MethodDeclarationSyntax or PropertyDeclarationSyntax;

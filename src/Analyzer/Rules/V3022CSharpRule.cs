@@ -68,7 +68,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 
                 // A bare variable or member, or its negation, is skipped here: a flag copied into
                 // another variable is too often intentional to report.
-                if (CheckException3(equalsValueClause.Value)) {
+                if (IsPlainVariableOrMember(equalsValueClause.Value)) {
                     continue;
                 }
 
@@ -88,7 +88,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
             AssignmentExpressionSyntax node,
             AnalysisResults results)
         {
-            if (CheckException3(node.Right)) {
+            if (IsPlainVariableOrMember(node.Right)) {
                 return;
             }
             if (node.Right is InvocationExpressionSyntax) {
@@ -106,10 +106,10 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
             CheckBooleanExpression(model, visitInfo.ParentContainer, node.Condition, results);
             // The branches are checked only when they are compound expressions; a bare flag in a
             // branch is skipped, while the condition itself is always checked.
-            if (!CheckException3(node.WhenTrue)) {
+            if (!IsPlainVariableOrMember(node.WhenTrue)) {
                 CheckBooleanExpression(model, visitInfo.ParentContainer, node.WhenTrue, results);
             }
-            if (!CheckException3(node.WhenFalse)) {
+            if (!IsPlainVariableOrMember(node.WhenFalse)) {
                 CheckBooleanExpression(model, visitInfo.ParentContainer, node.WhenFalse, results);
             }
         }
@@ -158,12 +158,12 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
         {
             // Arguments of assertion and contract calls are expected to hold, so a constant
             // outcome there is not reported.
-            if (CheckException2(node)) {
+            if (IsAssertOrContractCall(node)) {
                 return;
             }
 
             foreach (var i in node.ArgumentList.Arguments) {
-                if (CheckException3(i.Expression)) {
+                if (IsPlainVariableOrMember(i.Expression)) {
                     continue;
                 }
 
@@ -177,7 +177,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
             ReturnStatementSyntax node,
             AnalysisResults results)
         {
-            if (CheckException3(node.Expression)) {
+            if (IsPlainVariableOrMember(node.Expression)) {
                 return;
             }
             if (node.Expression is InvocationExpressionSyntax) {
@@ -278,19 +278,19 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 
             // Literal short-circuits such as 'false && x' or 'true || x' are deliberate switches,
             // not mistakes.
-            if (CheckException1(node)) {
+            if (IsLiteralShortCircuit(node)) {
                 return;
             }
 
             // A literal constant such as '(true)' or '(bool)false' is written on purpose and is
             // not reported.
-            if (CheckException4(model, node)) {
+            if (IsBooleanConstant(model, node)) {
                 return;
             }
 
             // Conditions built from const variables are treated as deliberate configuration and
             // skipped.
-            if (CheckException11(model, visitInfoContainer, node)) {
+            if (UsesConstVariable(model, visitInfoContainer, node)) {
                 return;
             }
 
@@ -476,16 +476,16 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 
             // Must run after the message is built; a match drops the report entirely rather than
             // lowering it.
-            if (CheckException6(model, node)) {
+            if (IsSameValueIfChain(model, node)) {
                 return;
             }
 
             // These patterns are usually guard code or defensive checks; they are still reported,
             // but at level 3.
-            if (CheckException5(model, node, visitInfoContainer)
-                || CheckException9(probablyOrShouldBeUsed, evaluatorResult.Value, node)
-                || CheckException10(evaluatorResult.Value, node)
-                || CheckException12(binaryExpressionSyntax, evaluatorResult.Value))
+            if (ComparesUntracedLocal(model, node, visitInfoContainer)
+                || IsIfThrowGuard(probablyOrShouldBeUsed, evaluatorResult.Value, node)
+                || IsConditionalThrowGuard(evaluatorResult.Value, node)
+                || IsDefensiveNullCheck(binaryExpressionSyntax, evaluatorResult.Value))
             {
                 level = 3;
             }
@@ -592,7 +592,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
         /// Matches a binary expression with a literal false on either side of '&amp;&amp;', or a
         /// literal true on either side of '||'.
         /// </summary>
-        bool CheckException1(ExpressionSyntax node)
+        bool IsLiteralShortCircuit(ExpressionSyntax node)
         {
             if (node is BinaryExpressionSyntax binaryExpression) {
                 var left = binaryExpression.Left as LiteralExpressionSyntax;
@@ -631,7 +631,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
         }
 
         //it's for Debug.Assert
-        bool CheckException2(InvocationExpressionSyntax node)
+        bool IsAssertOrContractCall(InvocationExpressionSyntax node)
         {
             // Compares only the last two identifiers of the call target, so
             // 'System.Diagnostics.Debug.Assert' matches as 'Debug.Assert'. A call through a single
@@ -679,7 +679,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
         }
 
         // a plain variable or member access, possibly negated
-        bool CheckException3(ExpressionSyntax? expression)
+        bool IsPlainVariableOrMember(ExpressionSyntax? expression)
         {
             if (expression == null) {
                 return false;
@@ -703,7 +703,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
         }
 
         // 'if ((true))'
-        bool CheckException4(
+        bool IsBooleanConstant(
             SemanticModelAdapter model,
             ExpressionSyntax expression)
         {
@@ -742,7 +742,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
             return false;
         }
 
-        bool CheckException11(
+        bool UsesConstVariable(
             SemanticModelAdapter model,
             VisitInfoContainer container,
             ExpressionSyntax expression) {
@@ -757,7 +757,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
         /// by an earlier if in the same member, since the repeat test then makes the constant
         /// result meaningful.
         /// </summary>
-        bool CheckException5(
+        bool ComparesUntracedLocal(
             SemanticModelAdapter model,
             ExpressionSyntax node,
             VisitInfoContainer visitInfoContainer)
@@ -884,7 +884,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
         /// three levels that all test one and the same non-constant value, such as a range check
         /// split over branches. Such a report is dropped.
         /// </summary>
-        bool CheckException6(
+        bool IsSameValueIfChain(
             SemanticModelAdapter model,
             SyntaxNode node)
         {
@@ -938,7 +938,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
         }
 
         // for 'if (a == 1) { throw new Exception(); }'
-        bool CheckException9(bool probablyOrShouldBeUsed, bool value, SyntaxNode node)
+        bool IsIfThrowGuard(bool probablyOrShouldBeUsed, bool value, SyntaxNode node)
         {
             // An always-false condition guarding only a throw is a defensive check; the '||' hint
             // excludes this, since it points to a real operator mistake.
@@ -959,7 +959,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
             return false;
         }
 
-        bool CheckException10(bool value, SyntaxNode node)
+        bool IsConditionalThrowGuard(bool value, SyntaxNode node)
         {
             // Same idea for '?:': a throw in the branch that can never run is a guard. 'Equals'
             // makes sure the node is the condition and not a branch.
@@ -979,7 +979,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
         /// Always-true '!= null' and always-false '== null' against a literal null are defensive
         /// null checks.
         /// </summary>
-        bool CheckException12(BinaryExpressionSyntax? binaryExpression, bool? isAlwaysTrueExpression)
+        bool IsDefensiveNullCheck(BinaryExpressionSyntax? binaryExpression, bool? isAlwaysTrueExpression)
         {
             if (binaryExpression == null) {
                 return false;

@@ -340,7 +340,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
             return true;
         }
 
-        private bool CheckException22(SemanticModelAdapter model,
+        private bool UsesConstVariable(SemanticModelAdapter model,
             VisitInfoContainer container, ExpressionSyntax expression)
         {
             return ConditionalRuleUtils.IsConstVarUsedInBinaryExpression(expression, model,
@@ -358,7 +358,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
             if (isHasLiteral)
                 return false;
 
-            if (CheckException22(model, visitInfoContainer, binaryExpression))
+            if (UsesConstVariable(model, visitInfoContainer, binaryExpression))
                 return false;
 
             // Any descendant whose token name contains "debug", ignoring case, marks the condition
@@ -392,13 +392,13 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 
             // The null-literal checks go both ways, so both null == x and x == null are covered.
             if (binaryExpression.Left.IsKind(SyntaxKind.NullLiteralExpression) &&
-                CheckException21(binaryExpression.Right, visitInfoContainer, model))
+                HasReferenceRelatedToVar(binaryExpression.Right, visitInfoContainer, model))
             {
                 return false;
             }
 
             if (binaryExpression.Right.IsKind(SyntaxKind.NullLiteralExpression) &&
-                CheckException21(binaryExpression.Left, visitInfoContainer, model))
+                HasReferenceRelatedToVar(binaryExpression.Left, visitInfoContainer, model))
             {
                 return false;
             }
@@ -406,7 +406,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
             return true;
         }
 
-        private static bool CheckException21(
+        private static bool HasReferenceRelatedToVar(
             ExpressionSyntax expression,
             VisitInfoContainer container,
             SemanticModelAdapter model)
@@ -505,7 +505,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                 var level = Level;
                 // Null checks that come out redundant are downgraded to level 3. Examples are x !=
                 // null always true, or x == null always false.
-                if (CheckException23(node, result))
+                if (IsDefensiveNullCheck(node, result))
                 {
                     level = 3;
                 }
@@ -519,7 +519,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
             }
         }
 
-        private bool CheckException23(SyntaxNode node, bool isAlwaysTrueExpression)
+        private bool IsDefensiveNullCheck(SyntaxNode node, bool isAlwaysTrueExpression)
         {
             if (node is not BinaryExpressionSyntax binaryExpression)
                 return false;

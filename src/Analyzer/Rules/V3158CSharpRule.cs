@@ -87,7 +87,7 @@ public class V3158CSharpRule : ISingleErrorCodeRule, IVisitBinaryExpressionRule,
     /// <summary>
     /// Operations that involve const variables are skipped.
     /// </summary>
-    private static bool CheckException3(SemanticModelAdapter model, ExpressionSyntax expression) =>
+    private static bool UsesConstVariable(SemanticModelAdapter model, ExpressionSyntax expression) =>
         ConditionalRuleUtils.IsConstVarUsedInBinaryExpression(expression, model);
 
     private static bool CheckDiagnosticExceptions(SemanticModelAdapter model, ExpressionSyntax node,
@@ -99,7 +99,7 @@ public class V3158CSharpRule : ISingleErrorCodeRule, IVisitBinaryExpressionRule,
             return true;
         }
 
-        if (CheckException3(model, node))
+        if (UsesConstVariable(model, node))
         {
             return true;
         }

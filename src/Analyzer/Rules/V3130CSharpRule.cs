@@ -40,11 +40,11 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 						ExpressionSyntax leftSubExpr = GetMostRightSubExpression(orExpr.Left);
 						ExpressionSyntax rightSubExpr = GetMostLeftSubExpression(orExpr.Right);
 
-						bool e14triggered = CheckException14(node);
+						bool e14triggered = AreOperandsOnOneLine(node);
 						if (e14triggered)
 							level = 3;
 
-						if (CheckException2(leftSubExpr, orExpr))
+						if (AreBothAndExpressions(leftSubExpr, orExpr))
 						{
 							if (e14triggered)
 								return;
@@ -52,7 +52,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 								level = 3;
 						}
 						//compare by value
-						if (CheckException3(model, leftSubExpr, orExpr.Right))
+						if (HasOppositeOperands(model, leftSubExpr, orExpr.Right))
 						{
 							if (e14triggered)
 								return;
@@ -60,43 +60,43 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 								level = 3;
 						}
 						//comparisons
-						if (CheckException4(model, leftSubExpr, orExpr.Right))
+						if (RepeatsComparison(model, leftSubExpr, orExpr.Right))
 						{
 							return;
 						}
-						if (CheckException5(model, node.Left, node.Right))
+						if (IsGuardedByNotNullCheck(model, node.Left, node.Right))
 						{
 							return;
 						}
-						if (CheckException6(model, orExpr.Left, orExpr.Right))
+						if (IsGuardedByNullCheck(model, orExpr.Left, orExpr.Right))
 						{
 							return;
 						}
-						if (CheckException7(model, rightSubExpr, orExpr.Right))
+						if (IsIndexGuardedByCountCheck(model, rightSubExpr, orExpr.Right))
 						{
 							return;
 						}
-						if (CheckException8(model, orExpr.Left, orExpr.Right))
+						if (IsIndexGuardedByCountEquality(model, orExpr.Left, orExpr.Right))
 						{
 							return;
 						}
-						if (CheckException9(model, rightSubExpr, orExpr.Right))
+						if (IsCastGuardedByIsCheck(model, rightSubExpr, orExpr.Right))
 						{
 							return;
 						}
-						if (CheckException10(model, orExpr.Right))
+						if (AreNotEqualsOfOneVariable(model, orExpr.Right))
 						{
 							return;
 						}
-						if (CheckException11(model, leftSubExpr, orExpr.Right))
+						if (AreComparisonsOfOneVariable(model, leftSubExpr, orExpr.Right))
 						{
 							return;
 						}
-						if (CheckException12(leftSubExpr, orExpr.Right))
+						if (IsComparisonMixedWithOther(leftSubExpr, orExpr.Right))
 						{
 							level = 3;
 						}
-						if (CheckException13(model, orExpr))
+						if (IsOutVariableUsedLater(model, orExpr))
 						{
 							return;
 						}
@@ -104,7 +104,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 						var topLevelNode = GetTopLevelBinExpression(orExpr);
 						int orExprCount =
 							GetCountSubexpressionsWithKind(topLevelNode, SyntaxKind.LogicalOrExpression);
-						if (CheckException15(topLevelNode, orExprCount, 0.5f))
+						if (AreOrExpressionsParenthesized(topLevelNode, orExprCount, 0.5f))
 						{
 							if (e14triggered)
 								return;
@@ -112,7 +112,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 								level = 3;
 						}
 
-						if (CheckException16(orExpr.Left,node))
+						if (IsPatternVariableUsed(orExpr.Left,node))
 							return;
 
 						results.AppendError(this, node,
@@ -126,7 +126,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 		}
 
 		//expressions with OR operator show that we have repeat in different cases
-		private bool CheckException2(ExpressionSyntax mostRightSubExpression, BinaryExpressionSyntax orExpr)
+		private bool AreBothAndExpressions(ExpressionSyntax mostRightSubExpression, BinaryExpressionSyntax orExpr)
 		{
 			if (mostRightSubExpression.Kind() == SyntaxKind.LogicalAndExpression &&
 				orExpr.Right.Kind() == SyntaxKind.LogicalAndExpression)
@@ -137,7 +137,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 		// code 'if (a && a)' occured much if code formatted
 		//  if (  someCondition
 		//		&&a)
-		private bool CheckException14(BinaryExpressionSyntax andExpr)
+		private bool AreOperandsOnOneLine(BinaryExpressionSyntax andExpr)
 		{
 			//if in one line return true
 			return andExpr.Left.GetLineNumber() == andExpr.Right.GetLineNumber();
@@ -147,7 +147,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 		/// Accept expression as parenthesized or
 		/// 0.5 and greater - 50% and more or exprssions is parenthesized
 		/// </summary>
-		private bool CheckException15(SyntaxNode topLevelNode, int orExprCount, float parenthesizeOrExprRatio)
+		private bool AreOrExpressionsParenthesized(SyntaxNode topLevelNode, int orExprCount, float parenthesizeOrExprRatio)
 		{
 			if (orExprCount == 0)
 				return false;
@@ -161,7 +161,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 
 		//foreach block is not checked (ForEachStatementSyntax)
 		//a is A a, a && a.b is A //'a' can be in different scopes
-		private bool CheckException16(ExpressionSyntax orLeftExpr, BinaryExpressionSyntax andExpr)
+		private bool IsPatternVariableUsed(ExpressionSyntax orLeftExpr, BinaryExpressionSyntax andExpr)
 		{
 			//if it is a declaration in left part return true
 			foreach (var isPattern in andExpr.Left.DescendantNodesAndSelf().OfType<IsPatternExpressionSyntax>())
@@ -268,7 +268,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 				);
 		}
 
-		private bool CheckException3(SemanticModelAdapter model, ExpressionSyntax left, ExpressionSyntax right)
+		private bool HasOppositeOperands(SemanticModelAdapter model, ExpressionSyntax left, ExpressionSyntax right)
 		{
 			var leftCollection = ParseLogicalAndExpression(left);
 			var rightCollection = ParseLogicalAndExpression(right);
@@ -309,7 +309,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 			return false;
 		}
 
-		private bool CheckException4(SemanticModelAdapter model, ExpressionSyntax left, ExpressionSyntax right)
+		private bool RepeatsComparison(SemanticModelAdapter model, ExpressionSyntax left, ExpressionSyntax right)
 		{
 			if (IsComparison(left))
 			{
@@ -331,7 +331,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 			return false;
 		}
 
-		private bool CheckException5(SemanticModelAdapter model, ExpressionSyntax andExprLeft, ExpressionSyntax andExprRight)
+		private bool IsGuardedByNotNullCheck(SemanticModelAdapter model, ExpressionSyntax andExprLeft, ExpressionSyntax andExprRight)
 		{
 			var leftCollection = ParseLogicalAndExpression(andExprLeft);
 			var rightCollection = andExprRight.DescendantNodesAndSelf().OfType<ExpressionSyntax>().ToList();
@@ -373,7 +373,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 			return false;
 		}
 
-		private bool CheckException6(SemanticModelAdapter model, ExpressionSyntax left, ExpressionSyntax right)
+		private bool IsGuardedByNullCheck(SemanticModelAdapter model, ExpressionSyntax left, ExpressionSyntax right)
 		{
 			ExpressionSyntax nullCheckTemplate = null;
 			if (left.Kind() == SyntaxKind.EqualsExpression)
@@ -475,7 +475,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 			return null;
 		}
 
-		private bool CheckException7(SemanticModelAdapter model, ExpressionSyntax mostLeftSubExpression, ExpressionSyntax right)
+		private bool IsIndexGuardedByCountCheck(SemanticModelAdapter model, ExpressionSyntax mostLeftSubExpression, ExpressionSyntax right)
 		{
 			bool IsNameEqualsCountOrLength(ExpressionSyntax expression)
 			{
@@ -491,7 +491,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 			return CommonCheckCount(model, exprValue, right, IsNameEqualsCountOrLength);
 		}
 
-		private bool CheckException8(SemanticModelAdapter model, ExpressionSyntax left, ExpressionSyntax right)
+		private bool IsIndexGuardedByCountEquality(SemanticModelAdapter model, ExpressionSyntax left, ExpressionSyntax right)
 		{
 			bool IsNameEqualsCountOrLength(ExpressionSyntax expression)
 			{
@@ -557,7 +557,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 
 
 
-		private bool CheckException9(SemanticModelAdapter model, ExpressionSyntax mostLeftSubExpression, ExpressionSyntax right)
+		private bool IsCastGuardedByIsCheck(SemanticModelAdapter model, ExpressionSyntax mostLeftSubExpression, ExpressionSyntax right)
 		{
 			if (mostLeftSubExpression.Kind() == SyntaxKind.IsExpression)
 			{
@@ -580,7 +580,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 		}
 
 		//BinaryExpressionSyntax goes from hight priority to low. IsExpression has top level position , or expressions - low
-		private bool CheckException13(SemanticModelAdapter model, ExpressionSyntax andNode)
+		private bool IsOutVariableUsedLater(SemanticModelAdapter model, ExpressionSyntax andNode)
 		{
 			var topOrExprTmp = GetTopLevelBinExpression(andNode);
 			if (topOrExprTmp is BinaryExpressionSyntax topOrExpr)
@@ -650,7 +650,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 		/// <summary>
 		/// a == n && b.Intex...
 		/// </summary>
-		private bool CheckException10(SemanticModelAdapter model, ExpressionSyntax right)
+		private bool AreNotEqualsOfOneVariable(SemanticModelAdapter model, ExpressionSyntax right)
 		{
 			var binaryExpr = SyntaxNodeUtils.GetFullExpression(right, true, true, null);
 
@@ -696,7 +696,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 		/// <summary>
 		/// obj == null || obj == standart || data.ToString() == expectedData.ToString() || data.Find() == expected.Find()
 		/// </summary>
-		private bool CheckException11(SemanticModelAdapter model, ExpressionSyntax mostLeftSubExpression, ExpressionSyntax right)
+		private bool AreComparisonsOfOneVariable(SemanticModelAdapter model, ExpressionSyntax mostLeftSubExpression, ExpressionSyntax right)
 		{
 			if ((mostLeftSubExpression.Kind() == SyntaxKind.EqualsExpression ||
 				 mostLeftSubExpression.Kind() == SyntaxKind.NotEqualsExpression) &&
@@ -746,7 +746,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 		/// <summary>
 		/// If one of the lesser condition in an and-expression is a relational expression and another is not, then we have ignore this. Or, vice-versa.
 		/// </summary>
-		private bool CheckException12(ExpressionSyntax mostRightSubExpression, ExpressionSyntax right)
+		private bool IsComparisonMixedWithOther(ExpressionSyntax mostRightSubExpression, ExpressionSyntax right)
 		{
 			var collection = new List<ExpressionSyntax>();
 			CollectLeafExpressions(collection, right);

@@ -124,7 +124,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                 return false;
             if (!model.GetTypeSymbol(method.ParameterList.Parameters[0]).EqualsSymbol(classTypeSymbol))
                 return false;
-            if (IsException3(model, method.Body, classTypeSymbol))
+            if (IsReferenceComparison(model, method.Body, classTypeSymbol))
                 return false;
 
             return true;
@@ -135,7 +135,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
         /// raised. It matches a single return of "this == other" or ReferenceEquals(this, other),
         /// in either argument order.
         /// </summary>
-        private bool IsException3(SemanticModelAdapter model, SyntaxNode body, ITypeSymbol classTypeSymbol)
+        private bool IsReferenceComparison(SemanticModelAdapter model, SyntaxNode body, ITypeSymbol classTypeSymbol)
         {
             // Expression-bodied methods have no block body and are never treated as this
             // exception.

@@ -58,7 +58,7 @@ public class V3207CSharpRule : ISingleErrorCodeRule, IVisitIsPatternExpressionRu
                 if (!isCascadePatternOnNotSide) {
                     // One exception inside the loop ends the whole search with false, so later
                     // or-patterns in the same expression are not looked at.
-                    if (IsException2(orPattern.Left, orPattern, model)) {
+                    if (IsRelatedTypeTest(orPattern.Left, orPattern, model)) {
                         return false;
                     }
                     
@@ -74,7 +74,7 @@ public class V3207CSharpRule : ISingleErrorCodeRule, IVisitIsPatternExpressionRu
                 var isCascadePatternOnNotSide = parentOrPattern!.Right.DescendantNodesAndSelf().Any(x => x.IsKind(SyntaxKind.NotPattern));
                 
                 if (!isCascadePatternOnNotSide) {
-                    if (IsException2(orPattern.Right, parentOrPattern, model)) {
+                    if (IsRelatedTypeTest(orPattern.Right, parentOrPattern, model)) {
                         return false;
                     }
                     
@@ -92,11 +92,11 @@ public class V3207CSharpRule : ISingleErrorCodeRule, IVisitIsPatternExpressionRu
     /// Walks from the given or-pattern up through every enclosing or-pattern; it reports an
     /// exception only if each level passes, and stops at the first that does not.
     /// </summary>
-    private bool IsException2(PatternSyntax targetNotPattern, BinaryPatternSyntax currentBinaryPattern, SemanticModelAdapter model) {
+    private bool IsRelatedTypeTest(PatternSyntax targetNotPattern, BinaryPatternSyntax currentBinaryPattern, SemanticModelAdapter model) {
         var isNotException = true;
 
         do {
-            if (!IsException2(targetNotPattern, model, currentBinaryPattern)) {
+            if (!HasRelatedTypeOnRight(targetNotPattern, model, currentBinaryPattern)) {
                 isNotException = false;
                 break;
             }
@@ -106,7 +106,7 @@ public class V3207CSharpRule : ISingleErrorCodeRule, IVisitIsPatternExpressionRu
 
         // True when "not C" names a class or interface type C related to some class or interface
         // type on the right, e.g. "not IEnumerable or List<int>", where the check is a type test.
-        static bool IsException2(PatternSyntax targetNotPattern, SemanticModelAdapter model, BinaryPatternSyntax currentBinaryPattern) {
+        static bool HasRelatedTypeOnRight(PatternSyntax targetNotPattern, SemanticModelAdapter model, BinaryPatternSyntax currentBinaryPattern) {
             if (targetNotPattern is not UnaryPatternSyntax { Pattern: ConstantPatternSyntax constantPattern }) {
                 return false;
             }

@@ -123,7 +123,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
             // The left-hand member is still recorded above; only the assignment as a possible use
             // of other members is dropped when its value is a lambda or sits inside a
             // Contract.Ensures call.
-            if (IsLambda(node.Right) || IsException12(model, node))
+            if (IsLambda(node.Right) || IsInContractEnsures(model, node))
             {
                 return;
             }
@@ -155,10 +155,10 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
             }
 
             if (   node.IsInLambda()
-                || IsException7(node)
+                || IsInThrowStatement(node)
                 || IsException5or9or14(model, node)
-                || IsException11(model, visitInfo, node.Expression)
-                || IsException12(model, node))
+                || IsSetToNonNull(model, visitInfo, node.Expression)
+                || IsInContractEnsures(model, node))
             {
                 _ignored.Add(node.Expression);
                 return;
@@ -199,8 +199,8 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 
             if (   IsMemberAccessException(model, node.Parent)
                 || node.IsInLambda()
-                || IsException11(model, visitInfo, node.Expression)
-                || IsException12(model, node))
+                || IsSetToNonNull(model, visitInfo, node.Expression)
+                || IsInContractEnsures(model, node))
             {
                 _ignored.Add(node);
                 return;
@@ -220,8 +220,8 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
             }
 
             if (   node.IsInLambda()
-                || IsException11(model, visitInfo, node.Expression)
-                || IsException12(model, node))
+                || IsSetToNonNull(model, visitInfo, node.Expression)
+                || IsInContractEnsures(model, node))
             {
                 _ignored.Add(node);
                 return;
@@ -274,7 +274,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                 }
 
                 // For readonly fields, helper methods and property bodies cannot be the real
-                // setter in a way IsException6 accepts, so that exception is not applied to them.
+                // setter in a way IsSetByCalledMember accepts, so that exception is not applied to them.
                 bool immutableState = (identifierSymbol as IFieldSymbol)?.IsReadOnly == true;
 
                 ExpressionSyntax parent;
@@ -304,7 +304,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
                 // Skipped when a helper method or property accessor called before the use assigns
                 // this member, since the value may already be set there.
                 if (   !immutableState
-                    && IsException6(model, node, tuple.Item1, identifierSymbol, usage.SpanStart))
+                    && IsSetByCalledMember(model, node, tuple.Item1, identifierSymbol, usage.SpanStart))
                 {
                     continue;
                 }
@@ -558,7 +558,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
             return false;
         }
 
-        private bool IsException6(
+        private bool IsSetByCalledMember(
             SemanticModelAdapter model,
             ConstructorDeclarationSyntax node,
             IdentifierNameSyntax identifier,
@@ -650,7 +650,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
         /// An argument of a call anywhere inside a throw statement is treated as error reporting,
         /// not as a use.
         /// </summary>
-        private bool IsException7(ArgumentSyntax arg)
+        private bool IsInThrowStatement(ArgumentSyntax arg)
         {
             InvocationExpressionSyntax invocation = GetParentInvocation(arg);
             if (invocation == null)
@@ -669,7 +669,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
             return false;
         }
 
-        private bool IsException11(SemanticModelAdapter model, VisitInfo visitInfo, ExpressionSyntax expression)
+        private bool IsSetToNonNull(SemanticModelAdapter model, VisitInfo visitInfo, ExpressionSyntax expression)
         {
             // this, base and value-type expressions are never skipped here; a reference expression
             // is skipped only when the virtual-value tracking shows it has been set to a non-null
@@ -694,7 +694,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
         /// Anything nested at any depth inside System.Diagnostics.Contracts.Contract.Ensures is a
         /// postcondition, not a runtime use.
         /// </summary>
-        private bool IsException12(SemanticModelAdapter model, SyntaxNode node)
+        private bool IsInContractEnsures(SemanticModelAdapter model, SyntaxNode node)
         {
             while (node != null)
             {

@@ -59,12 +59,12 @@ public class V3137CSharpRule :
     }
   }
 
-  private bool Exception1(SyntaxNode lineNode)
+  private bool IsLocalDeclaration(SyntaxNode lineNode)
   {
     return lineNode is LocalDeclarationStatementSyntax;
   }
 
-  private bool Exception2(SyntaxNode lineNode)
+  private bool IsResetToDefault(SyntaxNode lineNode)
   {
     AssignmentExpressionSyntax? node;
     if ((node = (lineNode.Parent as AssignmentExpressionSyntax)) != null)
@@ -90,7 +90,7 @@ public class V3137CSharpRule :
 
   private bool Exceptions(SyntaxNode lineNode, SyntaxToken token)
   {
-    if (Exception1(lineNode) || Exception2(lineNode))
+    if (IsLocalDeclaration(lineNode) || IsResetToDefault(lineNode))
     {
       return true;
     }

@@ -74,16 +74,16 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 			// A tainted operand with a fully unconstrained range counts only in a multiplication
 			// whose other operand is never exactly 0 or 1, since those factors cannot overflow.
 			if (leftValue.ContainsAnnotation<OriginType>(OriginType.TaintedObject) &&
-				InputDataCawe2(node, leftValue) &&
-				InputDataCawe1(node, rightValue))
+				HasFullRange(node, leftValue) &&
+				IsFactorNotZeroOrOne(node, rightValue))
 			{
 				taintedNode = node.Left;
 
 				return true;
 			}
 			else if (rightValue.ContainsAnnotation<OriginType>(OriginType.TaintedObject) &&
-				InputDataCawe2(node, rightValue) &&
-				InputDataCawe1(node, leftValue))
+				HasFullRange(node, rightValue) &&
+				IsFactorNotZeroOrOne(node, leftValue))
 			{
 				taintedNode = node.Right;
 
@@ -93,14 +93,14 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 				 IntegerVirtualValue.OverflowState.UnderflowWithoutRestriction)
 			{
 				if (leftValue.ContainsAnnotation<OriginType>(OriginType.TaintedObject) &&
-					InputDataCawe3(leftValue))
+					ReachesQuarterOfBounds(leftValue))
 				{
 					taintedNode = node.Left;
 
 					return true;
 				}
 				else if (rightValue.ContainsAnnotation<OriginType>(OriginType.TaintedObject) &&
-					InputDataCawe3(rightValue))
+					ReachesQuarterOfBounds(rightValue))
 				{
 					taintedNode = node.Right;
 
@@ -115,7 +115,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 		/// Every range must reach past a quarter of the type's bounds. For int, High above
 		/// 536870911 or Low below -536870912 qualifies.
 		/// </summary>
-		internal static bool InputDataCawe3(IntegerVirtualValue value)
+		internal static bool ReachesQuarterOfBounds(IntegerVirtualValue value)
 		{
 			return value.GetRanges()
 				.All(range => range.High > value.GetMaxValue() / 4 ||
@@ -126,7 +126,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 		/// This is false for anything but multiplication. An empty range list gives true, because
 		/// All holds on an empty sequence.
 		/// </summary>
-		internal static bool InputDataCawe1(BinaryExpressionSyntax node, IntegerVirtualValue value)
+		internal static bool IsFactorNotZeroOrOne(BinaryExpressionSyntax node, IntegerVirtualValue value)
 		{
 			if (!node.IsKind(SyntaxKind.MultiplyExpression))
 				return false;
@@ -141,7 +141,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 		/// True only when there is a single range and it spans the type's whole min..max, meaning
 		/// nothing has narrowed the value.
 		/// </summary>
-		internal static bool InputDataCawe2(BinaryExpressionSyntax node, IntegerVirtualValue value)
+		internal static bool HasFullRange(BinaryExpressionSyntax node, IntegerVirtualValue value)
 		{
 			List<IntegerRange> ranges = value.GetRanges();
 

@@ -156,7 +156,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 
             if (   node.IsInLambda()
                 || IsInThrowStatement(node)
-                || IsException5or9or14(model, node)
+                || IsEqualsNameOfOrGuardArgument(model, node)
                 || IsSetToNonNull(model, visitInfo, node.Expression)
                 || IsInContractEnsures(model, node))
             {
@@ -521,7 +521,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
         /// equal call also appears in the condition of the nearest enclosing if is treated as a
         /// guard check; only the innermost if is looked at.
         /// </summary>
-        private bool IsException5or9or14(SemanticModelAdapter model, ArgumentSyntax arg)
+        private bool IsEqualsNameOfOrGuardArgument(SemanticModelAdapter model, ArgumentSyntax arg)
         {
             InvocationExpressionSyntax invocation = GetParentInvocation(arg);
             if (invocation == null)

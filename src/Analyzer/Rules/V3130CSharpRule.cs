@@ -40,13 +40,13 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 						ExpressionSyntax leftSubExpr = GetMostRightSubExpression(orExpr.Left);
 						ExpressionSyntax rightSubExpr = GetMostLeftSubExpression(orExpr.Right);
 
-						bool e14triggered = AreOperandsOnOneLine(node);
-						if (e14triggered)
+						bool operandsOnOneLine = AreOperandsOnOneLine(node);
+						if (operandsOnOneLine)
 							level = 3;
 
 						if (AreBothAndExpressions(leftSubExpr, orExpr))
 						{
-							if (e14triggered)
+							if (operandsOnOneLine)
 								return;
 							else
 								level = 3;
@@ -54,7 +54,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 						//compare by value
 						if (HasOppositeOperands(model, leftSubExpr, orExpr.Right))
 						{
-							if (e14triggered)
+							if (operandsOnOneLine)
 								return;
 							else
 								level = 3;
@@ -106,7 +106,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 							GetCountSubexpressionsWithKind(topLevelNode, SyntaxKind.LogicalOrExpression);
 						if (AreOrExpressionsParenthesized(topLevelNode, orExprCount, 0.5f))
 						{
-							if (e14triggered)
+							if (operandsOnOneLine)
 								return;
 							else
 								level = 3;

@@ -204,8 +204,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
             foundMember = analyzedVal;
             // Identity is decided by the semantic model, so a name that matches but refers to
             // another symbol is not reported.
-            var check = SyntaxNodeUtils.AreNodesTheSameVariable(model, comparedVal, analyzedVal, SyntaxNodeUtils.NodesComparrisonOptions.CompareByValueAlways);
-            return check;
+            return SyntaxNodeUtils.AreNodesTheSameVariable(model, comparedVal, analyzedVal, SyntaxNodeUtils.NodesComparrisonOptions.CompareByValueAlways);
         }
 
         private bool IsStaticMember(MemberDeclarationSyntax memDecl)

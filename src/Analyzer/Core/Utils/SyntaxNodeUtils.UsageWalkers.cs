@@ -575,8 +575,7 @@ public static partial class SyntaxNodeUtils
             // with both flags a chunk matching either rule is removed.
             chunks.RemoveAll(result.Contains);
 
-            var accessChain = new AccessChain(chunks, model);
-            return accessChain;
+            return new AccessChain(chunks, model);
         }
 
         public IReadOnlyList<SyntaxNode> Chunks

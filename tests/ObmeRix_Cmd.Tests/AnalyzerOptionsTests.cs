@@ -73,6 +73,15 @@ public sealed class AnalyzerOptionsTests : IDisposable
     }
 
     [Fact]
+    public void The_callers_filtered_out_messages_mode_holds_when_the_command_line_sets_none()
+    {
+        var options = new AnalyzerOptionsFactory().Get(null, null, Path.Combine(_dir, "App.csproj"), false, false, new ApplicationSettings(), null,
+                                                       false, false, false, analyzerArguments: new AnalyzerArguments(),
+                                                       filteredOutMessagesSavingMode: FilteredOutMessagesSavingMode.OnlyFalseAlarms);
+        Assert.Equal(FilteredOutMessagesSavingMode.OnlyFalseAlarms, options.FilteredOutMessagesSavingMode);
+    }
+
+    [Fact]
     public void Solution_and_project_configs_merge_under_the_command_line_one()
     {
         Write("sln.pvsconfig", "//-V3001", "//-V3022", "//V_ANALYSIS_TIMEOUT 30", "//V_ANALYSIS_THREADS 50%");

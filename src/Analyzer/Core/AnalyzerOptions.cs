@@ -291,15 +291,15 @@ namespace BelraVex.ObmeRix.Analyzer.Core
                 var path = PathUtils.NormalizePath(_analyzerArguments.EVBENORRulesConfigPath);
                 if (path != null) {
                     // A directory path loads every .pvsconfig in it, sorted by name so the merge
-                    // order is stable. The directory path itself is then also passed to
-                    // GetRulesConfig.
+                    // order is stable; a file path is read itself.
                     if (File.GetAttributes(path).HasFlag(FileAttributes.Directory))
                     {
                         var files = Directory.GetFiles(path, "*.pvsconfig").ToArray();
                         Array.Sort(files);
                         result = result.AddNewRulesConfig(EVBENORRulesConfig.GetRulesConfig(files, EVBENORRulesConfig.EVBENORConfigType.PassedViaCommandLine));
                     }
-                    result = result.AddNewRulesConfig(EVBENORRulesConfig.GetRulesConfig(path, EVBENORRulesConfig.EVBENORConfigType.PassedViaCommandLine));
+                    else
+                        result = result.AddNewRulesConfig(EVBENORRulesConfig.GetRulesConfig(path, EVBENORRulesConfig.EVBENORConfigType.PassedViaCommandLine));
                 }
             }
 
@@ -411,7 +411,8 @@ namespace BelraVex.ObmeRix.Analyzer.Core
             bool createBinaryLogs = false,
             bool analyzeProjectReferences = false,
             AnalyzerArguments analyzerArguments = null,
-            List<string> msBuildProperties = null)
+            List<string> msBuildProperties = null,
+            FilteredOutMessagesSavingMode filteredOutMessagesSavingMode = FilteredOutMessagesSavingMode.None)
         {
             _pvsRulesConfigAggregator = EVBENORRulesConfig.PVSRulesConfigAggregator.CreateNew();
             _analyzerArguments = analyzerArguments;
@@ -489,7 +490,9 @@ namespace BelraVex.ObmeRix.Analyzer.Core
                 AnalyzeModifiedFilesMode = DependencyCacheTrackingMode.TrackIncludesFullPreprocessedMode;
             }
 
-            FilteredOutMessagesSavingMode = analyzerArguments?.SaveFilteredOutMessages ?? FilteredOutMessagesSavingMode.None;
+            // A mode set on the command line wins over the one the caller passes.
+            FilteredOutMessagesSavingMode = analyzerArguments is { SaveFilteredOutMessages: not FilteredOutMessagesSavingMode.None }
+                ? analyzerArguments.SaveFilteredOutMessages : filteredOutMessagesSavingMode;
 
             // Keeping intermediate files also clears RemoveIntermediateFiles on the shared
             // settings object, so the change is seen by other holders of that object.

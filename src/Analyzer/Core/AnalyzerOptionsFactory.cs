@@ -33,12 +33,12 @@ namespace BelraVex.ObmeRix.Analyzer.Core
             List<string> msBuildProperties = null,
             FilteredOutMessagesSavingMode filteredOutMessagesSavingMode = FilteredOutMessagesSavingMode.None)
         {
-            // The factory takes filteredOutMessagesSavingMode but does not pass it on; the options
-            // read FilteredOutMessagesSavingMode from analyzerArguments and fall back to None.
+            // The options take FilteredOutMessagesSavingMode from analyzerArguments when it is set
+            // there, and filteredOutMessagesSavingMode otherwise.
             var analyzerOptions = new AnalyzerOptions(targetConfiguration, targetPlatform, targetPath, displayBenchmarks,
                 logCompilerErrors, settings, licFilePath, displayProgress, intermodularAnalysisCpp,
                 analyzeModifiedFiles, evaluationOnly, initializedFromIPC, logAnalyzerPerformance, createBinaryLogs, analyzeProjectReferences, analyzerArguments,
-                msBuildProperties);
+                msBuildProperties, filteredOutMessagesSavingMode);
 
             // Verify runs only when a callback was given, so a factory built without one returns
             // options that were never checked for conflicting hash options.

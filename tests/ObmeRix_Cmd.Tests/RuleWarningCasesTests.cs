@@ -16,6 +16,11 @@ public class RuleWarningCasesTests
     [InlineData("V3103", "using System; using System.Runtime.Serialization;\n[Serializable] abstract class C : ISerializable {\n public C() { }\n C(SerializationInfo i, StreamingContext c) { }\n public virtual void GetObjectData(SerializationInfo i, StreamingContext c) { }\n}", 4)]
     // V3115: operator == dereferences its second operand when it is null.
     [InlineData("V3115", "class C {\n int _v;\n public static bool operator ==(C a, C b) {\n  if ((object)b == null) return b._v == 0;\n  return false;\n }\n public static bool operator !=(C a, C b) => !(a == b);\n public override bool Equals(object o) => false;\n public override int GetHashCode() => _v;\n}", 4)]
+    // V3007: the statement after an empty loop body starts with a comment on its own line (two
+    // whitespace trivia on that line) and is indented deeper.
+    [InlineData("V3007", "class C {\n void F(int[] a) {\n  for (int i = 0; i < a.Length; i++);\n    /* c */ a[0] = 1;\n }\n}", 3)]
+    // V3159: the discarded increment sits in a constructor, the last member of the file.
+    [InlineData("V3159", "class C {\n C(int x) {\n  x++;\n }\n}", 3)]
     public void Rule_reports_the_fault(string code, string source, int line) =>
         Assert.Equal(new[] { line }, RuleRunner.Lines(code, source));
 
@@ -33,6 +38,8 @@ public class RuleWarningCasesTests
     // V3122: Contains and Replace told to ignore case.
     [InlineData("V3122", "using System;\nclass C {\n bool F(bool b) {\n  string t = b ? \"abc\" : \"def\";\n  return t.Contains(\"ABC\", StringComparison.OrdinalIgnoreCase);\n }\n}")]
     [InlineData("V3122", "using System;\nclass C {\n string F(bool b) {\n  string t = b ? \"abc\" : \"def\";\n  return t.Replace(\"ABC\", \"x\", true, null);\n }\n}")]
+    // V3093: '|' in a return where both sides increment: both need evaluating.
+    [InlineData("V3093", "class C {\n int _i, _j;\n bool F() {\n  return _i++ > 0 | _j++ > 0;\n }\n}")]
     public void Rule_gives_no_wrong_warning(string code, string source) =>
         Assert.Empty(RuleRunner.Lines(code, source));
 

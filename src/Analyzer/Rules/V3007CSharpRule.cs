@@ -238,11 +238,12 @@ public class V3007CSharpRule : ISingleErrorCodeRule,
         }
 
         // A node at the start of its line, after a comment line for instance, has leading trivia
-        // but no whitespace on its own line: it counts as zero.
+        // but no whitespace on its own line: it counts as zero. After a comment on the same line
+        // ("  /* c */ x++;") only the indent before it counts.
         string whiteSpaces = node.GetLeadingTrivia()
                                  .Where(tr => tr.IsKind(SyntaxKind.WhitespaceTrivia))
                                  .Where(ws => ws.GetLineNumber() == node.GetLineNumber())
-                                 .SingleOrDefault()
+                                 .FirstOrDefault()
                                  .ToFullString();
 
         return whiteSpaces.Count(smb => char.IsWhiteSpace(smb));

@@ -53,9 +53,9 @@ public class V3093CSharpRule :
         if (typeSymbol is null || typeSymbol.FullName() != typeof(bool).FullName)
             return;
 
-        // The high-level report skips the exclusion checks, so even operands with side effects are
-        // reported here.
-        if (HightLevel(node))
+        // The high-level report skips the exclusion checks, except that operands which change state
+        // need both sides evaluated and go on to them.
+        if (HightLevel(node) && !ChangesState(model, node))
         {
             results.AppendError(
                 this,
@@ -145,6 +145,15 @@ public class V3093CSharpRule :
         // is suppressed.
         return num == 0;
     }
+
+    /// <summary>
+    /// An assignment, increment, decrement or call known to change state inside the expression.
+    /// </summary>
+    private static bool ChangesState(SemanticModelAdapter model, BinaryExpressionSyntax node)
+        => node.DescendantNodes().Any(x => x is AssignmentExpressionSyntax
+            || x.IsKind(SyntaxKind.PreIncrementExpression) || x.IsKind(SyntaxKind.PreDecrementExpression)
+            || x.IsKind(SyntaxKind.PostIncrementExpression) || x.IsKind(SyntaxKind.PostDecrementExpression)
+            || x is InvocationExpressionSyntax invocation && model.IsImmutableStateMethod(invocation) == false);
 
     private bool HightLevel(BinaryExpressionSyntax node)
     {

@@ -13,7 +13,8 @@ using EvbenorReportsLibrary.AnalyzerReport.Enums;
 namespace BelraVex.ObmeRix.Analyzer.Rules
 {
     public class V3159CSharpRule : ISingleErrorCodeRule, IVisitPostfixUnaryExpressionRule, IVisitPrefixUnaryExpressionRule,
-        IVisitMethodDeclarationRule, IVisitPropertyDeclarationRule, IVisitGotoStatementRule
+        IVisitMethodDeclarationRule, IVisitPropertyDeclarationRule, IVisitGotoStatementRule,
+        IVisitConstructorDeclarationRule, IVisitOperatorDeclarationRule
     {
         private const uint LimitCopyPasteExcludeMethod = 2;
         private const uint LimitCopyPasteExcludeVariable = 10;
@@ -70,6 +71,22 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
         }
 
         public void VisitPropertyDeclaration(SemanticModelAdapter model, VisitInfo visitInfo, PropertyDeclarationSyntax node, AnalysisResults results)
+        {
+            visitInfo.AfterNodeVisit += (s, e) =>
+            {
+                AfterBlockVisit(model, results);
+            };
+        }
+
+        public void VisitConstructorDeclaration(SemanticModelAdapter model, VisitInfo visitInfo, ConstructorDeclarationSyntax node, AnalysisResults results)
+        {
+            visitInfo.AfterNodeVisit += (s, e) =>
+            {
+                AfterBlockVisit(model, results);
+            };
+        }
+
+        public void VisitOperatorDeclaration(SemanticModelAdapter model, VisitInfo visitInfo, OperatorDeclarationSyntax node, AnalysisResults results)
         {
             visitInfo.AfterNodeVisit += (s, e) =>
             {
@@ -208,9 +225,9 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
         }
 
         /// <summary>
-        /// Runs after each method or property, so every list holds only that member's findings; all
-        /// four lists must be cleared on both exits, or findings would carry over into the next
-        /// member.
+        /// Runs after each method, property, constructor or operator, so every list holds only that
+        /// member's findings; all four lists must be cleared on both exits, or findings would carry
+        /// over into the next member.
         /// </summary>
         private void AfterBlockVisit(SemanticModelAdapter model, AnalysisResults results)
         {

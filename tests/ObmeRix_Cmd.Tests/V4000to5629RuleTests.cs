@@ -48,6 +48,14 @@ public class V4000to5629TaintRuleTests
     }
 
     [Fact]
+    public void V5608_is_filed_in_the_OWASP_group_that_the_group_switch_and_filters_key_on()
+    {
+        const string stubs = "namespace System.Data.SqlClient { public class SqlCommand { public SqlCommand(string q) { _ = q; } } }";
+        var warning = RuleRunner.Run(Source(stubs, "new System.Data.SqlClient.SqlCommand(s)", "System.Console.ReadLine()")).Single(e => e.ErrorCode == "V5608");
+        Assert.Equal(EvbenorReportsLibrary.AnalyzerReport.Enums.AnalyzerType.OWASP, warning.AnalyzerType);
+    }
+
+    [Fact]
     public void V5609_value_passed_through_the_validation_method_is_not_reported()
     {
         const string sink = "System.IO.File.ReadAllText(s)";

@@ -26,7 +26,7 @@ public sealed class V5608CSharpRule : TaintRuleBase, ISASTRuleInfo
     public string ErrorCode => "V5608";
     public uint Level => 1u;
     public uint CWEId => 89u;
-    public AnalyzerType AnalyzerType => AnalyzerType.C_Sharp;
+    public AnalyzerType AnalyzerType => AnalyzerType.OWASP;
 
     /// <summary>
     /// Always CWE-89, whatever the infector, interprocedural info or previous infector.

@@ -159,11 +159,9 @@ public class StringVirtualValue : IVirtualValue
     public static StringVirtualValue operator !(StringVirtualValue other)
     {
         StringVirtualValue result = other.Clone();
-        // Negation swaps the two sets by reference rather than copying them, so the result and the
-        // operand share the same HashSet instances; a later edit to either one's values or
-        // exclusions is seen by both.
-        result._values = other._excludedValues;
-        result._excludedValues = other._values;
+        // Negation swaps the two sets; the clone's own copies are swapped, so the result and the
+        // operand share no HashSet instance.
+        (result._values, result._excludedValues) = (result._excludedValues, result._values);
         if (other.Annotations.Any())
         {
             // The clone already copied annotations; they are rebuilt from the operand only when it
@@ -267,9 +265,15 @@ public class StringVirtualValue : IVirtualValue
                 }
                 break;
             case VirtualState.Set:
+                // Removing the last candidate leaves no string at all; the value becomes Empty and,
+                // like an Empty value, keeps its contract and annotations.
+                if (Values.Remove(other.Values.First()) && Values.Count == 0)
+                {
+                    State = VirtualState.Empty;
+                    break;
+                }
                 // Removing the candidate can change the shared case, so the case is worked out
                 // again from the remaining candidates.
-                _ = Values.Remove(other.Values.First());
                 ExcludedValues.Add(other.Values.First());
                 UpdateCaseForAllValues();
                 ContractExpression = other.ContractExpression;
@@ -588,7 +592,7 @@ public class StringVirtualValue : IVirtualValue
                         // Excluding null puts newValue into Set state with one exclusion; State is
                         // then forced back to Unknown so the result still means "any string", yet
                         // the null exclusion is kept.
-                        newValue.ExcludeConstant((string)null);
+                        newValue.ExcludeConstant((string)null, contractExpression, contractType);
                         newValue.State = VirtualState.Unknown;
                     }
                     return newValue;
@@ -601,7 +605,7 @@ public class StringVirtualValue : IVirtualValue
                         newValue = new StringVirtualValue(VirtualState.Unknown, StringVirtualValueCase.NeverLower, contractExpression, contractType, notAWhitespace);
                     if (!right.Values.Any(val => val == null))
                     {
-                        newValue.ExcludeConstant((string)null);
+                        newValue.ExcludeConstant((string)null, contractExpression, contractType);
                         newValue.State = VirtualState.Unknown;
                     }
                     return newValue;
@@ -622,7 +626,7 @@ public class StringVirtualValue : IVirtualValue
                         newValue = new StringVirtualValue(VirtualState.Unknown, StringVirtualValueCase.NeverUpper, contractExpression, contractType, notAWhitespace);
                     if (!left.Values.Any(val => val == null))
                     {
-                        newValue.ExcludeConstant((string)null);
+                        newValue.ExcludeConstant((string)null, contractExpression, contractType);
                         newValue.State = VirtualState.Unknown;
                     }
                     return newValue;
@@ -635,7 +639,7 @@ public class StringVirtualValue : IVirtualValue
                         newValue = new StringVirtualValue(VirtualState.Unknown, StringVirtualValueCase.NeverLower, contractExpression, contractType, notAWhitespace);
                     if (!left.Values.Any(val => val == null))
                     {
-                        newValue.ExcludeConstant((string)null);
+                        newValue.ExcludeConstant((string)null, contractExpression, contractType);
                         newValue.State = VirtualState.Unknown;
                     }
                     return newValue;
@@ -914,8 +918,11 @@ public class StringVirtualValue : IVirtualValue
         if (obj is not StringVirtualValue other)
             return ReferenceEquals(this, obj);
 
-        // State, Assigned, Parent and the contract are not compared; only case, whitespace flag,
-        // candidates, exclusions and annotations are.
+        // Assigned, Parent and the contract are not compared, and of the state only whether it is
+        // Empty (no string), which no candidates or exclusions tell apart from Unknown (any string);
+        // then case, whitespace flag, candidates, exclusions and annotations are.
+        if ((State == VirtualState.Empty) != (other.State == VirtualState.Empty))
+            return false;
         if (Case != other.Case)
             return false;
         if (NotAWhitespace != other.NotAWhitespace)

@@ -14,7 +14,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 {
     public class V3159CSharpRule : ISingleErrorCodeRule, IVisitPostfixUnaryExpressionRule, IVisitPrefixUnaryExpressionRule,
         IVisitMethodDeclarationRule, IVisitPropertyDeclarationRule, IVisitGotoStatementRule,
-        IVisitConstructorDeclarationRule, IVisitOperatorDeclarationRule
+        IVisitConstructorDeclarationRule, IVisitOperatorDeclarationRule, IVisitConversionOperatorDeclarationRule
     {
         private const uint LimitCopyPasteExcludeMethod = 2;
         private const uint LimitCopyPasteExcludeVariable = 10;
@@ -87,6 +87,14 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
         }
 
         public void VisitOperatorDeclaration(SemanticModelAdapter model, VisitInfo visitInfo, OperatorDeclarationSyntax node, AnalysisResults results)
+        {
+            visitInfo.AfterNodeVisit += (s, e) =>
+            {
+                AfterBlockVisit(model, results);
+            };
+        }
+
+        public void VisitConversionOperatorDeclaration(SemanticModelAdapter model, VisitInfo visitInfo, ConversionOperatorDeclarationSyntax node, AnalysisResults results)
         {
             visitInfo.AfterNodeVisit += (s, e) =>
             {

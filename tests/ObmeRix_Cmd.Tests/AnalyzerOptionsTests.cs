@@ -103,6 +103,17 @@ public sealed class AnalyzerOptionsTests : IDisposable
     }
 
     [Fact]
+    public void The_command_line_config_sets_the_dependency_cache_root_without_a_solution_config()
+    {
+        var cache = Path.Combine(_dir, "caches");
+        var config = Write("cli.pvsconfig", "//V_DEPENDENCY_CACHE_ROOT " + cache);
+
+        var options = GetOptions(Path.Combine(_dir, "App.csproj"), new AnalyzerArguments { EVBENORRulesConfigPath = config });
+
+        Assert.Equal(cache, options.GetDependencyCachesRoot(null));
+    }
+
+    [Fact]
     public void A_malformed_thread_count_on_the_command_line_stops_the_run()
     {
         var config = Write("cli.pvsconfig", "//V_ANALYSIS_THREADS many");

@@ -153,14 +153,14 @@ namespace BelraVex.ObmeRix.Analyzer.Core
                 return cliArgument;
             }
 
-            var resultPath = string.Empty;
-            // With no solution config, the result is the normalization of an empty string. The
+            // With no solution config, the command-line config alone can set the path. The
             // project placeholders, Configuration and Platform, are filled in before the
             // command-line config is merged on top.
-            if(EVBENORRulesConfig.PVSRulesConfigAggregator.TryCreateNewWithSolutionConfig(TargetPath, out var aggregatorWithPvsConfigFile)) {
-                var projectRulesConfig = GetEmptyRulesConfigWithProjectProperties(projectBoxWithTasks == null ? null : new ProjectPropertiesInfo(projectBoxWithTasks));
-                resultPath = pvsConfigDelegate(aggregatorWithPvsConfigFile.AddNewRulesConfig(projectRulesConfig).GetAllMergedRulesConfigs(ConfigFromCliArgs));
+            if(!EVBENORRulesConfig.PVSRulesConfigAggregator.TryCreateNewWithSolutionConfig(TargetPath, out var aggregatorWithPvsConfigFile)) {
+                aggregatorWithPvsConfigFile = EVBENORRulesConfig.PVSRulesConfigAggregator.CreateNew();
             }
+            var projectRulesConfig = GetEmptyRulesConfigWithProjectProperties(projectBoxWithTasks == null ? null : new ProjectPropertiesInfo(projectBoxWithTasks));
+            var resultPath = pvsConfigDelegate(aggregatorWithPvsConfigFile.AddNewRulesConfig(projectRulesConfig).GetAllMergedRulesConfigs(ConfigFromCliArgs));
             return PathUtils.NormalizePath(resultPath);
         }
 

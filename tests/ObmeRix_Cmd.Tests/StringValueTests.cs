@@ -44,4 +44,12 @@ public class StringValueTests
     [Fact]
     public void Any_string_is_not_equal_to_no_string() =>
         Assert.NotEqual(new StringVirtualValue(VirtualState.Unknown), new StringVirtualValue(VirtualState.Empty));
+
+    [Theory]
+    // A Chinese word is the same in lower and upper case.
+    [InlineData("s.ToLower() == \"\\u4E2D\\u6587\"")]
+    // Upper-casing leaves the sharp s as it is.
+    [InlineData("s.ToUpper() == \"STRA\\u00DFE\"")]
+    public void A_letter_without_case_does_not_decide_the_case_of_a_constant(string condition) =>
+        Assert.Empty(RuleRunner.Lines("V3122", "class C {\n bool F(string s) {\n  return " + condition + ";\n }\n}"));
 }

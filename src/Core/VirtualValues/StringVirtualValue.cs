@@ -497,8 +497,8 @@ public class StringVirtualValue : IVirtualValue
     }
 
     /// <summary>
-    /// Only letters count. For example "ab1" is Lower, "AB" is Upper, "aB" is Mixed, and "123" or
-    /// "" is Unknown.
+    /// Only letters that case conversion changes count. For example "ab1" is Lower, "AB" is Upper,
+    /// "aB" is Mixed, and "123", "" or a word in a script without case is Unknown.
     /// </summary>
     private static StringVirtualValueCase GetCase(string value)
     {
@@ -507,10 +507,10 @@ public class StringVirtualValue : IVirtualValue
 
         StringVirtualValueCase result = StringVirtualValueCase.Unknown;
         foreach (char literal in value)
-            if (char.IsLetter(literal))
+            if (char.IsLetter(literal) && char.ToLowerInvariant(literal) != char.ToUpperInvariant(literal))
             {
                 // The first letter fixes Lower or Upper; a later letter of the other case, or a
-                // letter with no case, makes the result Mixed and stops the scan.
+                // titlecase letter, makes the result Mixed and stops the scan.
                 if ((result == StringVirtualValueCase.Unknown || result == StringVirtualValueCase.Lower) && char.IsLower(literal))
                 {
                     result = StringVirtualValueCase.Lower;

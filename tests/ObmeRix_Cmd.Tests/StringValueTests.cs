@@ -45,6 +45,16 @@ public class StringValueTests
     public void Any_string_is_not_equal_to_no_string() =>
         Assert.NotEqual(new StringVirtualValue(VirtualState.Unknown), new StringVirtualValue(VirtualState.Empty));
 
+    [Fact]
+    public void Two_strings_that_list_no_candidates_can_still_be_equal()
+    {
+        // t after "t != \"x\"", and "t + \"b\"": neither lists its possible strings.
+        var notX = new StringVirtualValue();
+        notX.ExcludeConstant("x");
+        var concatenation = notX + Constant("b");
+        Assert.True((concatenation & notX).HasValue("ab"));
+    }
+
     [Theory]
     // A Chinese word is the same in lower and upper case.
     [InlineData("s.ToLower() == \"\\u4E2D\\u6587\"")]

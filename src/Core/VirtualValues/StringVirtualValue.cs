@@ -771,9 +771,10 @@ public class StringVirtualValue : IVirtualValue
                     if (result.ExcludedValues.Contains(unitedExclusion) == false)
                         result.ExcludedValues.Add(unitedExclusion);
             }
-            // If nothing survives the intersection and nothing is excluded, no string can satisfy
-            // both sides, so the result becomes Empty rather than an unconstrained Set.
-            if (result.Values.Count == 0 && result.ExcludedValues.Count == 0)
+            // If a side listed candidates and nothing survives the intersection and nothing is
+            // excluded, no string can satisfy both sides, so the result becomes Empty rather than
+            // an unconstrained Set. With no candidates on either side no string was ruled out.
+            if (result.Values.Count == 0 && result.ExcludedValues.Count == 0 && (left.Values.Count > 0 || right.Values.Count > 0))
                 result.State = VirtualState.Empty;
             result.ContractExpression = contractExpression;
             result.ContractType = contractType;

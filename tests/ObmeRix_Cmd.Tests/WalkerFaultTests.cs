@@ -38,4 +38,14 @@ public class WalkerFaultTests
         var enabled = rule.RuleAliases.RuleAliasesWithPriorety.Where(a => a.ruleAlias.IsEnabled).Select(a => a.ruleAlias.ErrorCode);
         Assert.Equal(new[] { "V3006" }, enabled);
     }
+
+    [Fact]
+    public void V3010_a_local_that_may_hold_a_field_keeps_the_field_kind()
+    {
+        // b is the field or a new object; writing b.V may change the field, so the call's unused
+        // result is no fault. A local taking a value that is local or a field was taken for local alone.
+        const string source = "class Box { public int V; }\nclass C {\n Box _box = new Box();\n public int Next() { var b = _box ?? new Box(); b.V = 1; return b.V; }\n void G() { Next(); }\n}";
+        Assert.Empty(RuleRunner.Lines("V3010", source));
+        Assert.Equal(new[] { 5 }, RuleRunner.Lines("V3010", source.Replace("_box ?? new Box()", "new Box()")));
+    }
 }

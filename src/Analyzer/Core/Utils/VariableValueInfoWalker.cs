@@ -511,7 +511,9 @@ using System.Threading;
             }
             else if (_firstKind == VariableKind.Local)
             {
-                if ((assignmentVariableValueInfo.Kind & (VariableKind.Local | VariableKind.LocalMember)) != 0)
+                // Only a value that is local alone keeps the target Local; one that may also be a
+                // field, a parameter or the like passes all its kinds on.
+                if (assignmentVariableValueInfo.Kind is VariableKind.Local or VariableKind.LocalMember or (VariableKind.Local | VariableKind.LocalMember))
                 {
                     result.Kind = VariableKind.Local;
                 }

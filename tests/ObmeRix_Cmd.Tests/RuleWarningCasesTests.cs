@@ -40,6 +40,8 @@ public class RuleWarningCasesTests
     [InlineData("V3122", "using System;\nclass C {\n string F(bool b) {\n  string t = b ? \"abc\" : \"def\";\n  return t.Replace(\"ABC\", \"x\", true, null);\n }\n}")]
     // V3093: '|' in a return where both sides increment: both need evaluating.
     [InlineData("V3093", "class C {\n int _i, _j;\n bool F() {\n  return _i++ > 0 | _j++ > 0;\n }\n}")]
+    // V3194: the items of a List<dynamic> are objects at run time and may be strings.
+    [InlineData("V3194", "using System.Collections.Generic; using System.Linq;\nclass C {\n object F(List<dynamic> d) {\n  return d.OfType<string>();\n }\n}")]
     public void Rule_gives_no_wrong_warning(string code, string source) =>
         Assert.Empty(RuleRunner.Lines(code, source));
 

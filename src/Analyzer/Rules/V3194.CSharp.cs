@@ -205,7 +205,8 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 
         private bool OfTypeReturnsEmptyCollection(ITypeSymbol typeForOfType, ITypeSymbol typeForCollectionItem)
         {
-            // Any value converts to object, so object on either side can always match.
+            // Any value converts to object, so object (or dynamic, which is object at run time) on
+            // either side can always match.
             if (IsObjectType(typeForOfType) || IsObjectType(typeForCollectionItem))
                 return false;
 
@@ -256,7 +257,7 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 
         private bool IsObjectType(ITypeSymbol typeSymbol)
         {
-            return typeSymbol.SpecialType == SpecialType.System_Object;
+            return typeSymbol.SpecialType == SpecialType.System_Object || typeSymbol.TypeKind == TypeKind.Dynamic;
         }
 
         private bool TryGetConstraintTypesGeneric(ITypeSymbol typeSymbol,

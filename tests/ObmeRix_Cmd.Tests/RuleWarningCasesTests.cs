@@ -42,6 +42,8 @@ public class RuleWarningCasesTests
     [InlineData("V3093", "class C {\n int _i, _j;\n bool F() {\n  return _i++ > 0 | _j++ > 0;\n }\n}")]
     // V3194: the items of a List<dynamic> are objects at run time and may be strings.
     [InlineData("V3194", "using System.Collections.Generic; using System.Linq;\nclass C {\n object F(List<dynamic> d) {\n  return d.OfType<string>();\n }\n}")]
+    // V3012: '-0.0' and '0.0' are distinct floating-point zeros.
+    [InlineData("V3012", "class C {\n double F(bool b) {\n  return b ? -0.0 : 0.0;\n }\n}")]
     public void Rule_gives_no_wrong_warning(string code, string source) =>
         Assert.Empty(RuleRunner.Lines(code, source));
 

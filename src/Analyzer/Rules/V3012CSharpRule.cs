@@ -45,12 +45,12 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
       {
         return false;
       }
-      // Pairs like "-0.0" and "+0.0", or identical numeric literals, get a further check on their
-      // constant values.
+      // Pairs like "-0.0" and "+0.0" or "0.0" (a minus on one side only), or identical numeric
+      // literals, get a further check on their constant values.
       if ( (node.WhenTrue.IsKind(SyntaxKind.UnaryMinusExpression)
-        && node.WhenFalse.IsKind(SyntaxKind.UnaryPlusExpression))
+        && !node.WhenFalse.IsKind(SyntaxKind.UnaryMinusExpression))
         ||
-        (node.WhenTrue.IsKind(SyntaxKind.UnaryPlusExpression)
+        (!node.WhenTrue.IsKind(SyntaxKind.UnaryMinusExpression)
         && node.WhenFalse.IsKind(SyntaxKind.UnaryMinusExpression)
         || SyntaxFactory.AreEquivalent(node.WhenTrue, node.WhenFalse)
         && node.WhenTrue.IsKind(SyntaxKind.NumericLiteralExpression)))

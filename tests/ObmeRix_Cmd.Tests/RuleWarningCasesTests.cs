@@ -21,6 +21,8 @@ public class RuleWarningCasesTests
     [InlineData("V3007", "class C {\n void F(int[] a) {\n  for (int i = 0; i < a.Length; i++);\n    /* c */ a[0] = 1;\n }\n}", 3)]
     // V3159: the discarded increment sits in a constructor, the last member of the file.
     [InlineData("V3159", "class C {\n C(int x) {\n  x++;\n }\n}", 3)]
+    // V3159: the discarded increment is returned from an indexer, the last member of the file.
+    [InlineData("V3159", "class C {\n public int this[int i] {\n  get { return i++; }\n }\n}", 3)]
     public void Rule_reports_the_fault(string code, string source, int line) =>
         Assert.Equal(new[] { line }, RuleRunner.Lines(code, source));
 

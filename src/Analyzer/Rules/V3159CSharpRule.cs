@@ -14,7 +14,8 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
 {
     public class V3159CSharpRule : ISingleErrorCodeRule, IVisitPostfixUnaryExpressionRule, IVisitPrefixUnaryExpressionRule,
         IVisitMethodDeclarationRule, IVisitPropertyDeclarationRule, IVisitGotoStatementRule,
-        IVisitConstructorDeclarationRule, IVisitOperatorDeclarationRule, IVisitConversionOperatorDeclarationRule
+        IVisitConstructorDeclarationRule, IVisitOperatorDeclarationRule, IVisitConversionOperatorDeclarationRule,
+        IVisitCompilationUnitRule
     {
         private const uint LimitCopyPasteExcludeMethod = 2;
         private const uint LimitCopyPasteExcludeVariable = 10;
@@ -95,6 +96,16 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
         }
 
         public void VisitConversionOperatorDeclaration(SemanticModelAdapter model, VisitInfo visitInfo, ConversionOperatorDeclarationSyntax node, AnalysisResults results)
+        {
+            visitInfo.AfterNodeVisit += (s, e) =>
+            {
+                AfterBlockVisit(model, results);
+            };
+        }
+
+        // Findings outside those members (an indexer, a top-level local function, a lambda in a
+        // field initializer) are reported at the end of the file unless a later member did so.
+        public void VisitCompilationUnit(SemanticModelAdapter model, VisitInfo visitInfo, CompilationUnitSyntax node, AnalysisResults results)
         {
             visitInfo.AfterNodeVisit += (s, e) =>
             {
@@ -233,9 +244,9 @@ namespace BelraVex.ObmeRix.Analyzer.Rules
         }
 
         /// <summary>
-        /// Runs after each method, property, constructor or operator, so every list holds only that
-        /// member's findings; all four lists must be cleared on both exits, or findings would carry
-        /// over into the next member.
+        /// Runs after each method, property, constructor or operator, and at the end of the file, so
+        /// every list holds only that member's findings; all four lists must be cleared on both
+        /// exits, or findings would carry over into the next member.
         /// </summary>
         private void AfterBlockVisit(SemanticModelAdapter model, AnalysisResults results)
         {

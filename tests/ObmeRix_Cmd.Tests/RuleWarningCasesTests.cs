@@ -23,6 +23,8 @@ public class RuleWarningCasesTests
     [InlineData("V3159", "class C {\n C(int x) {\n  x++;\n }\n}", 3)]
     // V3159: the discarded increment is returned from an indexer, the last member of the file.
     [InlineData("V3159", "class C {\n public int this[int i] {\n  get { return i++; }\n }\n}", 3)]
+    // V3093: '|' mixed with '||', where a '!' (not an increment) stands in the operands.
+    [InlineData("V3093", "class C {\n bool _a, _b;\n bool A() => _a;\n bool B() => _b;\n bool F(bool c) {\n  if (c || !A() | B()) return true;\n  return false;\n }\n}", 6)]
     public void Rule_reports_the_fault(string code, string source, int line) =>
         Assert.Equal(new[] { line }, RuleRunner.Lines(code, source));
 

@@ -89,8 +89,10 @@ public class V3093CSharpRule :
         // An assignment or increment inside the expression means both sides must run, so no report
         // is made.
         if (node.DescendantNodesAndSelf().Any(x => x is AssignmentExpressionSyntax)
-            || node.DescendantNodesAndSelf().Any(x => x is PrefixUnaryExpressionSyntax)
-            || node.DescendantNodesAndSelf().Any(x => x is PostfixUnaryExpressionSyntax))
+            || node.DescendantNodesAndSelf().Any(x => x.IsKind(SyntaxKind.PreIncrementExpression)
+                || x.IsKind(SyntaxKind.PreDecrementExpression))
+            || node.DescendantNodesAndSelf().Any(x => x.IsKind(SyntaxKind.PostIncrementExpression)
+                || x.IsKind(SyntaxKind.PostDecrementExpression)))
         {
             return true;
         }
